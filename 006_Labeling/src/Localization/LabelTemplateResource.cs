@@ -1,0 +1,9 @@
+using Volo.Abp.Localization;
+
+namespace Labeling.Localization;
+
+/// <summary>
+/// Singular "LabelTemplate", unlike the plural "LabelTemplates" permission group.
+/// </summary>
+[LocalizationResourceName("LabelTemplate")]
+public class LabelTemplateResource;

@@ -1,0 +1,31 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AIManagement.Agents;
+
+public class AgentFlowStepInputDto
+{
+    /// <summary>
+    /// This is nullable, so a step may be sent without an Id.
+    /// </summary>
+    public Guid? Id { get; set; }
+    public int Order { get; set; }
+
+    [Required]
+    public Guid AgentId { get; set; }
+
+    public AgentFlowStepMode Mode { get; set; }
+
+    [StringLength(4000)]
+    public string? InputTemplate { get; set; }
+
+    /// <summary>
+    /// Required and capped at 64. FinalOutputKey uses the same limit.
+    /// </summary>
+    [Required]
+    [StringLength(64)]
+    public string OutputKey { get; set; } = null!;
+
+    [StringLength(512)]
+    public string? Condition { get; set; }
+}

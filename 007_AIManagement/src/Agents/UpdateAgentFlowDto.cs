@@ -1,0 +1,6 @@
+namespace AIManagement.Agents;
+
+/// <summary>
+/// Shares every create rule with CreateAgentFlowDto.
+/// </summary>
+public class UpdateAgentFlowDto : CreateAgentFlowDto;

@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using BelreLia.Core.AppUpdate;
+using BelreLia.Core.Persistence;
+
+namespace BelreLia.Core.Serialization;
+
+/// <summary>
+/// System.Text.Json 源生成上下文(T_128 Step 7).用于业务序列化场景下的类型枚举.
+/// 
+/// 设计意图:业务代码通过 BelreLiaJsonContext.Default 获取
+/// 编译期生成的 JsonTypeInfo,避免运行时反射序列化.
+/// 
+/// 选项默认:ignore null + 缩进输出.
+/// </summary>
+[JsonSourceGenerationOptions(
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    WriteIndented = true)]
+[JsonSerializable(typeof(DocumentFile))]
+[JsonSerializable(typeof(Dictionary<string, long>))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+[JsonSerializable(typeof(AppReleaseListDto))]
+internal partial class BelreLiaJsonContext : JsonSerializerContext
+{
+    /// <summary>
+    /// Default is built from a copy of these options, so these, not the attribute, decide null
+    /// skipping and indentation for Default; keep both in step. The copy leaves this shared
+    /// instance unbound from the context.
+    /// </summary>
+    private static readonly JsonSerializerOptions s_defaultOptions = new JsonSerializerOptions
+    {
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        WriteIndented = true,
+    };
+
+    /// <summary>构造并返回使用 BelreLia 默认序列化约定(WhenWritingNull + 缩进输出)的源生成上下文.</summary>
+    public static BelreLiaJsonContext Default { get; } = new BelreLiaJsonContext(
+        new JsonSerializerOptions(s_defaultOptions));
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace BelreLia.Views;
+
+public partial class PreviewDialog : UserControl
+{
+}

@@ -1,0 +1,9 @@
+using Avalonia.Controls;
+using BelreLia.Controls;
+
+namespace BelreLia.Views
+{
+    public partial class SupportTicketsDialog : UserControl, IOverlayPageEnter
+    {
+    }
+}
