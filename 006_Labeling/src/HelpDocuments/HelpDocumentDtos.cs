@@ -1,0 +1,13 @@
+namespace Labeling.HelpDocuments;
+
+public class HelpDocumentIndexDto
+{
+}
+
+public class HelpDocumentContentDto
+{
+}
+
+public class SaveHelpDocumentContentDto
+{
+}

@@ -1,0 +1,5 @@
+namespace Labeling.Variables;
+
+public class VariableImportResultDto
+{
+}
