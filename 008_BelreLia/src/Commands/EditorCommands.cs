@@ -27,9 +27,7 @@ namespace BelreLia.Commands
             // those values back, overwriting any later edits to those templates.
             _after = _templates.Select(t => ReferenceEquals(t, nameTarget)
                 ? after
-                : new PageSetupState(t.WidthMm, t.HeightMm, t.GapMm,
-                    t.MarginTopMm, t.MarginRightMm, t.MarginBottomMm, t.MarginLeftMm,
-                    t.Columns, t.Rows, t.ColumnGapMm, t.RowGapMm, t.Name)).ToArray();
+                : PageSetupState.Capture(t)).ToArray();
         }
 
         public void Execute() => Apply(_after);

@@ -2,6 +2,7 @@ using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
+using BelreLia.ViewModels;
 
 namespace BelreLia.Models;
 

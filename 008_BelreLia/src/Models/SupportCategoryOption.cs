@@ -35,10 +35,10 @@ public sealed class SupportValueOption(int value, string text)
         => new()
         {
             new SupportValueOption(-1, "全部状态"),
-            new SupportValueOption((int)Support.SupportTicketStatus.Open,         Support.SupportTicketStatuses.GetDisplayName((int)Support.SupportTicketStatus.Open)),
-            new SupportValueOption((int)Support.SupportTicketStatus.InProgress,   Support.SupportTicketStatuses.GetDisplayName((int)Support.SupportTicketStatus.InProgress)),
-            new SupportValueOption((int)Support.SupportTicketStatus.Resolved,     Support.SupportTicketStatuses.GetDisplayName((int)Support.SupportTicketStatus.Resolved)),
-            new SupportValueOption((int)Support.SupportTicketStatus.Closed,       Support.SupportTicketStatuses.GetDisplayName((int)Support.SupportTicketStatus.Closed)),
+            new SupportValueOption(Support.SupportTicketStatuses.Open,         Support.SupportTicketStatuses.GetDisplayName(Support.SupportTicketStatuses.Open)),
+            new SupportValueOption(Support.SupportTicketStatuses.Pending,   Support.SupportTicketStatuses.GetDisplayName(Support.SupportTicketStatuses.Pending)),
+            new SupportValueOption(Support.SupportTicketStatuses.Resolved,     Support.SupportTicketStatuses.GetDisplayName(Support.SupportTicketStatuses.Resolved)),
+            new SupportValueOption(Support.SupportTicketStatuses.Closed,       Support.SupportTicketStatuses.GetDisplayName(Support.SupportTicketStatuses.Closed)),
         };
 
     /// <summary>

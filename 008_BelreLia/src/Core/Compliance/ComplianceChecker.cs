@@ -278,7 +278,7 @@ public static class ComplianceChecker
         {
             // An empty DI value skips the human-readable check, since there is nothing to look
             // for.
-            var di = udi.Data.FirstOrDefault(d => d.Ai.Trim('(', ')') == "01").Data;
+            var di = udi.Data.FirstOrDefault(d => d.Ai.Trim('(', ')') == "01").Value;
             if (!string.IsNullOrEmpty(di) && !HasTextContaining(ctx.Elements, di))
             {
                 list.Add(new("UDI-HRI", ComplianceSeverity.Warn, "未找到人眼可读部分（应包含 DI：" + di + "）"));

@@ -8,3 +8,19 @@ public sealed record ComplianceViolation(
     ComplianceSeverity Severity,
     string Message,
     string? Element = null);
+
+public enum ComplianceSeverity
+{
+    Info,
+    Warn,
+    Error,
+}
+
+/// <summary>核验依据的标准。</summary>
+public enum ComplianceStandard
+{
+    /// <summary>GS1 / UDI 医疗器械唯一标识。</summary>
+    Gs1Udi,
+    Ghs,
+    Gmp,
+}

@@ -1,3 +1,5 @@
+using BelreLia.Models;
+
 namespace BelreLia.Core.Compliance;
 
 /// <summary>
@@ -35,7 +37,7 @@ public sealed class UdiSettings
     /// UDI 数据（应用标识符 → 值）。
     /// 常见 AI：01 = GTIN-14，10 = 批号，17 = 有效期（YYMMDD），21 = 序列号。
     /// </summary>
-    public List<(string ApplicationIdentifier, string Value)> Data { get; } = new();
+    public List<(string Ai, string Value)> Data { get; } = new();
 
     /// <summary>是否要求人类可读信息（HRI）字符。</summary>
     public bool RequireHri { get; set; } = true;

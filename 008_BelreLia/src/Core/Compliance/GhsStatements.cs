@@ -1,7 +1,7 @@
 namespace BelreLia.Core.Compliance;
 
 /// <summary>
-/// One Precaution value covers all four P categories. The category comes from the code's first
+/// H codes fall into three kinds and P codes into four; the kind comes from the code's first
 /// digit.
 /// </summary>
 public enum GhsStatementKind
@@ -11,6 +11,29 @@ public enum GhsStatementKind
 
     /// <summary>P — 防范说明（预防 / 事故响应 / 安全储存 / 废弃处置）</summary>
     Precaution,
+
+    /// <summary>H2xx 物理危险</summary>
+    Physical,
+
+    /// <summary>H3xx 健康危害</summary>
+    Health,
+
+    /// <summary>H4xx 环境危害</summary>
+    Environmental,
+
+    /// <summary>P2xx 预防</summary>
+    Prevent,
+
+    /// <summary>P3xx 事故响应</summary>
+    Respond,
+
+    /// <summary>P4xx 安全储存</summary>
+    Store,
+
+    /// <summary>P5xx 废弃处置</summary>
+    Dispose,
+
+    Unknown,
 }
 
 /// <summary>

@@ -351,7 +351,7 @@ public static class SvgExporter
     }
 
     /// <summary>相邻且墨水水平区间完全相同的行合并成纵向带。</summary>
-    internal static IEnumerable<(int y1, int y2, (int x1, int x2)[] runs)> MergeBands(
+    internal static IEnumerable<(int YStart, int YEnd, (int x1, int x2)[] Runs)> MergeBands(
         List<(int x1, int x2)[]> rows)
     {
         if (rows.Count == 0) yield break;

@@ -205,3 +205,18 @@ public readonly record struct AlignSnap(bool HasX, bool HasY, double Dx, double 
     /// <summary>无吸附（未命中任何目标）。</summary>
     public static readonly AlignSnap None = new(false, false, 0, 0, 0, 0);
 }
+
+/// <summary>拖动元素参与吸附比较的边线：X 轴取左/中/右，Y 轴取上/中/下，可组合。</summary>
+[Flags]
+public enum SnapProbe
+{
+    None = 0,
+    Left = 1,
+    Center = 2,
+    Right = 4,
+    Top = 8,
+    Middle = 16,
+    Bottom = 32,
+    AllX = Left | Center | Right,
+    AllY = Top | Middle | Bottom,
+}

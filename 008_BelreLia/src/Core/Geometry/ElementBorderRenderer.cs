@@ -134,7 +134,7 @@ public static class ElementBorderRenderer
     /// 构建圆角矩形几何：StreamGeometry + ArcTo，每处半径都夹紧到 [0, 短边/2]。
     /// 顺时针方向，IsStroked=true / IsFilled=true。
     /// </summary>
-    private static Geometry BuildGeometry(Rect r, (double tl, double tr, double br, double bl) radii)
+    private static Avalonia.Media.Geometry BuildGeometry(Rect r, (double tl, double tr, double br, double bl) radii)
     {
         // Radii are capped at half the short side. On a 40 × 20 box a radius of 15 becomes 10, and
         // with tl and bl both 10 the left edge has no straight part left.

@@ -581,4 +581,16 @@ public static partial class DocumentStore
     /// </summary>
     private static TEnum SafeEnum<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum
         => Enum.IsDefined(typeof(TEnum), value) ? (TEnum)Enum.ToObject(typeof(TEnum), value) : fallback;
+
+    /// <summary>
+    /// True when the file carries the four-side padding form: any one side set.
+    /// </summary>
+    private static bool HasFourPadding(ElementDto dto)
+        => dto.PaddingTop.HasValue || dto.PaddingBottom.HasValue || dto.PaddingLeft.HasValue || dto.PaddingRight.HasValue;
+
+    /// <summary>
+    /// True when the file carries the four-side thickness form: any one side set.
+    /// </summary>
+    private static bool HasFourThickness(BorderDto border)
+        => border.ThicknessTop.HasValue || border.ThicknessBottom.HasValue || border.ThicknessLeft.HasValue || border.ThicknessRight.HasValue;
 }

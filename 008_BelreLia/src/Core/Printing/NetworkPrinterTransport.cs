@@ -38,7 +38,7 @@ public sealed class NetworkPrinterTransport : IPrinterTransport
     /// <inheritdoc />
     public IReadOnlyList<PrinterDevice> GetKnown() =>
         PrinterConfig.NetworkPrinters
-            .Select(address => new PrinterDevice(address.ToDeviceId(), address.ToString(), Reachable: true))
+            .Select(address => new PrinterDevice(address.ToDeviceId(), address.ToString(), Paired: true))
             .ToArray();
 
     /// <inheritdoc />

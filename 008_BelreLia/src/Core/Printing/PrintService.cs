@@ -8,6 +8,20 @@ public sealed record PrinterInfo(string Name, bool IsDefault);
 /// <summary>打印配置：目标打印机名与份数。</summary>
 public sealed record PrintJobOptions(string PrinterName, int Copies);
 
+/// <summary>平台的直接打印能力：列出打印机、询问打印选项、打印一页位图。</summary>
+public interface IPrintService
+{
+    bool IsSupported { get; }
+
+    IReadOnlyList<PrinterInfo> GetPrinters();
+
+    /// <summary>弹出系统打印对话框；取消时返回 null。</summary>
+    PrintJobOptions? AskPrintOptions(IntPtr ownerHandle, string documentName);
+
+    /// <summary>成功返回 null，失败返回给用户看的消息。</summary>
+    string? Print(Bitmap page, double widthMm, double heightMm, string printerName, int copies);
+}
+
 /// <summary>打印能力的空实现，用于无打印栈的平台。</summary>
 public sealed class NullPrintService : IPrintService
 {

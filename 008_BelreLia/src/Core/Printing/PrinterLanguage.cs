@@ -7,6 +7,15 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 
+/// <summary>打印机的指令语言族。配置里按名称保存。</summary>
+public enum PrinterLanguage
+{
+    Zpl,
+    Tspl,
+    Cpcl,
+    EscPos,
+}
+
 /// <summary>已经转换为 1bpp 的图像：每 8 个像素压成一个字节，MSB 在最左边。</summary>
 public sealed class MonochromeImage(int width, int height, int strideBytes, byte[] bits)
 {

@@ -1,5 +1,16 @@
 namespace BelreLia.Core.Printing;
 
+/// <summary>打印机的连接方式。配置里按名称保存。</summary>
+public enum PrinterConnectionKind
+{
+    /// <summary>操作系统的打印队列。</summary>
+    System,
+    Usb,
+    Serial,
+    Bluetooth,
+    Network,
+}
+
 /// <summary>一台已配置打印机的连接与语言设定。</summary>
 public sealed record PrinterProfile
 {

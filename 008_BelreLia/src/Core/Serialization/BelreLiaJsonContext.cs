@@ -23,18 +23,4 @@ namespace BelreLia.Core.Serialization;
 [JsonSerializable(typeof(AppReleaseListDto))]
 internal partial class BelreLiaJsonContext : JsonSerializerContext
 {
-    /// <summary>
-    /// Default is built from a copy of these options, so these, not the attribute, decide null
-    /// skipping and indentation for Default; keep both in step. The copy leaves this shared
-    /// instance unbound from the context.
-    /// </summary>
-    private static readonly JsonSerializerOptions s_defaultOptions = new JsonSerializerOptions
-    {
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-        WriteIndented = true,
-    };
-
-    /// <summary>构造并返回使用 BelreLia 默认序列化约定(WhenWritingNull + 缩进输出)的源生成上下文.</summary>
-    public static BelreLiaJsonContext Default { get; } = new BelreLiaJsonContext(
-        new JsonSerializerOptions(s_defaultOptions));
 }

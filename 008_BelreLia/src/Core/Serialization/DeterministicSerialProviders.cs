@@ -1,4 +1,3 @@
-using BelreLia.Core.Interfaces;
 using System;
 using System.Text;
 

@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Net.Security;
 using BelreLia.Configuration;
+using BelreLia.Services.Enterprise;
 using BelreLia.Services.Http;
 using Duende.IdentityModel.OidcClient;
 using Microsoft.Extensions.Configuration;

@@ -11,6 +11,8 @@ public sealed class EnterpriseContextStore : IEnterpriseContextStore
 
     public string CurrentEnterpriseName => _name;
 
+    public bool IsEnterpriseSpace => _id.HasValue;
+
     public event EventHandler? Changed;
 
     public void Switch(Guid? enterpriseId, string? name)

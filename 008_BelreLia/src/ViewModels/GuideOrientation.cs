@@ -1,0 +1,7 @@
+namespace BelreLia.ViewModels;
+
+public enum GuideOrientation
+{
+    Horizontal,
+    Vertical,
+}
