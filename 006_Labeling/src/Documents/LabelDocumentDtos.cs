@@ -29,6 +29,11 @@ public class LabelDocumentWithContentDto : LabelDocumentDto
 public class GetLabelDocumentListInput : PagedAndSortedResultRequestDto
 {
     public string? Keyword { get; set; }
+
+    /// <summary>
+    /// Null lists the documents of every folder, unfiled ones included.
+    /// </summary>
+    public Guid? FolderId { get; set; }
 }
 
 public class CreateLabelDocumentDto
@@ -46,24 +51,58 @@ public class UpdateLabelDocumentDto
     public string? Name { get; set; }
 
     public string? ContentJson { get; set; }
+
+    /// <summary>
+    /// FolderId is applied only when ChangeFolder is true, so a null FolderId can move the
+    /// document out of every folder.
+    /// </summary>
+    public bool ChangeFolder { get; set; }
+
+    public Guid? FolderId { get; set; }
 }
 
 public class CopyLabelDocumentDto
 {
+    public string Name { get; set; } = default!;
+
+    public Guid? FolderId { get; set; }
 }
 
-public class LabelFolderDto
+/// <summary>
+/// 标签库文件夹（树节点，ParentId 为 null 时在根目录）。
+/// </summary>
+public class LabelFolderDto : EntityDto<Guid>
 {
+    public string Name { get; set; } = default!;
+
+    public Guid? ParentId { get; set; }
+
+    public int SortOrder { get; set; }
+
+    /// <summary>
+    /// Documents directly in this folder, not counting its subfolders.
+    /// </summary>
+    public int DocumentCount { get; set; }
 }
 
 public class CreateLabelFolderDto
 {
+    public string Name { get; set; } = default!;
+
+    public Guid? ParentId { get; set; }
 }
 
 public class RenameLabelFolderDto
 {
+    public string Name { get; set; } = default!;
 }
 
+/// <summary>
+/// A null BeforeId puts the folder after its new siblings.
+/// </summary>
 public class MoveLabelFolderDto
 {
+    public Guid? ParentId { get; set; }
+
+    public Guid? BeforeId { get; set; }
 }

@@ -10,17 +10,13 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
-using BelreLia.Abp.ApiClient;
 using BelreLia.Abp.Localization;
-using BelreLia.Abp.Services;
 using BelreLia.Controls;
 using BelreLia.Core;
 using BelreLia.Core.Preferences;
 using BelreLia.Core.Printing;
 using BelreLia.Core.Rfid;
-using BelreLia.Core.Rendering;
 using BelreLia.Core.Serialization;
-using BelreLia.Core.VariableBinding;
 using BelreLia.Models;
 using BelreLia.Services;
 using BelreLia.ViewModels;
@@ -45,37 +41,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private int _printSheetIndex;
     [ObservableProperty] private bool _isShapePaletteTabActive = true;
 
-    [RelayCommand]
-    private Task ToggleTemplateBarAsync() => SetTemplateBarOpenAsync(!IsTemplateBarOpen);
-
-    [RelayCommand]
-    private Task TogglePropertiesPageAsync() => SetPropertiesOpenAsync(!IsPropertiesOpen);
-
-    [RelayCommand]
-    private Task OpenAssistantPageAsync() => SetPropertiesOpenAsync(true);
-
-    [RelayCommand]
-    private Task OpenToolboxTabAsync()
-    {
-        IsShapePaletteTabActive = true;
-        return SetToolboxOpenAsync(true);
-    }
-
-    [RelayCommand]
-    private Task OpenAssistantTabAsync()
-    {
-        ShowAssistantPage();
-        return SetPropertiesOpenAsync(true);
-    }
-
-    [RelayCommand]
-    private Task ToggleToolboxAsync()
-    {
-        // The toggle always switches to the shape palette tab first, whether the toolbox is
-        // opening or closing.
-        IsShapePaletteTabActive = true;
-        return SetToolboxOpenAsync(!IsToolboxOpen);
-    }
 
     partial void OnStatusTextChanged(string value)
     {
@@ -230,7 +195,7 @@ public partial class MainViewModel : ObservableObject
 
         if (widthCrossed)
         {
-            _ = SetToolboxOpenAsync(false, animate: true);
+            _ = SetToolboxOpenAsync(false);
             // A phone full-width pane keeps its open state when the width drops; only the
             // side-pane layout collapses it.
             if (!IsPhoneFullWidthPane)
@@ -424,7 +389,7 @@ public partial class MainViewModel : ObservableObject
                 // An edit made before switching templates, or before leaving JSON mode, is dropped
                 // rather than applied to the template now active.
                 if (!IsCardDataJsonMode || !ReferenceEquals(_cardDataJsonApplyTarget, ActiveTemplate)) return;
-                ApplyCardDataJsonCore(notifyOnSuccess: true);
+                ApplyCardDataJsonCore(auto: true);
             };
         }
         // Stop then Start restarts the full interval, so the apply runs only once typing pauses
@@ -462,7 +427,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsTextGroupActive));
         OnPropertyChanged(nameof(IsShapeOrIconToolActive));
         // PlacementHint was raised just above and is read here to build the status text.
-        StatusText = value == PlacementTool.None
+        StatusText = value is null
             ? "已退出放置模式"
             : $"{PlacementHint}{Loc.T("Msg:DocEscOrRightClickCancel")}";
     }

@@ -5,21 +5,14 @@ using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Media;
 using BelreLia.Abp.Localization;
+using BelreLia.Commands;
 using BelreLia.Core;
-using BelreLia.Core.Barcode;
 using BelreLia.Core.DataSource;
-using BelreLia.Core.Drawing;
 using BelreLia.Core.Icons;
 using BelreLia.Core.Printing;
-using BelreLia.Core.Project;
-using BelreLia.Core.RichText;
-using BelreLia.Core.Serial;
-using BelreLia.Core.Tasks;
-using BelreLia.Core.Tables;
 using BelreLia.Models;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using BelreLia.Core.LabelStyle;
 
 namespace BelreLia.ViewModels;
 
@@ -167,493 +160,143 @@ public partial class MainViewModel : ObservableObject
         RedoCommand.NotifyCanExecuteChanged();
     }
 
-    [RelayCommand]
-    public void CreateSampleDocument()
-    {
 
-        // The sample label is 100 × 60 mm, with a text and a QR code on one layer.
-        var document = new Document
-        {
-            Unit = DesignUnit.Millimeter,
-            Width = 100,
-            Height = 60,
-        };
-        document.Layers.Add(new Layer());
-        var layer = document.Layers[0];
-        layer.Elements.Add(new TextElement
-        {
-            X = 10, Y = 8, Width = 45, Height = 14, FontSize = 22, ContentKey = "content"
-        });
-        layer.Elements.Add(new BarcodeElement
-        {
-            X = 60, Y = 8, Width = 30, Height = 30, BarcodeType = "qrcode", Content = "BarNet"
-        });
-
-        OpenDocument(document);
-        StatusText = "SampleCreated";
-        NormalizeZIndex();
-        // Undo history is cleared last so that building and opening the sample cannot be undone.
-        UndoManager.Clear();
-    }
-
-    [RelayCommand(CanExecute = nameof(CanDuplicateSelection))]
-    public void DuplicateElements()
-    {
-        if (Document == null) return;
-        // This runs before the emptiness check, so the check sees the selection as this call
-        // leaves it.
-        Document.RemoveLineSelfOverlaps(SelectedElements);
-
-        if (SelectedElements.Count == 0 && SelectedLine == null) return;
-        var sourceList = SelectedElements.ToList();
-        // The selected line is added only if it is not already in the list, so it is cloned once.
-        if (SelectedLine != null && !sourceList.Contains(SelectedLine)) sourceList.Add(SelectedLine);
-
-        var clones = new List<ElementBase>();
-        foreach (var el in sourceList)
-        {
-            var clone = el.Clone();
-            // Each clone gets a fresh Id so it never shares one with its source.
-            clone.Id = Guid.NewGuid().ToString();
-            // A 2-unit offset keeps the copy from sitting exactly on top of the original.
-            clone.X += 2;
-            clone.Y += 2;
-            clones.Add(clone);
-        }
-
-        var page = Document.CurrentPage;
-        foreach (var clone in clones)
-        {
-            page.Elements.Add(clone);
-        }
-        // If any clone is a line, the first such clone becomes the selected line and the element
-        // selection is cleared. Otherwise SelectedLine becomes null and SelectedElements stays as
-        // it was.
-        SelectedLine = clones.FirstOrDefault(c => c is LineElement);
-        if (SelectedLine != null) SelectedElements.Clear();
-        StatusText = string.Format(Loc.T("StatusCopyElements"), clones.Count);
-        NormalizeZIndex();
-    }
 
     #region 命令
 
-    [RelayCommand]
-    private void SaveDocument()
-    {
-        if (Document == null) return;
-        // 重新序列化以刷新 DocumentJson
-        Document.DocumentJson = new DocumentService().SaveToJson(Document.System);
 
-        // The editing project's path is tried first, then the last recent project. With neither,
-        // no file is written and the document is only marked clean.
-        var projectPath = EditingProject?.FilePath
-                          ?? RecentProjectService.Instance.LastProjectPath;
-        if (!string.IsNullOrWhiteSpace(projectPath))
-        {
-            EditingProject?.AttachDocument(Document);
-            try
-            {
-                new DocumentService().SaveProject(projectPath, Document.System);
-                StatusText = "SaveSuccess";
-                // The dirty flag is cleared only after SaveProject returns. On an exception it
-                // stays set and the message goes to the status bar.
-                DocumentDirty = false;
-                RefreshPagePickerDescriptionForCurrentDocument();
-            }
-            catch (Exception ex)
-            {
-                StatusText = string.Format(Loc.T("SaveFailed"), ex.Message);
-            }
-        }
-        else
-        {
-            StatusText = "StatusSaved";
-            DocumentDirty = false;
-            RefreshPagePickerDescriptionForCurrentDocument();
-        }
-    }
 
-    /// <summary>在标签管理（CloudLabel）里新建空白文档并置为正在编辑。</summary>
-    [RelayCommand]
-    private void NewDocument()
-    {
-        var projectVm = new ProjectViewModel
-        {
-            Name = "* 未命名项目",
-            SourcePath = null
-        };
-        // A page must exist before its DocumentVm is read. If CurrentPage is still null, Document
-        // becomes null.
-        projectVm.EnsureCurrentPage();
-        EditingProject = projectVm;
-        Document = projectVm.CurrentPage?.DocumentVm;
-        DocumentDirty = false;
-        // 设置打印位图的初始尺寸，以便新建文档后立即预览
-        PrintBitmapWidth = 900;
-        // 900 × 540 is the same viewport size that ZoomFit assumes.
-        PrintBitmapHeight = 540;
-        NormalizeZIndex();
-        StatusText = "NewDocumentCreated";
-    }
+
 
     /// <summary>
-    /// 关闭指定文档；若无剩余则关闭标签页并退出标注编辑器，留在 CloudLabel 主界面。
-    /// </summary>
-    [RelayCommand]
-    private void CloseDocument(LabelDocument? doc)
-    {
-        if (doc == null) return;
-
-        var idx = OpenDocuments.IndexOf(doc);
-        if (idx < 0) return;
-
-        // This is captured before removal, because the focused document is replaced below.
-        var wasFocused = Document == doc;
-
-        OpenDocuments.RemoveAt(idx);
-
-        if (EditingProject != null)
-        {
-            var page = EditingProject.Pages.FirstOrDefault(p => ReferenceEquals(p.DocumentVm, doc));
-            if (page != null)
-            {
-                EditingProject.Pages.Remove(page);
-                // Page clipboard content is dropped whenever a project page goes away with its
-                // document.
-                _clipboardDocumentShapesBlob = null;
-                _clipboardLabelPageDesignSheet = null;
-                NotifyPrintBitmapViewsAfterPageClipboardChange();
-                UpdatePageClipboardCommandStates();
-                RefreshPagePickerDescriptionForCurrentDocument();
-            }
-        }
-
-        UpdateModeFlags();
-
-        if (OpenDocuments.Count == 0)
-        {
-            Document = null;
-            DocumentDirty = false;
-            if (EditingProject != null)
-            {
-                EditingProject.EndEditing();
-                EditingProject = null;
-            }
-
-            EditingDatabaseTask = null;
-            SelectedElement = null;
-            UpdateModeFlags();
-            HistoryItems.Clear();
-            UndoManager.Clear();
-            NotifyCanAlwaysCommands();
-            NotifyCommandsCanExecuteChanged();
-            StatusText = Loc.T("StatusReady");
-            OnPropertyChanged(nameof(Lm2DataReadFilePath));
-            OnPropertyChanged(nameof(Lm2DataReadStatusText));
-            return;
-        }
-
-        // Focus moves to the document that took the closed one's slot, or to the new last one.
-        // Closing index 2 of 3 leaves 2 documents and selects index 1.
-        var newIdx = Math.Min(idx, OpenDocuments.Count - 1);
-        Document = OpenDocuments[newIdx];
-
-        // History is cleared only when the closed document was the focused one.
-        if (wasFocused)
-        {
-            HistoryItems.Clear();
-        }
-
-        SelectedElement = null;
-        UpdateModeFlags();
-        NotifyCanAlwaysCommands();
-        NotifyCommandsCanExecuteChanged();
-        StatusText = Loc.T("StatusReady");
-        OnPropertyChanged(nameof(Lm2DataReadFilePath));
-        OnPropertyChanged(nameof(Lm2DataReadStatusText));
-    }
-
-    [RelayCommand]
-    private void AddTemplate()
-    {
-        if (Document == null) return;
-        // index is the new template's 1-based number, one past the current page. It feeds both the
-        // default template and the status text.
-        int index = Document.CurrentPageIndex + 1;
-        var newPage = PageTemplate.CreateDefault(Document.Width, Document.Height, index);
-
-        Document.Pages.Add(newPage);
-        Document.CurrentPageIndex = index - 1;
-        NormalizeZIndex();
-        StatusText = string.Format(Loc.T("AddNewTemplateSuccess"), index);
-
-        var proj = EditingProject;
-        int? insertPos = null;
-        if (proj != null)
-        {
-            var cur = GetSelectedProjectPageOrNull();
-            if (cur != null)
-            {
-                // 插入到「当前选中项目页」之后，使界面上方新项出现在当前项下方（与产品预期的相对位置一致）
-                var curIdx = proj.Pages.IndexOf(cur);
-                if (curIdx >= 0)
-                    insertPos = curIdx + 1;
-            }
-        }
-
-        // With no project, or no selected page found in its list, the project page goes to the
-        // default position.
-        if (proj == null || insertPos == null)
-            AddProjectPageForCurrentDocument();
-        else
-            AddProjectPageForCurrentDocument(insertPos);
-    }
-
-    [RelayCommand]
-    private void CloseTemplate(PageTemplate? page)
-    {
-        if (Document == null || page == null) return;
-        // At least one template always remains.
-        if (Document.Pages.Count <= 1)
-        {
-            StatusText = Loc.T("CannotDeleteLastTemplate");
-            return;
-        }
-
-        if (Document.CurrentPage == page)
-        {
-            // The choice is made while the page is still in the list. The last page hands over to
-            // the one before it, and any other page to the one after it. With 3 pages, closing
-            // index 2 gives 1, and closing index 0 also gives 1.
-            int nextIndex = Document.Pages.IndexOf(page) == Document.Pages.Count - 1
-                ? Document.Pages.Count - 2
-                : Document.Pages.IndexOf(page) + 1;
-            Document.CurrentPageIndex = nextIndex;
-        }
-        if (EditingProject != null && Document.Pages.Count > 0)
-        {
-            ProjectViewModel.RemoveProjectPageKeepingIsCurrentInvariant(EditingProject, page);
-            _clipboardDocumentShapesBlob = null;
-            _clipboardLabelPageDesignSheet = null;
-            NotifyPrintBitmapViewsAfterPageClipboardChange();
-            UpdatePageClipboardCommandStates();
-            RefreshPagePickerDescriptionForCurrentDocument();
-        }
-        else
-        {
-            Document.Pages.Remove(page);
-        }
-        // This keeps the 1-based Index contiguous. After closing the middle of 3 pages, the rest
-        // read 1 and 2.
-        for (int i = 0; i < Document.Pages.Count; i++) Document.Pages[i].Index = i + 1;
-        NormalizeZIndex();
-        StatusText = Loc.T("CloseTemplateSuccess");
-    }
-
-    /// <summary>
-    /// 底部「模板」条的删除钮：有待删选项时删该项；否则删当前模板。
+    /// 底部「模板」条的删除钮：删当前卡片。
     /// </summary>
     [RelayCommand]
     private void RemoveTemplateOrSelected()
     {
-        // A page picked for deletion takes precedence over the current page and is cleared
-        // afterwards.
-        if (SelectedPageForDelete != null)
-        {
-            CloseTemplate(SelectedPageForDelete);
-            SelectedPageForDelete = null;
-            return;
-        }
-        if (Document?.CurrentPage != null)
-            CloseTemplate(Document.CurrentPage);
+        if (ActiveTemplate != null)
+            CloseTemplate(ActiveTemplate);
     }
 
     #endregion
 
-    #region 对齐、微调、与竖排文字的移动/缩放
-
-    [RelayCommand]
-    private void AlignLeft()
-    {
-        // Alignment uses each element's bounding rectangle from the helper, not its X. Vertical
-        // text moves through ApplyGeometryChange instead. Example: left edges 5 and 12 both end at
-        // 5, with the second shifted by −7.
-        var bounds = GetSelectionBoundsForAlignment();
-        if (bounds.Count == 0) return;
-        double targetX = bounds.Min(b => b.bounds.X);
-        foreach (var b in bounds)
-        {
-            if (b.el is VerticalTextElement)
-                ApplyGeometryChange(b.el, b.bounds.X - targetX, 0);
-            else
-                b.el.X += (targetX - b.bounds.X);
-        }
-    }
-
-    [RelayCommand]
-    private void AlignCenterH()
-    {
-        var bounds = GetSelectionBoundsForAlignment();
-        if (bounds.Count == 0) return;
-        // The target is the mean of the centre X values, not the centre of the combined bounds.
-        double avgCx = bounds.Average(b => b.bounds.Center.X);
-        foreach (var b in bounds)
-        {
-            var cx = b.bounds.Center.X;
-            if (b.el is VerticalTextElement)
-                ApplyGeometryChange(b.el, cx - avgCx, 0);
-            else
-                b.el.X += (avgCx - cx);
-        }
-    }
+    #region 对齐、分布、层次与旋转
 
     [RelayCommand]
     private void AlignRight()
     {
-        var bounds = GetSelectionBoundsForAlignment();
-        if (bounds.Count == 0) return;
-        double targetR = bounds.Max(b => b.bounds.Right);
-        foreach (var b in bounds)
-        {
-            if (b.el is VerticalTextElement)
-                ApplyGeometryChange(b.el, b.bounds.Right - targetR, 0);
-            else
-                b.el.X += (targetR - b.bounds.Right);
-        }
+        var targets = EditableSelection;
+        if (targets.Count == 0 || SelectedElements.Count < 2) return;
+        var right = SelectedElements.Max(e => e.X + e.Width);
+        UndoStack.Execute(new CompositeCommand(
+            targets.Select(el => (IUndoableCommand)new MoveElementCommand(el, el.X, el.Y, right - el.Width, el.Y)).ToArray()));
     }
 
     [RelayCommand]
     private void DistributeH()
     {
-        var items = SelectedElements.ToList();
         // At least 3 elements are needed. The leftmost and rightmost keep their place and only the
         // inner ones move.
+        var items = EditableSelection.OrderBy(e => e.X).ToList();
         if (items.Count < 3) return;
-        var bounds = items.Select(e => (el: e, bounds: e.GetBoundingRect())).OrderBy(b => b.bounds.X).ToList();
-        double left = bounds.First().bounds.X;
-        double right = bounds.Last().bounds.Right;
-        double totalW = bounds.Sum(b => b.bounds.Width);
+        double left = items[0].X;
+        double right = items[^1].X + items[^1].Width;
+        double totalW = items.Sum(e => e.Width);
         // Gaps between neighbours are equal, in left-edge order. Example: a span of 0–100 with
         // widths 10, 20 and 10 gives a gap of 30 and left edges 0, 40 and 90. Overlapping elements
         // give a negative gap.
-        double gap = (right - left - totalW) / (bounds.Count - 1);
+        double gap = (right - left - totalW) / (items.Count - 1);
         double current = left;
-        foreach (var b in bounds)
+        var moves = new List<IUndoableCommand>();
+        foreach (var el in items)
         {
-            if (b.el is VerticalTextElement)
-                ApplyGeometryChange(b.el, current - b.bounds.X, 0);
-            else
-                b.el.X = current;
-            current += b.bounds.Width + gap;
+            moves.Add(new MoveElementCommand(el, el.X, el.Y, current, el.Y));
+            current += el.Width + gap;
         }
+        UndoStack.Execute(new CompositeCommand(moves.ToArray()));
     }
 
     [RelayCommand]
     private void MakeSameSize()
     {
-        var items = SelectedElements.ToList();
-        foreach (var b in items)
-        {
-            // Every selected element gets a fixed 40 × 20 document units, not the size of another
-            // member of the selection.
-            b.Width = 40;
-            b.Height = 20;
-        }
+        // Every selected element gets a fixed 40 × 20 document units, not the size of another
+        // member of the selection.
+        UndoStack.Execute(new CompositeCommand(
+            EditableSelection.Select(el => (IUndoableCommand)new ResizeElementCommand(el, el.Width, el.Height, 40, 20)).ToArray()));
     }
 
-    [RelayCommand]
-    private void BringToFront()
-    {
-        // Each selected element gets its own value above the page maximum, in selection order.
-        // NormalizeZIndex then compacts the values.
-        int maxZ = Document?.CurrentPage?.Elements.Max(e => e.ZIndex) ?? 0;
-        foreach (var el in SelectedElements) el.ZIndex = ++maxZ;
-        NormalizeZIndex();
-    }
+    // The element list is the stacking order: index 0 is on top. Each command reorders the list
+    // and OnPageElementsChanged renumbers ZIndex from it.
 
     [RelayCommand]
-    private void SendToBack()
-    {
-        // All selected elements share 0, and ordering among them is left to NormalizeZIndex.
-        foreach (var el in SelectedElements) el.ZIndex = 0;
-        NormalizeZIndex();
-    }
+    private void BringToFront() =>
+        ApplyStackOrder(Elements.Where(SelectedElements.Contains).Concat(Elements.Where(e => !SelectedElements.Contains(e))));
+
+    [RelayCommand]
+    private void SendToBack() =>
+        ApplyStackOrder(Elements.Where(e => !SelectedElements.Contains(e)).Concat(Elements.Where(SelectedElements.Contains)));
 
     [RelayCommand]
     private void BringForward()
     {
-        foreach (var el in SelectedElements) el.ZIndex++;
-        NormalizeZIndex();
+        var order = Elements.ToList();
+        // Each selected element swaps with the unselected one just above it.
+        for (var i = 1; i < order.Count; i++)
+        {
+            if (SelectedElements.Contains(order[i]) && !SelectedElements.Contains(order[i - 1]))
+                (order[i - 1], order[i]) = (order[i], order[i - 1]);
+        }
+        ApplyStackOrder(order);
     }
 
     [RelayCommand]
     private void SendBackward()
     {
-        // The value may drop below 0 until NormalizeZIndex runs.
-        foreach (var el in SelectedElements) el.ZIndex--;
-        NormalizeZIndex();
+        var order = Elements.ToList();
+        for (var i = order.Count - 2; i >= 0; i--)
+        {
+            if (SelectedElements.Contains(order[i]) && !SelectedElements.Contains(order[i + 1]))
+                (order[i + 1], order[i]) = (order[i], order[i + 1]);
+        }
+        ApplyStackOrder(order);
+    }
+
+    private void ApplyStackOrder(IEnumerable<ElementBase> after)
+    {
+        var order = after.ToList();
+        if (SelectedElements.Count == 0 || order.SequenceEqual(Elements)) return;
+        UndoStack.Execute(new ReorderElementsCommand(Elements, Elements.ToList(), order));
+    }
+
+    /// <summary>列表顺序即层次：第 0 个在最上层，ZIndex 最大。</summary>
+    private void NormalizeZIndex()
+    {
+        for (var i = 0; i < Elements.Count; i++)
+            Elements[i].ZIndex = Elements.Count - 1 - i;
     }
 
     [RelayCommand]
-    private void Rotate90CW()
-    {
-        // With a design layout holding units, only selected single-segment tables rotate and the
-        // method returns, so other selected elements are left as they are. This branch is skipped
-        // when the primary selection is vertical text.
-        if (SelectedElement is not VerticalTextElement && Document?.DesignLayout is { Units.Count: > 0 } tableLayoutC)
-        {
-            var ids = SelectedElements.Select(e => e.Id).OrderBy(x => x).ToHashSet();
-            foreach (var unit in tableLayoutC.Units.Where(u => u.Table != null && ids.Contains(u.Table.Id) && u.Table.Segments.Count == 1))
-            {
-                RotateTableToDocumentOrientation(unit, 90, tableLayoutC);
-            }
-            NormalizeZIndex();
-            return;
-        }
-        bool any = false;
-        foreach (var el in SelectedElements.ToList())
-        {
-            if (el is not VerticalTextElement)
-            {
-                // Wraps within 0–270: 270 + 90 gives 0.
-                el.RotationAngle = (el.RotationAngle + 90) % 360;
-                any = true;
-            }
-        }
-        // Vertical text never rotates, so the hint appears when nothing else was selected.
-        if (!any) StatusText = Loc.T("RotateSelectHint");
-    }
+    private void Rotate90CW() => RotateSelection(90);
 
     [RelayCommand]
-    private void Rotate90CCW()
+    private void Rotate90CCW() => RotateSelection(-90);
+
+    private void RotateSelection(double degrees)
     {
-        if (SelectedElement is not VerticalTextElement && Document?.DesignLayout is { Units.Count: > 0 } tableLayoutCcw)
+        var targets = EditableSelection;
+        if (targets.Count == 0)
         {
-            var ids = SelectedElements.Select(e => e.Id).OrderBy(x => x).ToHashSet();
-            foreach (var unit in tableLayoutCcw.Units.Where(u => u.Table != null && ids.Contains(u.Table.Id) && u.Table.Segments.Count == 1))
-            {
-                RotateTableToDocumentOrientation(unit, -90, tableLayoutCcw);
-            }
-            NormalizeZIndex();
+            StatusText = Loc.T("RotateSelectHint");
             return;
         }
-        bool any = false;
-        foreach (var el in SelectedElements.ToList())
-        {
-            if (el is not VerticalTextElement)
-            {
-                // C# % keeps the sign of the left operand, so 360 is added back. 0 − 90 gives −90,
-                // which becomes 270.
-                el.RotationAngle = ((el.RotationAngle - 90) % 360 + 360) % 360;
-                any = true;
-            }
-        }
-        if (!any) StatusText = Loc.T("RotateSelectHint");
+        // C# % keeps the sign of the left operand, so 360 is added back: 0 − 90 gives 270.
+        UndoStack.Execute(new CompositeCommand(
+            targets.Select(el => (IUndoableCommand)new RotationCommand(el, el.Rotation, ((el.Rotation + degrees) % 360 + 360) % 360)).ToArray()));
     }
 
     #endregion
 
-    #region 线条 / 画图类 / 工作区
+    #region 缩放与视图开关
 
     [RelayCommand]
     private void ZoomIn()
@@ -661,7 +304,6 @@ public partial class MainViewModel : ObservableObject
         // Steps are 0.25, capped at 10, and are not snapped to a grid. After hitting the 0.1
         // floor, zoom-in goes to 0.35.
         ZoomLevel = Math.Min(10, ZoomLevel + 0.25);
-        NotifyPrintBitmapViewNeedsRedraw();
     }
 
     [RelayCommand]
@@ -669,68 +311,20 @@ public partial class MainViewModel : ObservableObject
     {
         // The floor is 0.1, so from 0.3 the result is 0.1, not 0.05.
         ZoomLevel = Math.Max(0.1, ZoomLevel - 0.25);
-        NotifyPrintBitmapViewNeedsRedraw();
     }
 
     [RelayCommand]
-    private void ZoomReset()
-    {
-        ZoomLevel = 1;
-        PageScrollOffset = new Vector(0, 0);
-        NotifyPrintBitmapViewNeedsRedraw();
-    }
+    private void ZoomReset() => ZoomLevel = 1;
+
+    /// <summary>适应窗口：视图按视口大小算出缩放。</summary>
+    [RelayCommand]
+    private void ZoomFit() => FitRequest++;
 
     [RelayCommand]
-    private void ZoomFit()
-    {
-        // 基于页面尺寸和视口大小（900x540）计算适合缩放
-        if (Document != null && Document.Width > 0 && Document.Height > 0)
-        {
-            var margin = new Avalonia.Thickness(PageMarginMm, PageMarginMm, PageMarginMm, PageMarginMm);
-            // The page is laid out in a fixed 900 × 540 viewport at 96 DPI, with the page margin
-            // on every side.
-            var succeeded = TryLayoutCurrentPage(900, 540, margin, 96, out var layout);
-
-            if (succeeded && layout is { ScaledPageWidth: > 0, ScaledPageHeight: > 0 })
-            {
-                var scaleX = 900 / (double)layout.ScaledPageWidth;
-                var scaleY = 540 / (double)layout.ScaledPageHeight;
-                // The smaller ratio keeps the whole page visible. A 450 × 180 scaled page gives 2
-                // and 3, so 2. The result is not clamped to the 0.1–10 range used by the zoom
-                // buttons.
-                ZoomLevel = Math.Min(scaleX, scaleY);
-                PageScrollOffset = new Vector(0, 0);
-                NotifyPrintBitmapViewNeedsRedraw();
-            }
-            else
-            {
-                // A failed or empty layout falls back to 100 %, with the scroll reset.
-                ZoomLevel = 1;
-                PageScrollOffset = new Vector(0, 0);
-                NotifyPrintBitmapViewNeedsRedraw();
-            }
-        }
-        else
-        {
-            ZoomLevel = 1;
-            PageScrollOffset = new Vector(0, 0);
-            NotifyPrintBitmapViewNeedsRedraw();
-        }
-    }
-
-    #endregion
-
-    #region 阅读视图开关
+    private void TogglePreviewMode() => IsPreviewMode = !IsPreviewMode;
 
     [RelayCommand]
-    private void TogglePreviewMode()
-    {
-        // 仅切换标注中的阅读视图（打印位图叠加），不改动标标签页模式
-        PrintModeImmediateService.Instance.IsPrintModeEnabled = !PrintModeImmediateService.Instance.IsPrintModeEnabled;
-    }
-
-    [RelayCommand]
-    private void ToggleRuler() => ShowRuler = !ShowRuler;
+    private void ToggleRuler() => IsRulerVisible = !IsRulerVisible;
 
     [RelayCommand]
     private void ToggleSnap() => IsSnapEnabled = !IsSnapEnabled;

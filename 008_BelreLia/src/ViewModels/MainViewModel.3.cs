@@ -1,19 +1,8 @@
-using BelreLia.Core.Barcode;
-using BelreLia.Core.Canvas;
 using BelreLia.Core.DataSource;
 using BelreLia.Core.Export;
-using BelreLia.Core.Preview;
-using BelreLia.Core.Resilience;
 using BelreLia.Core.Scripting;
-using BelreLia.Core.Undo;
 using BelreLia.Services;
 using BelreLia.Models;
-using BelreLia.Services.Persistence;
-using BelreLia.Assets;
-using BelreLia.Fonts;
-using BelreLia.Printer;
-using BelreLia.Printers;
-using BelreLia.Updates;
 using System.Collections.ObjectModel;
 using System.Text.Json;
 using Avalonia;
@@ -23,14 +12,7 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using BelreLia.ViewModels.Base;
 
-using BelreLia.Payment;
-using BelreLia.Membership;
-using BelreLia.Enterprise;
-using BelreLia.Support;
-using BelreLia.DocumentTemplate;
-using BelreLia.Label;
 
 namespace BelreLia.ViewModels;
 

@@ -205,14 +205,14 @@ public partial class MainViewModel : ObservableObject
             // null to WriteDataWrapper.
             if (ds.Records.Count <= 1)
             {
-                WriteDataWrapper(writer, ds, ds.Records.FirstOrDefault());
+                WriteRecordJson(writer, ds, ds.Records.FirstOrDefault());
             }
             else
             {
                 writer.WriteStartArray();
                 foreach (var record in ds.Records)
                 {
-                    WriteDataWrapper(writer, ds, record);
+                    WriteRecordJson(writer, ds, record);
                 }
 
                 writer.WriteEndArray();
@@ -260,14 +260,14 @@ public partial class MainViewModel : ObservableObject
         var records = new List<Dictionary<string, string>>();
         foreach (var record in ds.Records)
         {
-            records.Add(CurrentRecordValues(record, ds));
+            records.Add(BuildRecordValues(record, ds));
         }
 
         // With no records, one row is built from the data source alone, so exports never contain
         // zero data rows.
         if (records.Count == 0)
         {
-            records.Add(CurrentRecordValues(null, ds));
+            records.Add(BuildRecordValues(null, ds));
         }
 
         return (ds.Name, fields, records);
@@ -631,7 +631,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(LineInfoText));
     }
 
-    public void SelectElement(ElementBase el, bool isAdditive)
+    public void SelectElement(ElementBase el, bool isAdditive = false)
     {
         // ✅ Ctrl+Click 取消已选中元素时不打开属性面板。
         if (!isAdditive || !SelectedElements.Contains(el))

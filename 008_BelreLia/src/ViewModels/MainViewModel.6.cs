@@ -646,7 +646,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        SelectElement(table, toggle: false);
+        SelectElement(table, isAdditive: false);
         SelectCells(table, row, col, extend: false);
     }
 

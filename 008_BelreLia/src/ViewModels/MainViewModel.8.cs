@@ -219,7 +219,7 @@ public partial class MainViewModel : ObservableObject
                     Name = tpl.Name,
                     DataSourceName = tpl.DataSource?.Name,
                     DataSource = tpl.DataSource is { } tplDs
-                        ? DataSourceSnapshot.ToDto(tplDs, embed: true)
+                        ? DataSourceSnapshot.ToDto(tplDs, sampleOnly: false)
                         : null,
                     GridSpacingMm = tpl.GridSpacingMm,
                     CornerRadiusMm = tpl.CornerRadiusMm,
@@ -258,7 +258,7 @@ public partial class MainViewModel : ObservableObject
         }
         file.DataSources = collected.Count == 0
             ? null
-            : collected.Select(ds => DataSourceSnapshot.ToDto(ds, embed: true)).ToList();
+            : collected.Select(ds => DataSourceSnapshot.ToDto(ds, sampleOnly: false)).ToList();
     }
 
     /// 把读回的磁盘快照重新变成活的文档/模板树；不经过 ActiveDocument 的 setter，最后手动刷新 UI。
@@ -368,7 +368,7 @@ public partial class MainViewModel : ObservableObject
     /// 同名碰撞时自动加 "（2）" 后缀；入池保证编辑器下拉能看到它。
     private DataSourceDefinition RegisterCardDataSource(DataSourceDto dto)
     {
-        var ds = DataSourceSnapshot.FromDto(dto, deepCopy: true);
+        var ds = DataSourceSnapshot.FromDto(dto, sampleOnly: false);
         var unique = ds.Name;
         var n = 2;
         // For example, if "A" and "A（2）" already exist, the new name becomes "A（3）". Full-width

@@ -6,7 +6,6 @@ using BelreLia.Commands;
 using BelreLia.Core.DataSource;
 using BelreLia.Models;
 using BelreLia.Services;
-using BelreLia.Services.Api;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -83,14 +82,12 @@ public partial class MainViewModel : ObservableObject
         // The 40×40 placement default and the factory's element size are kept equal. Change both
         // together, or the placed icon will differ from its preview size.
         BeginPlacement(new PlacementTool(
-            kind: "icon", name: symbol.Name, defW: 40, defH: 40,
-            factory: () => new IconSymbolElement { IconId = symbol.Id, Width = 40, Height = 40 }), false);
+            PlacementTool.IconKey, symbol.Name, 40, 40,
+            () => new IconSymbolElement { IconId = symbol.Id, Width = 40, Height = 40 }), false);
     }
 
     // ==================== 状态栏 ====================
 
-    [ObservableProperty]
-    private string _statusText = AppStrings.StatusReady;
 
     /// <summary>
     /// PickIcon only swaps icons when this holds an IconSymbolElement. Any other selection gets a

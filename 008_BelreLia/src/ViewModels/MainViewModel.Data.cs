@@ -744,7 +744,7 @@ namespace BelreLia.ViewModels
         }
 
         private DataSourceDefinition CloneCardDataSource(DataSourceDefinition source)
-            => RegisterCardDataSource(DataSourceSnapshot.ToDto(source, includeRecords: true));
+            => RegisterCardDataSource(DataSourceSnapshot.ToDto(source, sampleOnly: false));
 
         /// <summary>
         /// Keeps only the first record; for example, 5 records become 1 with TotalRecords 1. Zero

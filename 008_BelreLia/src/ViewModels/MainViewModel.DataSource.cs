@@ -158,7 +158,7 @@ public partial class MainViewModel
             VariableStatus = $"「{fieldName}」还没有元素引用：选中文本 / 条码，在「数据绑定」里写 {{{fieldName}}} 即可。";
             return;
         }
-        SelectElement(hits[0], toggle: false);
+        SelectElement(hits[0], isAdditive: false);
         VariableStatus = $"「{fieldName}」被 {hits.Count} 个元素引用，已选中第 1 个（{hits[0].TypeName}）。";
     }
 
@@ -753,7 +753,7 @@ public partial class MainViewModel
                 result.Records,
                 integrationId: id,
                 integrationName: profileName,
-                replaceActive: true);
+                replaceExisting: true);
             ApplyFetchedDataSource(ds);
             RefreshBindings();
             RefreshVariablesPanel();
@@ -793,7 +793,7 @@ public partial class MainViewModel
                 page.Records,
                 integrationId: id,
                 integrationName: profileName,
-                replaceActive: true);
+                replaceExisting: true);
             ApplyFetchedDataSource(ds);
             RefreshBindings();
             RefreshVariablesPanel();

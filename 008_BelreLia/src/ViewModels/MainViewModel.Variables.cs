@@ -119,15 +119,15 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial bool IsDirty { get; set; }
 
-    [ObservableProperty]
-    public partial PlacementTool PendingTool { get; set; } = PlacementTool.Select;
 
-    [ObservableProperty]
-    public partial RecordPageSizeOption VariablePageSize { get; set; } = RecordPageSizeOption.Fifty;
 
     [ObservableProperty]
     public partial int FitRequest { get; set; }
 
+    /// <summary>
+    /// Immersive preview: hide the app bar and the side panes, leaving only
+    /// the bare design.
+    /// </summary>
     [ObservableProperty]
     public partial bool IsPreviewMode { get; set; }
 

@@ -3,18 +3,25 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using BelreLia.Abp.Localization;
+using BelreLia.Commands;
 using BelreLia.Controls;
 using BelreLia.Core;
 using BelreLia.Core.DataSource;
-using BelreLia.Core.Labeling;
 using BelreLia.Core.Printing;
-using BelreLia.Core.Templates;
-using BelreLia.Localization;
+using BelreLia.Core.Scripting;
+using BelreLia.Core.Serialization;
+using BelreLia.Core.Validation;
+using BelreLia.Hosting;
 using BelreLia.Models;
 using BelreLia.Services;
+using BelreLia.Services.Auth;
+using BelreLia.Services.Fonts;
 
 namespace BelreLia.ViewModels;
 
@@ -31,9 +38,49 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     [ObservableProperty] private string _statusText = string.Empty;
 
-    [ObservableProperty] private ElementBase? _selectedElement;
+    /// <summary>
+    /// 组装设计器：集合与服务、事件订阅、面板，第一张空白标签，以及字体库和偏好的后台加载。
+    /// </summary>
+    public MainViewModel()
+    {
+        _templateStores = new();
+        _previewRuntimeCards = new();
+        _allVariableItems = new();
+        Documents = new();
+        LabelCategories = new();
+        // The shared list, so fonts registered later (uploads, remote downloads) show up here.
+        FontFamilies = DesignerFonts.FontFamilyNames;
+        SerialService = new SerialService();
+        DataSourceService = new DataSourceService();
+        ValidationService = new ValidationService();
+        Elements = new();
+        SelectedElements = new();
+        DeleteButtonElements = new();
+        UndoStack = new UndoRedoStack();
+        TextAlignments = [TextAlignment.Left, TextAlignment.Center, TextAlignment.Right];
+        VerticalAlignments = [VerticalAlignment.Top, VerticalAlignment.Center, VerticalAlignment.Bottom];
+        TextWrappings = [TextWrapping.NoWrap, TextWrapping.Wrap];
+        VariableFields = new();
+        VariableRows = new();
+        ScriptVariables = new();
+        ScriptFunctions = new(ScriptFunctionCatalog.All);
+        Localizer = Loc.Resolve()!;
+        Assistant = new AssistantViewModel();
 
-    [ObservableProperty] private double _zoomLevel;
+        UndoStack.StateChanged += OnUndoStateChanged;
+        Elements.CollectionChanged += OnPageElementsChanged;
+        Assistant.PropertyChanged += OnStatusPanelPropertyChanged;
+        if (ServiceLocator.TryGetService<IAuthService>() is { } auth)
+            auth.IsLoggedInChanged += OnCurrentUserChanged;
+        LocalizedDefaults.Apply(Localizer, OnLanguageChanged);
+
+        BuildPalettes();
+        NewDocument();
+        _ = LoadDesignerFontsAsync();
+        _ = LoadDesignerPreferencesAsync();
+    }
+
+
 
     // ── Responsive pane layout ─────────────────────────────────────────────
 
@@ -68,9 +115,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private const double PhoneToolTileWidth = 64;
 
-    [ObservableProperty] private bool _isCanvasInlineEditing;
 
-    [ObservableProperty] private double _propertiesPaneHeight;
 
     /// <summary>Collapsed width of the toolbox/assistant side panels.</summary>
     private const double CollapsedWidth = 20;
@@ -104,25 +149,19 @@ public partial class MainViewModel : ObservableObject
 
     // ── Template bar ───────────────────────────────────────────────────────
 
-    [ObservableProperty] private bool _isTemplateBarOpen;
 
     public const double WideTemplateBarHeight = 90;
 
     public const double NarrowTemplateBarHeight = 80;
 
-    [ObservableProperty] private double _templateBarHeight;
 
     private bool _templateBarAnimating;
 
     // ── Side panes ─────────────────────────────────────────────────────────
 
-    [ObservableProperty] private double _hostWidth;
 
-    [ObservableProperty] private bool _isToolboxOpen;
 
-    [ObservableProperty] private double _toolboxWidth;
 
-    [ObservableProperty] private bool _isPropertiesOpen;
 
     private bool _propertiesPaneUserTouched;
 
@@ -135,11 +174,9 @@ public partial class MainViewModel : ObservableObject
 
     private bool _settingPropertiesFromCode;
 
-    [ObservableProperty] private double _propertiesWidth;
 
     private bool _propertiesAnimating;
 
-    [ObservableProperty] private QuickPanelKind _quickPanel;
 
     private bool _propertiesTargetOpen;
 
@@ -151,19 +188,13 @@ public partial class MainViewModel : ObservableObject
 
     public const double PaneHandleWidth = 12;
 
-    private double _safeAreaBottom;
 
     // ── Linked numeric fields in the Properties panel ──────────────────────
 
-    [ObservableProperty] private bool _linkSizeFields;
 
-    [ObservableProperty] private bool _linkPaddingFields;
 
-    [ObservableProperty] private bool _linkMarginFields;
 
-    [ObservableProperty] private bool _linkCornerFields;
 
-    [ObservableProperty] private bool _linkBorderWidthFields;
 
     private double _statusBarHeight;
 
@@ -200,14 +231,9 @@ public partial class MainViewModel : ObservableObject
 
     // ── Cloud label ────────────────────────────────────────────────────────
 
-    /// <summary>The cloud label currently being edited (null when unsaved/new).</summary>
-    [ObservableProperty] private Guid? _cloudLabelId;
 
-    [ObservableProperty] private string _cloudLabelName = string.Empty;
 
-    [ObservableProperty] private bool _showLabelCategories;
 
-    [ObservableProperty] private bool _autoSaveEnabled;
 
     /// <summary>The preference key that persists the toolbar AutoSave switch
     /// across sessions.</summary>
@@ -233,27 +259,17 @@ public partial class MainViewModel : ObservableObject
 
     // ── Account / wallet / enterprise ──────────────────────────────────────
 
-    [ObservableProperty] private string? _userPointsText;
 
-    [ObservableProperty] private string? _userPointsShortText;
 
-    [ObservableProperty] private string? _userMemberText;
 
-    [ObservableProperty] private bool _hasWalletInfo;
 
-    [ObservableProperty] private bool _isEnterpriseMember;
 
-    [ObservableProperty] private bool _isFontLibraryLocked;
 
-    [ObservableProperty] private string? _enterpriseSpaceText;
 
-    [ObservableProperty] private string? _currentEnterpriseText;
 
-    [ObservableProperty] private string? _scriptPreview;
 
     // ── Data sources ───────────────────────────────────────────────────────
 
-    [ObservableProperty] private DataSourceDefinition? _lastFetchedDataSource;
 
     /// <summary>
     /// With default equality a template is matched by reference, and adding the same one twice
@@ -261,11 +277,8 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private readonly HashSet<PageTemplate> _previewRuntimeCards;
 
-    [ObservableProperty] private bool _isCardDataJsonMode;
 
-    [ObservableProperty] private bool _isCardDataDatabaseMode;
 
-    [ObservableProperty] private bool _isCardDataExternalApiMode;
 
     /// <summary>
     /// A DispatcherTimer ticks on the UI thread, so its handler can set bound properties directly.
@@ -280,9 +293,7 @@ public partial class MainViewModel : ObservableObject
 
     private bool _suppressCardDataJsonTextSync;
 
-    [ObservableProperty] private string? _cardDataJson;
 
-    [ObservableProperty] private string? _cardDataJsonHint;
 
     /// <summary>
     /// Because the field is readonly, the collection instance never changes, so anything holding it
@@ -294,43 +305,27 @@ public partial class MainViewModel : ObservableObject
 
     private VariableItem? _editingField;
 
-    [ObservableProperty] private string? _variableFilter;
 
-    [ObservableProperty] private string? _variableStatus;
 
-    [ObservableProperty] private string? _variableParameters;
 
-    [ObservableProperty] private string? _variableRequestUrl;
 
-    [ObservableProperty] private string? _variableRequestMethod;
 
-    [ObservableProperty] private string? _variableRequestHeaders;
 
-    [ObservableProperty] private string? _variableDataPath;
 
     private DataSourceDefinition? _editingSource;
 
-    [ObservableProperty] private string? _dbQueryTypeName;
 
-    [ObservableProperty] private string? _dbQueryConnectionString;
 
-    [ObservableProperty] private string? _dbQuerySql;
 
-    [ObservableProperty] private string? _dbQueryName;
 
-    [ObservableProperty] private string? _dbQueryLimit;
 
-    [ObservableProperty] private string? _dbQueryStatus;
 
-    [ObservableProperty] private string? _validationSummary;
 
-    [ObservableProperty] private bool _isValid;
 
     // ── Editor ─────────────────────────────────────────────────────────────
 
     private const double MmPerPixel = 0.26458333333333334;
 
-    [ObservableProperty] private bool _isDirty;
 
     private ElementBase? _lockWatched;
 
@@ -356,19 +351,11 @@ public partial class MainViewModel : ObservableObject
 
     private const int MaxToasts = 5;
 
-    [ObservableProperty] private int _fitRequest;
 
-    /// <summary>
-    /// Immersive preview: hide the app bar and the side panes, leaving only
-    /// the bare design.
-    /// </summary>
-    [ObservableProperty] private bool _isPreviewMode;
 
-    [ObservableProperty] private bool _isRulerVisible;
 
     private bool _isRulerPeek;
 
-    [ObservableProperty] private bool _isSnapEnabled;
 
     /// <summary>
     /// 96 px per inch divided by 25.4 mm per inch, so a 50 mm page is about 189 px wide. Keep it
@@ -381,19 +368,14 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public const double WorkAreaMarginPx = 240;
 
-    [ObservableProperty] private double _canvasContentWidthPx;
 
-    [ObservableProperty] private double _canvasContentHeightPx;
 
     private PageTemplate? _watchedTemplate;
 
     // ── Export / page limits ───────────────────────────────────────────────
 
-    [ObservableProperty] private int _lastExportFormatIndex;
 
-    [ObservableProperty] private int _lastExportDpiIndex;
 
-    [ObservableProperty] private bool _lastExportDpiIsPrinter;
 
     /// <summary>
     /// At PxPerMm this is about 18.9 px, while MaxPageMm of 2000 is about 7559 px.
@@ -408,23 +390,13 @@ public partial class MainViewModel : ObservableObject
 
     // ── Print layout ───────────────────────────────────────────────────────
 
-    [ObservableProperty] private int _printPaperIndex;
 
-    [ObservableProperty] private bool _printAutoArrange;
 
-    [ObservableProperty] private int _printRows;
 
-    [ObservableProperty] private int _printColumns;
 
-    [ObservableProperty] private double _printMarginMm;
 
-    [ObservableProperty] private double _printSpacingXMm;
 
-    [ObservableProperty] private double _printSpacingYMm;
 
-    [ObservableProperty] private int _printCopies;
 
-    [ObservableProperty] private int _printSheetIndex;
 
-    [ObservableProperty] private bool _isShapePaletteTabActive;
 }

@@ -181,7 +181,7 @@ public static class DesignerPrintAgent
                 using var page = PngExporter.Render(elements, widthMm, heightMm, dpi);
                 var image = RasterCommands.ToMonochrome(page);
                 var data = RasterCommands.ForLanguage(PrinterConfig.Language, image, widthMm, heightMm, dpi, copiesValue);
-                var sent = await PrinterTransport.Current.SendAsync(PrinterConfig.DeviceId, data);
+                var sent = await PrinterTransport.Current.SendAsync(PrinterConfig.DeviceId, data, CancellationToken.None);
                 // The device name falls back to DeviceId. This is recorded whatever SendAsync
                 // returned.
                 onResolved(PrinterConfig.DeviceName ?? PrinterConfig.DeviceId);
