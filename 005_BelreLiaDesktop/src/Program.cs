@@ -17,6 +17,7 @@ using Avalonia.Threading;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp;
 
 namespace BelreLia.Desktop;

@@ -33,13 +33,8 @@ namespace BelreLia.Views
                 anchor,
                 dialog,
                 Loc.T(required ? "Msg:AppUpdateRequiredTitle" : "Msg:AppUpdateOptionalTitle"),
-                allowBackdropClose: true,
-                allowEscapeClose: false,
-                canDrag: true,
-                closeOnOverlay: !required,     // 必要:点遮罩不关闭
-                width: null,
-                height: null,
-                isDone: false);
+                showTitleBar: true,
+                dismissible: !required);     // 必要:点遮罩不关闭
         }
 
         private void Configure(AppUpdateNotice notice)

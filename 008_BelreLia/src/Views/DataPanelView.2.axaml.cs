@@ -50,7 +50,7 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
         var nameScope = new NameScope();
 
         Background = SolidBrush(0x00FFFFFF);
-        Resources.AddDeferred("SourceBranchRowTemplate", _ => BuildSourceBranchRowTemplate());
+        ((ResourceDictionary)Resources).AddDeferred("SourceBranchRowTemplate", _ => BuildSourceBranchRowTemplate());
         Styles.AddRange(CreateStyles());
 
         var cardGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,Auto") };
@@ -64,7 +64,8 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
         {
             Classes = { "mud-card", "panel-flush" },
             ClipToBounds = true,
-            Child = cardGrid
+            Child = cardGrid,
+            ContextMenu = CreateCardMenu()
         };
 
         var root = new Grid

@@ -11,6 +11,7 @@ using Avalonia.Media.Immutable;
 using BelreLia.Controls;
 using Material.Icons;
 using Material.Icons.Avalonia;
+using static BelreLia.Abp.Localization.AppLocalizer;
 
 namespace BelreLia.Views;
 

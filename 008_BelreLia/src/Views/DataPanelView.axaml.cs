@@ -14,11 +14,23 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Controls.Templates;
+using Avalonia.Markup.Xaml;
 
 namespace BelreLia.Views;
 
 public partial class DataPanelView : UserControl, IEscapeHost
 {
+    public DataPanelView()
+    {
+        InitializeComponent();
+    }
+
+    private MainViewModel? Vm => DataContext as MainViewModel;
+
+    /// <summary>Null while the view is not hosted by a visible top level.</summary>
+    private TopLevel? PopupHost => DialogHost.Resolve(this);
+
     // ---- Shared open/save file helpers
 
     private static async Task ImportTextPickedAsync(MainViewModel vm, PickedFile picked)
@@ -34,48 +46,10 @@ public partial class DataPanelView : UserControl, IEscapeHost
     }
 
     // ---- 数据源卡片 right-click menu: 导出所选表格为 Excel / CSV / TXT / Json ------
-    private async void OnExportVariableSetXlsx(object? sender, RoutedEventArgs e) => await ExportVariableSetAsync("xlsx");
-    private async void OnExportVariableSetCsv (object? sender, RoutedEventArgs e) => await ExportVariableSetAsync("csv");
-    private async void OnExportVariableSetTxt (object? sender, RoutedEventArgs e) => await ExportVariableSetAsync("txt");
-    private async void OnExportVariableSetJson(object? sender, RoutedEventArgs e) => await ExportVariableSetAsync("json");
-
-    /// <summary>Exports the selected variable table as an
-    /// Excel workbook / CSV / plain text / JSON file.</summary>
-    private async Task ExportVariableSetAsync(string format)
-    {
-        // Nothing is exported, and no dialog is shown, when there are no tables or the selected
-        // table has no rows.
-        if (VariableSetExporter.VariableSets.Count == 0) return;
-        var current = VariableSetExporter.CurrentSet();
-        if (current.Items.Count == 0) return;
-
-        string? chosenFile;
-        try
-        {
-            chosenFile = await PlatformFilePicker.SaveExportFileAsync(
-                defaultExt: format,
-                types: new[] { (VariableSetExporter.Labels[format], new[] { "*." + format }) },
-                suggestedFileName: SanitizeFileName(current.Name) + "." + format);
-        }
-        catch { return; }
-        // A cancelled dialog gives null or empty, and the export stops quietly.
-        if (string.IsNullOrEmpty(chosenFile)) return;
-
-        try
-        {
-            // CSV alone gets a UTF-8 preamble so spreadsheet apps read it as UTF-8. JSON and plain
-            // text are written without one. Any format other than xlsx, csv or json is written as
-            // plain text.
-            var data = format switch
-            {
-                "xlsx" => VariableSetExporter.BuildXlsx(current),
-                "csv"  => Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(VariableSetExporter.BuildCsv(current))).ToArray(),
-                _      => Encoding.UTF8.GetBytes(format == "json" ? VariableSetExporter.BuildJson(current) : VariableSetExporter.BuildPlainText(current)),
-            };
-            await File.WriteAllBytesAsync(chosenFile, data);
-        }
-        catch { }
-    }
+    private async void OnExportVariableSetXlsx(object? sender, RoutedEventArgs e) => await ExportAsync("xlsx");
+    private async void OnExportVariableSetCsv (object? sender, RoutedEventArgs e) => await ExportAsync("csv");
+    private async void OnExportVariableSetTxt (object? sender, RoutedEventArgs e) => await ExportAsync("txt");
+    private async void OnExportVariableSetJson(object? sender, RoutedEventArgs e) => await ExportAsync("json");
 
     /// <summary>Strips characters that are illegal in a file name so the name
     /// can be used as a suggested file name.</summary>
@@ -165,5 +139,141 @@ public partial class DataPanelView : UserControl, IEscapeHost
     private void OnCloseDatabasePage(object? sender, RoutedEventArgs e)
     {
         if (Vm is not null) Vm.IsCardDataDatabaseMode = false;
+    }
+
+    /// <summary>Escape cancels an open table or field rename instead of closing the host.</summary>
+    public bool HandlesEscape()
+    {
+        if (Vm is not { } vm) return false;
+        if (vm.CardDataSources.FirstOrDefault(s => s.IsEditing) is { } source)
+        {
+            vm.CancelSourceEditCommand.Execute(source);
+            return true;
+        }
+        if (vm.VariableColumns.FirstOrDefault(f => f.IsEditing) is { } field)
+        {
+            vm.CancelFieldEditCommand.Execute(field);
+            return true;
+        }
+        return false;
+    }
+
+    // ---- 数据源卡片 right-click menu: 导入 / 导出 ------------------------------
+
+    private ContextMenu CreateCardMenu()
+    {
+        var menu = new ContextMenu();
+        menu.Items.Add(MenuEntry("导入 CSV…", OnImportCsvClick));
+        menu.Items.Add(MenuEntry("导入 Excel…", OnImportExcelClick));
+        menu.Items.Add(MenuEntry("导入 JSON / 文本…", OnImportTextClick));
+        menu.Items.Add(new Separator());
+        menu.Items.Add(MenuEntry("导出为 Excel", OnExportVariableSetXlsx));
+        menu.Items.Add(MenuEntry("导出为 CSV", OnExportVariableSetCsv));
+        menu.Items.Add(MenuEntry("导出为 TXT", OnExportVariableSetTxt));
+        menu.Items.Add(MenuEntry("导出为 JSON", OnExportVariableSetJson));
+        return menu;
+    }
+
+    private static MenuItem MenuEntry(string header, EventHandler<RoutedEventArgs> onClick)
+    {
+        var item = new MenuItem { Header = header };
+        item.Click += onClick;
+        return item;
+    }
+
+    private async void OnImportCsvClick(object? sender, RoutedEventArgs e)
+        => await PickAndImportAsync("导入 CSV", new[] { "*.csv" }, ImportCsvPickedAsync);
+
+    private async void OnImportExcelClick(object? sender, RoutedEventArgs e)
+        => await PickAndImportAsync("导入 Excel", new[] { "*.xlsx" }, ImportExcelPickedAsync);
+
+    private async void OnImportTextClick(object? sender, RoutedEventArgs e)
+        => await PickAndImportAsync("导入 JSON / 文本", new[] { "*.json", "*.txt" }, ImportTextPickedAsync);
+
+    /// <summary>A cancelled pick imports nothing.</summary>
+    private async Task PickAndImportAsync(string title, string[] patterns, Func<MainViewModel, PickedFile, Task> import)
+    {
+        if (Vm is not { } vm) return;
+        var picked = await StorageFilePicker.PickSingleAsync(this, new FilePickRequest(title, patterns));
+        if (picked is not null)
+            await import(vm, picked);
+    }
+
+    // ---- 数据源列表：源行 / 字段行的操作 ---------------------------------------
+
+    private static DataSourceDefinition? SourceOf(object? sender) =>
+        (sender as Control)?.DataContext as DataSourceDefinition;
+
+    private IDataTemplate BuildSourceBranchRowTemplate() =>
+        new FuncDataTemplate<object>((_, _) => CreateSourceTemplate(), true);
+
+    /// <summary>Build_3 takes the view that receives the row events from its root object provider.</summary>
+    private Control CreateKVRow() => (Control)XamlClosure_5.Build_3(new RootObjectProvider(this));
+
+    private sealed class RootObjectProvider : IServiceProvider, IRootObjectProvider
+    {
+        public RootObjectProvider(object root) => RootObject = root;
+
+        public object RootObject { get; }
+
+        public object IntermediateRootObject => RootObject;
+
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
+    }
+
+    private void OnToggleCardDataView(object? sender, RoutedEventArgs e)
+    {
+        if (Vm is not null) Vm.IsCardDataJsonMode = !Vm.IsCardDataJsonMode;
+    }
+
+    private void OnSourceDetailToggle(object? sender, RoutedEventArgs e)
+    {
+        if (SourceOf(sender) is { } source) Vm?.ToggleDataSourceDetailCommand.Execute(source);
+    }
+
+    private void OnSourceRowClick(object? sender, PointerPressedEventArgs e)
+    {
+        if (SourceOf(sender) is { } source) Vm?.BeginSourceEditCommand.Execute(source);
+    }
+
+    private void OnSourceDraftLostFocus(object? sender, FocusChangedEventArgs e)
+    {
+        if (SourceOf(sender) is { } source) Vm?.CommitSourceEditCommand.Execute(source);
+    }
+
+    private void OnSourceCommitEdit(object? sender, RoutedEventArgs e)
+    {
+        if (SourceOf(sender) is { } source) Vm?.CommitSourceEditCommand.Execute(source);
+    }
+
+    private void OnSourceAddField(object? sender, RoutedEventArgs e)
+    {
+        Vm?.AddVariableCommand.Execute(null);
+    }
+
+    /// <summary>Removing works on the active table, so the row's table is made active first.</summary>
+    private void OnSourceRemove(object? sender, RoutedEventArgs e)
+    {
+        if (Vm is null || SourceOf(sender) is not { } source) return;
+        Vm.SelectedVariableSource = source;
+        Vm.RemoveVariableSetCommand.Execute(null);
+    }
+
+    private void OnFieldRowClick(object? sender, PointerPressedEventArgs e)
+    {
+        if (ItemOf(sender) is { } item) Vm?.BeginFieldEditCommand.Execute(item);
+    }
+
+    /// <summary>Moving between the name and value boxes of the same field keeps the edit open.</summary>
+    private void OnFieldDraftLostFocus(object? sender, FocusChangedEventArgs e)
+    {
+        if (ItemOf(sender) is not { } item) return;
+        if (e.NewFocusedElement is Control { DataContext: var next } && ReferenceEquals(next, item)) return;
+        Vm?.CommitFieldEditCommand.Execute(item);
+    }
+
+    private void OnFieldCommitEdit(object? sender, RoutedEventArgs e)
+    {
+        if (ItemOf(sender) is { } item) Vm?.CommitFieldEditCommand.Execute(item);
     }
 }

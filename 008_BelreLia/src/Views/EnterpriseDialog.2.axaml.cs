@@ -10,7 +10,6 @@ using BelreLia.Controls;
 using BelreLia.Abp.Localization;
 using BelreLia.Hosting;
 using Enterprise.Enterprises;
-using Enterprise.Invitations;
 using Enterprise.Members;
 using Volo.Abp;
 using Volo.Abp.Http.Client;

@@ -10,6 +10,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
+using static BelreLia.Abp.Localization.Loc;
 
 namespace BelreLia.Views;
 

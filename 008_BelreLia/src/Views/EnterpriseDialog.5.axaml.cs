@@ -102,7 +102,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
     /// <summary>
     /// A click whose button Tag is not a Guid does nothing.
     /// </summary>
-    private async void OnAccept(object? sender, RoutedEventArgs e)
+    private async void OnAcceptInviteClick(object? sender, RoutedEventArgs e)
     {
         if (sender is Button { Tag: Guid id })
         {
@@ -110,7 +110,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         }
     }
 
-    private async void OnDecline(object? sender, RoutedEventArgs e)
+    private async void OnDeclineInviteClick(object? sender, RoutedEventArgs e)
     {
         if (sender is Button { Tag: Guid id })
         {
@@ -150,7 +150,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         }
     }
 
-    private async void OnSelectEnterprise(object? sender, RoutedEventArgs e)
+    private async void OnEnterSpaceClick(object? sender, RoutedEventArgs e)
     {
         if (sender is Button button)
         {

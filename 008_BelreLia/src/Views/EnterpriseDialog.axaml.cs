@@ -53,18 +53,18 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         _hasUnsavedChanges = hasUnsavedChanges;
         InitializeComponent();
 
-        if (FindControl<ComboBox>("InviteRoleCombo") is { } inviteRoles)
+        if (this.FindControl<ComboBox>("InviteRoleCombo") is { } inviteRoles)
         {
             inviteRoles.ItemsSource = AssignableRoles;
             inviteRoles.SelectedIndex = 1; // 默认 member
         }
-        if (FindControl<ComboBox>("SubRoleCombo") is { } subRoles)
+        if (this.FindControl<ComboBox>("SubRoleCombo") is { } subRoles)
         {
             subRoles.ItemsSource = AssignableRoles;
             subRoles.SelectedIndex = 1;
         }
 
-        if (FindControl<DockPanel>("EgRoot") is { } root)
+        if (this.FindControl<DockPanel>("EgRoot") is { } root)
             root.SizeChanged += (_, e) => SetCompact(e.NewSize.Width < CompactMaxWidth);
 
         // 若动效事件未到，AttachedToVisualTree 后 1.5s 兜底执行主线（仅触发一次）。
@@ -95,7 +95,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
 
     private void SetCompact(bool compact)
     {
-        if (FindControl<DockPanel>("EgRoot") is not { } root)
+        if (this.FindControl<DockPanel>("EgRoot") is not { } root)
             return;
         // Layout fires SizeChanged repeatedly. This returns early unless the width actually
         // crosses CompactMaxWidth.
@@ -135,7 +135,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
 
     internal void ApplyCreatePermission(bool canCreate)
     {
-        if (FindControl<Border>("CreateEnterpriseCard") is { } createCard)
+        if (this.FindControl<Border>("CreateEnterpriseCard") is { } createCard)
             createCard.IsVisible = canCreate;
     }
 
@@ -143,7 +143,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
     {
         if (ServiceLocator.TryGetService<IEnterpriseAppService>() is not { } service)
         {
-            SetStatus(Loc.T("Msg:EntServerErrEnterpriseUnavailable"), isError: true);
+            SetStatus(Loc.T("Msg:EntServerErrEnterpriseUnavailable"), error: true);
             return;
         }
         try
@@ -155,7 +155,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         }
         catch (Exception ex)
         {
-            SetStatus("加载企业列表失败：" + Describe(ex), isError: true);
+            SetStatus("加载企业列表失败：" + Describe(ex), error: true);
             return;
         }
         ShowCurrentSpace();
@@ -177,7 +177,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         }
         catch (Exception ex)
         {
-            SetStatus("加载邀请失败：" + Describe(ex), isError: true);
+            SetStatus("加载邀请失败：" + Describe(ex), error: true);
             return;
         }
         BuildInvitationList(invitations);
@@ -193,7 +193,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         // strip then shows the store's name without role and seat chips.
         var current = currentId.HasValue ? _enterprises.FirstOrDefault(x => x.Id == currentId) : null;
 
-        if (FindControl<TextBlock>("CurrentSpaceText") is { } name)
+        if (this.FindControl<TextBlock>("CurrentSpaceText") is { } name)
         {
             var text = current?.Name;
             if (string.IsNullOrWhiteSpace(text))
@@ -205,19 +205,19 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         }
 
         var inEnterprise = current is not null;
-        if (FindControl<Border>("CurrentRoleChip") is { } roleChip)
+        if (this.FindControl<Border>("CurrentRoleChip") is { } roleChip)
             roleChip.IsVisible = inEnterprise;
-        if (FindControl<Border>("CurrentSeatChip") is { } seatChip)
+        if (this.FindControl<Border>("CurrentSeatChip") is { } seatChip)
             seatChip.IsVisible = inEnterprise;
         if (current is not null)
         {
-            if (FindControl<TextBlock>("CurrentRoleText") is { } role)
+            if (this.FindControl<TextBlock>("CurrentRoleText") is { } role)
                 role.Text = current.MyRoleDisplayName;
-            if (FindControl<TextBlock>("CurrentSeatText") is { } seat)
+            if (this.FindControl<TextBlock>("CurrentSeatText") is { } seat)
                 seat.Text = SeatTextWithPending(current);
         }
 
-        if (FindControl<TextBlock>("CurrentSpaceHint") is { } hint)
+        if (this.FindControl<TextBlock>("CurrentSpaceHint") is { } hint)
         {
             hint.Text = inEnterprise
                 ? "企业空间里的标签归属企业，团队成员按角色可见 / 可编辑。"
@@ -228,7 +228,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
     /// <summary>构建空间行（我的空间列表）。</summary>
     internal void BuildSpaceList(IReadOnlyList<MyEnterpriseDto> enterprises)
     {
-        if (FindControl<StackPanel>("SpaceListPanel") is not { } panel)
+        if (this.FindControl<StackPanel>("SpaceListPanel") is not { } panel)
             return;
         panel.Children.Clear();
 
@@ -238,7 +238,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         foreach (var enterprise in enterprises)
             panel.Children.Add(BuildSpaceRow(enterprise));
 
-        if (FindControl<TextBlock>("SpaceEmptyText") is { } empty)
+        if (this.FindControl<TextBlock>("SpaceEmptyText") is { } empty)
             empty.IsVisible = enterprises.Count == 0;
     }
 
@@ -341,13 +341,13 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
 
     private void BuildInvitationList(IReadOnlyList<MyInvitationDto> invitations)
     {
-        if (FindControl<StackPanel>("InvitationPanel") is not { } panel)
+        if (this.FindControl<StackPanel>("InvitationPanel") is not { } panel)
             return;
         panel.Children.Clear();
 
-        if (FindControl<Border>("InvitationsCard") is { } card)
+        if (this.FindControl<Border>("InvitationsCard") is { } card)
             card.IsVisible = invitations.Count > 0;
-        if (FindControl<TextBlock>("InvitationsTitle") is { } title)
+        if (this.FindControl<TextBlock>("InvitationsTitle") is { } title)
             title.Text = $"我收到的邀请（{invitations.Count}）";
 
         foreach (var invitation in invitations)

@@ -13,12 +13,10 @@ using Avalonia.Threading;
 using BelreLia.Abp.Localization;
 using BelreLia.Controls;
 using BelreLia.Services.Enterprise;
-using BelreLia.Services.Labeling;
 using Microsoft.Extensions.DependencyInjection;
 using Enterprise;
 using Enterprise.Enterprises;
 using Enterprise.Members;
-using Enterprise.Spaces;
 
 namespace BelreLia.Views;
 
@@ -133,8 +131,8 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         try
         {
             current = await EnterpriseContextBootstrap.RefreshAsync();
-            RenderSpace();
-            await RefreshInvitationsAsync();
+            ShowCurrentSpace();
+            await LoadInvitationsAsync();
             ShowMemberHeader(current);
         }
         catch (Exception ex)
@@ -155,7 +153,15 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
 
         try
         {
-            var members = await AppServiceProxyRegistry.EnterpriseMember.GetListAsync(current.Id);
+            var svc = BelreLia.Hosting.ServiceLocator.TryGetService<IEnterpriseMemberAppService>();
+            if (svc is null)
+            {
+                return;
+            }
+            // The X-Enterprise-Id header already scopes the list to the current enterprise.
+            var page = await svc.GetListAsync(new GetEnterpriseMemberListInput { SkipCount = _memberPage * PageSize, MaxResultCount = PageSize });
+            _memberTotal = page.TotalCount;
+            var members = page.Items;
             // Owners come first, then invited members, then everyone by user name. For example,
             // Owner "zed", Invited "bob" and Active "amy" sort as zed, bob, amy.
             BuildMemberList(members.OrderBy(member => member.Role == "Owner" ? 0 : 1)
@@ -207,6 +213,16 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
                     : Loc.T("Msg:EntMemberHintReadonlyWithRole").Replace("{0}", current.MyRoleDisplayName!);
             hint.IsVisible = !manageable;
         }
+    }
+
+    /// <summary>
+    /// A disabled button shows no tooltip by default, so the reason is shown with ShowOnDisabled.
+    /// A null tip removes it.
+    /// </summary>
+    private static void AttachButtonTooltip(Button button, string? tip)
+    {
+        ToolTip.SetTip(button, tip);
+        ToolTip.SetShowOnDisabled(button, tip is not null);
     }
 
     internal void BuildMemberList(IReadOnlyList<EnterpriseMemberDto> members)
@@ -456,7 +472,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
             Margin = new Thickness(8, 0, 0, 0),
             Classes = { "mud-btn-text" },
         };
-        cancel.Click += (_, _) => ToggleResetPanel(member.Id, open: false);
+        cancel.Click += (_, _) => ToggleResetPanel(member.Id, show: false);
 
         var actions = new WrapPanel
         {
@@ -631,7 +647,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         _busy = true;
         try
         {
-            await svc.RevokeInviteAsync(id);
+            await svc.CancelInviteAsync(id);
             SetStatus(Loc.T("Msg:EntInviteRevoked"), false);
             await AfterMemberMutationAsync();
         }

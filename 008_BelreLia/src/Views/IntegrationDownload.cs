@@ -10,6 +10,7 @@ using BelreLia.Core.Integration;
 using BelreLia.Hosting;
 using BelreLia.Models;
 using BelreLia.Services.Sharing;
+using BelreLia.ViewModels;
 
 namespace BelreLia.Views;
 

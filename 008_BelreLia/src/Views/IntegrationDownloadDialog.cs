@@ -10,7 +10,7 @@ public partial class IntegrationDownloadDialog : UserControl
         InitializeComponent();
         var list = this.FindControl<ItemsControl>("DownloadList");
         if (list != null)
-            list.ItemsSource = Models.IntegrationDownloadCatalog.Items;
+            list.ItemsSource = ViewModels.IntegrationDownloadCatalog.Items;
     }
 
     /// <summary>
@@ -20,7 +20,7 @@ public partial class IntegrationDownloadDialog : UserControl
     {
         // Each row's button carries its own item through Tag="{Binding}"; any other sender is
         // ignored.
-        if (sender is not Button { Tag: Models.IntegrationDownloadItem item }) return;
+        if (sender is not Button { Tag: ViewModels.IntegrationDownloadItem item }) return;
 
         SetStatus("正在准备「" + item.Title + "」…");
         try

@@ -226,7 +226,7 @@ namespace BelreLia.Views
                 _appBarMoreMenu.TicketsRequested += (_, _) => OnOpenSupportTickets(null, new RoutedEventArgs());
                 _appBarMoreMenu.PrintJobsRequested += (_, _) => OnOpenPrintJobs(null, new RoutedEventArgs());
                 _appBarMoreMenu.IntegrationDownloadRequested += (_, _) => OnIntegrationDownloadClick(null, new RoutedEventArgs());
-                _appBarMoreMenu.SettingsRequested += (_, _) => OnOpenSettings(null, new RoutedEventArgs());
+                _appBarMoreMenu.SettingsRequested += (_, _) => OnSettingsClick(null, new RoutedEventArgs());
                 _appBarMoreMenu.PrintPluginDownloadRequested += (_, _) => OnPrintPluginDownloadClick(null, new RoutedEventArgs());
                 _appBarMoreMenu.EnterpriseRequested += (_, _) => OnOpenEnterprise(null, new RoutedEventArgs());
                 _appBarMoreMenu.FullscreenRequested += (_, _) => OnToggleFullscreenClick(null, new RoutedEventArgs());
@@ -307,7 +307,7 @@ namespace BelreLia.Views
 
                 if (result == ConfirmResult.SaveAndDelete)
                 {
-                    await SaveToCloudAsync(saveAsNew: false, confirmOverwrite: false);
+                    await SaveToCloudAsync();
                     // IsDirty still set after the save means it did not complete; abort so the
                     // elements are not lost with the close.
                     if (Vm.IsDirty) return;
@@ -340,7 +340,7 @@ namespace BelreLia.Views
 
                 if (result == ConfirmResult.SaveAndDelete)
                 {
-                    await SaveToCloudAsync(saveAsNew: false, confirmOverwrite: false);
+                    await SaveToCloudAsync();
                     // Same rule as closing a document: an unfinished save keeps the page.
                     if (Vm.IsDirty) return;
                 }
@@ -550,8 +550,8 @@ namespace BelreLia.Views
             var idx = vm.LabelCategories.IndexOf(tab);
             // The index is read before removal. The search looks right first, then left, for a
             // committed real tab: closing B in [A, B, C] opens C, and in [A, B] it opens A.
-            var next = vm.LabelCategories.Skip(idx + 1).FirstOrDefault(t => t.IsRealTab && t.Id is not null)
-                       ?? vm.LabelCategories.Take(idx).LastOrDefault(t => t.IsRealTab && t.Id is not null);
+            var next = vm.LabelCategories.Skip(idx + 1).FirstOrDefault(t => t.Id is not null)
+                       ?? vm.LabelCategories.Take(idx).LastOrDefault(t => t.Id is not null);
             vm.LabelCategories.Remove(tab);
             var labels = LabelLibraryIntegration.Labels;
             if (next?.Id is { } nextId && labels is not null)

@@ -131,7 +131,7 @@ public partial class MainView : UserControl
         }
 
         SetupFlyoutAutoClose();
-        PreloadQuickMenusAsync();
+        PreloadQuickMenus();
         Vm?.LoadWalletAsync();
         Vm?.RefreshEnterpriseSpace();
         SyncAppBarQuickActionsPlacement();
@@ -172,7 +172,7 @@ public partial class MainView : UserControl
     private void OnOverlaySupport(object? s, EventArgs e) => OnOpenSupportTickets(null, new RoutedEventArgs());
     private void OnOverlayPrintJobs(object? s, EventArgs e) => OnOpenPrintJobs(null, new RoutedEventArgs());
     private void OnOverlayDownloadClient(object? s, EventArgs e) => OnIntegrationDownloadClick(null, new RoutedEventArgs());
-    private void OnOverlaySettings(object? s, EventArgs e) => OnOpenSettings(null, new RoutedEventArgs());
+    private void OnOverlaySettings(object? s, EventArgs e) => OnSettingsClick(null, new RoutedEventArgs());
     private void OnOverlayPrintPlugin(object? s, EventArgs e) => OnPrintPluginDownloadClick(null, new RoutedEventArgs());
     private void OnOverlayEnterprise(object? s, EventArgs e) => OnOpenEnterprise(null, new RoutedEventArgs());
     private void OnOverlayFullscreen(object? s, EventArgs e) => OnToggleFullscreenClick(null, new RoutedEventArgs());

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using BelreLia.Printing;
 using Lang = BelreLia.Abp.Localization.Loc;
 using BelreLia.Controls;
 using BelreLia.Converters;

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BelreLia.Controls;
-using BelreLia.Elements;
 using BelreLia.Models;
 
 namespace BelreLia.Views;
@@ -31,9 +30,9 @@ public partial class MainView : UserControl
         };
 
         var rotation = new RotateTransform();
-        rotation.Bind(RotateTransform.AngleProperty, new ReflectionBinding("Rotation"));
-        rotation.Bind(RotateTransform.CenterXProperty, new ReflectionBinding("HalfWidth"));
-        rotation.Bind(RotateTransform.CenterYProperty, new ReflectionBinding("HalfHeight"));
+        rotation.Bind(RotateTransform.AngleProperty, AnchoredBinding("Rotation", root));
+        rotation.Bind(RotateTransform.CenterXProperty, AnchoredBinding("HalfWidth", root));
+        rotation.Bind(RotateTransform.CenterYProperty, AnchoredBinding("HalfHeight", root));
         root.RenderTransform = rotation;
 
         var grid = new Grid();
@@ -62,6 +61,7 @@ public partial class MainView : UserControl
         // editor text, which is written back on every keystroke.
         inlineEdit.Bind(TextBox.TextProperty, new ReflectionBinding("$parent[UserControl].DataContext.ElementContentEditorText")
         {
+            TypeResolver = (_, _) => typeof(UserControl),
             Mode = BindingMode.TwoWay,
             UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
         });
@@ -125,6 +125,7 @@ public partial class MainView : UserControl
         // resource is not found, the cast yields null and no converter is applied.
         editFrame.Bind(Border.BorderThicknessProperty, new ReflectionBinding("$parent[UserControl].DataContext.ZoomLevel")
         {
+            TypeResolver = (_, _) => typeof(UserControl),
             Converter = this.FindResource("CellFrameThickness") as IValueConverter
         });
         editFrame.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsEditing"));

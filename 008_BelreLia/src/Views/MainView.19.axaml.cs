@@ -1,7 +1,4 @@
-using BelreLia.Localization;
-using BelreLia.Services.Api;
 using BelreLia.Services.Auth;
-using BelreLia.Services.Settings;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -16,27 +13,22 @@ namespace BelreLia.Views;
 
 public partial class MainView : UserControl
 {
-    public MainView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the view for one shape element. Every outline is added at once and the ShapeIs*
     /// converters decide which ones show. Later children draw on top of earlier ones.
     /// </summary>
     private Control BuildShapeItem()
     {
+        var canvas = new Canvas();
         var rotation = new RotateTransform();
         // ReflectionBinding looks up names on the DataContext at runtime, so a renamed view-model
         // property fails silently rather than at compile time.
-        rotation.Bind(RotateTransform.AngleProperty, new ReflectionBinding("Rotation"));
+        rotation.Bind(RotateTransform.AngleProperty, AnchoredBinding("Rotation", canvas));
         // The centre is in element pixels (for example 50, 30 for a 100×60 element). This works
         // only because the Border's RenderTransformOrigin is an absolute 0, 0.
-        rotation.Bind(RotateTransform.CenterXProperty, new ReflectionBinding("HalfWidth"));
-        rotation.Bind(RotateTransform.CenterYProperty, new ReflectionBinding("HalfHeight"));
+        rotation.Bind(RotateTransform.CenterXProperty, AnchoredBinding("HalfWidth", canvas));
+        rotation.Bind(RotateTransform.CenterYProperty, AnchoredBinding("HalfHeight", canvas));
 
-        var canvas = new Canvas();
         BindSize(canvas);
 
         var rectangle = new Rectangle();

@@ -136,6 +136,7 @@ namespace BelreLia.Views
                 this.FindControl<TextBlock>("SpacingLabel2"),
                 this.FindControl<TextBlock>("SpacingLabel3"),
             };
+            WireTemplates();
             AttachAssistantInputKeys();
             AttachAssistantVoice();
             AttachPaneHeaderDrag();
@@ -233,7 +234,7 @@ namespace BelreLia.Views
                 if (ovl != null)
                     ovl.LayoutUpdated += (_, _) => ApplyOverlayStroke();
                 SetupFlyoutAutoClose();
-                PreloadQuickMenusAsync();
+                PreloadQuickMenus();
                 Vm?.LoadWalletAsync();
                 Vm?.RefreshEnterpriseSpace();
                 SyncAppBarQuickActionsPlacement();

@@ -13,8 +13,6 @@ using BelreLia.Controls;
 using BelreLia.Core.Barcodes;
 using BelreLia.Core.Integration;
 using BelreLia.Hosting;
-using BelreLia.Core.Print;
-using BelreLia.Core.Text;
 using BelreLia.Models;
 using BelreLia.Services.Fonts;
 using BelreLia.ViewModels;
@@ -542,7 +540,7 @@ public partial class MainView : UserControl
     private void OnLinkedFieldValueChanged(object? sender, NumericUpDownValueChangedEventArgs e)
     {
         if (Vm is null || _syncingLinkedFields) return;
-        if (sender is not Control { Tag: string group } || e.NewValue is not decimal nv) return;
+        if (sender is not Control { Tag: string group, IsKeyboardFocusWithin: true } || e.NewValue is not decimal nv) return;
         var v = (double)nv;
         switch (group)
         {

@@ -14,7 +14,6 @@ using BelreLia.Models;
 using BelreLia.Services;
 using BelreLia.ViewModels;
 using CommunityToolkit.Mvvm.Messaging;
-using Languages.Contracts;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Options;
@@ -24,8 +23,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using Membership.Contracts;
-using Support.Contracts;
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Net.NetworkInformation;
@@ -48,14 +45,10 @@ public partial class MainView : UserControl
                 RenderTransformOrigin = new RelativePoint(0.0, 0.0, RelativeUnit.Absolute)
             };
 
-            // RotateTransform is not a control and has no DataContext, so its bindings resolve
-            // through this anchor to the frame's DataContext. The reference is weak, so the
-            // transform does not keep the frame alive.
-            var anchor = new WeakReference(frame);
             var rotation = new RotateTransform();
-            rotation.Bind(RotateTransform.AngleProperty, new ReflectionBinding("Rotation") { DefaultAnchor = anchor });
-            rotation.Bind(RotateTransform.CenterXProperty, new ReflectionBinding("HalfWidth") { DefaultAnchor = anchor });
-            rotation.Bind(RotateTransform.CenterYProperty, new ReflectionBinding("HalfHeight") { DefaultAnchor = anchor });
+            rotation.Bind(RotateTransform.AngleProperty, AnchoredBinding("Rotation", frame));
+            rotation.Bind(RotateTransform.CenterXProperty, AnchoredBinding("HalfWidth", frame));
+            rotation.Bind(RotateTransform.CenterYProperty, AnchoredBinding("HalfHeight", frame));
             frame.RenderTransform = rotation;
 
             var panel = new Grid();

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BelreLia.Views;
 
@@ -15,9 +16,6 @@ public partial class MainView : UserControl
     private static Control BuildRotatedIcon()
     {
         var rotation = new RotateTransform();
-        rotation.Bind(RotateTransform.AngleProperty, new ReflectionBinding("Rotation"));
-        rotation.Bind(RotateTransform.CenterXProperty, new ReflectionBinding("HalfWidth"));
-        rotation.Bind(RotateTransform.CenterYProperty, new ReflectionBinding("HalfHeight"));
 
         // The origin is pinned to the top-left in absolute units so the rotation pivots only on
         // the bound HalfWidth/HalfHeight. The default centred origin would shift the pivot a
@@ -28,6 +26,9 @@ public partial class MainView : UserControl
             RenderTransformOrigin = new RelativePoint(0, 0, RelativeUnit.Absolute),
             RenderTransform = rotation,
         };
+        rotation.Bind(RotateTransform.AngleProperty, AnchoredBinding("Rotation", border));
+        rotation.Bind(RotateTransform.CenterXProperty, AnchoredBinding("HalfWidth", border));
+        rotation.Bind(RotateTransform.CenterYProperty, AnchoredBinding("HalfHeight", border));
 
         var canvas = new Canvas();
         border.Child = canvas;
@@ -48,8 +49,8 @@ public partial class MainView : UserControl
         strokePath.Fill = Brushes.Transparent;
         strokePath.RenderTransformOrigin = new RelativePoint(0, 0, RelativeUnit.Absolute);
         var strokeScale = new ScaleTransform();
-        strokeScale.Bind(ScaleTransform.ScaleXProperty, new ReflectionBinding("IconScaleX"));
-        strokeScale.Bind(ScaleTransform.ScaleYProperty, new ReflectionBinding("IconScaleY"));
+        strokeScale.Bind(ScaleTransform.ScaleXProperty, AnchoredBinding("IconScaleX", strokePath));
+        strokeScale.Bind(ScaleTransform.ScaleYProperty, AnchoredBinding("IconScaleY", strokePath));
         strokePath.RenderTransform = strokeScale;
 
         // It is added after the stroke, so it is drawn on top of it.
@@ -59,8 +60,8 @@ public partial class MainView : UserControl
         fillPath.Bind(Shape.FillProperty, new ReflectionBinding("ColorBrush"));
         fillPath.RenderTransformOrigin = new RelativePoint(0, 0, RelativeUnit.Absolute);
         var fillScale = new ScaleTransform();
-        fillScale.Bind(ScaleTransform.ScaleXProperty, new ReflectionBinding("IconScaleX"));
-        fillScale.Bind(ScaleTransform.ScaleYProperty, new ReflectionBinding("IconScaleY"));
+        fillScale.Bind(ScaleTransform.ScaleXProperty, AnchoredBinding("IconScaleX", fillPath));
+        fillScale.Bind(ScaleTransform.ScaleYProperty, AnchoredBinding("IconScaleY", fillPath));
         fillPath.RenderTransform = fillScale;
 
         return border;

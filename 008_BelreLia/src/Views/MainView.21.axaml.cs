@@ -25,11 +25,11 @@ public partial class MainView
         root.RenderTransformOrigin = new RelativePoint(0, 0, RelativeUnit.Absolute);
 
         var rotate = new RotateTransform();
-        rotate.Bind(RotateTransform.AngleProperty, new ReflectionBinding("Rotation"));
-        rotate.Bind(RotateTransform.CenterXProperty, new ReflectionBinding("HalfWidth"));
+        rotate.Bind(RotateTransform.AngleProperty, AnchoredBinding("Rotation", root));
+        rotate.Bind(RotateTransform.CenterXProperty, AnchoredBinding("HalfWidth", root));
         // Pivots on the line's midpoint: the line starts at x = 0 and sits ContentTopOffset down
         // the band.
-        rotate.Bind(RotateTransform.CenterYProperty, new ReflectionBinding("ContentTopOffset"));
+        rotate.Bind(RotateTransform.CenterYProperty, AnchoredBinding("ContentTopOffset", root));
         root.RenderTransform = rotate;
 
         var grid = new Grid();
@@ -82,9 +82,9 @@ public partial class MainView
         };
 
         var rotate = new RotateTransform();
-        rotate.Bind(RotateTransform.AngleProperty, new ReflectionBinding("Rotation"));
-        rotate.Bind(RotateTransform.CenterXProperty, new ReflectionBinding("HalfWidth"));
-        rotate.Bind(RotateTransform.CenterYProperty, new ReflectionBinding("HalfHeight"));
+        rotate.Bind(RotateTransform.AngleProperty, AnchoredBinding("Rotation", root));
+        rotate.Bind(RotateTransform.CenterXProperty, AnchoredBinding("HalfWidth", root));
+        rotate.Bind(RotateTransform.CenterYProperty, AnchoredBinding("HalfHeight", root));
         root.RenderTransform = rotate;
 
         var grid = new Grid();

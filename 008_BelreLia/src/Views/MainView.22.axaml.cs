@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using BelreLia.Controls;
@@ -16,9 +17,9 @@ public partial class MainView : UserControl
     private static Border CreateRotatedItemHost(Control child)
     {
         var rotation = new RotateTransform();
-        rotation.Bind(RotateTransform.AngleProperty, new ReflectionBinding("Rotation"));
-        rotation.Bind(RotateTransform.CenterXProperty, new ReflectionBinding("HalfWidth"));
-        rotation.Bind(RotateTransform.CenterYProperty, new ReflectionBinding("HalfHeight"));
+        rotation.Bind(RotateTransform.AngleProperty, AnchoredBinding("Rotation", child));
+        rotation.Bind(RotateTransform.CenterXProperty, AnchoredBinding("HalfWidth", child));
+        rotation.Bind(RotateTransform.CenterYProperty, AnchoredBinding("HalfHeight", child));
 
         // Origin at absolute 0,0 leaves the pivot to the bound centre alone, since the default
         // centred origin would shift it again. A zero-alpha brush keeps the whole area

@@ -5,6 +5,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -23,9 +24,6 @@ public partial class MainView : UserControl
             // RenderTransformOrigin below is absolute (0,0) so CenterX/CenterY alone set the
             // pivot.
             var rotateTransform = new RotateTransform();
-            rotateTransform.Bind(RotateTransform.AngleProperty, new ReflectionBinding("Rotation"));
-            rotateTransform.Bind(RotateTransform.CenterXProperty, new ReflectionBinding("HalfWidth"));
-            rotateTransform.Bind(RotateTransform.CenterYProperty, new ReflectionBinding("HalfHeight"));
 
             // Fully transparent but non-null, so the whole area still takes pointer hits.
             var innerBorder = new Border
@@ -34,6 +32,9 @@ public partial class MainView : UserControl
                 RenderTransformOrigin = new RelativePoint(0.0, 0.0, RelativeUnit.Absolute),
                 RenderTransform = rotateTransform
             };
+            rotateTransform.Bind(RotateTransform.AngleProperty, AnchoredBinding("Rotation", innerBorder));
+            rotateTransform.Bind(RotateTransform.CenterXProperty, AnchoredBinding("HalfWidth", innerBorder));
+            rotateTransform.Bind(RotateTransform.CenterYProperty, AnchoredBinding("HalfHeight", innerBorder));
 
             var grid = new Grid();
             grid.Bind(Layoutable.WidthProperty, new ReflectionBinding("Width"));

@@ -43,9 +43,9 @@ public partial class MainView : UserControl
         grid.Bind(Visual.IsVisibleProperty, new ReflectionBinding("ShowSelectionFrame"));
 
         var rotate = new RotateTransform();
-        rotate.Bind(RotateTransform.AngleProperty, new ReflectionBinding("Rotation"));
-        rotate.Bind(RotateTransform.CenterXProperty, new ReflectionBinding("HalfWidth"));
-        rotate.Bind(RotateTransform.CenterYProperty, new ReflectionBinding("HalfHeight"));
+        rotate.Bind(RotateTransform.AngleProperty, AnchoredBinding("Rotation", grid));
+        rotate.Bind(RotateTransform.CenterXProperty, AnchoredBinding("HalfWidth", grid));
+        rotate.Bind(RotateTransform.CenterYProperty, AnchoredBinding("HalfHeight", grid));
         grid.RenderTransform = rotate;
 
         // A 2-pixel border with a -2 margin sits just outside the element, leaving its edge pixels

@@ -1,11 +1,7 @@
 using System;
 using System.Net.Http;
 using BelreLia.Abp.Localization;
-using BelreLia.Constants;
-using BelreLia.Dto;
-using BelreLia.Payment;
 using BelreLia.Services;
-using BelreLia.UploadHarvest;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;

@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using BelreLia.Abp.Localization;
-using BelreLia.ViewModels.Chat;
 using Material.Icons;
 using Material.Icons.Avalonia;
 

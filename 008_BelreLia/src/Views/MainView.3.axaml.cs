@@ -454,10 +454,9 @@ public partial class MainView : UserControl
             // Loaded priority lets layout take the new keyboard height before the edit box is
             // measured.
             Dispatcher.UIThread.Post(EnsureInlineEditBoxVisible, DispatcherPriority.Loaded);
-            if (Vm?.QuickPanel is MainViewModel.QuickPanelKind.Color or MainViewModel.QuickPanelKind.MoveCoord
-                or MainViewModel.QuickPanelKind.RotationAngle)
+            if (Vm?.QuickPanel is MainViewModel.QuickPanelKind.ElementProps)
             {
-                SyncQuickPanelPlacement(_quickPanelAnchor, force: false);
+                SyncQuickPanelPlacement(_quickPanelAnchor, recalibrate: false);
                 Dispatcher.UIThread.Post(EnsureQuickPanelFieldVisible, DispatcherPriority.Loaded);
             }
         }

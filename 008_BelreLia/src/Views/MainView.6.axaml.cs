@@ -347,7 +347,7 @@ public partial class MainView : UserControl
             try
             {
                 Vm.SelectElement(eb);
-                BeginInlineEdit(ctl, element: eb);
+                BeginInlineEdit(ctl, contentElement: eb);
             }
             finally
             {

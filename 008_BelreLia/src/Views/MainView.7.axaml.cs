@@ -152,8 +152,8 @@ public partial class MainView : UserControl
         foreach (var kv in _origins)
         {
             // Every element gets the same offset, which keeps the group's relative layout.
-            kv.Key.X = kv.Value.ox + rawDx;
-            kv.Key.Y = kv.Value.oy + rawDy;
+            kv.Key.X = kv.Value.X + rawDx;
+            kv.Key.Y = kv.Value.Y + rawDy;
         }
         // Spacing guides are computed after the snap offset has been applied, so they match the
         // final position.
@@ -585,7 +585,7 @@ public partial class MainView : UserControl
         _marquee.IsVisible = true;
     }
 
-    private void BeginInlineEdit(Control container, ElementBase? contentElement, TableCell? cell)
+    private void BeginInlineEdit(Control container, ElementBase? contentElement = null, TableCell? cell = null)
     {
         if (contentElement == null && cell == null) return;
 

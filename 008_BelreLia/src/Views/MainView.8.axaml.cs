@@ -368,7 +368,7 @@ public partial class MainView : UserControl
         string key = prefix.ToLowerInvariant();
         if (braceMode)
         {
-            foreach (string field in Vm?.ScriptVariables ?? System.Array.Empty<string>())
+            foreach (string field in (IEnumerable<string>?)Vm?.ScriptVariables ?? System.Array.Empty<string>())
             {
                 // An empty key lists every variable, up to 8. Otherwise the match is a
                 // case-insensitive substring match.
@@ -468,8 +468,8 @@ public partial class MainView : UserControl
             if (y < 0) y = Math.Max(0, layerBounds.Height - cardSize.Height);
         }
 
-        SetOverlayCoordinate(card, x, left: true);
-        SetOverlayCoordinate(card, y, left: false);
+        SetOverlayCoordinate(card, x, horizontal: true);
+        SetOverlayCoordinate(card, y, horizontal: false);
     }
 
     private static void MoveInlineSuggest(ListBox list, int delta)

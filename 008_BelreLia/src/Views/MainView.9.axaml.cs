@@ -358,7 +358,7 @@ public partial class MainView : UserControl
     /// <summary>
     /// 把外部程序传入的一条数据作为运行时数据源套到当前标签。
     /// </summary>
-    internal void ApplyLaunchData(IReadOnlyDictionary<string, string> data, string customerName)
+    internal void ApplyLaunchData(IReadOnlyDictionary<string, string> data, string? customerName = null)
     {
         // Null or empty launch data does nothing and sets no status.
         if (Vm is not { } vm || data is null || data.Count == 0) return;
@@ -387,7 +387,7 @@ public partial class MainView : UserControl
     /// <paramref name="printerName"/> 仅系统打印时指定打印机（null=默认打印机），
     /// 标签机直发时由配置指定打印机。
     /// </summary>
-    internal async System.Threading.Tasks.Task<bool> AutoPrintAsync(string? printerName)
+    internal async System.Threading.Tasks.Task<bool> AutoPrintAsync(string? printerName = null)
     {
         if (Vm is not { } vm)
             return false;

@@ -42,6 +42,8 @@ public partial class MainView : UserControl
     ScrollViewer _appBarQuickActionsHost;   // 标题右侧的「快捷面板」容器(Pro 模式下把快捷工具搬进标题栏)
     bool _quickActionsInAppBar;             // 快捷工具当前是否已搬到标题栏
     StackPanel _fontPropsGroup;      // 字体/样式那一组的容器（全态含「文字样式」按钮）
+    Button _fontGroupButton;         // 「文字样式」按钮（手机端搬进页面功能行）
+    readonly List<Button> _quickPanelButtons = new();   // 打开快捷浮层的按钮（点它们不算「浮层之外」）
     WrapPanel _formatActionsRow;
     ScrollViewer _appBarFormatActionsHost;  // 标题右侧的「页面功能」容器（Pro 模式下把页面功能搬进标题栏）
     ScrollViewer _formatToolbarPageTabsHost; // Pro 版底部「页面功能」栏
@@ -110,7 +112,7 @@ public partial class MainView : UserControl
     const double SelFrameGap = 0;
     const double SelHandleSize = 7;
     const double SelRingWidth = 1;
-    const double SelKnobSize = 11;
+    public const double SelKnobSize = 11;
     const double SelStemLength = 20;
     const double SelBadgeGap = 2;
     /// <summary>
@@ -152,6 +154,7 @@ public partial class MainView : UserControl
     // 语音输入
     IVoiceInput _voiceInput;
     MaterialIcon _voiceIcon;
+    Button _voiceButton;
     DispatcherTimer _voicePollTimer;
     string _voiceTextBaseline;
     string _voiceStatusBefore;

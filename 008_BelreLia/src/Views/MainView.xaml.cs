@@ -17,31 +17,4 @@ public partial class MainView : UserControl
         canvas.SetValue(ClipToBoundsProperty, false, BindingPriority.Template);
         return canvas;
     });
-
-    public MainView()
-    {
-        InitializeComponent();
-
-        DataContextChanged += (_, _) =>
-        {
-            // If ShellViewModel is already available, wire immediately; else wait for Loaded
-            TryWireViewModel();
-        };
-        Loaded += (_, _) => TryWireViewModel();
-    }
-
-    private void TryWireViewModel()
-    {
-        if (DataContext is ShellViewModel vm)
-        {
-            vm.AttachCanvas(CanvasHost);
-            return;
-        }
-        // VM may not be set yet at Loaded; set timer-free bind once it arrives
-        this.GetObservable(DataContextProperty).Subscribe(v =>
-        {
-            // Only a ShellViewModel gets the canvas; any other data context is ignored.
-            if (v is ShellViewModel svm) svm.AttachCanvas(CanvasHost);
-        });
-    }
 }

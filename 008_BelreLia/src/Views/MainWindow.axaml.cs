@@ -5,8 +5,8 @@ namespace BelreLia.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Title, sizes, icon, background and the hosted MainView all come from MainWindow.axaml loaded
-    /// here.
+    /// Title, sizes, icon and background come from MainWindow.axaml loaded here; App puts the
+    /// content shell (AppShell) into the window.
     /// </summary>
     public MainWindow() => InitializeComponent();
 }

@@ -86,12 +86,12 @@ public partial class MembershipDialog : UserControl, IOverlayPageBack
         try { return new Bitmap(new MemoryStream(Convert.FromBase64String(b64))); } catch { return null; }
     }
 
-    private void SetStatus(string text, bool error = false)
+    private void SetStatus(string text, bool isError = false)
     {
         var sb = this.FindControl<TextBlock>("StatusText");
         if (sb == null) return;
         sb.Text = text ?? string.Empty;
-        sb.Foreground = new SolidColorBrush(Color.Parse(error ? "#C62828" : "#1B7F3B"));
+        sb.Foreground = new SolidColorBrush(Color.Parse(isError ? "#C62828" : "#1B7F3B"));
     }
 
     private static string Describe(Exception ex) => ex switch

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Membership.Levels;
 using Membership.Membership;
 using Payment.Recharge;
 using System;
@@ -32,10 +31,7 @@ namespace BelreLia.Views;
 /// </summary>
 public partial class MembershipDialog : UserControl, IOverlayPageBack
 {
-    private void InitializeComponent()
-        => AvaloniaXamlLoader.Load(this);
-
-    private async void OnRechargeAmountClick(object? sender, RoutedEventArgs e)
+    private async void OnBuyPresetClick(object? sender, RoutedEventArgs e)
     {
         // Clicks are ignored while another request runs, or when the button's Tag does not hold a
         // decimal amount.

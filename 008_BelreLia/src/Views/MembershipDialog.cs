@@ -47,6 +47,9 @@ public partial class MembershipDialog : UserControl, IOverlayPageBack
     private const double SlideOffset = 120;
     private const double LevelSlideOffset = 48;
     private MembershipBenefitMatrixDto? _benefitMatrix;
+    private readonly List<(Button Button, MembershipPlanCard Plan)> _planCardButtons = [];
+    private readonly List<Button> _levelTabButtons = [];
+    private Button? _creditsTabButton;
 
     public MembershipDialog() : this(string.Empty)
     {

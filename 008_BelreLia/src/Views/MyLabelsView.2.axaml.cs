@@ -15,30 +15,6 @@ namespace BelreLia.Views;
 
 public partial class MyLabelsView : UserControl
 {
-    public MyLabelsView()
-    { InitializeComponent(); }
-
-    private void OnNavItemClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button b) return;
-        var item = b.DataContext;
-        // Deferred so the focus move runs after the click's own handling has finished.
-        Dispatcher.UIThread.Post(() =>
-        {
-            // Finds the editor by reference equality of DataContext, so the first TextBox bound to
-            // this same item wins; if none matches, nothing happens.
-            var tb = this.GetVisualDescendants().OfType<TextBox>()
-                .FirstOrDefault(t => ReferenceEquals(t.DataContext, item));
-            // Skipping an editor that already has focus keeps the user's cursor or selection in
-            // place.
-            if (tb != null && !tb.IsFocused)
-            {
-                tb.Focus();
-                tb.SelectAll();
-            }
-        });
-    }
-
     private FuncDataTemplate<object> CreateNavItemTemplate() =>
         new FuncDataTemplate<object>((_, _) =>
         {

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BelreLia.Abp.Localization;
-using BelreLia.Printing;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -30,13 +29,6 @@ public partial class MyLabelsView : UserControl
 {
     private const MaterialIconKind FolderCardIconKind = (MaterialIconKind)6598;
     private const MaterialIconKind CardMoreIconKind = (MaterialIconKind)2518;
-
-    private void InitializeComponent()
-    {
-        #pragma warning disable 618
-        AvaloniaXamlLoader.Load(this);
-        #pragma warning restore 618
-    }
 
     /// <summary>
     /// Resolves against the DataContext of the nearest ancestor UserControl rather than the card's

@@ -11,7 +11,6 @@ using Avalonia.VisualTree;
 using BelreLia.Controls;
 using BelreLia.Models;
 using BelreLia.ViewModels;
-using Labeling.Contracts.Dtos;
 using Material.Icons.Avalonia;
 
 namespace BelreLia.Views;
@@ -125,14 +124,14 @@ public partial class MyLabelsView : UserControl
         if (Vm is null) return;
         var host = DialogHost.Resolve(this);
         if (host is null) return;
-        // The dialog opens with a 100 × 60 mm page, no margin and a 5 mm gap.
+        // The dialog opens with a 100 × 60 mm page, square corners and a 5 mm grid.
         var dialog = new PageSetupControl(
             new PageSetupRequest(
                 Abp.Localization.Loc.T("Msg:LabelsDefaultName1"),
                 WidthMm: 100, HeightMm: 60,
-                MarginMm: 0, GapMm: 5,
-                UsePrinterPageGap: false),
-            scope: 1);
+                CornerRadiusMm: 0, GridSpacingMm: 5,
+                ApplyToAllPages: false),
+            pageCount: 1);
         var setup = await dialog.ShowAsync(host);
         if (setup is null) return;
         var created = await Vm.CreateLabelAsync(setup);

@@ -51,7 +51,7 @@ internal static class OutputWorkflow
         if (host == null)
             return true;
 
-        var dialog = new ConfirmDialogControl(action + "前验证未通过", body, "仍要" + action);
+        var dialog = new ConfirmDialogControl(action + "前验证未通过", body, "仍要" + action, null);
         var choice = await dialog.ShowAsync(host);
         // The "仍要…" button comes back as SaveAndDelete; every other result, including dismissing
         // the dialog, cancels the action.

@@ -16,6 +16,7 @@ using Avalonia.Threading;
 using BelreLia.Controls;
 using BelreLia.Core.DataSource;
 using BelreLia.Core.Printing;
+using PrinterKind = BelreLia.Core.Printing.PrinterConnectionKind;
 using BelreLia.Core.Rfid;
 using BelreLia.Hosting;
 using BelreLia.Models;
@@ -540,8 +541,8 @@ public partial class PreviewDialog : UserControl
     /// </summary>
     private static string ToEncodingKey(RfidEncoding e) => e switch
     {
-        RfidEncoding.RawHex => "RawHex",
-        RfidEncoding.Ascii => "Ascii",
+        RfidEncoding.AsHex => "RawHex",
+        RfidEncoding.AsAscii => "Ascii",
         _ => "Gs1Sgtin96",
     };
 

@@ -225,7 +225,7 @@ public partial class PreviewDialog : UserControl
             {
                 // 中文注释：分页续打失败时不能用旧缓存继续印，否则末尾会重复打印。
                 var block = new ConfirmDialogControl("无法继续打印",
-                    list + "\n\n分页续打的数据源获取失败，本次已中止（不会重复打印已经出纸的记录）。如需重打历史记录，请在快捷打印里取消「从上次打印处继续」。");
+                    list + "\n\n分页续打的数据源获取失败，本次已中止（不会重复打印已经出纸的记录）。如需重打历史记录，请在快捷打印里取消「从上次打印处继续」。", null, null);
                 await block.ShowAsync(TopLevel.GetTopLevel(this));
                 SetHint("已取消：分页数据获取失败。", false);
                 return false;
@@ -235,15 +235,15 @@ public partial class PreviewDialog : UserControl
             if (!allCached)
             {
                 var block = new ConfirmDialogControl("无法获取打印数据",
-                    list + "\n\n部分卡片没有可用的缓存数据，本次已中止。请检查数据源档案，或先在左侧数据源里手动拉取一次。");
+                    list + "\n\n部分卡片没有可用的缓存数据，本次已中止。请检查数据源档案，或先在左侧数据源里手动拉取一次。", null, null);
                 await block.ShowAsync(TopLevel.GetTopLevel(this));
                 SetHint("已取消：数据源刷新失败且没有缓存数据。", false);
                 return false;
             }
             var go = new ConfirmDialogControl("数据源自动刷新失败",
                 list + "\n\n继续将使用本次预览里上一次成功获取的缓存数据出纸。",
-                confirmText: "继续用缓存");
-            var proceed = await go.ShowAsync(TopLevel.GetTopLevel(this)) == ConfirmDialogResult.Confirmed;
+                "继续用缓存", null);
+            var proceed = await go.ShowAsync(TopLevel.GetTopLevel(this)) == ConfirmResult.SaveAndDelete;
             SetHint(proceed ? "已改用缓存数据。" : "已取消。", false);
             return proceed;
         }
@@ -277,7 +277,7 @@ public partial class PreviewDialog : UserControl
         return ds is not null && ds.TotalRecords > 0 && !ds.IsSampleOnly;
     }
 
-    internal static Grid BuildFieldRow(string label, Control input)
+    internal static Grid Row(string label, Control input)
     {
         // Columns are a fixed 110-wide caption, an 8-wide gap, and the input taking the remaining
         // width.
@@ -298,7 +298,7 @@ public partial class PreviewDialog : UserControl
         return row;
     }
 
-    internal static TextBlock BuildNoteText(string text)
+    internal static TextBlock Label(string text)
     {
         return new TextBlock
         {
@@ -309,7 +309,7 @@ public partial class PreviewDialog : UserControl
         };
     }
 
-    private bool LacksRealData(PageTemplate card)
+    private bool HasNoRealData(PageTemplate card)
     {
         var ds = _vm.ResolveCardDataSource(card);
         return ds is null || ds.IsSampleOnly;

@@ -1,7 +1,7 @@
 /*
  * Builds the preview dialog's compliance panel in code and sends the checked label cards to a
  * printer. The compliance panel reads H codes, P codes and a signal word, then rebuilds its result
- * list from ComplianceCheck once before the dialog opens and again on each Run click. PrintAsync
+ * list through CheckComplianceAsync once before the dialog opens and again on each Run click. OnPrint
  * picks a route in a fixed order: a configured system profile, a configured direct-connection
  * profile, a plug-in when native printing is missing, and otherwise the system print dialog.
  * QuickPrintAsync has stricter gates, requiring real data and a passing validation, never falls
@@ -17,6 +17,7 @@ using BelreLia.Abp.Localization;
 using BelreLia.Controls;
 using BelreLia.Core.Integration;
 using BelreLia.Core.Printing;
+using PrinterKind = BelreLia.Core.Printing.PrinterConnectionKind;
 using BelreLia.Core.Validation;
 using BelreLia.Models;
 using BelreLia.ViewModels;
@@ -26,7 +27,7 @@ namespace BelreLia.Views;
 public partial class PreviewDialog : UserControl
 {
     /// <summary>标准检查面板：只做「标准数据校验 + 符合性报告」，不代表监管认证。</summary>
-    private async void RunComplianceCheckAsync()
+    private async void OnComplianceCheckClick(object? sender, RoutedEventArgs e)
     {
         // With no view model there is nothing to check, so no dialog is opened.
         if (_vm is null) { return; }
@@ -71,78 +72,7 @@ public partial class PreviewDialog : UserControl
             // Checked again because Refresh also runs later from the button click, after the
             // dialog is already shown.
             if (_vm is null) { return; }
-            // Checks the active card when one is selected, otherwise the base template.
-            var model = _vm.ActiveTemplate ?? _vm.Template;
-
-            // 1) 组件参数
-            results.Children.Add(SectionTitle(Loc.T("Preview:CcCheckParams")));
-            foreach (var item in ComplianceCheck.CheckComponentParams(model, _vm.ComponentData))
-            {
-                results.Children.Add(ResultRow(item.Ok, item.Title, item.Detail));
-            }
-
-            // 2) 通用数据项告警（GB 15258 + GS1）
-            var deps = _vm.CurrentComplianceDeps();
-            var warns = ComplianceCheck.CheckComplianceWarnings(model, _vm.BoundJson, deps);
-            results.Children.Add(SectionTitle(Loc.T("Preview:CcCheckWarnings")));
-            // An empty warning list still adds one passing row, so the section is never left
-            // blank.
-            if (warns.Count == 0)
-            {
-                results.Children.Add(ResultRow(true, Loc.T("Preview:CcCheckWarningsOk"), ""));
-            }
-            else
-            {
-                foreach (var w in warns)
-                {
-                    results.Children.Add(ResultRow(false, w.Title, w.Detail));
-                }
-            }
-
-            // 3) 数据表头
-            var cr = ComplianceCheck.CheckDataContract(model, _vm.BoundJson, deps);
-            // Three outcomes: no contract result, a matching header, or a mismatch.
-            string contractDetail = cr.HasResult
-                ? (cr.Match ? Loc.T("Preview:CcContractOk") : Loc.T("Preview:CcContractMismatch"))
-                : Loc.T("Preview:CcContractNone");
-            // The row passes unless a result exists and does not match, so a missing contract is
-            // not shown as a failure.
-            results.Children.Add(ResultRow(!cr.HasResult || cr.Match, Loc.T("Preview:CcContractTitle"), contractDetail));
-
-            // 4) 危险化学品（GB 30000）—— 用户手工补项
-            var hazard = ComplianceCheck.CheckHazardous(hBox.Text ?? "", pBox.Text ?? "", Dialog_ChemicalIndex(), signalCombo.SelectedIndex switch
-            {
-                1 => SignalWord.Danger,
-                2 => SignalWord.Warning,
-                3 => SignalWord.None,
-                _ => SignalWord.Auto,
-            });
-            results.Children.Add(SectionTitle(Loc.T("Preview:CcHazardBlock")));
-            // Detailed rows appear only for hazardous input; the H and P rows fail when any code
-            // is unrecognised, and their details list just the unknown codes joined with the
-            // Chinese enumeration comma.
-            if (hazard.Hazardous)
-            {
-                results.Children.Add(ResultRow(hazard.VolumeOk, Loc.T("Preview:CcHazVolume"), hazard.VolumeOk ? Loc.T("Preview:CcHazVolumeOk") : Loc.T("Preview:CcHazVolumeNone")));
-                results.Children.Add(ResultRow(hazard.UnknownHPhrases.Count == 0, Loc.T("Preview:CcHazHPhrases"),
-                    hazard.UnknownHPhrases.Count == 0 ? Loc.T("Preview:CcHazHPhrasesOk", hazard.HPhrases.Count) : Loc.T("Preview:CcHazHPhrasesUnk", string.Join("、", hazard.UnknownHPhrases))));
-                results.Children.Add(ResultRow(hazard.UnknownPPhrases.Count == 0, Loc.T("Preview:CcHazPPhrases"),
-                    hazard.UnknownPPhrases.Count == 0 ? Loc.T("Preview:CcHazPPhrasesOk", hazard.PPhrases.Count) : Loc.T("Preview:CcHazPPhrasesUnk", string.Join("、", hazard.UnknownPPhrases))));
-                // This row is always marked passing; only its detail text carries the Appendix 8
-                // classification, and any unlisted enum value is shown as unknown.
-                results.Children.Add(ResultRow(true, Loc.T("Preview:CcHazAppendix8"), hazard.Appendix8 switch
-                {
-                    Appendix8Compliance.Approved      => Loc.T("Preview:CcHazAppendix8Approved"),
-                    Appendix8Compliance.PhysicalHazard => Loc.T("Preview:CcHazAppendix8Physical"),
-                    Appendix8Compliance.HealthHazard   => Loc.T("Preview:CcHazAppendix8Health"),
-                    Appendix8Compliance.Conflict       => Loc.T("Preview:CcHazAppendix8Conflict"),
-                    _ => Loc.T("Preview:CcHazAppendix8Unknown"),
-                }));
-            }
-            else
-            {
-                results.Children.Add(ResultRow(true, Loc.T("Preview:CcHazNotHazardous"), Loc.T("Preview:CcHazNotHazardousHint")));
-            }
+            _ = CheckComplianceAsync(volumeBox, hBox, pBox, results, signalCombo);
         }
 
         // Run only re-renders the results list; the inputs keep what the user typed.
@@ -182,7 +112,7 @@ public partial class PreviewDialog : UserControl
     /// Gates run in this order: at least one card selected, fresh bound data, then the sample-only
     /// block; each failure shows a hint and stops before any printer is touched.
     /// </summary>
-    private async void PrintAsync()
+    private async void OnPrint(object? sender, RoutedEventArgs e)
     {
         if (_vm is null) { return; }
         var cards = GetSelectedCards();

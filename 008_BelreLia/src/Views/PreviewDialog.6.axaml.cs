@@ -14,8 +14,6 @@ namespace BelreLia.Views;
 /// <summary>预览弹窗：图片卡片网格 + 关闭，无任何"保存"行为。</summary>
 public partial class PreviewDialog : UserControl
 {
-    public PreviewDialog() => InitializeComponent();
-
     /// <summary>
     /// Bindings resolve by name against each row's DataContext, which must expose IsCurrent,
     /// IsSelected, Name and SizeText.

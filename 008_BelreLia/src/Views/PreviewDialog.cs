@@ -75,7 +75,7 @@ public partial class PreviewDialog : UserControl
             {
                 if (pagesPanel != null)
                 {
-                    Controls pageChildren = pagesPanel.Children;
+                    var pageChildren = pagesPanel.Children;
                     var caption = new TextBlock { Text = $"1–{shown} / {allPages}" };
                     caption.Classes.Add("page-caption");
                     caption.Margin = new Thickness(0, 4, 0, 0);

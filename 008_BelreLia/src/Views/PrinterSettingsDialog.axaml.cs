@@ -69,7 +69,7 @@ public partial class PrinterSettingsDialog : UserControl
     {
         // 输出语言 / DPI / 波特率三个固定选项表填充一次即可；连接方式下拉和设备下拉是动态的，
         // 不在这里填，由下面这些 Build/Load 方法各自负责。
-        LanguageCombo.ItemsSource = PrinterLanguages.All.Select(x => x.Name).ToList();
+        LanguageCombo.ItemsSource = PrinterLanguages.All.Select(x => x.Label).ToList();
         BaudCombo.ItemsSource = PrinterConfig.BaudRates.Select(b => b.ToString()).ToList();
         DpiCombo.ItemsSource = new[] { "96", "203", "300", "600" };
     }
@@ -166,7 +166,7 @@ public partial class PrinterSettingsDialog : UserControl
             // Math.Max turns a "not found" -1 into index 0. A saved value missing from the option
             // table, such as a baud rate not in BaudRates, shows the first option instead.
             LanguageCombo.SelectedIndex = Math.Max(0, Array.FindIndex(PrinterLanguages.All,
-                x => x.Language == (profile?.Language ?? PrinterLanguage.Zpl)));
+                x => x.Value == (profile?.Language ?? PrinterLanguage.Zpl)));
             BaudCombo.SelectedIndex = Math.Max(0,
                 Array.IndexOf(PrinterConfig.BaudRates, profile?.BaudRate ?? 9600));
             // This array must match the DPI list in Initialize entry for entry, since the index is
@@ -384,7 +384,7 @@ public partial class PrinterSettingsDialog : UserControl
             Kind = kind,
             DeviceId = deviceId,
             Language = language >= 0 && language < PrinterLanguages.All.Length
-                ? PrinterLanguages.All[language].Language
+                ? PrinterLanguages.All[language].Value
                 : PrinterLanguage.Zpl,
             BaudRate = baud >= 0 && baud < PrinterConfig.BaudRates.Length
                 ? PrinterConfig.BaudRates[baud]

@@ -7,14 +7,14 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using BelreLia.Controls;
 using BelreLia.Hosting;
-using BelreLia.I18n;
+using Support;
 using Support.Tickets;
 
 namespace BelreLia.Views
 {
     public partial class SupportTicketsDialog : UserControl, IOverlayPageEnter
     {
-        private async void OnOpenClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs _)
+        private async void OnTicketRowClick(object? sender, Avalonia.Interactivity.RoutedEventArgs _)
         {
             if (sender is Button b && b.Tag is Guid id)
                 await OpenDetailAsync(id);
@@ -35,7 +35,7 @@ namespace BelreLia.Views
             BuildDetailMeta(d);
             // Closed tickets hide the reply panel, show the closed notice and disable both reply
             // and close buttons.
-            var closed = d.Status == TicketI18n.Closed;
+            var closed = d.Status == SupportTicketStatuses.Closed;
             var reply = this.FindControl<TextBox>("ReplyBox");
             // Cleared on every open so text typed for one ticket never carries over to another.
             if (reply != null) reply.Text = string.Empty;

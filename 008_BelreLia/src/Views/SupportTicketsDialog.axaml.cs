@@ -233,14 +233,14 @@ namespace BelreLia.Views
             }
         }
 
-        private void SetStatus(string text, bool error = false)
+        private void SetStatus(string text, bool isError = false)
         {
             var tb = this.FindControl<TextBlock>("StatusText");
             if (tb is null) return;
             tb.Text = text ?? string.Empty;
             // Errors are shown in red and everything else in green, with a new brush made on each
             // call.
-            tb.Foreground = new SolidColorBrush(Color.Parse(error ? "#C62828" : "#1B7F3B"));
+            tb.Foreground = new SolidColorBrush(Color.Parse(isError ? "#C62828" : "#1B7F3B"));
         }
 
         /// <summary>

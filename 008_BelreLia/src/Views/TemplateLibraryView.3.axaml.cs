@@ -12,7 +12,6 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using System;
 using BelreLia.Abp.Localization;
-using BelreLia.ViewModels.Design;
 
 namespace BelreLia.Views;
 
@@ -27,11 +26,6 @@ public partial class TemplateLibraryView : UserControl
     /// Events already marked handled are skipped.
     /// </summary>
     private const RoutingStrategies HandlerRouting = RoutingStrategies.Direct | RoutingStrategies.Bubble;
-
-    public TemplateLibraryView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     /// <summary>
     /// The card's DataContext is the template item, so screen-wide values are read from the

@@ -35,7 +35,7 @@ public sealed class DesktopSerialPrinterTransport : IPrinterTransport
                 hints.TryGetValue(port, out var desc);
                 var isBluetooth = desc?.Contains("Bth", StringComparison.OrdinalIgnoreCase) == true;
                 var name = isBluetooth ? port + "（蓝牙串口）" : port;
-                return new PrinterDevice(port, name, Available: true);
+                return new PrinterDevice(port, name, Paired: true);
             })
             .ToArray();
     }

@@ -1,0 +1,97 @@
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using BelreLia.Controls;
+using BelreLia.ViewModels;
+
+namespace BelreLia.Views;
+
+/// <summary>
+/// 数据库查询取数：类型、连接串、SQL、数据表名 + 最大行数，「查询」运行 FetchDatabaseCommand。
+/// Binds by name to the MainViewModel in its DataContext: the one passed to the constructor, or,
+/// when <see cref="Inline"/> is embedded in the data panel, the panel's.
+/// </summary>
+public class DatabaseQueryDialog : UserControl
+{
+    private readonly Button _closeButton;
+
+    /// <summary>True when embedded in a page that has its own back button, so no close button.</summary>
+    public bool Inline
+    {
+        get => !_closeButton.IsVisible;
+        set => _closeButton.IsVisible = !value;
+    }
+
+    public DatabaseQueryDialog()
+    {
+        var type = new ComboBox { Classes = { "mud-input-outlined" }, HorizontalAlignment = HorizontalAlignment.Stretch };
+        type.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("DbQueryTypeNames"));
+        type.Bind(ComboBox.SelectedItemProperty, new ReflectionBinding("DbQueryTypeName") { Mode = BindingMode.TwoWay });
+
+        var sql = new TextBox
+        {
+            Classes = { "mud-input-outlined" },
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            MinHeight = 120
+        };
+        sql.Bind(TextBox.TextProperty, new ReflectionBinding("DbQuerySql") { Mode = BindingMode.TwoWay });
+
+        var name = SingleLineBox("DbQueryName");
+        var limit = SingleLineBox("DbQueryLimit");
+        limit.Width = 96;
+        limit.Margin = new Thickness(8, 0, 0, 0);
+        Grid.SetColumn(limit, 1);
+        var nameRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+        nameRow.Children.Add(name);
+        nameRow.Children.Add(limit);
+
+        var query = new Button { Content = "查询", Classes = { "mud-btn-filled" } };
+        query.Bind(Button.CommandProperty, new ReflectionBinding("FetchDatabaseCommand"));
+        _closeButton = new Button { Content = "关闭", Classes = { "mud-btn-text" } };
+        _closeButton.Click += (_, _) => DialogHost.CloseDialog(this);
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        actions.Children.Add(_closeButton);
+        actions.Children.Add(query);
+
+        var status = new TextBlock { FontSize = 11.5, Foreground = new SolidColorBrush(Color.Parse("#8A000000")), TextWrapping = TextWrapping.Wrap };
+        status.Bind(TextBlock.TextProperty, new ReflectionBinding("DbQueryStatus"));
+
+        var body = new StackPanel { Spacing = 8, Margin = new Thickness(16) };
+        body.Children.Add(Label("数据库类型"));
+        body.Children.Add(type);
+        body.Children.Add(Label("连接串"));
+        body.Children.Add(SingleLineBox("DbQueryConnectionString"));
+        body.Children.Add(Label("查询 SQL"));
+        body.Children.Add(sql);
+        body.Children.Add(Label("数据表名 / 最大行数"));
+        body.Children.Add(nameRow);
+        body.Children.Add(status);
+        body.Children.Add(actions);
+        Content = body;
+    }
+
+    public DatabaseQueryDialog(MainViewModel vm) : this()
+    {
+        DataContext = vm;
+    }
+
+    /// <summary>Shows the dialog as an overlay and returns once it is closed.</summary>
+    public Task ShowAsync(TopLevel? host)
+    {
+        if (host is null) return Task.CompletedTask;
+        return DialogHost.ShowOverlayAsync(host, this, "数据库查询", true, false, true, true, 640, 560);
+    }
+
+    private static TextBlock Label(string text) => new() { Text = text, Classes = { "mud-field-label" } };
+
+    private static TextBox SingleLineBox(string path)
+    {
+        var box = new TextBox { Classes = { "mud-input-outlined" } };
+        box.Bind(TextBox.TextProperty, new ReflectionBinding(path) { Mode = BindingMode.TwoWay });
+        return box;
+    }
+}

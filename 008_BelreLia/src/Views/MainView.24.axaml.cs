@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace BelreLia.Views;
-
-public partial class MainView : UserControl
-{
-}

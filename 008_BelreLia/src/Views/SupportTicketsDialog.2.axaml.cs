@@ -1,9 +1,0 @@
-using Avalonia.Controls;
-using BelreLia.Controls;
-
-namespace BelreLia.Views
-{
-    public partial class SupportTicketsDialog : UserControl, IOverlayPageEnter
-    {
-    }
-}

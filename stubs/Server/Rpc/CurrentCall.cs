@@ -1,0 +1,31 @@
+// Stand-in for the backend's current-user and tenant context: who is calling an app service. The
+// dispatcher sets it for each call; the in-memory services read it to keep data per user and per
+// X-Enterprise-Id.
+using BelreLia.StandIn.Server.Identity;
+
+namespace BelreLia.StandIn.Server.Rpc;
+
+/// <param name="User">The user of the Bearer token; null for an anonymous call.</param>
+/// <param name="EnterpriseId">The X-Enterprise-Id header, if sent.</param>
+/// <param name="Culture">The Accept-Language of the call (first entry), if sent.</param>
+public sealed record Caller(StandInUser? User, Guid? EnterpriseId, string? Culture)
+{
+    public StandInUser RequireUser() => User ?? throw RemoteError.Unauthorized();
+
+    /// <summary>
+    /// The key data is stored under: the user, and within the user the enterprise space sent in
+    /// X-Enterprise-Id. (Enterprise membership is not checked here; a later part that serves
+    /// enterprises can share an enterprise's space among its members at this one point.)
+    /// </summary>
+    public string OwnerKey => $"user:{RequireUser().Id:N}/enterprise:{EnterpriseId?.ToString("N") ?? "-"}";
+}
+
+public sealed class CurrentCall
+{
+    private readonly AsyncLocal<Caller?> _caller = new();
+
+    public Caller Caller => _caller.Value ?? throw new InvalidOperationException("No remote call is running.");
+
+    /// <summary>Set by the dispatcher; flows into the service method it then awaits.</summary>
+    public void Set(Caller caller) => _caller.Value = caller;
+}
