@@ -1,9 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using BelreLia.Abp;
 using BelreLia.Abp.Localization;
-using BelreLia.Services.Auth;
 using Labeling.Documents;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp;
@@ -19,7 +17,6 @@ public sealed class RemoteCallTests : IAsyncLifetime
 {
     private readonly HttpListener _listener = new();
     private readonly List<(string Path, string Body)> _requests = new();
-    private string _root = "";
     private IAbpApplicationWithExternalServiceProvider _app = null!;
 
     public async Task InitializeAsync()
@@ -29,31 +26,13 @@ public sealed class RemoteCallTests : IAsyncLifetime
         _listener.Start();
         _ = ServeAsync();
 
-        _root = Directory.CreateTempSubdirectory("abp-host-").FullName;
-        File.WriteAllText(Path.Combine(_root, "appsettings.json"), $$"""
-            {
-              "Abp": { "Telemetry": { "IsEnabled": false } },
-              "Auth": {
-                "Authority": "http://127.0.0.1:{{port}}",
-                "ApiBaseUrl": "http://127.0.0.1:{{port}}",
-                "ClientId": "test",
-                "RedirectUri": "http://127.0.0.1:5001/callback"
-              }
-            }
-            """);
-        // The desktop start registers its own sign-in presenter and token store the same way.
-        _app = await DesignerAbpHost.BuildAsync([], services =>
-        {
-            services.AddSingleton<ILoginPresenter, NoBrowser>();
-            services.AddSingleton<ITokenStore, InMemoryTokenStore>();
-        }, contentRoot: _root);
+        _app = await AppHost.BuildAsync($"http://127.0.0.1:{port}", new AppHost.NoBrowser());
     }
 
     public async Task DisposeAsync()
     {
         await _app.ShutdownAsync();
         _listener.Stop();
-        Directory.Delete(_root, recursive: true);
     }
 
     [Fact]
@@ -103,12 +82,6 @@ public sealed class RemoteCallTests : IAsyncLifetime
             await context.Response.OutputStream.WriteAsync(bytes);
             context.Response.Close();
         }
-    }
-
-    private sealed class NoBrowser : ILoginPresenter
-    {
-        public Task<string> StartLoginAsync(string authorizeUrl, CancellationToken cancellationToken = default) =>
-            throw new InvalidOperationException("no sign-in in this test");
     }
 
     private static int FreePort()

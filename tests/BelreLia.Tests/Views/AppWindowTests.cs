@@ -4,7 +4,6 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using BelreLia.Abp;
 using BelreLia.Hosting;
 using BelreLia.Models;
 using BelreLia.Services.Auth;
@@ -23,19 +22,8 @@ public class AppWindowTests
     [Fact]
     public void The_window_goes_from_the_login_page_to_the_designer_where_the_toolbar_adds_a_text() => Ui.RunAsync(async () =>
     {
-        var root = Directory.CreateTempSubdirectory("app-window-").FullName;
-        File.WriteAllText(Path.Combine(root, "appsettings.json"), """
-            {
-              "Abp": { "Telemetry": { "IsEnabled": false } },
-              "Auth": { "Authority": "http://127.0.0.1:9", "ApiBaseUrl": "http://127.0.0.1:9", "ClientId": "test",
-                        "RedirectUri": "http://127.0.0.1:5001/callback" }
-            }
-            """);
-        var host = await DesignerAbpHost.BuildAsync([], services =>
-        {
-            services.AddSingleton<ILoginPresenter, NoBrowser>();
-            services.AddSingleton<ITokenStore, InMemoryTokenStore>();
-        }, contentRoot: root);
+        // The backend address is a closed loopback port: the designer works without it.
+        var host = await AppHost.BuildAsync("http://127.0.0.1:9", new AppHost.NoBrowser());
         ServiceLocator.Services = host.ServiceProvider;
         var auth = host.ServiceProvider.GetRequiredService<IAuthService>();
 
@@ -62,7 +50,6 @@ public class AppWindowTests
         Assert.IsType<TextElement>(Assert.Single(vm.Elements));
         window.Close();
         await host.ShutdownAsync();
-        Directory.Delete(root, recursive: true);
     });
 
     /// <summary>The designer rearranges and animates its panes once loaded; let that finish.</summary>
@@ -83,11 +70,5 @@ public class AppWindowTests
         window.MouseDown(center, MouseButton.Left);
         window.MouseUp(center, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
-    }
-
-    private sealed class NoBrowser : ILoginPresenter
-    {
-        public Task<string> StartLoginAsync(string authorizeUrl, CancellationToken cancellationToken = default) =>
-            throw new InvalidOperationException("no sign-in in this test");
     }
 }
