@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using BelreLia.Models;
 
 namespace BelreLia.Controls;
 
@@ -21,9 +22,6 @@ public sealed class TableGrid : Panel
 
     public static readonly StyledProperty<double[]?> RowHeightsMmProperty =
         AvaloniaProperty.Register<TableGrid, double[]?>(nameof(RowHeightsMm));
-
-    /// <summary>Document pixels per millimetre at 96 DPI.</summary>
-    private const double PxPerMm = 96.0 / 25.4;
 
     static TableGrid()
     {
@@ -90,35 +88,12 @@ public sealed class TableGrid : Panel
     }
 
     /// <summary>
-    /// Top edge of every row plus the bottom edge (rows + 1 values). Same rule as
-    /// TableElement.ResolveRowHeights: heights above 0.1 mm are fixed, and if fixed rows exceed
-    /// the height, the other rows get 0.
+    /// Top edge of every row plus the bottom edge (rows + 1 values), by the table's own row-height
+    /// rule (TableElement.ResolveRowHeights).
     /// </summary>
     private double[] RowOffsets(int rows, double height)
     {
-        var heights = new double[rows];
-        double used = 0;
-        int unset = 0;
-        for (int r = 0; r < rows; r++)
-        {
-            double mm = RowHeightsMm is { } arr && r < arr.Length ? arr[r] : 0;
-            if (mm > 0.1)
-            {
-                heights[r] = mm * PxPerMm;
-                used += heights[r];
-            }
-            else
-            {
-                unset++;
-            }
-        }
-        if (unset > 0)
-        {
-            double rest = Math.Max(0, height - used) / unset;
-            for (int r = 0; r < rows; r++)
-                if (heights[r] <= 0) heights[r] = rest;
-        }
-
+        var heights = TableElement.ResolveRowHeights(rows, RowHeightsMm, height);
         var offsets = new double[rows + 1];
         for (int r = 0; r < rows; r++)
             offsets[r + 1] = offsets[r] + heights[r];

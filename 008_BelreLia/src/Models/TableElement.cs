@@ -146,15 +146,18 @@ public partial class TableElement : ElementBase
     public Thickness CellBorderThickness => BorderThickness > 0 ? new Thickness(0, 0, BorderThickness, BorderThickness) : default;
 
     /// <summary>解析每行高度(px)，未指定的行均分剩余高度。</summary>
-    public double[] ResolveRowHeights()
+    public double[] ResolveRowHeights() => ResolveRowHeights(Rows, RowHeightsMm, Height);
+
+    /// <summary>The same rule for any row count, row heights (mm) and total height (px).</summary>
+    public static double[] ResolveRowHeights(int rows, double[]? rowHeightsMm, double height)
     {
-        int n = Math.Max(1, Rows);
+        int n = Math.Max(1, rows);
         double[] h = new double[n];
         double used = 0;
         int unset = 0;
         for (int r = 0; r < n; r++)
         {
-            double mm = RowHeightsMm is { } arr && r < arr.Length ? arr[r] : 0;
+            double mm = rowHeightsMm is { } arr && r < arr.Length ? arr[r] : 0;
             if (mm > 0.1)
             {
                 h[r] = mm * PxPerMm;
@@ -171,7 +174,7 @@ public partial class TableElement : ElementBase
             // example, Height 100px with 3 rows and only row 0 at 10mm gives 37.8px for that row
             // and (100−37.8)/2 ≈ 31.1px for the others. If fixed rows exceed Height, unset rows
             // get 0.
-            double rest = Math.Max(0, Height - used) / unset;
+            double rest = Math.Max(0, height - used) / unset;
             for (int r = 0; r < n; r++)
                 if (h[r] <= 0) h[r] = rest;
         }
