@@ -13,11 +13,10 @@ public sealed record Caller(StandInUser? User, Guid? EnterpriseId, string? Cultu
     public StandInUser RequireUser() => User ?? throw RemoteError.Unauthorized();
 
     /// <summary>
-    /// The key data is stored under: the user, and within the user the enterprise space sent in
-    /// X-Enterprise-Id. (Enterprise membership is not checked here; a later part that serves
-    /// enterprises can share an enterprise's space among its members at this one point.)
+    /// The key data is stored under: the enterprise space sent in X-Enterprise-Id, shared by its
+    /// members, or else the user's personal space.
     /// </summary>
-    public string OwnerKey => $"user:{RequireUser().Id:N}/enterprise:{EnterpriseId?.ToString("N") ?? "-"}";
+    public string OwnerKey => EnterpriseId is { } enterpriseId ? $"enterprise:{enterpriseId:N}" : $"user:{RequireUser().Id:N}/enterprise:-";
 }
 
 public sealed class CurrentCall

@@ -22,7 +22,8 @@ public static class StandInServices
             .AddRemoteService<ILabelDocumentAppService, LabelDocumentAppService>()
             .AddRemoteService<ILabelTemplateAppService, LabelTemplateAppService>()
             .AddRemoteService<IDesignerPreferenceAppService, DesignerPreferenceAppService>()
-            .AddRemoteService<IDesignerTicketAppService, DesignerTicketAppService>();
+            .AddRemoteService<IDesignerTicketAppService, DesignerTicketAppService>()
+            .AddStandInServicesPartA();
 
     /// <summary>
     /// POST /stand-in/tickets with a DesignerTicketContentDto (JSON) issues a one-time designer

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BelreLia.Core.Persistence;
 using BelreLia.Hosting;
 using BelreLia.Models;
 using BelreLia.Services.Auth;
@@ -22,6 +23,9 @@ public class AppWindowTests
     [Fact]
     public void The_window_goes_from_the_login_page_to_the_designer_where_the_toolbar_adds_a_text() => Ui.RunAsync(async () =>
     {
+        // No draft or last session of a real user is restored: the session files are the test's own.
+        var sessionDir = Directory.CreateTempSubdirectory("designer-session-").FullName;
+        DesignerSessionStore.UseFileForTests(Path.Combine(sessionDir, "designer-session.json"));
         // The backend address is a closed loopback port: the designer works without it.
         var host = await AppHost.BuildAsync("http://127.0.0.1:9", new AppHost.NoBrowser());
         ServiceLocator.Services = host.ServiceProvider;
@@ -50,6 +54,8 @@ public class AppWindowTests
         Assert.IsType<TextElement>(Assert.Single(vm.Elements));
         window.Close();
         await host.ShutdownAsync();
+        DesignerSessionStore.UseFileForTests(null);
+        Directory.Delete(sessionDir, recursive: true);
     });
 
     /// <summary>The designer rearranges and animates its panes once loaded; let that finish.</summary>
