@@ -57,13 +57,14 @@ public static class RemoteServiceDispatcher
     }
 
     /// <summary>
-    /// The signed-in user from "Authorization: Bearer" (a token this server issued), the
-    /// X-Enterprise-Id and the Accept-Language of the call.
+    /// The signed-in user from "Authorization: Bearer" (a token this server issued) or the agent
+    /// key's user from "X-Api-Key", the X-Enterprise-Id and the Accept-Language of the call.
     /// </summary>
     private static Caller ResolveCaller(HttpContext http)
     {
         var user = IdentityEndpoints.BearerUser(
-            http.Request, http.RequestServices.GetRequiredService<StandInUsers>(), http.RequestServices.GetRequiredService<TokenService>());
+            http.Request, http.RequestServices.GetRequiredService<StandInUsers>(), http.RequestServices.GetRequiredService<TokenService>())
+            ?? http.RequestServices.GetService<AgentApiKey>()?.UserOf(http.Request);
 
         Guid? enterpriseId = null;
         var enterpriseHeader = http.Request.Headers["X-Enterprise-Id"].ToString();

@@ -23,7 +23,8 @@ public static class StandInServices
             .AddRemoteService<ILabelTemplateAppService, LabelTemplateAppService>()
             .AddRemoteService<IDesignerPreferenceAppService, DesignerPreferenceAppService>()
             .AddRemoteService<IDesignerTicketAppService, DesignerTicketAppService>()
-            .AddStandInServicesPartA();
+            .AddStandInServicesPartA()
+            .AddStandInServicesPartB();
 
     /// <summary>
     /// POST /stand-in/tickets with a DesignerTicketContentDto (JSON) issues a one-time designer
@@ -36,5 +37,6 @@ public static class StandInServices
             var (ticket, expiresAt) = tickets.Issue(content, TimeSpan.FromMinutes(30));
             return Results.Json(new { ticket, expiresAt });
         });
+        app.MapStandInRoutesPartB();
     }
 }
