@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using BelreLia.Abp;
 using BelreLia.Services.Auth;
 using Microsoft.Extensions.DependencyInjection;
@@ -33,6 +35,28 @@ public static class AppHost
         finally
         {
             Directory.Delete(root, recursive: true);
+        }
+    }
+
+    public static int FreePort()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
+    }
+
+    /// <summary>
+    /// The browser's part of sign-in: requests the authorize URL and hands back the redirect it
+    /// answers (the desktop's loopback listener on port 5001 is left to the manual run).
+    /// </summary>
+    public sealed class RedirectCapturingPresenter : ILoginPresenter
+    {
+        public async Task<string> StartLoginAsync(string authorizeUrl, CancellationToken cancellationToken = default)
+        {
+            using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            using var response = await browser.GetAsync(authorizeUrl, cancellationToken);
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            return response.Headers.Location!.ToString();
         }
     }
 

@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using BelreLia.Core.Persistence;
@@ -49,11 +48,11 @@ public sealed class StandInPartATests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _url = $"http://127.0.0.1:{FreePort()}";
+        _url = $"http://127.0.0.1:{AppHost.FreePort()}";
         _server = StandInServer.Build(_url);
         await _server.StartAsync();
 
-        _app = await AppHost.BuildAsync(_url, new RedirectCapturingPresenter());
+        _app = await AppHost.BuildAsync(_url, new AppHost.RedirectCapturingPresenter());
         await Get<IAuthService>().LoginAsync();
     }
 
@@ -273,23 +272,5 @@ public sealed class StandInPartATests : IAsyncLifetime
 
         name.CopyTo(table[18..]);
         return font;
-    }
-
-    private sealed class RedirectCapturingPresenter : ILoginPresenter
-    {
-        public async Task<string> StartLoginAsync(string authorizeUrl, CancellationToken cancellationToken = default)
-        {
-            using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            using var response = await browser.GetAsync(authorizeUrl, cancellationToken);
-            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-            return response.Headers.Location!.ToString();
-        }
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 }

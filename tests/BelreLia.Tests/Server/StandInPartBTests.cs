@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using BelreLia.Abp;
@@ -39,30 +38,14 @@ public sealed class StandInPartBTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _root = Directory.CreateTempSubdirectory("stand-in-part-b-").FullName;
-        var url = $"http://127.0.0.1:{FreePort()}";
+        var url = $"http://127.0.0.1:{AppHost.FreePort()}";
         _server = StandInServer.Build(url,
-            "--printer-port", FreePort().ToString(), "--jobs-dir", Path.Combine(_root, "printer-jobs"),
+            "--printer-port", AppHost.FreePort().ToString(), "--jobs-dir", Path.Combine(_root, "printer-jobs"),
             "--plugin-port", "0", "--plugin-dir", Path.Combine(_root, "plugin-pages"));
         await _server.StartAsync();
         _http.BaseAddress = new Uri(url);
 
-        File.WriteAllText(Path.Combine(_root, "appsettings.json"), $$"""
-            {
-              "Abp": { "Telemetry": { "IsEnabled": false } },
-              "Auth": {
-                "Authority": "{{url}}",
-                "ApiBaseUrl": "{{url}}",
-                "ClientId": "BelreLia_Desktop",
-                "RedirectUri": "http://127.0.0.1:5001/callback",
-                "Scope": "openid profile offline_access BelreLia"
-              }
-            }
-            """);
-        _app = await DesignerAbpHost.BuildAsync([], services =>
-        {
-            services.AddSingleton<ILoginPresenter, BrowserStandIn>();
-            services.AddSingleton<ITokenStore, InMemoryTokenStore>();
-        }, contentRoot: _root);
+        _app = await AppHost.BuildAsync(url, new AppHost.RedirectCapturingPresenter());
         await Get<IAuthService>().LoginAsync();
     }
 
@@ -200,20 +183,4 @@ public sealed class StandInPartBTests : IAsyncLifetime
     }
 
     /// <summary>The browser's part of sign-in: requests the authorize URL and hands back the redirect.</summary>
-    private sealed class BrowserStandIn : ILoginPresenter
-    {
-        public async Task<string> StartLoginAsync(string authorizeUrl, CancellationToken cancellationToken = default)
-        {
-            using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            using var response = await browser.GetAsync(authorizeUrl, cancellationToken);
-            return response.Headers.Location!.ToString();
-        }
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
-    }
 }

@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using BelreLia.Abp;
 using BelreLia.Core.Persistence;
 using BelreLia.Services.Auth;
 using BelreLia.StandIn.Server;
@@ -23,34 +21,16 @@ public sealed class StandInServerJobTests : IAsyncLifetime
 {
     private WebApplication _server = null!;
     private IAbpApplicationWithExternalServiceProvider _app = null!;
-    private string _root = "";
 
     private T Get<T>() where T : notnull => _app.ServiceProvider.GetRequiredService<T>();
 
     public async Task InitializeAsync()
     {
-        var url = $"http://127.0.0.1:{FreePort()}";
+        var url = $"http://127.0.0.1:{AppHost.FreePort()}";
         _server = StandInServer.Build(url);
         await _server.StartAsync();
 
-        _root = Directory.CreateTempSubdirectory("stand-in-host-").FullName;
-        File.WriteAllText(Path.Combine(_root, "appsettings.json"), $$"""
-            {
-              "Abp": { "Telemetry": { "IsEnabled": false } },
-              "Auth": {
-                "Authority": "{{url}}",
-                "ApiBaseUrl": "{{url}}",
-                "ClientId": "BelreLia_Desktop",
-                "RedirectUri": "http://127.0.0.1:5001/callback",
-                "Scope": "openid profile offline_access BelreLia"
-              }
-            }
-            """);
-        _app = await DesignerAbpHost.BuildAsync([], services =>
-        {
-            services.AddSingleton<ILoginPresenter, RedirectCapturingPresenter>();
-            services.AddSingleton<ITokenStore, InMemoryTokenStore>();
-        }, contentRoot: _root);
+        _app = await AppHost.BuildAsync(url, new AppHost.RedirectCapturingPresenter());
     }
 
     public async Task DisposeAsync()
@@ -58,7 +38,6 @@ public sealed class StandInServerJobTests : IAsyncLifetime
         await _app.ShutdownAsync();
         await _server.StopAsync();
         await _server.DisposeAsync();
-        Directory.Delete(_root, recursive: true);
     }
 
     [Fact]
@@ -131,21 +110,4 @@ public sealed class StandInServerJobTests : IAsyncLifetime
     /// The browser's part of sign-in: requests the authorize URL and hands back where the server
     /// redirects to (the desktop presenter's listener on port 5001 is left to the manual run).
     /// </summary>
-    private sealed class RedirectCapturingPresenter : ILoginPresenter
-    {
-        public async Task<string> StartLoginAsync(string authorizeUrl, CancellationToken cancellationToken = default)
-        {
-            using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            using var response = await browser.GetAsync(authorizeUrl, cancellationToken);
-            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-            return response.Headers.Location!.ToString();
-        }
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
-    }
 }
