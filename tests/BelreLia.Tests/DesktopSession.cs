@@ -1,0 +1,118 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using BelreLia.Core.Persistence;
+using BelreLia.Core.Printing;
+using BelreLia.Hosting;
+using BelreLia.Services.Auth;
+using BelreLia.StandIn.Server;
+using BelreLia.StandIn.Server.Identity;
+using BelreLia.StandIn.Server.Services.Membership;
+using BelreLia.ViewModels;
+using BelreLia.Views;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp;
+
+namespace BelreLia.Tests;
+
+/// <summary>
+/// The desktop program as its start joins it, for UI jobs against the stand-in server: the server
+/// runs in this process on free loopback ports (its raw printer stores jobs in <see cref="PrinterJobsDir"/>),
+/// the app's ABP host points at it, the network printer transport is registered, the designer's
+/// session files are the test's own, and the real App's main window is shown, signed out; sign in
+/// with <see cref="SignInAsync"/>. Use it inside <c>Ui.RunAsync</c>.
+/// </summary>
+public sealed class DesktopSession : IAsyncDisposable
+{
+    private readonly string _root;
+
+    public WebApplication Server { get; }
+    public IAbpApplicationWithExternalServiceProvider App { get; }
+    public MainWindow Window { get; }
+    public AppShell Shell { get; }
+    public string PrinterJobsDir { get; }
+    /// <summary>The raw label printer stand-in, as a printer profile's device id.</summary>
+    public string PrinterDeviceId { get; }
+
+    public MainView Designer => Assert.IsType<MainView>(Shell.Content);
+    public MainViewModel Vm => Assert.IsType<MainViewModel>(Designer.DataContext);
+    public StandInUser User => Server.Services.GetRequiredService<StandInUsers>().Seeded;
+
+    private DesktopSession(string root, WebApplication server, IAbpApplicationWithExternalServiceProvider app, int printerPort)
+    {
+        _root = root;
+        Server = server;
+        App = app;
+        PrinterJobsDir = Path.Combine(root, "printer-jobs");
+        PrinterDeviceId = $"tcp://127.0.0.1:{printerPort}";
+        ServiceLocator.Services = app.ServiceProvider;
+        PrinterTransport.Current = new CompositePrinterTransport(new NetworkPrinterTransport());
+        Window = BelreLia.App.CreateMainWindow(Get<IAuthService>());
+        Window.Show();
+        Shell = Assert.IsType<AppShell>(Window.Content);
+    }
+
+    /// <param name="pluginPort">The print plugin's port; the app calls it on 17890 only.</param>
+    public static async Task<DesktopSession> StartAsync(int pluginPort = 0)
+    {
+        var root = Directory.CreateTempSubdirectory("desktop-session-").FullName;
+        DesignerSessionStore.UseFileForTests(Path.Combine(root, "designer-session.json"));
+        var url = $"http://127.0.0.1:{AppHost.FreePort()}";
+        var printerPort = AppHost.FreePort();
+        var server = StandInServer.Build(url,
+            "--printer-port", printerPort.ToString(), "--jobs-dir", Path.Combine(root, "printer-jobs"),
+            "--plugin-port", pluginPort.ToString(), "--plugin-dir", Path.Combine(root, "plugin-pages"));
+        await server.StartAsync();
+        var app = await AppHost.BuildAsync(url, new AppHost.RedirectCapturingPresenter());
+        return new DesktopSession(root, server, app, printerPort);
+    }
+
+    public T Get<T>() where T : notnull => App.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>For tests only, as the stand-in allows: the seeded user's member level.</summary>
+    public void SetLevel(int level) => Server.Services.GetRequiredService<MembershipState>().SetLevel(User.Id, level);
+
+    /// <summary>Signs in through the app's own sign-in and waits until the designer has settled.</summary>
+    public async Task SignInAsync()
+    {
+        await Get<IAuthService>().LoginAsync();
+        await Settle();
+        Assert.IsType<MainView>(Shell.Content);
+        await Shell.StartupTask;
+        await Settle();
+    }
+
+    /// <summary>The designer rearranges and animates its panes once loaded; let that finish.</summary>
+    public async Task Settle(int rounds = 20)
+    {
+        for (var i = 0; i < rounds; i++)
+        {
+            await Task.Delay(25);
+            Dispatcher.UIThread.RunJobs();
+            Window.UpdateLayout();
+        }
+    }
+
+    public async Task Click(Control target)
+    {
+        await Settle();
+        var center = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), Window)!.Value;
+        Window.MouseDown(center, MouseButton.Left);
+        Window.MouseUp(center, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Window.Close();
+        await App.ShutdownAsync();
+        await Server.StopAsync();
+        await Server.DisposeAsync();
+        PrinterTransport.Current = new NullPrinterTransport();
+        DesignerSessionStore.UseFileForTests(null);
+        try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
+}
