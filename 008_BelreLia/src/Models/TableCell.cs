@@ -311,21 +311,22 @@ public partial class TableCell : ObservableObject
         NotifyStyleChanged();
     }
 
-    /// <summary>
-    /// Also raises ResolvedFontFamily, which the shared style refresh does not include.
-    /// </summary>
     public void NotifyFontFamilyChanged()
     {
-        OnPropertyChanged(nameof(ResolvedFontFamily));
         NotifyStyleChanged();
     }
 
     /// <summary>
-    /// Shared by own-style and inherited changes. It raises only the derived render values, not the
-    /// raw properties.
+    /// Shared by own-style and inherited changes. It raises the resolved values the cell template
+    /// binds and the derived render values.
     /// </summary>
     private void NotifyStyleChanged()
     {
+        OnPropertyChanged(nameof(ResolvedFontFamily));
+        OnPropertyChanged(nameof(ResolvedFontSize));
+        OnPropertyChanged(nameof(ResolvedForeground));
+        OnPropertyChanged(nameof(ResolvedTextAlignment));
+        OnPropertyChanged(nameof(ResolvedTextVerticalAlignment));
         OnPropertyChanged(nameof(FontWeightValue));
         OnPropertyChanged(nameof(FontStyleValue));
         OnPropertyChanged(nameof(ForegroundBrush));

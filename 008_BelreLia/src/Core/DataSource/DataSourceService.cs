@@ -122,8 +122,7 @@ public static class DataSourceSnapshot
             dto.Records = ds.Records
                 .Select(r => new Dictionary<string, string>(r, StringComparer.Ordinal))
                 .ToList();
-            // The index is shipped unclamped; FromDto clamps it in sample mode and ignores it in
-            // full mode.
+            // The index is shipped unclamped; FromDto clamps it.
             dto.CurrentRecordIndex = ds.CurrentRecordIndex;
         }
 
@@ -175,13 +174,13 @@ public static class DataSourceSnapshot
         }
 
         ds.TotalRecords = ds.Records.Count;
-        // The rebuilt source always starts at record 0; in full mode the DTO's index is not
-        // restored.
-        ds.CurrentRecordIndex = 0;
+        // Sample mode holds only the active record at 0; full mode restores the DTO's index,
+        // clamped to the records.
+        ds.CurrentRecordIndex = sampleOnly ? 0 : Math.Clamp(dto.CurrentRecordIndex, 0, Math.Max(0, ds.Records.Count - 1));
         // Mirror active record's values into Field.CurrentValue.
         if (ds.Records.Count > 0)
         {
-            var current = ds.Records[0];
+            var current = ds.Records[ds.CurrentRecordIndex];
             foreach (var f in ds.Fields)
                 if (current.TryGetValue(f.Name, out var v)) f.CurrentValue = v;
         }

@@ -87,11 +87,12 @@ public static class PdfVectorExporter
                 {
                     double cx = (el.X + el.Width / 2.0) * PxToPt;
                     double cy = canvas.Y(el.Y + el.Height / 2.0);
-                    double rad = el.Rotation * Math.PI / 180.0;
+                    // PDF's y axis points up, so the canvas's clockwise angle is negated here.
+                    double rad = -el.Rotation * Math.PI / 180.0;
                     double cos = Math.Cos(rad), sin = Math.Sin(rad);
                     // Rotates about the element centre (cx, cy) in page points. The translation
-                    // terms keep that centre fixed. At 90°, cos = 0 and sin = 1, so e = cx + cy
-                    // and f = cy − cx, which maps (cx, cy) back onto itself.
+                    // terms keep that centre fixed. At 90°, cos = 0 and sin = −1, so e = cx − cy
+                    // and f = cy + cx, which maps (cx, cy) back onto itself.
                     canvas.AppendRaw(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4} {5} cm",
                         N(cos), N(sin), N(-sin), N(cos), N(cx - cos * cx + sin * cy), N(cy - sin * cx - cos * cy)));
                 }
@@ -268,10 +269,10 @@ public static class PdfVectorExporter
         // human-readable value.
         double textReserve = b.Height * 0.18;
         double topTextOffset = b.ShowText && b.TextAtTop ? textReserve : 0.0;
-        // With text shown, bars get 80% of the height minus any top text band. At height 100 that
-        // leaves 62 with text on top and 80 with text below.
+        // With text shown, bars get 80% of the height and start below any top text band. At
+        // height 100 they run 18–98 with text on top and 0–80 with text below.
         double barScale = b.ShowText ? 0.8 : 1.0;
-        double barH = b.Height * barScale - topTextOffset;
+        double barH = b.Height * barScale;
         // Modules are stretched across the ink span only, so blank columns at either side are
         // dropped. A span of 95 px in a 190 px wide element gives 2 px per module.
         double moduleW = b.Width / spanPx, moduleH = barH / pixelData.Height;
@@ -604,7 +605,7 @@ public static class PdfVectorExporter
             Paint(fill, stroke, strokeWidthPx);
         }
 
-        /// <summary>Dash pattern entries are multiples of the line width, converted px → pt.</summary>
+        /// <summary>Dash pattern entries are millimetres, converted mm → pt.</summary>
         internal void StrokeLine(double x1Px, double y1Px, double x2Px, double y2Px, (double R, double G, double B) color, double widthPx, double[]? dash)
         {
             SetStroke(color);
@@ -616,9 +617,9 @@ public static class PdfVectorExporter
                 for (int i = 0; i < dash.Length; i++)
                 {
                     if (i > 0) _sb.Append(' ');
-                    // Dash entries scale with the line width, floored at 0.2 px. For a 2 px Dash
-                    // line, {2, 1.2} becomes 4 px and 2.4 px, which is 3 pt and 1.8 pt.
-                    _sb.Append(PdfVectorExporter.N(dash[i] * Math.Max(0.2, widthPx) * PxToPt));
+                    // Dash entries are millimetres, as SVG and the canvas read them: {2, 1.2}
+                    // becomes about 5.67 pt and 3.4 pt at any line width.
+                    _sb.Append(PdfVectorExporter.N(dash[i] * MmToPt));
                 }
                 _sb.Append("] 0 d\n");
             }

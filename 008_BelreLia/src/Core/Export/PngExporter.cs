@@ -500,10 +500,10 @@ namespace BelreLia.Core.Export
             };
             if (l.DashArray.Count > 0) pen.DashStyle = new DashStyle(l.DashArray, 0);
             double len = l.Width * scale;
-            // With Avalonia's row-vector matrices, the translation applies first, so the endpoints
-            // become 0 and len along X. The line is then rotated about the element origin.
-            using (ctx.PushTransform(Matrix.CreateTranslation(l.Width * scale / 2, 0)
-                                     * Matrix.CreateRotation(l.AngleInRadians)))
+            // With Avalonia's row-vector matrices, the rotation applies first, about the line's
+            // centre, which the translation then moves to (Width / 2, 0) as on the canvas.
+            using (ctx.PushTransform(Matrix.CreateRotation(l.AngleInRadians)
+                                     * Matrix.CreateTranslation(l.Width * scale / 2, 0)))
             {
                 ctx.DrawLine(pen, new Point(-len / 2, 0), new Point(len / 2, 0));
             }

@@ -295,7 +295,7 @@ public static class SvgExporter
         var x0 = Mm(b.X);
         var y0 = Mm(b.Y) + topTextBand;
         var w = Mm(b.Width);
-        var h = Mm(b.Height) * barHeight - topTextBand;
+        var h = Mm(b.Height) * barHeight;
         // Ink columns are stretched across the full element width. For example, 40 mm over 95 ink
         // columns is about 0.421 mm per column.
         var cell = w / inkWidth;

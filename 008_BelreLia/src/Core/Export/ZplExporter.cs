@@ -129,7 +129,7 @@ public static class ZplExporter
             // A one-line block as wide as the spanned columns, so alignment applies within the
             // cell.
             sb.AppendLine($"^FB{cw},1,0,{alignment},0");
-            sb.AppendLine($"^FD{Escape(cell.RenderText)}^FS");
+            sb.AppendLine($"^FH^FD{Escape(cell.RenderText)}^FS");
         }
 
         return sb.ToString();
@@ -146,7 +146,7 @@ public static class ZplExporter
         sb.Append(ExportBorder(t.Border, t));
         sb.AppendLine($"^FO{x},{y}");
         sb.AppendLine($"^A0N,{fontSize},{fontSize}");
-        sb.AppendLine($"^FD{Escape(t.DisplayText ?? t.Text)}^FS");
+        sb.AppendLine($"^FH^FD{Escape(t.DisplayText ?? t.Text)}^FS");
         return sb.ToString();
     }
 
@@ -165,44 +165,44 @@ public static class ZplExporter
         {
             case "Code128":
                 sb.AppendLine($"^BCN,{height},{(b.ShowText ? "Y" : "N")},N,N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "Code39":
                 sb.AppendLine($"^B3N,N,{height},{(b.ShowText ? "Y" : "N")},N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "Code93":
                 sb.AppendLine($"^BAN,{height},{(b.ShowText ? "Y" : "N")},N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "Codabar":
                 sb.AppendLine($"^BKN,{height},{(b.ShowText ? "Y" : "N")},N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "ITF":
                 sb.AppendLine($"^B2N,{height},{(b.ShowText ? "Y" : "N")},N,N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "EAN13":
                 sb.AppendLine($"^BEN,{height},{(b.ShowText ? "Y" : "N")},N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "EAN8":
                 sb.AppendLine($"^B8N,{height},{(b.ShowText ? "Y" : "N")},N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "UPCA":
                 sb.AppendLine($"^BUN,{height},{(b.ShowText ? "Y" : "N")},N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "UPCE":
                 sb.AppendLine($"^B9N,{height},{(b.ShowText ? "Y" : "N")},N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "PDF417":
                 // PDF417 ignores the element height and uses fixed parameters.
                 sb.AppendLine("^B7N,0,2,,N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "QRCode":
                 {
@@ -212,7 +212,7 @@ public static class ZplExporter
                     sb.AppendLine($"^BQN,2,{mag}");
                     // LA selects low error correction and automatic input mode for the data that
                     // follows.
-                    sb.AppendLine($"^FDLA,{Escape(data)}^FS");
+                    sb.AppendLine($"^FH^FDLA,{Escape(data)}^FS");
                 }
                 break;
             case "DataMatrix":
@@ -220,12 +220,12 @@ public static class ZplExporter
                     int size = Math.Max(1, height / 50);
                     // 200 selects ECC 200.
                     sb.AppendLine($"^BXN,{size},200");
-                    sb.AppendLine($"^FD{Escape(data)}^FS");
+                    sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 }
                 break;
             default:
                 sb.AppendLine($"^BCN,{height},{(b.ShowText ? "Y" : "N")},N,N");
-                sb.AppendLine($"^FD{Escape(data)}^FS");
+                sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
         }
 
@@ -335,13 +335,13 @@ public static class ZplExporter
         sb.AppendLine($"^FO{x},{y}");
         sb.AppendLine($"^A0N,{fontSize},{fontSize}");
         // Prints the preview value as fixed text.
-        sb.AppendLine($"^FD{Escape(s.PreviewValue)}^FS");
+        sb.AppendLine($"^FH^FD{Escape(s.PreviewValue)}^FS");
         return sb.ToString();
     }
 
     /// <summary>
-    /// ^ and ~ start ZPL commands, so they are never passed bare inside field data; null becomes
-    /// empty.
+    /// ^ and ~ start ZPL commands, so inside field data they go in ^FH's hex form (_5E, _7E), and
+    /// the hex indicator _ itself as _5F; null becomes empty.
     /// </summary>
-    private static string Escape(string value) => (value ?? "").Replace("^", "\\^").Replace("~", "\\~");
+    private static string Escape(string value) => (value ?? "").Replace("_", "_5F").Replace("^", "_5E").Replace("~", "_7E");
 }

@@ -20,9 +20,6 @@ public static class ElementBorderRenderer
     {
         if (border is null) return;
         if (scale <= 0) return;
-        // A Frame with no fill brush draws nothing at all, not even its line, whatever its
-        // thickness.
-        if (border.Type == ElementBorderType.Frame && border.FillBrush is null) return;
 
         bool ellipse = border.Type == ElementBorderType.Ellipse;
         // 边框外扩：把矩形各边再撑出去 MarginPx，再乘 scale。
