@@ -126,12 +126,13 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// A fling of magnitude 0.25 or more decides the outcome by its direction alone, and positive
-    /// means open. Slower releases fall back to how far the pane travelled.
+    /// A fling of magnitude 0.25 or more, measured at the release's pointer position, decides the
+    /// outcome by its direction alone, and positive means open. Slower releases fall back to how
+    /// far the pane travelled.
     /// </summary>
-    private static bool ShouldSnapOpen(DragFling fling, double origin, double current, double full)
+    private static bool ShouldSnapOpen(DragFling fling, double pointer, double origin, double current, double full)
     {
-        var velocity = fling.VelocityAt(current);
+        var velocity = fling.VelocityAt(pointer);
         if (Math.Abs(velocity) >= 0.25)
         {
             return velocity > 0;
@@ -319,7 +320,7 @@ public partial class MainView : UserControl
         }
 
         var width = _paneResizeToolbox ? Vm.ToolboxWidth : Vm.PropertiesWidth;
-        var snapOpen = ShouldSnapOpen(_paneFling, _paneResizeOriginWidth, width, _paneResizeMaxWidth);
+        var snapOpen = ShouldSnapOpen(_paneFling, e.GetPosition(this).X, _paneResizeOriginWidth, width, _paneResizeMaxWidth);
         // The wide layout folds the pane to 20 rather than to 0.
         var folded = Vm.IsWideLayout ? 20d : 0d;
         var target2 = snapOpen ? _paneResizeMaxWidth : folded;

@@ -151,9 +151,8 @@ public partial class MainView : UserControl
     private void WaitLayoutThenAnchorPinch(double z, bool finalCommit = true)
     {
         if (_canvasScroll is null) return;
-        var viewport = _canvasScroll.Viewport;
-        // The applied zoom is anchored at the viewport centre, not at the fingers.
-        ApplyZoomAtomic(z, new Point(viewport.Width / 2, viewport.Height / 2), force: false);
+        // The applied zoom is anchored at the fingers' centre, where the preview scaled about.
+        ApplyZoomAtomic(z, _pinchCenterViewport, force: false);
         // A final commit ends here. A mid-pinch rebase goes on to reset the pinch baseline.
         if (finalCommit) return;
 

@@ -116,8 +116,8 @@ public partial class MainView : UserControl
         _tplResizeOriginY = e.GetPosition(this).Y;
         _tplResizeOriginHeight = Vm!.TemplateBarHeight;
         // The fling tracker restarts at the press point so velocity from an earlier drag cannot
-        // leak into this one.
-        _tplFling.Reset(_tplResizeOriginY, true);
+        // leak into this one. The bar grows as the pointer moves down, so no flip.
+        _tplFling.Reset(_tplResizeOriginY, false);
         // snap-target preview on the drag arrows (same rule as top bar)
         SetGripPreview(_templateBarGripLine, false);
         Vm!.CancelPaneSnapAnimations();
@@ -154,7 +154,7 @@ public partial class MainView : UserControl
         SetGripPreview(_templateBarGripLine, false);
         // Velocity from the fling tracker can override the nearest-stop choice, matching the top
         // bar's snap rule.
-        var open = ShouldSnapOpen(_tplFling, _tplResizeOriginHeight, Vm.TemplateBarHeight, 80);
+        var open = ShouldSnapOpen(_tplFling, e.GetPosition(this).Y, _tplResizeOriginHeight, Vm.TemplateBarHeight, 80);
         Vm.IsTemplateBarOpen = open;
         Vm!.SnapTemplateBarHeightAsync(open ? 80 : 0);
         e.Handled = true;
