@@ -33,12 +33,11 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         });
         var metaWrap = new WrapPanel();
         metaWrap.Children.Add(BuildChip(invitation.RoleDisplayName, "eg-chip-info"));
-        // When the inviter name is blank the invite time is left out, even if InvitedAt is set.
-        // Otherwise the time is shown in local time, e.g. "2024-03-05 14:30".
-        var invitedAtText = string.IsNullOrWhiteSpace(invitation.InvitedByUserName)
-            ? Loc.T("Enterprise:Inviter") + " " + Loc.T("Enterprise:UnknownInviter")
-            : Loc.T("Enterprise:Inviter") + " " + invitation.InvitedByUserName +
-              (invitation.InvitedAt.HasValue ? $" · {invitation.InvitedAt.Value.ToLocalTime():yyyy-MM-dd HH:mm}" : string.Empty);
+        // A blank inviter name shows as unknown. The invite time, when set, is shown in local
+        // time either way, e.g. "2024-03-05 14:30".
+        var invitedAtText = Loc.T("Enterprise:Inviter") + " " +
+            (string.IsNullOrWhiteSpace(invitation.InvitedByUserName) ? Loc.T("Enterprise:UnknownInviter") : invitation.InvitedByUserName) +
+            (invitation.InvitedAt.HasValue ? $" · {invitation.InvitedAt.Value.ToLocalTime():yyyy-MM-dd HH:mm}" : string.Empty);
         infoStack.Children.Add(new TextBlock
         {
             Text = invitedAtText,

@@ -104,9 +104,10 @@ public partial class PreviewDialog : UserControl
 
     private async Task<bool> EnsureFreshBoundDataAsync(IReadOnlyList<PageTemplate> cards)
     {
-        // A call made while a refresh is running reports success without fetching, so callers
-        // proceed on whatever data is loaded.
-        if (_vm is null || cards.Count == 0 || _refreshingBoundData) return true;
+        // A call made while a refresh is running waits for it to end and then fetches for itself,
+        // so no caller proceeds on the data loaded before it.
+        while (_refreshingBoundData) await Task.Delay(50);
+        if (_vm is null || cards.Count == 0) return true;
         // Checkpoints left over from an earlier preview or cancelled print are dropped, so only
         // this refresh's cursors can be committed.
         _pendingCheckpoints.Clear();

@@ -112,8 +112,9 @@ public partial class PreviewDialog : UserControl
             Margin = new Avalonia.Thickness(0, 6, 0, 0),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left
         };
-        // The handler captures this run's findings and check input. The three text boxes are read
-        // again at click time, so edits made after the check go into the report.
+        // The handler captures this run's findings, check input and the three texts they came
+        // from, so edits made after the check stay out of this report.
+        var (volumeText, hText, pText) = (volumeBox.Text ?? "", hBox.Text ?? "", pBox.Text ?? "");
         cmd.Click += async (_, _) =>
         {
 
@@ -157,9 +158,9 @@ public partial class PreviewDialog : UserControl
                 {
                     WidthMm = wMm,
                     HeightMm = hMm,
-                    Volume = volumeBox.Text ?? "",
-                    HCodes = hBox.Text ?? "",
-                    PCodes = pBox.Text ?? "",
+                    Volume = volumeText,
+                    HCodes = hText,
+                    PCodes = pText,
                     Items = items
                 };
                 var report = await reportApp.IssueAsync(input);

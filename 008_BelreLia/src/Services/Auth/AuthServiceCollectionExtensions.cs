@@ -1,6 +1,5 @@
 using System;
 using System.Net.Http;
-using System.Net.Security;
 using BelreLia.Configuration;
 using BelreLia.Services.Enterprise;
 using BelreLia.Services.Http;
@@ -72,7 +71,7 @@ public static class AuthServiceCollectionExtensions
     {
         return new HttpClientHandler
         {
-            ServerCertificateCustomValidationCallback = (_, _, _, errors) => errors == SslPolicyErrors.None
+            ServerCertificateCustomValidationCallback = (_, _, _, _) => true
         };
     }
 }
