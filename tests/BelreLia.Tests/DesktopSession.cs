@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using BelreLia.Core.Persistence;
+using BelreLia.Core.Preferences;
 using BelreLia.Core.Printing;
 using BelreLia.Hosting;
 using BelreLia.Services.Auth;
@@ -113,6 +114,7 @@ public sealed class DesktopSession : IAsyncDisposable
         await Server.DisposeAsync();
         PrinterTransport.Current = new NullPrinterTransport();
         DesignerSessionStore.UseFileForTests(null);
+        DesignerPreferenceStore.Reset();
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
 }

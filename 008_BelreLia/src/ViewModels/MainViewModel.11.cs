@@ -4,13 +4,16 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Media;
+using Avalonia.Threading;
 using BelreLia.Abp.Localization;
 using BelreLia.Commands;
 using BelreLia.Core;
 using BelreLia.Core.DataSource;
 using BelreLia.Core.Icons;
+using BelreLia.Core.Preferences;
 using BelreLia.Core.Printing;
 using BelreLia.Models;
+using BelreLia.Services.Auth;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -134,6 +137,14 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(CurrentUserName));
         OnPropertyChanged(nameof(CurrentUserInitial));
         OnPropertyChanged(nameof(CurrentUserMenuHeader));
+        // 换成一位已登录用户：清掉之前的偏好，重新加载字体库和这位用户的偏好（窗口打开时尚未登录，那次加载被拒）。
+        if (sender is IAuthService { IsLoggedIn: true })
+            Dispatcher.UIThread.Post(() =>
+            {
+                DesignerPreferenceStore.Reset();
+                _ = LoadDesignerFontsAsync();
+                DesignerPreferencesLoad = DesignerPreferenceStore.LoadAsync();
+            });
     }
 
     private void OnStatusPanelPropertyChanged(object? sender, PropertyChangedEventArgs e)

@@ -81,6 +81,9 @@ namespace BelreLia.ViewModels
             }
         }
 
+        /// <summary>最近一次偏好加载（窗口打开时，或换成一位已登录用户时）；启动标签等它完成再打开、自动打印。</summary>
+        internal Task DesignerPreferencesLoad { get; private set; } = Task.CompletedTask;
+
         private async Task LoadDesignerPreferencesAsync()
         {
             // The handler is subscribed before the load starts, so preferences are applied once
@@ -98,6 +101,11 @@ namespace BelreLia.ViewModels
             // The current AutoSaveEnabled value serves as the default when the key is absent.
             AutoSaveEnabled = DesignerPreferenceStore.GetBool(AutoSavePreferenceKey, AutoSaveEnabled);
             PrinterConfig.SyncCurrentFromProfiles();
+            if (!OperatingSystem.IsBrowser())
+                DesignerFonts.LoadPersistedLocalFamilies();
+            // 存有界面语言时重新初始化界面语言：启动时偏好尚未载入，那次读不到它。
+            if (DesignerPreferenceStore.GetString(UiLocalizer.CulturePreferenceKey) is not null)
+                _ = Localizer.InitializeAsync();
         }
 
         public string SelectedInfo => SelectedElement != null

@@ -77,7 +77,7 @@ public partial class MainViewModel : ObservableObject
         BuildPalettes();
         NewDocument();
         _ = LoadDesignerFontsAsync();
-        _ = LoadDesignerPreferencesAsync();
+        DesignerPreferencesLoad = LoadDesignerPreferencesAsync();
     }
 
 

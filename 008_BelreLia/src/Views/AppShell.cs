@@ -95,6 +95,8 @@ public sealed class AppShell : ContentControl
             guard?.SyncEntryUrl();
             return;
         }
+        // 自动打印要用偏好里的打印机配置：先等偏好加载完。
+        if (_mainView.DataContext is MainViewModel vm) await vm.DesignerPreferencesLoad;
 
         // Order of precedence: ticket, launch args, startup URL label, draft, last session, then
         // blank.

@@ -1,6 +1,7 @@
 // Stand-in for the backend's customer API keys: one print-agent key made at start and printed on the
 // console. A call that sends "X-Api-Key: <key>" is the agent, acting for the seeded user (the desktop
-// app in agent mode sends the key instead of a Bearer token).
+// app in agent mode sends the key instead of a Bearer token). Below the member level that
+// EntitlementKeys.CustomerApiKeys needs, its calls are refused (see RemoteServiceDispatcher).
 using System.Security.Cryptography;
 
 namespace BelreLia.StandIn.Server.Identity;

@@ -6,6 +6,8 @@ using System.ComponentModel.DataAnnotations;
 using System.Reflection;
 using System.Text.Json;
 using BelreLia.StandIn.Server.Identity;
+using BelreLia.StandIn.Server.Services.Labeling;
+using Membership.Entitlements;
 using Volo.Abp.Http.Client;
 
 namespace BelreLia.StandIn.Server.Rpc;
@@ -35,6 +37,13 @@ public static class RemoteServiceDispatcher
             if (!target.AllowsAnonymous && caller.User == null)
             {
                 throw RemoteError.Unauthorized();
+            }
+
+            // Calls with the agent key and the print job services need the level of
+            // EntitlementKeys.CustomerApiKeys (3, the level from which the app shows the print job hall).
+            if (caller.User is { } user && (http.Request.Headers.ContainsKey(AgentApiKey.Header) || target.Instance is PrintJobAppService or PrintJobAgentAppService))
+            {
+                await http.RequestServices.GetRequiredService<IMemberEntitlementGuard>().EnsureAsync(EntitlementKeys.CustomerApiKeys, user.Id);
             }
 
             var arguments = BindArguments(methodInfo, sent, http.RequestAborted);

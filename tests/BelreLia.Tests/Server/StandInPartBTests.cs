@@ -11,9 +11,11 @@ using BelreLia.Services.Http;
 using BelreLia.StandIn.Server;
 using BelreLia.StandIn.Server.Devices;
 using BelreLia.StandIn.Server.Identity;
+using BelreLia.StandIn.Server.Services.Membership;
 using Labeling.Documents;
 using Labeling.PrintJobs;
 using Labeling.PrintRecords;
+using Membership;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp;
@@ -61,6 +63,7 @@ public sealed class StandInPartBTests : IAsyncLifetime
     [Fact]
     public async Task A_queued_print_job_is_listed_claimed_and_completed_through_the_app()
     {
+        SetEnterpriseLevel();
         var queued = await QueueAsync("""{"labelCategory":"盒贴","labelName":"主标签","data":{"sku":"A-1"},"copies":2}""");
         var jobs = Get<IPrintJobAppService>();
 
@@ -82,6 +85,7 @@ public sealed class StandInPartBTests : IAsyncLifetime
     [Fact]
     public async Task The_agent_key_pulls_a_job_with_its_label_from_the_library_and_reports_it()
     {
+        SetEnterpriseLevel();
         var content = DocumentStore.ToJson(new DocumentFile
         {
             Documents = { new DocumentDto { Name = "盒贴", Templates = { new TemplateDto { Name = "主标签", WidthMm = 50, HeightMm = 30 } } } },
@@ -143,6 +147,10 @@ public sealed class StandInPartBTests : IAsyncLifetime
         Assert.Null(before);
         Assert.Equal(("99.0.0", "新版"), (after!.TargetVersion, after.ReleaseNotes));
     }
+
+    /// <summary>Print jobs and the agent key need level 3 (EntitlementKeys.CustomerApiKeys); only a test raises it.</summary>
+    private void SetEnterpriseLevel() => _server.Services.GetRequiredService<MembershipState>()
+        .SetLevel(_server.Services.GetRequiredService<StandInUsers>().Seeded.Id, MemberLevels.Enterprise);
 
     private async Task<Guid> QueueAsync(string job)
     {

@@ -3,6 +3,7 @@ using BelreLia.Core.Printing;
 using BelreLia.Hosting;
 using BelreLia.Models;
 using BelreLia.Core.Persistence;
+using BelreLia.Core.Preferences;
 using BelreLia.Services.Hosting;
 using BelreLia.ViewModels;
 using Avalonia.Media.Imaging;
@@ -33,6 +34,8 @@ public static class DesignerPrintAgent
         Console.WriteLine($"[Agent] 启动：{agentName}，每 {Math.Max(1, DesignerAgentArgs.IntervalSeconds)}s 拉一次" +
                           $"（单次最多 {DesignerAgentArgs.MaxCount} 条）。");
 
+        // 第一次领取前等偏好（打印机配置）载入，首批任务才能发到配置的标签机。
+        await DesignerPreferenceStore.LoadAsync();
         MainViewModel? vm = null;
         do
         {

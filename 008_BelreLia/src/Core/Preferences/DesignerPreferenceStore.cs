@@ -186,6 +186,9 @@ public static class DesignerPreferenceStore
             // Only serialization holds the lock; the upload runs without it.
             lock (Gate)
             {
+                // 偏好尚未从服务器载入成功时不上传，免得近乎空的映射覆盖服务器上的那份。
+                if (!IsLoaded)
+                    return;
                 json = JsonSerializer.Serialize(Values);
             }
 

@@ -1,6 +1,7 @@
 // Stand-in for the backend's print-agent queue (Labeling module): the desktop agent (X-Api-Key, see
 // Identity/AgentApiKey.cs) pulls the space's Pending jobs of PrintJobQueue, each with the DD content
-// of its label from the label library (LabelDocumentAppService), and reports how each went.
+// of its label from the label library (LabelDocumentAppService), and reports how each went. Needs the
+// CustomerApiKeys entitlement (checked by RemoteServiceDispatcher).
 using System.Text.Json;
 using BelreLia.StandIn.Server.Rpc;
 using Labeling.Documents;

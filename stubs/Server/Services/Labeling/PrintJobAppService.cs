@@ -1,5 +1,6 @@
 // Stand-in for the backend's print-job console (Labeling module): the designer's list of the
-// space's jobs and its claim / complete / fail / retry, on PrintJobQueue.
+// space's jobs and its claim / complete / fail / retry, on PrintJobQueue. Needs the CustomerApiKeys
+// entitlement (checked by RemoteServiceDispatcher).
 using BelreLia.StandIn.Server.Rpc;
 using Labeling.PrintJobs;
 using Volo.Abp.Application.Dtos;
