@@ -606,7 +606,7 @@ public partial class AssistantViewModel : ObservableObject
             return;
 
         // The instruction is filled in only when the box is empty, so text the user has typed is
-        // kept. The next submit uploads the photo and then refines with this text.
+        // kept. The next submit uploads the photo and, once it is parsed, refines with this text.
         if (string.IsNullOrWhiteSpace(InputText))
             InputText = Loc.T("Msg:AiPhotoTemplateInstruction");
     }
@@ -729,10 +729,9 @@ public partial class AssistantViewModel : ObservableObject
                 AddMessage(false, $"有 {failedNames.Count} 个附件没能上传：{string.Join("、", failedNames)}。其余已合并解析。");
             }
 
-            // True means at least one file was uploaded, not that parsing succeeded.
+            // True only when the parse succeeded and its template was loaded.
             // ParseAndApplyCoreAsync reports its own failures without throwing.
-            await ParseAndApplyCoreAsync(specificationId.Value, busyText: total > 1 ? $"已上传 {okCount} 个文件，正在合并解析…" : null);
-            return true;
+            return await ParseAndApplyCoreAsync(specificationId.Value, busyText: total > 1 ? $"已上传 {okCount} 个文件，正在合并解析…" : null);
         }
         catch (OperationCanceledException) when (IsStopRequested)
         {
@@ -774,13 +773,13 @@ public partial class AssistantViewModel : ObservableObject
     /// 规范不留：成败都删；只有用户中断时保留。
     /// 模板只作为本次编辑会话的工作副本留在设计器里。
     /// </summary>
-    private async Task ParseAndApplyCoreAsync(Guid id, string? busyText = null)
+    private async Task<bool> ParseAndApplyCoreAsync(Guid id, string? busyText = null)
     {
         var specService = SpecService;
         if (specService == null)
         {
             StatusText = Loc.T("Msg:AiBackendUnavailableNotSignedIn");
-            return;
+            return false;
         }
 
         try
@@ -799,7 +798,7 @@ public partial class AssistantViewModel : ObservableObject
                 StatusText = $"解析失败：{reason}";
                 AddMessage(false, StatusText);
                 await DiscardSpecificationAsync(specService, id);
-                return;
+                return false;
             }
 
             var ldprojJson = await StoppableAsync(specService.GetLdprojJsonAsync(id));
@@ -807,7 +806,7 @@ public partial class AssistantViewModel : ObservableObject
             {
                 StatusText = Loc.T("Msg:AiParseNoDesignerProject");
                 await DiscardSpecificationAsync(specService, id);
-                return;
+                return false;
             }
 
             ApplyLdproj?.Invoke(ldprojJson, "AI 解析结果已载入：" + parsed.Name);
@@ -823,6 +822,7 @@ public partial class AssistantViewModel : ObservableObject
             // This runs after the template is loaded. From here on, the template exists only in
             // the designer.
             await DiscardSpecificationAsync(specService, id);
+            return true;
         }
         catch (OperationCanceledException) when (IsStopRequested)
         {
@@ -831,12 +831,14 @@ public partial class AssistantViewModel : ObservableObject
             StatusText = Loc.T("Msg:AiStoppedWaitingParse");
             AddMessage(false, StatusText);
             // 规范保留（重试时直接复用，不用重传文件）。
+            return false;
         }
         catch (Exception ex)
         {
             StatusText = $"解析失败：{Describe(ex)}";
             AddMessage(false, $"解析失败：{Describe(ex)}");
             await DiscardSpecificationAsync(specService, id);
+            return false;
         }
     }
 

@@ -440,6 +440,7 @@ public partial class MyLabelsViewModel : ObservableObject
             _nextSkip++;
             _totalCount++;
             NotifyPaging();
+            StatusText = $"共 {_totalCount} 个标签";
             await ReloadFoldersQuietlyAsync(service);
         }
         catch (Exception ex)
@@ -508,6 +509,7 @@ public partial class MyLabelsViewModel : ObservableObject
         _nextSkip = Math.Max(0, _nextSkip - 1);
         _totalCount = Math.Max(0, _totalCount - 1);
         NotifyPaging();
+        StatusText = $"共 {_totalCount} 个标签";
     }
 
     /// <summary>
@@ -552,6 +554,7 @@ public partial class MyLabelsViewModel : ObservableObject
             _nextSkip++;
             _totalCount++;
             NotifyPaging();
+            StatusText = $"共 {_totalCount} 个标签";
             await ReloadFoldersQuietlyAsync(service);
             return item;
         }

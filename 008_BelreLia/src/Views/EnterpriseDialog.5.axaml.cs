@@ -47,11 +47,6 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
             return;
         }
 
-        // This is null when the current id is not among the loaded companies, and it is passed on
-        // as is.
-        var enterprise = _enterprises.FirstOrDefault(x => x.Id == currentId);
-        ShowMemberHeader(enterprise);
-
         try
         {
             // _memberPage is zero-based, so page 2 skips 2 * PageSize members.
@@ -61,11 +56,16 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
                 MaxResultCount = PageSize
             });
             _memberTotal = page.TotalCount;
-            _members = page.Items.ToList();
+            // Owners come first, then invited members, then everyone by user name. For example,
+            // Owner "zed", Invited "bob" and Active "amy" sort as zed, bob, amy.
+            _members = page.Items.OrderBy(member => member.Role == "Owner" ? 0 : 1)
+                .ThenBy(member => member.Status == "Invited" ? 0 : 1)
+                .ThenBy(member => member.UserName)
+                .ToList();
         }
         catch (Exception ex)
         {
-            SetStatus("加载成员失败：" + Describe(ex), true);
+            SetStatus(Loc.T("Msg:EntLoadMembersFailed").Replace("{0}", Describe(ex)), true);
             return;
         }
 

@@ -151,28 +151,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
             return;
         }
 
-        try
-        {
-            var svc = BelreLia.Hosting.ServiceLocator.TryGetService<IEnterpriseMemberAppService>();
-            if (svc is null)
-            {
-                return;
-            }
-            // The X-Enterprise-Id header already scopes the list to the current enterprise.
-            var page = await svc.GetListAsync(new GetEnterpriseMemberListInput { SkipCount = _memberPage * PageSize, MaxResultCount = PageSize });
-            _memberTotal = page.TotalCount;
-            var members = page.Items;
-            // Owners come first, then invited members, then everyone by user name. For example,
-            // Owner "zed", Invited "bob" and Active "amy" sort as zed, bob, amy.
-            BuildMemberList(members.OrderBy(member => member.Role == "Owner" ? 0 : 1)
-                .ThenBy(member => member.Status == "Invited" ? 0 : 1)
-                .ThenBy(member => member.UserName)
-                .ToList());
-        }
-        catch (Exception ex)
-        {
-            SetStatus(Loc.T("Msg:EntLoadMembersFailed").Replace("{0}", Describe(ex)), true);
-        }
+        await RefreshSelectedDataAsync();
     }
 
     private void ShowMemberHeader(MyEnterpriseDto? current)

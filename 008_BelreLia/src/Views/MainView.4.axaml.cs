@@ -281,8 +281,8 @@ public partial class MainView : UserControl
         assistant.CaptureLdproj = () =>
         {
             // A null result tells the assistant that the document could not be captured. The
-            // reason goes to the status text.
-            try { return DocumentStore.ToJson(vm.CaptureDocumentFile()); }
+            // reason goes to the status text. A design without elements is blank.
+            try { return vm.Documents.Any(vm.DocumentHasAnyElements) ? DocumentStore.ToJson(vm.CaptureDocumentFile()) : string.Empty; }
             catch (Exception ex) { vm.StatusText = $"读取当前文档失败：{Core.Integration.UserFacingError.Describe(ex)}"; return null; }
         };
         assistant.CaptureSelection = vm.GetSelectedElementIndex;

@@ -562,9 +562,12 @@ public partial class MainView : UserControl
                         Name = NormalizeDocumentName(vm.ActiveDocumentName),
                         ContentJson = json
                     });
-                // Storing the new ID makes the next save an update instead of another new record.
+                // Storing the new ID makes the next save an update instead of another new record;
+                // the local draft takes it too, so a restored draft updates this record.
                 vm.CloudLabelId = created.Id;
                 vm.CloudLabelName = created.Name;
+                Core.Persistence.DesignerSessionStore.SaveDraft(created.Id, created.Name, vm.ActiveTemplate?.Name, json);
+                _draftLastSaved = json;
                 vm.MarkSaved(auto ? "已自动保存：" + created.Name : "已保存：" + created.Name);
                 // 新建一条标签就清掉临时分类页
                 RemoveTempCategoryTab();

@@ -58,7 +58,7 @@ public partial class PrintJobsDialog : UserControl
         return (StatusCombo?.SelectedItem as string) ?? "";
     }
 
-    private async Task RefreshAsync()
+    private async Task RefreshAsync(bool keepHint = false)
     {
         var list = this.FindControl<ListBox>("JobList");
         var summary = this.FindControl<TextBlock>("SummaryText");
@@ -113,7 +113,7 @@ public partial class PrintJobsDialog : UserControl
                     ? $"共 {page.TotalCount} 条（显示前 {_rows.Count} 条）"
                     : $"{SelectedStatusFilter()}：{page.TotalCount} 条";
             }
-            if (hint is not null)
+            if (hint is not null && !keepHint)
             {
                 hint.Text = "";
             }
@@ -212,8 +212,8 @@ public partial class PrintJobsDialog : UserControl
         }
 
         // Refresh runs after success, failure or an exception, so the list shows the server's new
-        // status.
-        await RefreshAsync();
+        // status; the message above stays.
+        await RefreshAsync(keepHint: true);
     }
 
     /// <summary>手动标记失败。</summary>
@@ -240,7 +240,7 @@ public partial class PrintJobsDialog : UserControl
         {
             SetHint("标记失败：" + PrintingIntegration.Describe(ex));
         }
-        await RefreshAsync();
+        await RefreshAsync(keepHint: true);
     }
 
     /// <summary>重新排队（失败 → 待打印）。</summary>
@@ -267,7 +267,7 @@ public partial class PrintJobsDialog : UserControl
         {
             SetHint("重新排队失败：" + PrintingIntegration.Describe(ex));
         }
-        await RefreshAsync();
+        await RefreshAsync(keepHint: true);
     }
 
     private bool TryResolveLabel(PrintJobDto job, out LabelDocument? document, out PageTemplate? template, out string reason)

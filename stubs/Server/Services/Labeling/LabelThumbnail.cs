@@ -106,7 +106,7 @@ public static class LabelThumbnail
         }
     }
 
-    private static byte[] EncodePng(byte[] rgba, int width, int height)
+    public static byte[] EncodePng(byte[] rgba, int width, int height)
     {
         using var png = new MemoryStream();
         png.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A]);

@@ -1,16 +1,19 @@
 // Stand-in for the backend's recharge and payment (009_Payment): the wallet of the caller (free level,
 // the points MembershipState holds) and recharge orders kept in memory per user. Orders are created
-// and STAY UNPAID: the payment session carries only a text computed from the order, no channel is
-// asked, and nothing marks an order paid (mock pay is refused). A pending order closes when it
+// and STAY UNPAID: the payment session carries a text computed from the order and its QR code, no
+// channel is asked, and nothing marks an order paid (mock pay is refused). A pending order closes when it
 // expires or is cancelled.
 using System.Collections.Concurrent;
 using BelreLia.StandIn.Server.Rpc;
+using BelreLia.StandIn.Server.Services.Labeling;
 using BelreLia.StandIn.Server.Services.Membership;
 using Membership;
 using Payment;
 using Payment.Recharge;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
+using ZXing;
+using ZXing.Common;
 
 namespace BelreLia.StandIn.Server.Services.Payment;
 
@@ -136,14 +139,20 @@ public sealed class RechargeAppService(CurrentCall call, MembershipState members
 
     public Task<RechargeStatsDto> GetStatsAsync(GetRechargeStatsInput input) => throw new NotSupportedException();
 
-    /// <summary>A QR text that names the channel, order number and amount; no image, no pay URL.</summary>
-    private static PaymentSessionDto Session(RechargeOrderDto order) => new()
+    /// <summary>A QR text that names the channel, order number and amount, and its QR code as a PNG data URL; no pay URL.</summary>
+    private static PaymentSessionDto Session(RechargeOrderDto order)
     {
-        Order = Copy(order),
-        Mode = PaymentModes.QrCode,
-        QrCodeContent = $"standin-pay://{order.Channel.ToLowerInvariant()}/{order.OrderNo}?amountCents={order.AmountCents}&points={order.Points}",
-        Hint = $"替身服务不收款：订单 {order.OrderNo}（¥{order.AmountYuan:0.##}）保持待支付，{order.ExpireTime:HH:mm} (UTC) 后关闭。",
-    };
+        var content = $"standin-pay://{order.Channel.ToLowerInvariant()}/{order.OrderNo}?amountCents={order.AmountCents}&points={order.Points}";
+        var qr = new BarcodeWriterPixelData { Format = BarcodeFormat.QR_CODE, Options = new EncodingOptions { Width = 240, Height = 240, Margin = 1 } }.Write(content);
+        return new PaymentSessionDto
+        {
+            Order = Copy(order),
+            Mode = PaymentModes.QrCode,
+            QrCodeContent = content,
+            QrCodeImage = "data:image/png;base64," + Convert.ToBase64String(LabelThumbnail.EncodePng(qr.Pixels, qr.Width, qr.Height)),
+            Hint = $"替身服务不收款：订单 {order.OrderNo}（¥{order.AmountYuan:0.##}）保持待支付，{order.ExpireTime:HH:mm} (UTC) 后关闭。",
+        };
+    }
 
     private RechargeOrderDto FindOwn(Guid id)
     {
