@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using BelreLia.Core.Persistence;
 using BelreLia.Core.Printing;
@@ -12,6 +14,8 @@ using BelreLia.StandIn.Server.Identity;
 using BelreLia.StandIn.Server.Services.Membership;
 using BelreLia.ViewModels;
 using BelreLia.Views;
+using Material.Icons;
+using Material.Icons.Avalonia;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp;
@@ -114,5 +118,22 @@ public sealed class DesktopSession : IAsyncDisposable
         PrinterTransport.Current = new NullPrinterTransport();
         DesignerSessionStore.UseFileForTests(null);
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
+
+    /// <summary>Settles the UI until <paramref name="condition"/> holds (at most about 20 s).</summary>
+    public async Task Until(Func<bool> condition, string what)
+    {
+        for (var i = 0; i < 200 && !condition(); i++) await Settle(4);
+        Assert.True(condition(), "Timed out waiting for: " + what);
+    }
+
+    /// <summary>Runs the click of the app bar's "more" menu row that shows <paramref name="icon"/>.</summary>
+    public async Task ClickMoreMenuRow(MaterialIconKind icon)
+    {
+        var menu = Assert.IsType<AppBarMoreMenu>(Assert.IsType<Flyout>(Designer.FindControl<Button>("AppBarMoreButton")!.Flyout).Content);
+        menu.GetLogicalDescendants().OfType<Button>()
+            .First(b => b.GetLogicalDescendants().OfType<MaterialIcon>().Any(i => i.Kind == icon))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Settle();
     }
 }
