@@ -504,6 +504,8 @@ public partial class MyLabelsViewModel : ObservableObject
     /// </summary>
     private void RemoveLabel(CloudLabelItem item)
     {
+        // 按 id 找卡片：弹窗期间列表可能已重载，手里的卡片已被换掉。
+        item = Labels.FirstOrDefault(l => l.Id == item.Id) ?? item;
         if (!Labels.Remove(item)) return;
         if (ReferenceEquals(_selectedCard, item)) _selectedCard = null;
         _nextSkip = Math.Max(0, _nextSkip - 1);
