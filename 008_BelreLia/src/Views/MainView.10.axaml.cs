@@ -179,8 +179,8 @@ namespace BelreLia.Views
                 return;
 
             var userName = auth.UserName;
-            var who = string.IsNullOrEmpty(userName) ? "退出后需要重新登录才能继续使用设计器。确定要退出登录吗？" : "当前用户：" + userName + "。退出后需要重新登录才能继续使用设计器。确定要退出登录吗？";
-            var confirm = new ConfirmDialogControl("退出登录", who, Loc.T("Ui:Logout"), null);
+            var who = string.IsNullOrEmpty(userName) ? Loc.T("Ui:LogoutConfirm") : string.Format(Loc.T("Ui:LogoutConfirmUser"), userName);
+            var confirm = new ConfirmDialogControl(Loc.T("Ui:Logout"), who, Loc.T("Ui:Logout"), null);
             // Without a popup host this counts as Cancel, so logout never happens unconfirmed.
             var result = PopupHost is not null ? await confirm.ShowAsync(PopupHost) : ConfirmResult.Cancel;
             if (result == ConfirmResult.Cancel)

@@ -48,10 +48,9 @@ namespace BelreLia.Abp.Localization
             _languages.AddRange(options.Value.Languages);
             Current = this;
             // Until InitializeAsync picks a culture, every thread formats values and looks up
-            // texts as zh-Hans.
+            // texts as zh-Hans. Only the defaults are set: a culture set here would stay on the
+            // caller's flow (the one that runs the UI) and hide every later language switch.
             var defaultCulture = CultureInfo.GetCultureInfo(DefaultCultureName);
-            CultureInfo.CurrentCulture = defaultCulture;
-            CultureInfo.CurrentUICulture = defaultCulture;
             CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
             CultureInfo.DefaultThreadCurrentUICulture = defaultCulture;
         }
@@ -103,9 +102,9 @@ namespace BelreLia.Abp.Localization
             => _languages.Any(l => string.Equals(l.CultureName, cultureName, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
-        /// Blank or unknown names change nothing. The culture is set for this thread and as the
-        /// default for new threads before texts are reloaded, so the preloader requests the new
-        /// culture chain.
+        /// Blank or unknown names change nothing. The culture is set for this flow and as the
+        /// default for every thread and later flow (a culture set in this async method stays in
+        /// it) before texts are reloaded, so the preloader requests the new culture chain.
         /// </summary>
         public async Task SetLanguageAsync(string cultureName)
         {
