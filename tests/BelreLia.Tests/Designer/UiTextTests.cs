@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BelreLia.Tests.Designer;
 
 /// <summary>
-/// The designer's texts through the app's own localizer: the embedded zh-Hans and en texts.
+/// The designer's texts through the app's own localizer and the embedded language files.
 /// </summary>
 public class UiTextTests
 {
@@ -34,9 +34,9 @@ public class UiTextTests
             await texts.SetLanguageAsync("zh-Hans");
             Assert.Equal(("就绪", "更新失败：x"), (status, failed));
 
-            // No Japanese texts are shipped: they fall back to the default culture.
+            // Japanese ships its own texts.
             await texts.SetLanguageAsync("ja");
-            Assert.Equal("就绪", status);
+            Assert.Equal(("準備完了", "更新に失敗しました：x"), (status, failed));
 
             await texts.SetLanguageAsync("en");
             Assert.Equal("en", texts.CurrentCulture);
