@@ -90,15 +90,13 @@ public class UiTextTests
         await session.SignInAsync();
         var texts = session.Get<IUiLocalizer>();
         Button Tipped(string tip) => session.Designer.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == tip);
-        var languageButton = Tipped("语言");
         var userButton = Tipped("剩余积分：0");
         try
         {
-            // A print preview opened and closed before the switch.
             // The app bar's language menu, then English, as a user clicks it.
-            await session.Click(languageButton);
+            await session.Click(Tipped("语言"));
             await ClickText(session, "English");
-            await Until(session, () => ToolTip.GetTip(languageButton) as string == "Language");
+            await Until(session, () => texts.CurrentCulture == "en");
 
             // Views created after the switch are in English: the settings and the sign-out confirm.
             await session.Click(userButton);

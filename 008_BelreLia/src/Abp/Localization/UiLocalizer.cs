@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using BelreLia.Core.Preferences;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
@@ -48,8 +49,8 @@ namespace BelreLia.Abp.Localization
             _languages.AddRange(options.Value.Languages);
             Current = this;
             // Until InitializeAsync picks a culture, every thread formats values and looks up
-            // texts as zh-Hans. Only the defaults are set: a culture set here would stay on the
-            // caller's flow (the one that runs the UI) and hide every later language switch.
+            // texts as zh-Hans. Only the defaults are set: a culture set here would stay in the
+            // caller's flow and in every thread and operation started from it.
             var defaultCulture = CultureInfo.GetCultureInfo(DefaultCultureName);
             CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
             CultureInfo.DefaultThreadCurrentUICulture = defaultCulture;
@@ -102,9 +103,9 @@ namespace BelreLia.Abp.Localization
             => _languages.Any(l => string.Equals(l.CultureName, cultureName, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
-        /// Blank or unknown names change nothing. The culture is set for this flow and as the
-        /// default for every thread and later flow (a culture set in this async method stays in
-        /// it) before texts are reloaded, so the preloader requests the new culture chain.
+        /// Blank or unknown names change nothing. The culture is set for this thread and as the
+        /// default for new threads before texts are reloaded, so the preloader requests the new
+        /// culture chain.
         /// </summary>
         public async Task SetLanguageAsync(string cultureName)
         {
@@ -124,6 +125,9 @@ namespace BelreLia.Abp.Localization
             CultureInfo.CurrentUICulture = culture;
             CultureInfo.DefaultThreadCurrentCulture = culture;
             CultureInfo.DefaultThreadCurrentUICulture = culture;
+            // A culture set in this async method stays in its flow, while the UI thread keeps the
+            // culture its last dispatched operation ended with; so it is set in one such operation.
+            Dispatcher.UIThread.Post(() => { CultureInfo.CurrentCulture = culture; CultureInfo.CurrentUICulture = culture; });
             _currentCulture = culture.Name;
             // The choice is not saved while the preference store is not loaded.
             if (DesignerPreferenceStore.IsLoaded)
