@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using BelreLia.Core.Preferences;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
@@ -48,10 +49,9 @@ namespace BelreLia.Abp.Localization
             _languages.AddRange(options.Value.Languages);
             Current = this;
             // Until InitializeAsync picks a culture, every thread formats values and looks up
-            // texts as zh-Hans.
+            // texts as zh-Hans. Only the defaults are set: a culture set here would stay in the
+            // caller's flow and in every thread and operation started from it.
             var defaultCulture = CultureInfo.GetCultureInfo(DefaultCultureName);
-            CultureInfo.CurrentCulture = defaultCulture;
-            CultureInfo.CurrentUICulture = defaultCulture;
             CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
             CultureInfo.DefaultThreadCurrentUICulture = defaultCulture;
         }
@@ -125,6 +125,9 @@ namespace BelreLia.Abp.Localization
             CultureInfo.CurrentUICulture = culture;
             CultureInfo.DefaultThreadCurrentCulture = culture;
             CultureInfo.DefaultThreadCurrentUICulture = culture;
+            // A culture set in this async method stays in its flow, while the UI thread keeps the
+            // culture its last dispatched operation ended with; so it is set in one such operation.
+            Dispatcher.UIThread.Post(() => { CultureInfo.CurrentCulture = culture; CultureInfo.CurrentUICulture = culture; });
             _currentCulture = culture.Name;
             // The choice is not saved while the preference store is not loaded.
             if (DesignerPreferenceStore.IsLoaded)
