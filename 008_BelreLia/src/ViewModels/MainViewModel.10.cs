@@ -296,9 +296,7 @@ public partial class MainViewModel : ObservableObject
             _userWantsPropertiesOpen = value;
         }
         _propertiesTargetOpen = value;
-        if (value)
-            Assistant.Open();
-        else
+        if (!value)
             Assistant.Close();
 
         OnPropertyChanged(nameof(IsStatusBarVisible));

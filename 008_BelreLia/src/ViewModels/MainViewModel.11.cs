@@ -219,10 +219,12 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void MakeSameSize()
     {
-        // Every selected element gets a fixed 40 × 20 document units, not the size of another
-        // member of the selection.
+        // Every selected element takes the size of the first selected element.
+        var targets = EditableSelection;
+        if (targets.Count == 0 || SelectedElements.Count < 2) return;
+        var first = SelectedElements[0];
         UndoStack.Execute(new CompositeCommand(
-            EditableSelection.Select(el => (IUndoableCommand)new ResizeElementCommand(el, el.Width, el.Height, 40, 20)).ToArray()));
+            targets.Select(el => (IUndoableCommand)new ResizeElementCommand(el, el.Width, el.Height, first.Width, first.Height)).ToArray()));
     }
 
     // The element list is the stacking order: index 0 is on top. Each command reorders the list

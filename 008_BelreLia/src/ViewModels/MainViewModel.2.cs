@@ -735,6 +735,9 @@ public partial class MainViewModel
 
     public void EnsurePropertiesOpen()
     {
+        if (IsPropertiesOpen) return;
+        IsPaneAutoOpening = true;
+        _ = AutoOpenPropertiesAsync();
     }
 
     /// <summary>
@@ -892,12 +895,16 @@ public partial class MainViewModel
             };
             _activeDocument.PageTemplates.CollectionChanged += _pageTemplatesChangedHandler;
 
-            // ActiveTemplate 属性变更（页切换）→ 同步卡片数据源。
+            // ActiveTemplate 属性变更（页切换）→ 同步卡片数据源；Name 变更 → 刷新标题。
             _activeDocumentPropChangedHandler = (_, e) =>
             {
                 if (e.PropertyName == nameof(LabelDocument.ActiveTemplate))
                 {
                     SyncActiveCardDataSource();
+                }
+                else if (e.PropertyName == nameof(LabelDocument.Name))
+                {
+                    OnPropertyChanged(nameof(ActiveDocumentName));
                 }
             };
             _activeDocument.PropertyChanged += _activeDocumentPropChangedHandler;
@@ -907,7 +914,7 @@ public partial class MainViewModel
         // document's active template.
         LoadActiveTemplateElements();
         SyncActiveCardDataSource();
-        OnPropertyChanged();
+        OnPropertyChanged(nameof(ActiveDocument));
         OnPropertyChanged(nameof(ActiveDocumentName));
         OnPropertyChanged(nameof(ActiveTemplate));
         OnPropertyChanged(nameof(HasActiveTemplate));

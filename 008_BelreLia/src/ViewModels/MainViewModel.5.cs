@@ -353,15 +353,19 @@ public partial class MainViewModel : ObservableObject
     /// <summary>色板 hover 预览前调用，取消时应用返回的回滚动作。</summary>
     public Action CaptureFormatFillRollback()
     {
-        // Only FillEnabled is recorded, because the fill setter turns it on for non-shape
-        // elements. Colours are not recorded.
+        // Each target's own fill colour is recorded with FillEnabled, which the fill setter turns
+        // on for non-shape elements, so a cancel restores every selected element.
         var states = ColorTargets
-            .Select(el => (el, el.Border.FillEnabled))
+            .Select(el => (el, el.Border.FillEnabled, el.Border.FillColor, (el as ShapeElement)?.Fill))
             .ToArray();
         return () =>
         {
-            foreach (var (el, enabled) in states)
+            foreach (var (el, enabled, color, fill) in states)
+            {
                 el.Border.FillEnabled = enabled;
+                el.Border.FillColor = color;
+                if (el is ShapeElement s) s.Fill = fill!;
+            }
             RaiseFormatChanged();
         };
     }
@@ -435,9 +439,9 @@ public partial class MainViewModel : ObservableObject
     /// <summary>色板 hover 预览前调用，取消时应用返回的回滚动作（逻辑同改色时的自动粗细/自动加框）。</summary>
     public Action CaptureFormatStrokeRollback()
     {
-        // This records only what the stroke setter may change besides colour: thickness for shapes
-        // and tables, and border type and the four side thicknesses for other elements. Colour
-        // values are not recorded here.
+        // This records each target's own stroke colour and what the stroke setter may change
+        // besides colour: thickness for shapes and tables, and border type and the four side
+        // thicknesses for other elements.
         var restores = new List<Action>();
         foreach (var el in ColorTargets)
         {
@@ -445,32 +449,46 @@ public partial class MainViewModel : ObservableObject
             {
                 case ShapeElement s:
                     {
-                        var before = s.BorderThickness;
-                        // The old value is copied into a local so the closure restores the
-                        // snapshot and not the value at rollback time.
-                        restores.Add(() => s.BorderThickness = before);
+                        var (before, color) = (s.BorderThickness, s.Border);
+                        // The old values are copied into locals so the closure restores the
+                        // snapshot and not the values at rollback time.
+                        restores.Add(() => { s.BorderThickness = before; s.Border = color; });
                         break;
                     }
                 case TableElement tb:
                     {
-                        var before = tb.BorderThickness;
-                        restores.Add(() => tb.BorderThickness = before);
+                        var (before, color) = (tb.BorderThickness, tb.BorderColor);
+                        restores.Add(() => { tb.BorderThickness = before; tb.BorderColor = color; });
                         break;
                     }
-                // These kinds only get their colour changed by the setter, so there is nothing
-                // extra to restore.
-                case BarcodeElement:
-                case LineElement:
-                case IconSymbolElement:
-                    break;
+                // These kinds only get their colour changed by the setter.
+                case BarcodeElement bc:
+                    {
+                        var color = bc.BarColor;
+                        restores.Add(() => bc.BarColor = color);
+                        break;
+                    }
+                case LineElement l:
+                    {
+                        var color = l.LineColor;
+                        restores.Add(() => l.LineColor = color);
+                        break;
+                    }
+                case IconSymbolElement icon:
+                    {
+                        var color = icon.IconColor;
+                        restores.Add(() => icon.IconColor = color);
+                        break;
+                    }
                 default:
                 {
                     var b = el.Border;
-                    var (type, top, right, bottom, left) = (b.Type, b.ThicknessTopPt, b.ThicknessRightPt, b.ThicknessBottomPt, b.ThicknessLeftPt);
+                    var (type, top, right, bottom, left, color) = (b.Type, b.ThicknessTopPt, b.ThicknessRightPt, b.ThicknessBottomPt, b.ThicknessLeftPt, b.LineColor);
                     restores.Add(() =>
                     {
                         b.Type = type;
                         b.ThicknessTopPt = top; b.ThicknessRightPt = right; b.ThicknessBottomPt = bottom; b.ThicknessLeftPt = left;
+                        b.LineColor = color;
                     });
                     break;
                 }
@@ -528,6 +546,7 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
             ApplyFormatFontFamily(value);
+            OnPropertyChanged(nameof(FormatFontFamily));
         }
     }
 

@@ -80,6 +80,26 @@ public partial class MainViewModel : ObservableObject
         StatusText = "文字颜色：" + hex;
     }
 
+    /// <summary>文字取色前调用：取消时把每个目标元素自己的文字颜色放回去。</summary>
+    public Action CaptureFormatForegroundRollback()
+    {
+        var restores = new List<Action>();
+        foreach (var element in ColorTargets)
+        {
+            switch (element)
+            {
+                case TableElement table: { var color = table.Foreground; restores.Add(() => table.Foreground = color); break; }
+                case TextElement textElement: { var color = textElement.Foreground; restores.Add(() => textElement.Foreground = color); break; }
+                case SerialElement serialElement: { var color = serialElement.Foreground; restores.Add(() => serialElement.Foreground = color); break; }
+            }
+        }
+        return () =>
+        {
+            foreach (var restore in restores) restore();
+            RaiseFormatChanged();
+        };
+    }
+
     public void ToggleFormatBold()
     {
         if (!SupportsTextFormat)

@@ -806,10 +806,11 @@ public partial class MainViewModel : ObservableObject
     private void Undo()
     {
         UndoStack.Undo();
-        // 撤销可能涉及删除元素，同步清理选中标记
-        foreach (var el in Elements)
-            if (!SelectedElements.Contains(el))
-                el.IsSelected = false;   // 直接清理未选中项的残留标记
+        // 撤销可能涉及删除元素：已不在画布上的移出选区，再同步选中标记
+        foreach (var el in SelectedElements.Except(Elements).ToList())
+            SelectedElements.Remove(el);
+        UpdateSelectionFlags();
+        RefreshBindings();
         StatusText = Loc.T("AiUndone");
         NotifyElementGeometryChanged();
     }
@@ -818,6 +819,7 @@ public partial class MainViewModel : ObservableObject
     private void Redo()
     {
         UndoStack.Redo();
+        RefreshBindings();
         StatusText = Loc.T("Msg:DocRedone");
         NotifyElementGeometryChanged();
     }

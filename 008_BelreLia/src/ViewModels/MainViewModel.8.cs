@@ -393,6 +393,8 @@ public partial class MainViewModel : ObservableObject
 
     private void LoadActiveTemplateElements()
     {
+        // 撤销命令握着共享的 Elements 集合：换页、换标签后旧的撤销历史不能再用。
+        UndoStack.Clear();
         Elements.Clear();
         SelectedElements.Clear();
         SelectedElement = null;
@@ -603,7 +605,9 @@ public partial class MainViewModel : ObservableObject
     public void RenameTemplate(PageTemplate tpl, string name)
     {
         name = name?.Trim();
-        if (string.IsNullOrEmpty(name) || tpl.Name == name)
+        // The rename box is bound two-way, so tpl.Name already holds the typed name here; the
+        // duplicate check below skips tpl itself.
+        if (string.IsNullOrEmpty(name))
         {
             tpl.IsEditingName = false;
             return;

@@ -267,7 +267,8 @@ public partial class MainView : UserControl
         }
 
         _paneResizing = false;
-        e.Pointer.Capture(null);
+        // A header tap never took the capture; releasing it would cancel the header button's click.
+        if (!_paneResizeDeferCapture) e.Pointer.Capture(null);
         SetGripPreview(ActiveGripLine, willOpen: false);
         // A press without movement changes no size. Only the phone drawer's bottom handle turns
         // that tap into a toggle.

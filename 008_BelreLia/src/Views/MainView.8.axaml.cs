@@ -580,10 +580,10 @@ public partial class MainView : UserControl
         doc.IsEditingName = true;
         if (anchor == null) return;
         // This is deferred to Loaded priority, after IsEditingName has been laid out, so the
-        // descendant search can find the TextBox.
+        // TextBox beside the name can take focus.
         Dispatcher.UIThread.Post(() =>
         {
-            var tb = anchor.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault();
+            var tb = anchor.GetLogicalSiblings().OfType<TextBox>().FirstOrDefault();
             tb?.Focus();
             tb?.SelectAll();
         }, DispatcherPriority.Loaded);
@@ -676,7 +676,7 @@ public partial class MainView : UserControl
         tpl.IsEditingName = true;
         Dispatcher.UIThread.Post(() =>
         {
-            var tb = anchor.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault();
+            var tb = anchor.GetLogicalSiblings().OfType<TextBox>().FirstOrDefault();
             tb?.Focus();
             tb?.SelectAll();
         }, DispatcherPriority.Loaded);

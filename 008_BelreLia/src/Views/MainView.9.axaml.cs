@@ -656,8 +656,9 @@ public partial class MainView : UserControl
                 });
             vm.CloudLabelId = created.Id;
             vm.CloudLabelName = created.Name;
+            if (vm.ActiveDocument is { } doc) doc.Name = created.Name;
             vm.MarkSaved("已另存为副本：" + created.Name);
-            MarkCloudBaseline(json);
+            MarkCloudBaseline(TryCaptureJson());
             // 切换到副本继续编辑：把编辑器改绑到新建的副本
             SyncEditorUrl(vm.CloudLabelId);
             RememberSession();
@@ -754,8 +755,8 @@ public partial class MainView : UserControl
         picker.LivePreview = apply;
         string? hex = await picker.ShowAsync(PopupHost);
         // A null or empty result means cancel. apply runs once more in both cases: it commits the
-        // picked colour, or restores `initial` after live preview, and rollback runs only after
-        // that restore.
+        // picked colour, or restores the primary element's `initial` after live preview; on cancel
+        // rollback then puts back each selected element's own colour.
         bool cancelled = string.IsNullOrEmpty(hex);
         apply(cancelled ? initial : hex!);
         if (cancelled) rollback?.Invoke();
@@ -765,7 +766,7 @@ public partial class MainView : UserControl
     private async void OnPickFormatColor(object? sender, RoutedEventArgs e)
     {
         if (Vm is null) return;
-        await PickColorAsync(Vm.FormatForegroundHex, Vm.SetFormatForeground);
+        await PickColorAsync(Vm.FormatForegroundHex, Vm.SetFormatForeground, Vm.CaptureFormatForegroundRollback());
         CloseFormatColorFlyout(sender);
     }
 

@@ -439,10 +439,10 @@ public partial class MainView : UserControl
         CommitPendingNameEdits();
     }
 
-    /// <summary>在空白处抬起：画布拿回键盘焦点并收起软键盘。</summary>
+    /// <summary>在空白处抬起：画布拿回键盘焦点并收起软键盘。按下时已隐去的源（双击页签名换成了改名框）不算空白处。</summary>
     private void OnAppBarPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
-        if (e.Source is Visual v && !IsPaneInteractiveHit(v, this))
+        if (e.Source is Visual { IsEffectivelyVisible: true } v && !IsPaneInteractiveHit(v, this))
             OnBareAreaPointerPressed();
     }
 

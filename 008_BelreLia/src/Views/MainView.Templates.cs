@@ -105,13 +105,13 @@ public partial class MainView : UserControl
         }
     }
 
-    /// <summary>下拉菜单（Flyout）里点了按钮就收起菜单。</summary>
+    /// <summary>下拉菜单（Flyout）里点了按钮就收起菜单：Click 冒泡时按钮的命令还没执行，收起推迟到它之后。</summary>
     private void SetupFlyoutAutoClose()
     {
         foreach (var name in new[] { "AppBarMoreButton", "FmtTableButton", "FmtLayoutButton" })
         {
             if (this.FindControl<Button>(name) is { Flyout: Flyout { Content: Control content } flyout })
-                content.AddHandler(Button.ClickEvent, (_, _) => flyout.Hide());
+                content.AddHandler(Button.ClickEvent, (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(flyout.Hide));
         }
     }
 

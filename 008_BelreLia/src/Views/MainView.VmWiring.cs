@@ -58,7 +58,8 @@ public partial class MainView : UserControl
                 break;
             case nameof(MainViewModel.QuickPanel):
                 SyncToolbarSwap();
-                SyncQuickPanelPlacement(null);
+                // A palette opened by the view model (after deselecting) sits under the app bar's palette button.
+                SyncQuickPanelPlacement(Vm?.IsQuickPaletteOpen == true ? QuickPaletteButton : null);
                 break;
             case nameof(MainViewModel.IsPreviewMode):
                 UpdateCanvasOverlay(_lastMouse);
@@ -91,7 +92,16 @@ public partial class MainView : UserControl
     }
 
     private void OnElementsCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
-        => UpdateCanvasOverlay(_lastMouse);
+    {
+        // The hidden element list drops a moved row's selection (z-order, list reorder): its
+        // selection changes are ignored until the moves are done, then it follows the canvas again.
+        if (e.Action == NotifyCollectionChangedAction.Move && !_syncingElementList)
+        {
+            _syncingElementList = true;
+            Dispatcher.UIThread.Post(() => { _syncingElementList = false; SyncElementListSelection(); });
+        }
+        UpdateCanvasOverlay(_lastMouse);
+    }
 
     private void OnSelectionCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {

@@ -165,6 +165,12 @@ public partial class MainView : UserControl
         ToggleQuickPanel(MainViewModel.QuickPanelKind.ElementPalette, sender);
     private void OnQuickElementListClick(object? sender, RoutedEventArgs e) =>
         ToggleQuickPanel(MainViewModel.QuickPanelKind.ElementList, sender);
+    // 属性面板「更换图标」：下一次点选的图标替换已选图标。
+    private void OnChangeIconClick(object? sender, RoutedEventArgs e)
+    {
+        if (Vm is { } vm) vm.IconPaletteReplacesSelection = true;
+        OnQuickPaletteClick(sender, e);
+    }
 
     // Data Source opens its overlay directly, no intermediate panel.
     private void OnQuickDataClick(object? sender, RoutedEventArgs e)

@@ -98,6 +98,7 @@ public sealed class ElementDto
     /// the rest keep their defaults.
     /// </summary>
     public string Kind { get; set; } = "";
+    public string? Name { get; set; }
     public double X { get; set; }
     public double Y { get; set; }
     public double Width { get; set; }

@@ -45,6 +45,7 @@ public static partial class DocumentStore
     {
         var dto = new ElementDto
         {
+            Name = el.Name,
             X = el.X, Y = el.Y, Width = el.Width, Height = el.Height,
             Rotation = el.Rotation, ZIndex = el.ZIndex,
             Visible = el.Visible, IsLocked = el.IsLocked,
@@ -314,6 +315,7 @@ public static partial class DocumentStore
             el.X = dto.X; el.Y = dto.Y; el.Width = dto.Width; el.Height = dto.Height;
             el.Rotation = dto.Rotation;
         }
+        el.Name = dto.Name ?? string.Empty;
         el.ZIndex = dto.ZIndex;
         el.Visible = dto.Visible;
         el.IsLocked = dto.IsLocked;
