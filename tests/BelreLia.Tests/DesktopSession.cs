@@ -117,4 +117,12 @@ public sealed class DesktopSession : IAsyncDisposable
         DesignerPreferenceStore.Reset();
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
+
+    /// <summary>Lets the UI run until the condition holds (about 10 s at most).</summary>
+    public async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+            await Settle(2);
+        Assert.True(condition(), "The condition did not come true.");
+    }
 }

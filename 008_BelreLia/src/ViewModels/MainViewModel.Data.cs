@@ -154,7 +154,8 @@ namespace BelreLia.ViewModels
             {
                 if (SelectedElement is not { } el) return;
 
-                WriteContent(el, value);
+                if (_contentEditorUsesScript) el.Script = value;
+                else WriteContent(el, value);
                 RefreshScriptPreview();
             }
         }
@@ -345,6 +346,9 @@ namespace BelreLia.ViewModels
             // This is a no-op without a selection or when the editor is already in script mode.
             if (SelectedElement is not { } el || _contentEditorUsesScript) return;
             var source = ContentSourceOf(el);
+            // What was typed so far went live into Text / Value; that goes back to the snapshot
+            // of BeginContentEdit, and the typed text becomes the script instead.
+            if (_contentEditBefore is { } plain) WriteContent(el, plain);
             _contentEditorUsesScript = true;
             // Records the pre-switch Script, which is empty when there was none, so the seeded
             // script counts as a change at commit. For example, Text "ABC" with no script gives a

@@ -67,6 +67,7 @@ public partial class MainViewModel
         ds.SyncCurrentRecordFromFields();
         if (fieldsChanged) ds.NotifySummaryChanged();
         RefreshBindings();
+        RefreshCardDataJson();
         OnPropertyChanged(nameof(VariableValueHint));
     }
 
@@ -381,6 +382,7 @@ public partial class MainViewModel
         }
         cell.NotifyValueChanged();
         RefreshBindings();
+        RefreshCardDataJson();
         RequestPersist();
     }
 

@@ -58,27 +58,24 @@ public partial class MainViewModel : ObservableObject
     public partial string VariableRequestMethod { get; set; } = "POST";
 
     /// <summary>
-    /// The JSON content type matches the JSON text held in VariableParameters.
+    /// One "Key: Value" line per header. The JSON content type matches the JSON text held in
+    /// VariableParameters.
     /// </summary>
     [ObservableProperty]
-    public partial string VariableRequestHeaders { get; set; } = """
-    {
-      "Content-Type": "application/json"
-    }
-    """;
+    public partial string VariableRequestHeaders { get; set; } = "Content-Type: application/json";
 
     [ObservableProperty]
     public partial string VariableDataPath { get; set; } = "items";
 
     [ObservableProperty]
-    public partial string DbQueryTypeName { get; set; } = "sqlserver";
+    public partial string DbQueryTypeName { get; set; } = "SQL Server";
 
     [ObservableProperty]
     public partial string DbQueryConnectionString { get; set; } = string.Empty;
 
     /// <summary>
     /// T-SQL syntax (square-bracketed names, WITH(NOLOCK), ISNULL) ties this default to the
-    /// "sqlserver" type above. The @-named parameter must be given a value when the query runs.
+    /// "SQL Server" type above. The @-named parameter must be given a value when the query runs.
     /// </summary>
     [ObservableProperty]
     public partial string DbQuerySql { get; set; } = """

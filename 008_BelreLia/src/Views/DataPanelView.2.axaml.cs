@@ -7,6 +7,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -16,6 +17,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using BelreLia.Abp.Localization;
+using BelreLia.Controls;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using Volo.Abp.DependencyInjection;
@@ -36,9 +38,12 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
     internal StackPanel ExternalApiPage = null!;
     internal Grid ExternalApiPageHeader = null!;
     internal ExternalApiDialog ExternalApiPageBody = null!;
+    internal ResultTableView DatabaseResults = null!;
+    internal ResultTableView ExternalApiResults = null!;
     internal Grid TableToolRow = null!;
     internal Border DataTable = null!;
     internal ScrollViewer DataTableBody = null!;
+    internal TextBlock VariableStatusText = null!;
 
     /// <summary>
     /// Builds the whole tree in code. The deferred resource must be added before CreateDataTable,
@@ -53,12 +58,13 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
         ((ResourceDictionary)Resources).AddDeferred("SourceBranchRowTemplate", _ => BuildSourceBranchRowTemplate());
         Styles.AddRange(CreateStyles());
 
-        var cardGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,Auto") };
+        var cardGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto") };
         cardGrid.Children.Add(CreateJsonPage(nameScope));
         cardGrid.Children.Add(CreateDatabasePage(nameScope));
         cardGrid.Children.Add(CreateExternalApiPage(nameScope));
         cardGrid.Children.Add(CreateTableToolRow(nameScope));
         cardGrid.Children.Add(CreateDataTable(nameScope));
+        cardGrid.Children.Add(CreateStatusLine(nameScope));
 
         var card = new Border
         {
@@ -135,8 +141,9 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
     }
 
     /// <summary>
-    /// Inline database query page in card row 0. Its back button runs OnCloseDatabasePage, and the
-    /// body is a DatabaseQueryDialog with Inline set.
+    /// Inline database query page in card row 0. Its back button runs OnCloseDatabasePage, the
+    /// body is a DatabaseQueryDialog with Inline set, and the result table below it shows the rows
+    /// last fetched.
     /// </summary>
     private StackPanel CreateDatabasePage(INameScope nameScope)
     {
@@ -152,12 +159,14 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
         DatabasePage.Bind(IsVisibleProperty, new ReflectionBindingExtension("IsCardDataDatabaseMode"));
         DatabasePage.Children.Add(DatabasePageHeader);
         DatabasePage.Children.Add(DatabasePageBody);
+        DatabasePage.Children.Add(DatabaseResults = Named(nameScope, "DatabaseResults", new ResultTableView()));
         return DatabasePage;
     }
 
     /// <summary>
-    /// Inline external API page in card row 0. Its back button runs OnCloseExternalApiPage, and the
-    /// body is an ExternalApiDialog with Inline set.
+    /// Inline external API page in card row 0. Its back button runs OnCloseExternalApiPage, the
+    /// body is an ExternalApiDialog with Inline set, and the result table below it shows the rows
+    /// last fetched.
     /// </summary>
     private StackPanel CreateExternalApiPage(INameScope nameScope)
     {
@@ -173,6 +182,7 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
         ExternalApiPage.Bind(IsVisibleProperty, new ReflectionBindingExtension("IsCardDataExternalApiMode"));
         ExternalApiPage.Children.Add(ExternalApiPageHeader);
         ExternalApiPage.Children.Add(ExternalApiPageBody);
+        ExternalApiPage.Children.Add(ExternalApiResults = Named(nameScope, "ExternalApiResults", new ResultTableView()));
         return ExternalApiPage;
     }
 
@@ -220,8 +230,8 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
     }
 
     /// <summary>
-    /// Table view: a scrolling list of CardDataSources rows with a no-match notice above them,
-    /// inside a bordered surface in card row 2.
+    /// Table view: a scrolling list of CardDataSources rows with a no-match notice above them, and
+    /// the record grid below, inside a bordered surface in card row 2.
     /// </summary>
     private Border CreateDataTable(INameScope nameScope)
     {
@@ -261,8 +271,9 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
         });
         Grid.SetRow(DataTableBody, 0);
 
-        var tableGrid = new Grid { RowDefinitions = new RowDefinitions("Auto") };
+        var tableGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto") };
         tableGrid.Children.Add(DataTableBody);
+        tableGrid.Children.Add(CreateRecordGrid());
 
         // Borders on the top and bottom only, so the table joins the card edges without side
         // lines.
@@ -278,6 +289,30 @@ public partial class DataPanelView : UserControl, BelreLia.Controls.IEscapeHost
         Grid.SetRow(DataTable, 2);
         DataTable.Bind(IsVisibleProperty, new ReflectionBindingExtension("IsCardDataTableMode"));
         return DataTable;
+    }
+
+    /// <summary>
+    /// The data card's messages (imported, exported, why an import or a rename failed) in card
+    /// row 3, shown while VariableStatus has one.
+    /// </summary>
+    private TextBlock CreateStatusLine(INameScope nameScope)
+    {
+        VariableStatusText = Named(nameScope, "VariableStatusText", new TextBlock
+        {
+            FontSize = 11.5,
+            Foreground = SolidBrush(0x8A000000),
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(10, 8, 10, 0)
+        });
+        Grid.SetRow(VariableStatusText, 3);
+        VariableStatusText.Bind(TextBlock.TextProperty, new ReflectionBindingExtension("VariableStatus"));
+        // The database and API pages show their own status, so the line is off there.
+        VariableStatusText.Bind(IsVisibleProperty, new MultiBinding
+        {
+            Converter = BoolConverters.And,
+            Bindings = { new ReflectionBinding("HasVariableStatus"), new ReflectionBinding("IsCardDataSummaryVisible") }
+        });
+        return VariableStatusText;
     }
 
     /// <summary>

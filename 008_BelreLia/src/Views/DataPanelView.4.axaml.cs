@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -18,6 +19,151 @@ namespace BelreLia.Views;
 /// <summary>数据面板视图——数据源列表。</summary>
 public partial class DataPanelView : UserControl, IEscapeHost
 {
+    /// <summary>
+    /// 记录表：列头 + VariableRows 各行（单击设为当前条，双击格子编辑，行尾删除该条），下方是记录操作
+    /// （添加 / 复制 / 删除当前条）与翻页。Column heads and cells share the width of 104, so the grid
+    /// scrolls sideways once the fields pass the card's width.
+    /// </summary>
+    private Control CreateRecordGrid()
+    {
+        static ItemsControl Across(string path, Func<Control> build) => new()
+        {
+            ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal }),
+            [!ItemsControl.ItemsSourceProperty] = new ReflectionBinding(path),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => build(), true)
+        };
+        static Button Tool(string tip, MaterialIconKind icon, string command) => new()
+        {
+            Classes = { "mud-icon-button" },
+            [ToolTip.TipProperty] = tip,
+            [!Button.CommandProperty] = new ReflectionBinding(command),
+            Content = new MaterialIcon { Kind = icon, Width = 18, Height = 18 }
+        };
+
+        var grid = new StackPanel
+        {
+            Children =
+            {
+                new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Children =
+                    {
+                        new Border { Classes = { "mud-row-head-cell" }, Child = new TextBlock { Classes = { "mud-row-head-text" }, Text = "#" } },
+                        Across("VariableColumns", () => new Border
+                        {
+                            Classes = { "mud-col-head" },
+                            [!Visual.IsVisibleProperty] = new ReflectionBinding("IsVisible"),
+                            Child = new TextBlock { Classes = { "mud-record-head-text" }, [!TextBlock.TextProperty] = new ReflectionBinding("Name") }
+                        })
+                    }
+                },
+                new ItemsControl
+                {
+                    [!ItemsControl.ItemsSourceProperty] = new ReflectionBinding("VariableRows"),
+                    ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateRecordRow(Across("Cells", CreateRecordCell)), true)
+                }
+            }
+        };
+        return new StackPanel
+        {
+            [Grid.RowProperty] = 1,
+            Children =
+            {
+                new ScrollViewer
+                {
+                    MaxHeight = 240,
+                    HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+                    VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                    Content = grid
+                },
+                new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 4,
+                    Margin = new Thickness(8, 4, 8, 0),
+                    Children =
+                    {
+                        Tool("添加记录", MaterialIconKind.Plus, "AddRecordCommand"),
+                        Tool("复制当前记录", MaterialIconKind.ContentCopy, "DuplicateRecordCommand"),
+                        Tool("删除当前记录", MaterialIconKind.DeleteOutline, "RemoveRecordCommand"),
+                        Tool("第一页", MaterialIconKind.PageFirst, "FirstRecordPageCommand"),
+                        Tool("上一页", MaterialIconKind.ChevronLeft, "PreviousRecordPageCommand"),
+                        new TextBlock { Classes = { "mud-row-head-text" }, [!TextBlock.TextProperty] = new ReflectionBinding("VariablePageInfo") },
+                        Tool("下一页", MaterialIconKind.ChevronRight, "NextRecordPageCommand"),
+                        Tool("最后一页", MaterialIconKind.PageLast, "LastRecordPageCommand")
+                    }
+                }
+            }
+        };
+    }
+
+    /// <summary>记录表的一行：行号、各字段格子、删除按钮；当前条带 current 样式。</summary>
+    private Control CreateRecordRow(ItemsControl cells)
+    {
+        var remove = new Button
+        {
+            Classes = { "mud-icon-button", "mud-row-action", "mud-row-delete" },
+            [ToolTip.TipProperty] = "删除这条记录",
+            Content = new MaterialIcon { Kind = MaterialIconKind.Close, Width = 16, Height = 16, Foreground = new ImmutableSolidColorBrush(Colors.White) }
+        };
+        remove.Click += OnRecordRemove;
+        var row = new Border
+        {
+            Classes = { "mud-record-row" },
+            [!Visual.IsVisibleProperty] = new ReflectionBinding("SearchVisible"),
+            Child = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Children =
+                {
+                    new Border
+                    {
+                        Classes = { "mud-row-head-cell" },
+                        Child = new TextBlock
+                        {
+                            Classes = { "mud-row-number" },
+                            [!TextBlock.TextProperty] = new ReflectionBinding("Index") { Converter = new FuncValueConverter<int, string>(i => (i + 1).ToString()) }
+                        }
+                    },
+                    cells,
+                    remove
+                }
+            }
+        };
+        row.BindClass("current", new ReflectionBinding("IsCurrent"), null);
+        row.AddHandler(InputElement.PointerPressedEvent, OnRecordRowClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        return row;
+    }
+
+    /// <summary>记录表的一格：查看态显示值，双击进入编辑（草稿框获得焦点），Enter 或离开输入框提交。</summary>
+    private Control CreateRecordCell()
+    {
+        var draft = new TextBox
+        {
+            Classes = { "mud-input-root" },
+            [!TextBox.TextProperty] = new ReflectionBinding("Draft") { Mode = BindingMode.TwoWay },
+            [!Visual.IsVisibleProperty] = new ReflectionBinding("IsEditing")
+        };
+        draft.AddHandler(InputElement.LostFocusEvent, OnRecordCellCommit, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        draft.KeyDown += (s, e) => { if (e.Key == Key.Enter) OnRecordCellCommit(s, e); };
+        var cell = new Border
+        {
+            Classes = { "mud-record-cell" },
+            [!Visual.IsVisibleProperty] = new ReflectionBinding("IsVisible"),
+            Child = new Panel
+            {
+                Children =
+                {
+                    new TextBlock { Classes = { "mud-cell-text" }, [!TextBlock.TextProperty] = new ReflectionBinding("Value"), [!Visual.IsVisibleProperty] = new ReflectionBinding("IsViewing") },
+                    draft
+                }
+            }
+        };
+        cell.DoubleTapped += (s, _) => { OnRecordCellDoubleTapped(s); draft.Focus(); };
+        return cell;
+    }
+
     /// <summary>数据源列表项模板：源行（名称/类型/规模 + 改名输入 + 操作按钮）与展开后的键值对区。</summary>
     private Control CreateSourceTemplate()
     {

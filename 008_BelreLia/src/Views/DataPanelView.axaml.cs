@@ -7,6 +7,7 @@ using BelreLia.Abp.Localization;
 using BelreLia.Controls;
 using BelreLia.Core.DataSource;
 using BelreLia.Core.Integration;
+using Labeling.Integrations;
 using BelreLia.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
@@ -24,6 +25,21 @@ public partial class DataPanelView : UserControl, IEscapeHost
     public DataPanelView()
     {
         InitializeComponent();
+        DataContextChanged += (_, _) => { if (Vm is { } vm) vm.PropertyChanged += OnVmPropertyChanged; };
+    }
+
+    /// <summary>
+    /// The result tables of the database and API pages show the source last fetched or imported.
+    /// Posted, so they show it as applied (a design-time fetch keeps one sample row).
+    /// </summary>
+    private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(MainViewModel.LastFetchedDataSource) || Vm?.LastFetchedDataSource is not { } ds) return;
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            DatabaseResults.ShowResult(ds);
+            ExternalApiResults.ShowResult(ds);
+        });
     }
 
     private MainViewModel? Vm => DataContext as MainViewModel;
@@ -122,6 +138,7 @@ public partial class DataPanelView : UserControl, IEscapeHost
         Vm.IsCardDataJsonMode = false;
         Vm.IsCardDataDatabaseMode = false;
         Vm.IsCardDataExternalApiMode = true;
+        ExternalApiPageBody.Profiles.Initialize(Vm, ExternalIntegrationKinds.Api);
     }
 
     private void OnCloseExternalApiPage(object? sender, RoutedEventArgs e)
@@ -134,6 +151,7 @@ public partial class DataPanelView : UserControl, IEscapeHost
         if (Vm is null) return;
         Vm.IsCardDataJsonMode = false;
         Vm.IsCardDataDatabaseMode = true;
+        DatabasePageBody.Profiles.Initialize(Vm, ExternalIntegrationKinds.Database);
     }
 
     private void OnCloseDatabasePage(object? sender, RoutedEventArgs e)
@@ -141,7 +159,7 @@ public partial class DataPanelView : UserControl, IEscapeHost
         if (Vm is not null) Vm.IsCardDataDatabaseMode = false;
     }
 
-    /// <summary>Escape cancels an open table or field rename instead of closing the host.</summary>
+    /// <summary>Escape cancels an open table or field rename, or a record cell edit, instead of closing the host.</summary>
     public bool HandlesEscape()
     {
         if (Vm is not { } vm) return false;
@@ -155,10 +173,15 @@ public partial class DataPanelView : UserControl, IEscapeHost
             vm.CancelFieldEditCommand.Execute(field);
             return true;
         }
+        if (vm.VariableRows.SelectMany(r => r.Cells).FirstOrDefault(c => c.IsEditing) is { } cell)
+        {
+            vm.CancelRecordCellEditCommand.Execute(cell);
+            return true;
+        }
         return false;
     }
 
-    // ---- 数据源卡片 right-click menu: 导入 / 导出 ------------------------------
+    // ---- 数据源卡片 right-click menu: 导入 / 导出 / 外部接口 / 数据库查询 ---------
 
     private ContextMenu CreateCardMenu()
     {
@@ -171,6 +194,9 @@ public partial class DataPanelView : UserControl, IEscapeHost
         menu.Items.Add(MenuEntry("导出为 CSV", OnExportVariableSetCsv));
         menu.Items.Add(MenuEntry("导出为 TXT", OnExportVariableSetTxt));
         menu.Items.Add(MenuEntry("导出为 JSON", OnExportVariableSetJson));
+        menu.Items.Add(new Separator());
+        menu.Items.Add(MenuEntry("外部接口…", OnOpenExternalApiDialog));
+        menu.Items.Add(MenuEntry("数据库查询…", OnOpenDatabaseQueryDialog));
         return menu;
     }
 
@@ -275,5 +301,31 @@ public partial class DataPanelView : UserControl, IEscapeHost
     private void OnFieldCommitEdit(object? sender, RoutedEventArgs e)
     {
         if (ItemOf(sender) is { } item) Vm?.CommitFieldEditCommand.Execute(item);
+    }
+
+    // ---- 记录表：选中 / 删除一行、编辑一格 -------------------------------------
+
+    private static RecordRowItem? RowOf(object? sender) => (sender as Control)?.DataContext as RecordRowItem;
+
+    private static RecordCellItem? CellOf(object? sender) => (sender as Control)?.DataContext as RecordCellItem;
+
+    private void OnRecordRowClick(object? sender, PointerPressedEventArgs e)
+    {
+        if (RowOf(sender) is { } row) Vm?.SelectRecordCommand.Execute(row);
+    }
+
+    private void OnRecordRemove(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf(sender) is { } row) Vm?.RemoveRecordAtCommand.Execute(row);
+    }
+
+    private void OnRecordCellDoubleTapped(object? sender)
+    {
+        if (CellOf(sender) is { } cell) Vm?.BeginRecordCellEditCommand.Execute(cell);
+    }
+
+    private void OnRecordCellCommit(object? sender, RoutedEventArgs e)
+    {
+        if (CellOf(sender) is { } cell) Vm?.CommitRecordCellEditCommand.Execute(cell);
     }
 }

@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using BelreLia.Controls;
 using BelreLia.ViewModels;
+using Labeling.Integrations;
 
 namespace BelreLia.Views;
 
@@ -17,6 +18,11 @@ namespace BelreLia.Views;
 public class DatabaseQueryDialog : UserControl
 {
     private readonly Button _closeButton;
+
+    /// <summary>已保存的数据库档案：选中即填回本页；保存 / 另存取本页的填写（连接串不回传明文）。</summary>
+    public DataSourceProfileBar Profiles { get; } = new();
+
+    private MainViewModel Vm => (MainViewModel)DataContext!;
 
     /// <summary>True when embedded in a page that has its own back button, so no close button.</summary>
     public bool Inline
@@ -60,7 +66,24 @@ public class DatabaseQueryDialog : UserControl
         var status = new TextBlock { FontSize = 11.5, Foreground = new SolidColorBrush(Color.Parse("#8A000000")), TextWrapping = TextWrapping.Wrap };
         status.Bind(TextBlock.TextProperty, new ReflectionBinding("DbQueryStatus"));
 
+        Profiles.BuildSaveInput = () => new CreateExternalIntegrationDto
+        {
+            Name = Profiles.ProfileName,
+            Kind = ExternalIntegrationKinds.Database,
+            DbType = MainViewModel.DbQueryTypeNameToKey(Vm.DbQueryTypeName),
+            ConnectionString = Vm.DbQueryConnectionString,
+            Sql = Vm.DbQuerySql,
+            MaxRows = int.TryParse(Vm.DbQueryLimit, out var rows) ? rows : ExternalIntegrationConsts.DefaultMaxRows,
+        };
+        Profiles.ApplyProfile = profile =>
+        {
+            Vm.DbQueryTypeName = Vm.DbQueryTypeNames.FirstOrDefault(n => MainViewModel.DbQueryTypeNameToKey(n) == profile.DbType) ?? Vm.DbQueryTypeName;
+            Vm.DbQuerySql = profile.Sql ?? "";
+            Vm.DbQueryLimit = profile.MaxRows.ToString();
+        };
+
         var body = new StackPanel { Spacing = 8, Margin = new Thickness(16) };
+        body.Children.Add(Profiles);
         body.Children.Add(Label("数据库类型"));
         body.Children.Add(type);
         body.Children.Add(Label("连接串"));
@@ -77,6 +100,7 @@ public class DatabaseQueryDialog : UserControl
     public DatabaseQueryDialog(MainViewModel vm) : this()
     {
         DataContext = vm;
+        Profiles.Initialize(vm, ExternalIntegrationKinds.Database);
     }
 
     /// <summary>Shows the dialog as an overlay and returns once it is closed.</summary>

@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using BelreLia.Controls;
 using BelreLia.ViewModels;
+using Labeling.Integrations;
 
 namespace BelreLia.Views;
 
@@ -17,6 +18,11 @@ namespace BelreLia.Views;
 public class ExternalApiDialog : UserControl
 {
     private readonly Button _closeButton;
+
+    /// <summary>已保存的接口档案：选中即填回本页；保存 / 另存取本页的填写。</summary>
+    public DataSourceProfileBar Profiles { get; } = new();
+
+    private MainViewModel Vm => (MainViewModel)DataContext!;
 
     /// <summary>True when embedded in a page that has its own back button, so no close button.</summary>
     public bool Inline
@@ -48,10 +54,31 @@ public class ExternalApiDialog : UserControl
         var status = new TextBlock { FontSize = 11.5, Foreground = new SolidColorBrush(Color.Parse("#8A000000")), TextWrapping = TextWrapping.Wrap };
         status.Bind(TextBlock.TextProperty, new ReflectionBinding("VariableStatus"));
 
+        Profiles.BuildSaveInput = () => new CreateExternalIntegrationDto
+        {
+            Name = Profiles.ProfileName,
+            Kind = ExternalIntegrationKinds.Api,
+            BaseUrl = Vm.VariableRequestUrl,
+            Path = "",
+            HttpMethod = Vm.VariableRequestMethod,
+            HeadersText = Vm.VariableRequestHeaders,
+            ParametersJson = Vm.VariableParameters,
+            DataPath = Vm.VariableDataPath,
+        };
+        Profiles.ApplyProfile = profile =>
+        {
+            Vm.VariableRequestUrl = profile.BaseUrl + profile.Path;
+            Vm.VariableRequestMethod = profile.HttpMethod;
+            Vm.VariableRequestHeaders = profile.HeadersText ?? "";
+            Vm.VariableParameters = profile.ParametersJson ?? "";
+            Vm.VariableDataPath = profile.DataPath ?? "";
+        };
+
         var body = new StackPanel { Spacing = 8, Margin = new Thickness(16) };
+        body.Children.Add(Profiles);
         body.Children.Add(Label("请求地址"));
         body.Children.Add(requestRow);
-        body.Children.Add(Label("请求头（JSON）"));
+        body.Children.Add(Label("请求头（每行一条 Key: Value）"));
         body.Children.Add(MultiLineBox("VariableRequestHeaders"));
         body.Children.Add(Label("参数（JSON）"));
         body.Children.Add(MultiLineBox("VariableParameters"));
@@ -67,6 +94,7 @@ public class ExternalApiDialog : UserControl
     public ExternalApiDialog(MainViewModel vm) : this()
     {
         DataContext = vm;
+        Profiles.Initialize(vm, ExternalIntegrationKinds.Api);
     }
 
     /// <summary>Shows the dialog as an overlay and returns once it is closed.</summary>
