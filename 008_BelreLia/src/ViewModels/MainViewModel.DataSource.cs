@@ -68,6 +68,7 @@ public partial class MainViewModel
         if (fieldsChanged) ds.NotifySummaryChanged();
         RefreshBindings();
         RefreshCardDataJson();
+        SyncVariableRowsSelection();
         OnPropertyChanged(nameof(VariableValueHint));
     }
 

@@ -54,6 +54,7 @@ public class DataPanelTests
         Assert.True(panel.JsonEditor.IsEffectivelyVisible);
         Assert.Contains("\"品名\": \"橙子\"", panel.JsonEditor.Text);
         Assert.Equal("橙子", text.DisplayText);
+        Assert.Contains(panel.GetVisualDescendants().OfType<TextBlock>(), b => b.DataContext is RecordCellItem { FieldName: "品名" } && b.Text == "橙子");
     });
 
     [Fact]
