@@ -123,7 +123,7 @@ public sealed class DesktopSession : IAsyncDisposable
     }
 
     /// <summary>Settles the UI until <paramref name="condition"/> holds (at most about 20 s).</summary>
-    public async Task Until(Func<bool> condition, string what)
+    public async Task Until(Func<bool> condition, string what = "the condition")
     {
         for (var i = 0; i < 200 && !condition(); i++) await Settle(4);
         Assert.True(condition(), "Timed out waiting for: " + what);

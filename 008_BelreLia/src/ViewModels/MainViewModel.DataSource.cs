@@ -67,6 +67,8 @@ public partial class MainViewModel
         ds.SyncCurrentRecordFromFields();
         if (fieldsChanged) ds.NotifySummaryChanged();
         RefreshBindings();
+        RefreshCardDataJson();
+        SyncVariableRowsSelection();
         OnPropertyChanged(nameof(VariableValueHint));
     }
 
@@ -381,6 +383,7 @@ public partial class MainViewModel
         }
         cell.NotifyValueChanged();
         RefreshBindings();
+        RefreshCardDataJson();
         RequestPersist();
     }
 
