@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -64,6 +65,8 @@ public sealed class DesktopSession : IAsyncDisposable
     public static async Task<DesktopSession> StartAsync(int pluginPort = 0)
     {
         var root = Directory.CreateTempSubdirectory("desktop-session-").FullName;
+        // A new process starts in the default culture; an earlier test may have left another one.
+        CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("zh-Hans");
         DesignerSessionStore.UseFileForTests(Path.Combine(root, "designer-session.json"));
         var url = $"http://127.0.0.1:{AppHost.FreePort()}";
         var printerPort = AppHost.FreePort();
