@@ -178,9 +178,18 @@ public static class DialogHost
             return false;
 
         var menuAnchor = ResolveMenuAnchor(button, host, openToRight);
-        // Menus are built once per button and reused. On later calls menuContent, the "stay-open"
-        // class and the DataContext are not read again; only the size and position are refreshed.
-        if (!Menus.TryGetValue(button, out var menu))
+        // Menus are built once per button and reused. On later calls with the same menuContent,
+        // the "stay-open" class and the DataContext are not read again; only the size and position
+        // are refreshed. Another card on the same button (Settings → Language borrows the more
+        // button) takes the old menu down and is built anew.
+        if (Menus.TryGetValue(button, out var menu) && menu.Card != menuContent && menu.Card.Child != menuContent)
+        {
+            menu.Root.Children.Clear();
+            Detach(menu.Root);
+            host.RemoveHandler(InputElement.KeyDownEvent, menu.EscHandler);
+            Menus.Remove(button);
+        }
+        if (!Menus.TryGetValue(button, out menu))
         {
             menu = new MenuOverlay();
             Menus.Add(button, menu);

@@ -93,8 +93,10 @@ public class UiTextTests
         var userButton = Tipped("剩余积分：0");
         try
         {
-            // The app bar's language menu, then English, as a user clicks it.
-            await session.Click(Tipped("语言"));
+            // Settings → Language (which borrows the user menu's button), then English, as a user clicks it.
+            await session.Click(userButton);
+            await ClickText(session, "设置");
+            await ClickText(session, "语言");
             await ClickText(session, "English");
             await Until(session, () => texts.CurrentCulture == "en");
 
