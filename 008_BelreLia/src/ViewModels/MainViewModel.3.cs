@@ -523,6 +523,8 @@ public partial class MainViewModel : ObservableObject
             row.IsCurrent = src != null && row.Index == src.CurrentRecordIndex;
             row.RefreshCells();
         }
+        // JSON 视图显示的是当前记录：换了当前条或改了值都要跟着刷新。
+        RefreshCardDataJson();
     }
 
     private void ApplyVariableFilter()

@@ -67,7 +67,6 @@ public partial class MainViewModel
         ds.SyncCurrentRecordFromFields();
         if (fieldsChanged) ds.NotifySummaryChanged();
         RefreshBindings();
-        RefreshCardDataJson();
         SyncVariableRowsSelection();
         OnPropertyChanged(nameof(VariableValueHint));
     }
