@@ -115,4 +115,28 @@ public sealed class DesktopSession : IAsyncDisposable
         DesignerSessionStore.UseFileForTests(null);
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
+
+    /// <summary>
+    /// Stands in for the platform's share sheet (the app's <c>IOutputSharer</c>, which the desktop
+    /// leaves unsupported): every file the app exports from now on lands in the list.
+    /// </summary>
+    public List<(string FileName, byte[] Bytes)> CaptureExports()
+    {
+        var capture = new ExportCapture(ServiceLocator.Services);
+        ServiceLocator.Services = capture;
+        return capture.Files;
+    }
+
+    private sealed class ExportCapture(IServiceProvider inner) : IServiceProvider, BelreLia.Services.Sharing.IOutputSharer
+    {
+        public List<(string FileName, byte[] Bytes)> Files { get; } = [];
+        public object? GetService(Type serviceType) => serviceType == typeof(BelreLia.Services.Sharing.IOutputSharer) ? this : inner.GetService(serviceType);
+        public bool IsSupported => true;
+        public string ActionLabel => "";
+        public Task<bool> ShareAsync(string suggestedFileName, string mimeType, byte[] content, string? title, CancellationToken cancellationToken = default)
+        {
+            Files.Add((suggestedFileName, content));
+            return Task.FromResult(true);
+        }
+    }
 }

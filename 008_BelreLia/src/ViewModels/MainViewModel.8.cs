@@ -475,6 +475,11 @@ public partial class MainViewModel : ObservableObject
         return _templateStores.TryGetValue(tpl.Id, out var items) && items.Count > 0;
     }
 
+    /// <summary>卡片上有没有元素引用 {字段}（条码值也算）：没有时样例数据源的值不会上纸。</summary>
+    public bool TemplateUsesFields(PageTemplate tpl) =>
+        (ReferenceEquals(tpl, ActiveTemplate) ? (IEnumerable<ElementBase>)Elements : _templateStores.GetValueOrDefault(tpl.Id) ?? [])
+        .Any(el => CollectTemplateStrings(el).Append(el is BarcodeElement b ? b.Value : null).SelectMany(ExtractFieldNames).Any());
+
     public bool DocumentHasAnyElements(LabelDocument? doc)
     {
         if (doc == null) return false;

@@ -198,13 +198,13 @@ public partial class PreviewDialog : UserControl
     }
 
     // ── Print actions ──────────────────────────────────────────────────────
-    // 样例护栏：卡片的数据源只是随卡片保存的设计样例时，真实出纸路径都先拦住，让用户去选真实数据。
+    // 样例护栏：卡片上有元素引用字段、而数据源只是随卡片保存的设计样例时，真实出纸路径都先拦住，让用户去选真实数据。
     private string? SampleOnlyBlockReason(List<PageTemplate> cards)
     {
         foreach (var card in cards)
         {
             var ds = _vm?.ResolveCardDataSource(card);
-            if (ds is { IsSampleOnly: true })
+            if (ds is { IsSampleOnly: true } && _vm!.TemplateUsesFields(card))
             {
                 // The first sample-only card stops the whole batch. A null result means every card
                 // has real data.

@@ -313,6 +313,6 @@ public partial class PreviewDialog : UserControl
     private bool HasNoRealData(PageTemplate card)
     {
         var ds = _vm.ResolveCardDataSource(card);
-        return ds is null || ds.IsSampleOnly;
+        return (ds is null || ds.IsSampleOnly) && _vm.TemplateUsesFields(card);
     }
 }

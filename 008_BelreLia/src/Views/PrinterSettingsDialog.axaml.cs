@@ -289,7 +289,9 @@ public partial class PrinterSettingsDialog : UserControl
             var wanted = _editing != null && _editing.Kind == kind ? _editing.DeviceId : null;
             var current = wanted == null ? -1 : _devices.FindIndex(
                 d => string.Equals(d.Id, wanted, StringComparison.OrdinalIgnoreCase));
-            DeviceCombo.SelectedIndex = current >= 0 ? current : (_devices.Count > 0 ? 0 : -1);
+            DeviceCombo.SelectedIndex = current >= 0 ? current : (_devices.Count > 0 && wanted == null ? 0 : -1);
+            // A saved device the list lacks (a pseudo-terminal, an unplugged port) stays in the box.
+            if (current < 0 && wanted != null) DeviceCombo.Text = wanted;
 
             // 蓝牙下没有设备最常见的成因是系统里还没配对这台打印机——
             // 提示里直接带上这句能省掉大量排查。
@@ -399,11 +401,11 @@ public partial class PrinterSettingsDialog : UserControl
         RefreshList();
     }
 
-    /// <summary>设备下拉当前选中的设备标识；按下标查，没选中则返回 <c>null</c>。</summary>
+    /// <summary>设备下拉当前选中的设备标识；按下标查，没选中则返回框里填写的文字。</summary>
     private string? SelectedDeviceId()
     {
         var index = DeviceCombo.SelectedIndex;
-        return index < 0 || index >= _devices.Count ? null : _devices[index].Id;
+        return index < 0 || index >= _devices.Count ? DeviceCombo.Text : _devices[index].Id;
     }
 
     // ---------------------------------------------------------------- 扫描

@@ -31,6 +31,17 @@ public class ExportRuleTests
             // A frame with no fill still draws its line, just outside the element's box.
             Assert.True(Ink(18, 190));
         }
+        // Text turns about its centre as on the canvas: at 90° the 60×40 framed text stands 40 wide
+        // and 60 high around (50,200), its frame's left side down x 26-30 rather than x 16-20.
+        framed.Width = 60;
+        framed.Height = 40;
+        framed.Rotation = 90;
+        using (var png = PngExporter.Render([framed], 60, 60, 96))
+        {
+            var ink = RasterCommands.ToMonochrome(png);
+            bool Ink(int x, int y) => (ink.Bits[y * ink.StrideBytes + x / 8] & (0x80 >> (x % 8))) != 0;
+            Assert.True(Ink(28, 200) && !Ink(18, 190));
+        }
 
         // PDF's y axis points up: the canvas's clockwise 90° is the matrix [0 -1 1 0]. A dash
         // pattern is in millimetres: 2 mm and 1.2 mm are 5.6693 pt and 3.4016 pt.

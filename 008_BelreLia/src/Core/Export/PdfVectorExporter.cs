@@ -222,6 +222,10 @@ public static class PdfVectorExporter
         // Without a typeface the text is skipped; the border has already been drawn.
         if (typeface == null)
             return;
+        // A face that lacks some of the characters (e.g. "宋体" on Linux has no CJK glyphs) gives
+        // way, as on the raster path, to a face that has the first missing one.
+        if (text.EnumerateRunes().FirstOrDefault(r => !Rune.IsControl(r) && !typeface.ContainsGlyph(r.Value)) is { Value: > 0 } missing)
+            typeface = SKFontManager.Default.MatchCharacter(typeface.FamilyName, typeface.FontStyle, null, missing.Value) ?? typeface;
         // The font is sized in model pixels, so measured widths and glyph paths share the box's
         // units.
         var fontMetrics = new SKFont(typeface, (float)fontSize);

@@ -173,6 +173,11 @@ namespace BelreLia.Core.Export
                 // Each element gets its own translation, scoped to this iteration, so the next
                 // element starts again from the cell's frame.
                 using var st = ctx.PushTransform(Matrix.CreateTranslation(e.X * scale, e.Y * scale));
+                // Lines and icons turn themselves; every other element turns about its centre, as
+                // on the canvas.
+                double cx = e.Width * scale / 2, cy = e.Height * scale / 2;
+                using var rt = ctx.PushTransform(e is LineElement or IconSymbolElement ? Matrix.Identity
+                    : Matrix.CreateTranslation(-cx, -cy) * Matrix.CreateRotation(e.Rotation * Math.PI / 180d) * Matrix.CreateTranslation(cx, cy));
                 switch (e)
                 {
                     case TextElement t: DrawText(ctx, t, scale); break;

@@ -74,8 +74,10 @@ public sealed class TemplateDto
     public List<GuideDto>? Guides { get; set; }
 
     /// <summary>
-    /// RFID 电子标签配置，随工程文件一起保存。
+    /// RFID 电子标签配置，随工程文件一起保存。它的属性由 MVVM 工具包生成，源生成的上下文看不到，
+    /// 因此按反射读写。
     /// </summary>
+    [JsonConverter(typeof(ReflectionJsonConverter<BelreLia.Models.RfidSettings>))]
     public BelreLia.Models.RfidSettings? Rfid { get; set; }
 
     /// <summary>
@@ -83,6 +85,13 @@ public sealed class TemplateDto
     /// </summary>
     public string? DataSourceName { get; set; }
     public DataSourceDto? DataSource { get; set; }
+}
+
+/// <summary>按反射（默认选项）读写 <typeparamref name="T"/>。</summary>
+public sealed class ReflectionJsonConverter<T> : JsonConverter<T>
+{
+    public override T? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) => JsonSerializer.Deserialize<T>(ref reader);
+    public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options) => JsonSerializer.Serialize(writer, value);
 }
 
 public sealed class GuideDto
