@@ -290,8 +290,9 @@ public partial class PrinterSettingsDialog : UserControl
             var current = wanted == null ? -1 : _devices.FindIndex(
                 d => string.Equals(d.Id, wanted, StringComparison.OrdinalIgnoreCase));
             DeviceCombo.SelectedIndex = current >= 0 ? current : (_devices.Count > 0 && wanted == null ? 0 : -1);
-            // A saved device the list lacks (a pseudo-terminal, an unplugged port) stays in the box.
-            if (current < 0 && wanted != null) DeviceCombo.Text = wanted;
+            // With nothing picked the box shows the saved device the list lacks (a pseudo-terminal,
+            // an unplugged port), or nothing for a new profile.
+            if (DeviceCombo.SelectedIndex < 0) DeviceCombo.Text = wanted;
 
             // 蓝牙下没有设备最常见的成因是系统里还没配对这台打印机——
             // 提示里直接带上这句能省掉大量排查。
