@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using BelreLia.Abp.Localization;
 using BelreLia.Core.Persistence;
 using BelreLia.Core.Preferences;
 using BelreLia.Core.Printing;
@@ -75,6 +76,8 @@ public sealed class DesktopSession : IAsyncDisposable
             "--plugin-port", pluginPort.ToString(), "--plugin-dir", Path.Combine(root, "plugin-pages"));
         await server.StartAsync();
         var app = await AppHost.BuildAsync(url, new AppHost.RedirectCapturingPresenter());
+        // As the desktop start does before the window: the texts of this host, not an earlier test's.
+        await app.ServiceProvider.GetRequiredService<IUiLocalizer>().InitializeAsync();
         return new DesktopSession(root, server, app, printerPort);
     }
 
