@@ -127,7 +127,9 @@ namespace BelreLia.Abp.Localization
             CultureInfo.DefaultThreadCurrentUICulture = culture;
             // A culture set in this async method stays in its flow, while the UI thread keeps the
             // culture its last dispatched operation ended with; so it is set in one such operation.
-            Dispatcher.UIThread.Post(() => { CultureInfo.CurrentCulture = culture; CultureInfo.CurrentUICulture = culture; });
+            // Before the app is set up there is no UI thread yet, and touching it would claim this one.
+            if (Avalonia.Application.Current is not null)
+                Dispatcher.UIThread.Post(() => { CultureInfo.CurrentCulture = culture; CultureInfo.CurrentUICulture = culture; });
             _currentCulture = culture.Name;
             // The choice is not saved while the preference store is not loaded.
             if (DesignerPreferenceStore.IsLoaded)
