@@ -107,7 +107,7 @@ public class OutputJobTests
         PrinterConfig.Delete(saved.Id);
     });
 
-    private static async Task<PreviewDialog> OpenPreviewAsync(DesktopSession session)
+    internal static async Task<PreviewDialog> OpenPreviewAsync(DesktopSession session)
     {
         var open = session.Designer.GetVisualDescendants().OfType<Button>()
             .First(b => Equals(ToolTip.GetTip(b), Loc.T("PrintPreview")));

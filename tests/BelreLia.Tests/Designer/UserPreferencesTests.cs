@@ -93,7 +93,7 @@ public class UserPreferencesTests
     });
 
     /// <summary>A network printer profile on the raw printer stand-in, auto-save on, English.</summary>
-    private static async Task SavePreferencesAsync(DesktopSession s)
+    internal static async Task SavePreferencesAsync(DesktopSession s)
     {
         var preferences = new Dictionary<string, object>
         {
@@ -158,7 +158,7 @@ public class UserPreferencesTests
     }
 
     /// <summary>In-process calls to the stand-in's services act for the seeded user.</summary>
-    private static void ActAsUser(DesktopSession s) =>
+    internal static void ActAsUser(DesktopSession s) =>
         s.Server.Services.GetRequiredService<CurrentCall>().Set(new Caller(s.User, null, null));
 
     private static async Task Until(DesktopSession s, Func<bool> done) => await Until(s, () => done() ? "" : null);

@@ -15,6 +15,9 @@ public sealed partial class ComplianceAppService(CurrentCall call) : ICompliance
 
     private readonly ConcurrentDictionary<Guid, CheckLog> _logs = new();
 
+    /// <summary>The logs kept so far, for a test to read.</summary>
+    public IReadOnlyCollection<CheckLog> Logs => _logs.Values.ToArray();
+
     /// <summary>
     /// Standard "Gs1Udi", "Ghs", "Gmp" or "All". Passed when no violation is an Error.
     /// </summary>
