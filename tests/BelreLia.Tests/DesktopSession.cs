@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using BelreLia.Core.Persistence;
 using BelreLia.Core.Preferences;
 using BelreLia.Core.Printing;
@@ -141,4 +142,8 @@ public sealed class DesktopSession : IAsyncDisposable
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Settle();
     }
+
+    /// <summary>The first effectively visible button under <paramref name="root"/> (the designer by default) that matches.</summary>
+    public Button? Visible(Func<Button, bool> match, Visual? root = null) =>
+        (root ?? Designer).GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible && match(b));
 }
