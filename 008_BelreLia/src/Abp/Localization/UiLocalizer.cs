@@ -127,7 +127,10 @@ namespace BelreLia.Abp.Localization
             CultureInfo.DefaultThreadCurrentUICulture = culture;
             // A culture set in this async method stays in its flow, while the UI thread keeps the
             // culture its last dispatched operation ended with; so it is set in one such operation.
-            Dispatcher.UIThread.Post(() => { CultureInfo.CurrentCulture = culture; CultureInfo.CurrentUICulture = culture; });
+            // Before the app starts there is no UI thread yet (a first touch here would bind it to
+            // this thread and fail the app's start on another one); it takes the defaults above.
+            if (Avalonia.Application.Current is not null)
+                Dispatcher.UIThread.Post(() => { CultureInfo.CurrentCulture = culture; CultureInfo.CurrentUICulture = culture; });
             _currentCulture = culture.Name;
             // The choice is not saved while the preference store is not loaded.
             if (DesignerPreferenceStore.IsLoaded)
