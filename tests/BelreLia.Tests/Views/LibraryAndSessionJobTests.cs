@@ -103,7 +103,7 @@ public class LibraryAndSessionJobTests
         await s.Click(setup.FindControl<Button>("OkBtn")!);
         Assert.Equal((80d, 50d), (page.WidthMm, page.HeightMm));
 
-        s.Vm.UndoCommand.Execute(null);
+        await s.Click(s.Visible(b => ReferenceEquals(b.Command, s.Vm.UndoCommand))!);
         Assert.Equal(size, (page.WidthMm, page.HeightMm));
     });
 
