@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BelreLia.Abp.Localization;
 using BelreLia.Core.Persistence;
 using BelreLia.Core.Preferences;
 using BelreLia.Core.Printing;
@@ -76,6 +77,9 @@ public sealed class DesktopSession : IAsyncDisposable
             "--plugin-port", pluginPort.ToString(), "--plugin-dir", Path.Combine(root, "plugin-pages"));
         await server.StartAsync();
         var app = await AppHost.BuildAsync(url, new AppHost.RedirectCapturingPresenter());
+        // As the desktop start: the UI texts are loaded before the window is shown.
+        ServiceLocator.Services = app.ServiceProvider;
+        await app.ServiceProvider.GetRequiredService<IUiLocalizer>().InitializeAsync();
         return new DesktopSession(root, server, app, printerPort);
     }
 
