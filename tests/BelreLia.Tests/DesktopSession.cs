@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using BelreLia.Abp.Localization;
 using BelreLia.Core.Persistence;
 using BelreLia.Core.Preferences;
@@ -77,6 +78,7 @@ public sealed class DesktopSession : IAsyncDisposable
         await server.StartAsync();
         var app = await AppHost.BuildAsync(url, new AppHost.RedirectCapturingPresenter());
         // As the desktop start does before the window: the texts of this host, not an earlier test's.
+        ServiceLocator.Services = app.ServiceProvider;
         await app.ServiceProvider.GetRequiredService<IUiLocalizer>().InitializeAsync();
         return new DesktopSession(root, server, app, printerPort);
     }
@@ -168,4 +170,8 @@ public sealed class DesktopSession : IAsyncDisposable
             return Task.FromResult(true);
         }
     }
+
+    /// <summary>The first effectively visible button under <paramref name="root"/> (the designer by default) that matches.</summary>
+    public Button? Visible(Func<Button, bool> match, Visual? root = null) =>
+        (root ?? Designer).GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible && match(b));
 }
