@@ -37,7 +37,7 @@ public class DesktopBuildTests
     public async Task The_desktop_program_starts_and_stays_up()
     {
         var url = $"http://127.0.0.1:{AppHost.FreePort()}";
-        await using var server = StandInServer.Build(url);
+        await using var server = StandInServer.Build(url, "--printer-port", "0", "--plugin-port", "0");
         await server.StartAsync();
         var home = Directory.CreateTempSubdirectory("desktop-home-").FullName;
         var start = new ProcessStartInfo("xvfb-run")
@@ -57,6 +57,7 @@ public class DesktopBuildTests
 
         Assert.False(exited, await output + await errors);
         Assert.DoesNotContain("Unhandled exception", await errors);
+        await server.StopAsync();
         Directory.Delete(home, recursive: true);
     }
 }
