@@ -18,6 +18,7 @@ public static class DesignerPreferenceStore
     private static readonly object Gate = new();
     private static bool _loading;
     private static int _saveVersion;
+    private static int _resetCount;
 
     public static bool IsLoaded { get; private set; }
     public static event Action? Applied;
@@ -30,6 +31,7 @@ public static class DesignerPreferenceStore
             return;
 
         _loading = true;
+        var resets = _resetCount;
         try
         {
             var service = ServiceLocator.TryGetService<IDesignerPreferenceAppService>();
@@ -40,6 +42,9 @@ public static class DesignerPreferenceStore
             var dto = await service.GetAsync().ConfigureAwait(true);
             lock (Gate)
             {
+                // A reset since the call began (another user signed in) makes this answer stale.
+                if (resets != _resetCount)
+                    return;
                 // Cleared first: malformed server JSON leaves an empty map, and every getter then
                 // returns its fallback.
                 Values.Clear();
@@ -71,7 +76,8 @@ public static class DesignerPreferenceStore
         }
         finally
         {
-            _loading = false;
+            if (resets == _resetCount)
+                _loading = false;
         }
     }
 
@@ -131,6 +137,9 @@ public static class DesignerPreferenceStore
         {
             Values.Clear();
             IsLoaded = false;
+            // A load still running belongs to the previous user: the next load doesn't wait for it.
+            _resetCount++;
+            _loading = false;
         }
         // Bumping the version makes any queued save skip, so the emptied map is not uploaded.
         Interlocked.Increment(ref _saveVersion);
