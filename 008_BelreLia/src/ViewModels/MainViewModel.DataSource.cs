@@ -378,7 +378,10 @@ public partial class MainViewModel
             ds.Records[row.Index][cell.Field.Name] = value;
             // Only the current record is mirrored into the field's CurrentValue.
             if (row.Index == ds.CurrentRecordIndex)
+            {
                 cell.Field.CurrentValue = value;
+                _allVariableItems.FirstOrDefault(i => i.Field == cell.Field)?.NotifyFieldNameChanged();
+            }
         }
         cell.NotifyValueChanged();
         RefreshBindings();
