@@ -169,6 +169,8 @@ public partial class MainViewModel : ObservableObject
         // buttons keep a stale state.
         UndoCommand.NotifyCanExecuteChanged();
         RedoCommand.NotifyCanExecuteChanged();
+        // A recorded step (align, distribute, same size, rotate) may move the selected element.
+        NotifyElementGeometryChanged();
     }
 
 

@@ -69,6 +69,7 @@ public partial class MainViewModel : ObservableObject
             // Raised whether or not the id changed, so the shown name is re-read after every
             // replace-mode pick.
             OnPropertyChanged(nameof(SelectedIconName));
+            OnPropertyChanged(nameof(SelectedInfo));
         }
         else
         {
