@@ -157,6 +157,8 @@ public static class ZplExporter
         var y = Dot(b.Y);
         var height = Dot1(b.Height);
         var data = b.DisplayValue;
+        // Y in the "interpretation line above the code" parameter puts the text on top, as on the canvas.
+        var above = b.ShowText && b.TextAtTop ? "Y" : "N";
         sb.Append(ExportBorder(b.Border, b));
         sb.AppendLine($"^FO{x},{y}");
 
@@ -164,15 +166,15 @@ public static class ZplExporter
         switch (b.Symbology)
         {
             case "Code128":
-                sb.AppendLine($"^BCN,{height},{(b.ShowText ? "Y" : "N")},N,N");
+                sb.AppendLine($"^BCN,{height},{(b.ShowText ? "Y" : "N")},{above},N");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "Code39":
-                sb.AppendLine($"^B3N,N,{height},{(b.ShowText ? "Y" : "N")},N");
+                sb.AppendLine($"^B3N,N,{height},{(b.ShowText ? "Y" : "N")},{above}");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "Code93":
-                sb.AppendLine($"^BAN,{height},{(b.ShowText ? "Y" : "N")},N");
+                sb.AppendLine($"^BAN,{height},{(b.ShowText ? "Y" : "N")},{above}");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "Codabar":
@@ -180,23 +182,23 @@ public static class ZplExporter
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "ITF":
-                sb.AppendLine($"^B2N,{height},{(b.ShowText ? "Y" : "N")},N,N");
+                sb.AppendLine($"^B2N,{height},{(b.ShowText ? "Y" : "N")},{above},N");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "EAN13":
-                sb.AppendLine($"^BEN,{height},{(b.ShowText ? "Y" : "N")},N");
+                sb.AppendLine($"^BEN,{height},{(b.ShowText ? "Y" : "N")},{above}");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "EAN8":
-                sb.AppendLine($"^B8N,{height},{(b.ShowText ? "Y" : "N")},N");
+                sb.AppendLine($"^B8N,{height},{(b.ShowText ? "Y" : "N")},{above}");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "UPCA":
-                sb.AppendLine($"^BUN,{height},{(b.ShowText ? "Y" : "N")},N");
+                sb.AppendLine($"^BUN,{height},{(b.ShowText ? "Y" : "N")},{above}");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "UPCE":
-                sb.AppendLine($"^B9N,{height},{(b.ShowText ? "Y" : "N")},N");
+                sb.AppendLine($"^B9N,{height},{(b.ShowText ? "Y" : "N")},{above}");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "PDF417":
@@ -224,7 +226,7 @@ public static class ZplExporter
                 }
                 break;
             default:
-                sb.AppendLine($"^BCN,{height},{(b.ShowText ? "Y" : "N")},N,N");
+                sb.AppendLine($"^BCN,{height},{(b.ShowText ? "Y" : "N")},{above},N");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
         }
