@@ -387,6 +387,7 @@ namespace BelreLia.Core.Export
                     // Barcode text is limited to the element width and trimmed with an ellipsis
                     // when it is too long.
                     MaxTextWidth = Math.Max(1, w),
+                    MaxLineCount = 1,
                     TextAlignment = b.TextAlignment,
                     Trimming = TextTrimming.CharacterEllipsis
                 };
