@@ -178,7 +178,7 @@ public static class ZplExporter
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "Codabar":
-                sb.AppendLine($"^BKN,{height},{(b.ShowText ? "Y" : "N")},N");
+                sb.AppendLine($"^BKN,N,{height},{(b.ShowText ? "Y" : "N")},{above}");
                 sb.AppendLine($"^FH^FD{Escape(data)}^FS");
                 break;
             case "ITF":
