@@ -70,12 +70,13 @@ public sealed class DesktopSession : IAsyncDisposable
         // A new process starts in the default culture; an earlier test may have left another one.
         CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("zh-Hans");
         DesignerSessionStore.UseFileForTests(Path.Combine(root, "designer-session.json"));
-        var url = $"http://127.0.0.1:{AppHost.FreePort()}";
         var printerPort = AppHost.FreePort();
-        var server = StandInServer.Build(url,
+        // Port 0: Kestrel takes a free port as it binds, so no other socket can take it first.
+        var server = StandInServer.Build("http://127.0.0.1:0",
             "--printer-port", printerPort.ToString(), "--jobs-dir", Path.Combine(root, "printer-jobs"),
             "--plugin-port", pluginPort.ToString(), "--plugin-dir", Path.Combine(root, "plugin-pages"));
         await server.StartAsync();
+        var url = server.Urls.Single();
         var app = await AppHost.BuildAsync(url, new AppHost.RedirectCapturingPresenter());
         // As the desktop start does before the window: the texts of this host, not an earlier test's.
         ServiceLocator.Services = app.ServiceProvider;
