@@ -14,6 +14,7 @@ using BelreLia.Core.Printing;
 using BelreLia.Hosting;
 using BelreLia.Services.Auth;
 using BelreLia.StandIn.Server;
+using BelreLia.StandIn.Server.Devices;
 using BelreLia.StandIn.Server.Identity;
 using BelreLia.StandIn.Server.Services.Membership;
 using BelreLia.ViewModels;
@@ -70,13 +71,13 @@ public sealed class DesktopSession : IAsyncDisposable
         // A new process starts in the default culture; an earlier test may have left another one.
         CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("zh-Hans");
         DesignerSessionStore.UseFileForTests(Path.Combine(root, "designer-session.json"));
-        var printerPort = AppHost.FreePort();
-        // Port 0: Kestrel takes a free port as it binds, so no other socket can take it first.
+        // Port 0: the server and its printer take free ports as they bind, so no other socket can take them first.
         var server = StandInServer.Build("http://127.0.0.1:0",
-            "--printer-port", printerPort.ToString(), "--jobs-dir", Path.Combine(root, "printer-jobs"),
+            "--printer-port", "0", "--jobs-dir", Path.Combine(root, "printer-jobs"),
             "--plugin-port", pluginPort.ToString(), "--plugin-dir", Path.Combine(root, "plugin-pages"));
         await server.StartAsync();
         var url = server.Urls.Single();
+        var printerPort = server.Services.GetRequiredService<RawLabelPrinter>().Port!.Value;
         var app = await AppHost.BuildAsync(url, new AppHost.RedirectCapturingPresenter());
         // As the desktop start does before the window: the texts of this host, not an earlier test's.
         ServiceLocator.Services = app.ServiceProvider;
