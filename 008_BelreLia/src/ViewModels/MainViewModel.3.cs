@@ -523,6 +523,9 @@ public partial class MainViewModel : ObservableObject
             row.IsCurrent = src != null && row.Index == src.CurrentRecordIndex;
             row.RefreshCells();
         }
+        // 字段行的样例值也是当前记录的值。
+        foreach (var item in _allVariableItems)
+            item.NotifyFieldNameChanged();
         // JSON 视图显示的是当前记录：换了当前条或改了值都要跟着刷新。
         RefreshCardDataJson();
     }

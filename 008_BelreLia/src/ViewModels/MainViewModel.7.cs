@@ -180,6 +180,9 @@ public partial class MainViewModel : ObservableObject
         el.Name = NextElementName(el.TypeName);
         if (el is SerialElement se)
             se.PreviewValue = SerialService.Peek(se.Config);
+        // 条码宽度跟条空走，与保存后重开时的绑定刷新一致。
+        if (el is BarcodeElement bc)
+            bc.UpdateAutoWidth();
 
         UndoStack.Execute(new AddElementCommand(Elements, el));
         PendingTool = null;          // 放完即退出放置模式

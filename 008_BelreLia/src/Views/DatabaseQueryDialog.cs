@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using BelreLia.Abp.Localization;
 using BelreLia.Controls;
 using BelreLia.ViewModels;
 using Labeling.Integrations;
@@ -56,7 +57,7 @@ public class DatabaseQueryDialog : UserControl
         nameRow.Children.Add(limit);
 
         var query = new Button { Content = "查询", Classes = { "mud-btn-filled" } };
-        query.Bind(Button.CommandProperty, new ReflectionBinding("FetchDatabaseCommand"));
+        query.Click += async (_, _) => await QueryAsync();
         _closeButton = new Button { Content = "关闭", Classes = { "mud-btn-text" } };
         _closeButton.Click += (_, _) => DialogHost.CloseDialog(this);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
@@ -108,6 +109,19 @@ public class DatabaseQueryDialog : UserControl
     {
         if (host is null) return Task.CompletedTask;
         return DialogHost.ShowOverlayAsync(host, this, "数据库查询", true, false, true, true, 640, 560);
+    }
+
+    /// <summary>「查询」：选了档案且没填连接串时按档案取数（保存的连接串由后端使用），否则运行 FetchDatabaseCommand。</summary>
+    private async Task QueryAsync()
+    {
+        if (Profiles.SelectedProfileId is not { } id || !string.IsNullOrWhiteSpace(Vm.DbQueryConnectionString))
+        {
+            await Vm.FetchDatabaseCommand.ExecuteAsync(null);
+            return;
+        }
+        Vm.DbQueryStatus = Loc.T("Msg:DocQuerying");
+        var (ok, message) = await Vm.FetchDataSourceProfileAsync(id, Profiles.ProfileName, ExternalIntegrationKinds.Database);
+        Vm.DbQueryStatus = ok ? $"已生成数据表「{Profiles.ProfileName}」。" : "查询失败：" + message;
     }
 
     private static TextBlock Label(string text) => new() { Text = text, Classes = { "mud-field-label" } };

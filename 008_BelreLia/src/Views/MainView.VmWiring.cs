@@ -195,6 +195,22 @@ public partial class MainView : UserControl
         _nameEditOriginal = null;
     }
 
+    /// <summary>属性面板内容框：聚焦开始内容编辑、失焦提交（与画布内联编辑同一路径，可撤销）。</summary>
+    private void OnContentBoxGotFocus(object? sender, FocusChangedEventArgs e)
+    {
+        if (Vm?.SelectedElement is not { } el) return;
+        _contentBoxElement = el;
+        Vm.BeginContentEdit(el);
+    }
+
+    private void OnContentBoxLostFocus(object? sender, FocusChangedEventArgs e)
+    {
+        if (_contentBoxElement is not { } el || Vm is null) return;
+        _contentBoxElement = null;
+        // 输入时已逐字写回元素，提交取元素的「内容源头」，不取可能已换绑到别的元素的框内文字。
+        Vm.CommitContentEdit(el, MainViewModel.ContentSourceOf(el));
+    }
+
     private void OnElementLockPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Control { DataContext: ElementBase el }) return;

@@ -297,6 +297,7 @@ public partial class MainView : UserControl
 
     ElementBase _nameEditElement;
     string _nameEditOriginal;
+    ElementBase _contentBoxElement;
     EventHandler<KeyEventArgs> _inlineSelectionHandler;
     EventHandler<PointerReleasedEventArgs> _inlinePointerHandler;
     const int MaxInlineSuggestions = 8;

@@ -70,6 +70,15 @@ public class DesignerEditingTests
         Assert.True(type.IsEffectivelyVisible);
         type.SelectedItem = s.Vm.BarcodeSymbologies.First(x => x != barcode.Symbology);
         Assert.Equal(type.SelectedItem, barcode.Symbology);
+
+        // The pane's content box sets the value, on the canvas at once, as one undo step.
+        var content = ((Panel)s.Designer.FindControl<ExpansionPanel>("PanelBarcode")!.Parent!).Children.OfType<TextBox>().Single(t => t.AcceptsReturn);
+        content.Focus();
+        content.Text = "ABC123";
+        await s.Click(s.Designer.FindControl<Border>("PaperBorder")!);
+        Assert.Equal(("ABC123", "ABC123", null), (barcode.Value, barcode.DisplayValue, barcode.Script));
+        s.Vm.UndoCommand.Execute(null);
+        Assert.Equal("1234567890", barcode.DisplayValue);
     });
 
     [Fact]
@@ -130,7 +139,7 @@ public class DesignerEditingTests
     });
 
     [Fact]
-    public void An_element_name_given_in_the_element_list_survives_save_and_reopen() => Ui.RunAsync(async () =>
+    public void An_element_name_given_in_the_element_list_and_a_barcode_s_width_survive_save_and_reopen() => Ui.RunAsync(async () =>
     {
         await using var s = await DesktopSession.StartAsync();
         await s.SignInAsync();
@@ -147,13 +156,18 @@ public class DesignerEditingTests
         box.Text = "品名";
         await s.Click(s.Designer.FindControl<Border>("PaperBorder")!);
         Assert.Equal("品名", s.Vm.Elements[0].Name);
+        // A placed barcode has the width it is reopened with.
+        await s.Click(CommandButton(s, s.Vm.AddBarcodeCommand));
+        await ClickAt(s, s.Designer.FindControl<Border>("PaperBorder")!, 0.5, 0.8);
+        var width = s.Vm.SelectedElement!.Width;
 
         await s.Click(IconButton(s, MaterialIconKind.ContentSaveOutline));
         await WaitFor(s, () => s.Vm.CloudLabelId is not null);
         var saved = await LabelLibraryIntegration.Labels!.GetWithContentAsync(s.Vm.CloudLabelId!.Value);
         await NewLabel(s);
         s.Designer.LoadCloudLabel(saved);
-        Assert.Equal("品名", Assert.Single(s.Vm.Elements).Name);
+        Assert.Equal("品名", Assert.Single(s.Vm.Elements.OfType<TextElement>()).Name);
+        Assert.Equal(width, Assert.Single(s.Vm.Elements.OfType<BarcodeElement>()).Width, 2);
     });
 
     private static async Task NewLabel(DesktopSession s)

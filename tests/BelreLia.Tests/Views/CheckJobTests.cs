@@ -57,6 +57,12 @@ public class CheckJobTests
         await using var s = await DesktopSession.StartAsync();
         await s.SignInAsync();
         var logs = s.Server.Services.GetRequiredService<ComplianceAppService>();
+        // A Data Matrix kept selected keeps its type through the preview, and the check reads it.
+        s.Vm.AddBarcodeCommand.Execute(null);
+        await s.Click(s.Designer.FindControl<Border>("PaperBorder")!);
+        var barcode = Assert.IsType<BarcodeElement>(s.Vm.SelectedElement);
+        barcode.Symbology = "DataMatrix";
+        barcode.Value = "0109506000134352";
         var preview = await OutputJobTests.OpenPreviewAsync(s);
         var check = preview.FindControl<Button>("ComplianceCheckButton")!;
         check.BringIntoView();
@@ -64,6 +70,8 @@ public class CheckJobTests
         await s.Click(check);
         var dialog = s.Window.GetVisualDescendants().OfType<ComplianceDialog>().Single();
         await s.Until(() => logs.Logs.Count == 1, "the check's log");
+        Assert.Equal("DataMatrix", barcode.Symbology);
+        Assert.DoesNotContain(dialog.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("标签里没有 DataMatrix") == true);
         var report = dialog.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Loc.T("Preview:ComplianceReport")));
         report.BringIntoView();
         await s.Click(report);

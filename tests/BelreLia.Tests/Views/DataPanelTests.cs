@@ -55,6 +55,13 @@ public class DataPanelTests
         Assert.Contains("\"品名\": \"橙子\"", panel.JsonEditor.Text);
         Assert.Equal("橙子", text.DisplayText);
         Assert.Contains(panel.GetVisualDescendants().OfType<TextBlock>(), b => b.DataContext is RecordCellItem { FieldName: "品名" } && b.Text == "橙子");
+
+        // An added record becomes current; a click on the first moves the label and the field rows back to it.
+        await s.Click(s.Visible(b => b.Classes.Contains("mud-data-table-btn"), panel)!);
+        await s.Click(s.Visible(b => ReferenceEquals(b.Command, s.Vm.AddRecordCommand), panel)!);
+        await s.Click(panel.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is RecordRowItem { Index: 0 } && b.Classes.Contains("mud-row-head-cell")));
+        Assert.Equal("橙子", text.DisplayText);
+        Assert.Contains(panel.GetVisualDescendants().OfType<TextBlock>(), b => b.DataContext is VariableItem { Name: "品名" } && b.Text == "橙子");
     });
 
     [Fact]
@@ -108,6 +115,10 @@ public class DataPanelTests
         page.Profiles.ProfileName = "货品库";
         await s.Click(page.Profiles.SaveBtn);
         await s.Until(() => page.Profiles.StatusText.Text == "已保存档案「货品库」。");
+        // The chosen profile runs with its saved connection when none is typed.
+        s.Vm.DbQueryConnectionString = "";
+        await s.Click(page.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "查询")));
+        await s.Until(() => s.Vm.DbQueryStatus == "已生成数据表「货品库」。");
         var quickPrint = new QuickPrintDialog();
         quickPrint.Initialize(s.Vm, Guid.NewGuid(), "标签");
         await s.Until(() => quickPrint.ProfileCombo.ItemsSource is IEnumerable<string> items && items.Contains("货品库 · 数据库"));
