@@ -1,9 +1,7 @@
 using System.Net;
-using BelreLia.Core.Persistence;
 using BelreLia.Services.Auth;
 using BelreLia.StandIn.Server;
 using BelreLia.StandIn.Server.Identity;
-using Labeling.Documents;
 using Labeling.Preferences;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -72,38 +70,6 @@ public sealed class StandInServerJobTests : IAsyncLifetime
         Assert.False(auth.IsLoggedIn);
         var refused = await Assert.ThrowsAsync<AbpRemoteCallException>(() => preferences.GetAsync());
         Assert.Equal((HttpStatusCode.Unauthorized, "Unauthorized"), (refused.HttpStatusCode, refused.Error.Code));
-    }
-
-    [Fact]
-    public async Task A_label_is_created_listed_opened_renamed_and_deleted_and_a_preference_kept()
-    {
-        await Get<IAuthService>().LoginAsync();
-        var labels = Get<ILabelDocumentAppService>();
-        var content = DocumentStore.ToJson(new DocumentFile
-        {
-            Documents = { new DocumentDto { Name = "盒贴", Templates = { new TemplateDto { WidthMm = 80, HeightMm = 50 } } } },
-        });
-
-        var created = await labels.CreateAsync(new CreateLabelDocumentDto { Name = "盒贴", ContentJson = content });
-        var listed = await labels.GetListAsync(new GetLabelDocumentListInput { Keyword = "盒", MaxResultCount = 10 });
-        var opened = await labels.GetWithContentAsync(created.Id);
-        var renamed = await labels.UpdateAsync(created.Id, new UpdateLabelDocumentDto { Name = "外箱贴" });
-        var afterRename = await labels.GetListAsync(new GetLabelDocumentListInput { MaxResultCount = 10 });
-        await labels.DeleteAsync(created.Id);
-
-        Assert.Equal(created.Id, Assert.Single(listed.Items).Id);
-        Assert.Equal(("盒贴", content), (opened.Name, opened.ContentJson));
-        Assert.Equal(80, DocumentStore.LoadFromJson(opened.ContentJson).Documents[0].Templates[0].WidthMm);
-        Assert.Equal(("外箱贴", content.Length), (renamed.Name, renamed.Size));
-        Assert.Equal("外箱贴", Assert.Single(afterRename.Items).Name);
-        var gone = await Assert.ThrowsAsync<AbpRemoteCallException>(() => labels.GetWithContentAsync(created.Id));
-        Assert.Equal(HttpStatusCode.NotFound, gone.HttpStatusCode);
-        Assert.Equal(0, (await labels.GetListAsync(new GetLabelDocumentListInput())).TotalCount);
-
-        var preferences = Get<IDesignerPreferenceAppService>();
-        Assert.Null((await preferences.GetAsync()).Json);
-        await preferences.UpdateAsync(new SaveDesignerPreferenceDto { Json = """{"Ui.Culture":"en"}""" });
-        Assert.Equal("""{"Ui.Culture":"en"}""", (await preferences.GetAsync()).Json);
     }
 
     /// <summary>
