@@ -1,10 +1,12 @@
 using System.Net.Http.Json;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Platform;
 using Avalonia.VisualTree;
 using BelreLia.Abp.Localization;
 using BelreLia.Core.Integration;
 using BelreLia.Core.Persistence;
+using BelreLia.Models;
 using BelreLia.Services.Enterprise;
 using BelreLia.ViewModels;
 using BelreLia.Views;
@@ -22,8 +24,8 @@ namespace BelreLia.Tests.Views;
 
 /// <summary>
 /// Cloud and account jobs of the desktop program against the stand-in server in process: the
-/// enterprise members pager, a top-up order, the assistant's chat, the print job hall, My Labels
-/// and the draft of a saved label.
+/// enterprise members pager, a top-up order, the assistant's chat, the print job hall, My Labels,
+/// the draft of a saved label, the font library and the support tickets.
 /// </summary>
 public class CloudAccountTests
 {
@@ -202,6 +204,79 @@ public class CloudAccountTests
 
         await s.Until(() => vm.CloudLabelId is not null, "the save");
         Assert.Equal(vm.CloudLabelId, DesignerSessionStore.TryLoadDraft()?.LabelId);
+    });
+
+    [Fact]
+    public void A_font_import_prompts_for_membership_at_the_free_level_and_a_members_font_is_listed_and_applied() => Ui.RunAsync(async () =>
+    {
+        await using var s = await DesktopSession.StartAsync();
+        await s.SignInAsync();
+        var vm = s.Vm;
+        vm.AddTextCommand.Execute(null);
+        await s.Click(s.Designer.FindControl<Border>("PaperBorder")!);
+        var fonts = s.Designer.FindControl<ComboBox>("FontBarFamilyBox")!;
+        void Import() => fonts.SelectedItem = fonts.Items.OfType<FontPickerEntry>().Single(f => f.Action == FontPickerActionKind.ImportFont);
+        await s.Until(() => vm.IsFontLibraryLocked, "the refused font library");
+
+        Import();
+        await s.Until(() => s.Window.GetVisualDescendants().OfType<MembershipDialog>().Any(), "the membership prompt");
+        s.SetLevel(MemberLevels.Member);
+        // Closing the prompt reads the font library again.
+        await s.Click(Visible(s.Window, b => b.Classes.Contains("mud-dialog-close"))!);
+        await s.Until(() => !vm.IsFontLibraryLocked, "the member's font library");
+        using var stream = new MemoryStream();
+        using (var asset = AssetLoader.Open(new Uri("avares://Avalonia.Fonts.Inter/Assets/Inter-Regular.ttf")))
+            asset.CopyTo(stream);
+        var font = stream.ToArray();
+        PlatformFilePicker.PickOverride = _ => Task.FromResult<IReadOnlyList<PickedFile>>([new PickedFile("1", "Inter-Regular.ttf", font.Length, Preloaded: font)]);
+        try
+        {
+            Import();
+            await s.Until(() => vm.FormatFontFamily == "fonts:designer#Inter", "the imported font");
+        }
+        finally
+        {
+            PlatformFilePicker.PickOverride = null;
+        }
+
+        Assert.Equal("fonts:designer#Inter", Assert.IsType<TextElement>(vm.SelectedElement).FontFamily);
+        Assert.Contains(fonts.Items.OfType<FontPickerEntry>(), f => f.FontName == "fonts:designer#Inter");
+    });
+
+    [Fact]
+    public void My_tickets_refuses_a_new_ticket_at_the_free_level_and_a_members_ticket_is_created_replied_to_and_closed() => Ui.RunAsync(async () =>
+    {
+        await using var s = await DesktopSession.StartAsync();
+        await s.SignInAsync();
+        await s.ClickMoreMenuRow(MaterialIconKind.TicketOutline);
+        var dialog = s.Window.GetVisualDescendants().OfType<SupportTicketsDialog>().Single();
+        T Find<T>(string name) where T : Control => dialog.FindControl<T>(name)!;
+        var create = Find<Button>("NewButton");
+        await s.Until(() => Find<TextBlock>("QuotaHintText").IsVisible, "the free level's quota");
+        Assert.False(create.IsEnabled);
+
+        s.SetLevel(MemberLevels.Member);
+        await s.Click(Find<Button>("RefreshButton"));
+        await s.Until(() => create.IsEnabled, "the member's quota");
+        await s.Click(create);
+        Find<TextBox>("ContentBox").Text = "第二张开始偏 2 mm";
+        var submit = Visible(dialog, b => b.Content as string == Loc.T("Ticket:SubmitTicket"))!;
+        await s.Click(submit);
+        Assert.Equal(Loc.T("Msg:PrintTitleAndDescriptionRequired"), Find<TextBlock>("StatusText").Text);
+        Find<TextBox>("TitleBox").Text = "打印偏移";
+        await s.Click(submit);
+        var rows = Find<StackPanel>("TicketListPanel");
+        await s.Until(() => rows.Children.Count == 1 && Find<DockPanel>("ListView").IsVisible, "the created ticket");
+
+        await s.Click((Button)rows.Children[0]);
+        await s.Until(() => Find<DockPanel>("DetailView").IsVisible, "the ticket's thread");
+        Find<TextBox>("ReplyBox").Text = "换了纸也一样";
+        await s.Click(Find<Button>("ReplyButton"));
+        await s.Until(() => Find<StackPanel>("ThreadPanel").Children.Count == 2, "the reply");
+        await s.Click(Find<Button>("CloseTicketButton"));
+
+        await s.Until(() => Find<Border>("DetailClosedBox").IsVisible, "the closed ticket");
+        Assert.False(Find<Button>("ReplyButton").IsEnabled);
     });
 
     private static Button? Visible(Visual root, Func<Button, bool> match) =>
