@@ -1,5 +1,3 @@
-using System.Collections;
-using System.Reflection;
 using System.Text;
 using Avalonia.Controls;
 using BelreLia.Core.Integration;
@@ -37,15 +35,13 @@ public class PrintRecordTests
         {
             PlatformFilePicker.PickOverride = null;
         }
-        // The stand-in keeps the records it accepted and serves no list of them.
-        var records = (ICollection)typeof(PrintRecordAppService).GetField("_records", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .GetValue(s.Server.Services.GetRequiredService<PrintRecordAppService>())!;
+        var records = s.Server.Services.GetRequiredService<PrintRecordAppService>();
         int Printed() => Directory.Exists(s.PrinterJobsDir) ? Directory.GetFiles(s.PrinterJobsDir).Length : 0;
         var hint = preview.FindControl<TextBlock>("HintText")!;
 
         await s.Click(preview.FindControl<Button>("PrintBtn")!);
         await s.Until(() => Printed() == 3 && hint.Text?.StartsWith("已发送到 Zebra1") == true, "the free level's print");
-        Assert.Empty(records);
+        Assert.Equal(0, records.Count);
 
         s.SetLevel(MemberLevels.Professional);
         await s.Click(preview.FindControl<Button>("PrintBtn")!);

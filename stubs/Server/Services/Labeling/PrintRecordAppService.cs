@@ -19,6 +19,9 @@ public sealed class PrintRecordAppService(CurrentCall call, IMemberEntitlementGu
 
     private readonly ConcurrentQueue<Record> _records = new();
 
+    /// <summary>The number of records kept so far, for a test to read.</summary>
+    public int Count => _records.Count;
+
     public Task<PagedResultDto<PrintRecordDto>> GetListAsync(GetPrintRecordListInput input) => throw new NotSupportedException();
 
     public Task<PrintRecordDto> GetAsync(Guid id) => throw new NotSupportedException();
