@@ -25,8 +25,8 @@ namespace BelreLia.Tests.Views;
 
 /// <summary>
 /// Printing as the desktop joins it: the preview's pages and sheet layout, printing through the
-/// local print plugin when no printer profile is set, quick print from My Labels, and a launch that
-/// prints at once (command line or designer ticket) on the raw printer stand-in.
+/// local print plugin when no printer profile is set, the print records of a print, quick print from
+/// My Labels, and a launch that prints at once (command line or designer ticket) on the raw printer stand-in.
 /// </summary>
 public class PrintJobTests
 {
@@ -35,21 +35,7 @@ public class PrintJobTests
     {
         await using var s = await DesktopSession.StartAsync();
         await s.SignInAsync();
-        s.Vm.AddTextCommand.Execute(null);
-        await s.Click(s.Designer.FindControl<Border>("PaperBorder")!);
-        s.Vm.ElementContentEditorText = "{品名}";
-        var preview = await OutputJobTests.OpenPreviewAsync(s);
-        var csv = Encoding.UTF8.GetBytes("品名\n苹果\n香蕉\n橙子\n");
-        PlatformFilePicker.PickOverride = _ => Task.FromResult<IReadOnlyList<PickedFile>>([new PickedFile("1", "货品.csv", csv.Length, Preloaded: csv)]);
-        try
-        {
-            preview.FindControl<ComboBox>("PreviewDataSourceCombo")!.SelectedIndex = 2;
-            await s.Until(() => Pages(preview).Count == 3, "a page per record");
-        }
-        finally
-        {
-            PlatformFilePicker.PickOverride = null;
-        }
+        var preview = await PreviewOfThreeRecordsAsync(s);
         var record = preview.FindControl<TextBlock>("RecordText")!;
         Assert.Equal("1 / 3", record.Text);
         Assert.Equal(3, Pages(preview).Select(p => Convert.ToBase64String(Png(p))).Distinct().Count());
@@ -75,6 +61,28 @@ public class PrintJobTests
         Assert.Equal(10, cells.Top, 0.5);
         Assert.Equal(10 + 2 * w + 5, cells.Right, 0.5);
         Assert.Equal(10 + 2 * h + 5, cells.Bottom, 0.5);
+    });
+
+    [Fact]
+    public void A_print_from_the_preview_reaches_the_printer_at_the_free_level_and_records_each_page_at_level_2() => Ui.RunAsync(async () =>
+    {
+        await using var s = await DesktopSession.StartAsync();
+        await UserPreferencesTests.SavePreferencesAsync(s);
+        await s.SignInAsync();
+        var preview = await PreviewOfThreeRecordsAsync(s);
+        var records = s.Server.Services.GetRequiredService<PrintRecordAppService>();
+        int Printed() => Directory.Exists(s.PrinterJobsDir) ? Directory.GetFiles(s.PrinterJobsDir).Length : 0;
+        var hint = preview.FindControl<TextBlock>("HintText")!;
+
+        await s.Click(preview.FindControl<Button>("PrintBtn")!);
+        await s.Until(() => Printed() == 3 && hint.Text?.StartsWith("已发送到 Zebra1") == true, "the free level's print");
+        Assert.Equal(0, records.Count);
+
+        s.SetLevel(MemberLevels.Professional);
+        await s.Click(preview.FindControl<Button>("PrintBtn")!);
+        await s.Until(() => Printed() == 6 && records.Count == 3, "the records of the second print");
+        await s.Settle();
+        Assert.Equal(3, records.Count);
     });
 
     [Fact]
@@ -175,6 +183,27 @@ public class PrintJobTests
         for (var i = 0; i < gray.Length; i++)
             gray[i] = (bits[i / width * stride + i % width / 8] & (0x80 >> i % 8)) != 0 ? (byte)0 : (byte)255;
         return new ZXing.BarcodeReaderGeneric().Decode(new ZXing.RGBLuminanceSource(gray, width, height, ZXing.RGBLuminanceSource.BitmapFormat.Gray8))?.Text;
+    }
+
+    /// <summary>A text bound to 品名 and the preview of a three-record CSV imported there, a page per record.</summary>
+    private static async Task<PreviewDialog> PreviewOfThreeRecordsAsync(DesktopSession s)
+    {
+        s.Vm.AddTextCommand.Execute(null);
+        await s.Click(s.Designer.FindControl<Border>("PaperBorder")!);
+        s.Vm.ElementContentEditorText = "{品名}";
+        var preview = await OutputJobTests.OpenPreviewAsync(s);
+        var csv = Encoding.UTF8.GetBytes("品名\n苹果\n香蕉\n橙子\n");
+        PlatformFilePicker.PickOverride = _ => Task.FromResult<IReadOnlyList<PickedFile>>([new PickedFile("1", "货品.csv", csv.Length, Preloaded: csv)]);
+        try
+        {
+            preview.FindControl<ComboBox>("PreviewDataSourceCombo")!.SelectedIndex = 2;
+            await s.Until(() => Pages(preview).Count == 3, "a page per record");
+        }
+        finally
+        {
+            PlatformFilePicker.PickOverride = null;
+        }
+        return preview;
     }
 
     private static List<Image> Pages(PreviewDialog preview) =>
