@@ -138,6 +138,8 @@ public partial class DataPanelView : UserControl, IEscapeHost
         Vm.IsCardDataJsonMode = false;
         Vm.IsCardDataDatabaseMode = false;
         Vm.IsCardDataExternalApiMode = true;
+        // A fresh page each opening, so its profile bar acts on nothing it does not show as chosen.
+        ExternalApiPage.Children[1] = ExternalApiPageBody = new ExternalApiDialog { Inline = true };
         ExternalApiPageBody.Profiles.Initialize(Vm, ExternalIntegrationKinds.Api);
     }
 
@@ -151,6 +153,7 @@ public partial class DataPanelView : UserControl, IEscapeHost
         if (Vm is null) return;
         Vm.IsCardDataJsonMode = false;
         Vm.IsCardDataDatabaseMode = true;
+        DatabasePage.Children[1] = DatabasePageBody = new DatabaseQueryDialog { Inline = true };
         DatabasePageBody.Profiles.Initialize(Vm, ExternalIntegrationKinds.Database);
     }
 

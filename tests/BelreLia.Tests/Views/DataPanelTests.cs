@@ -122,6 +122,22 @@ public class DataPanelTests
         var quickPrint = new QuickPrintDialog();
         quickPrint.Initialize(s.Vm, Guid.NewGuid(), "标签");
         await s.Until(() => quickPrint.ProfileCombo.ItemsSource is IEnumerable<string> items && items.Contains("货品库 · 数据库"));
+
+        // Opened again, the page acts as on its first opening: no profile runs or is overwritten.
+        await s.Click(panel.DatabasePageHeader.GetVisualDescendants().OfType<Button>().First());
+        await MenuAsync(s, panel, "数据库查询…");
+        page = panel.DatabasePageBody;
+        await s.Until(() => page.Profiles.ProfileCombo.ItemCount == 1);
+        await s.Click(page.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "查询")));
+        await s.Until(() => s.Vm.DbQueryStatus == "请先填写数据库连接字符串。");
+        page.Profiles.ProfileName = "新档案";
+        s.Vm.DbQuerySql = "SELECT code FROM goods";
+        await s.Click(page.Profiles.SaveBtn);
+        await s.Until(() => page.Profiles.StatusText.Text == "已保存档案「新档案」。");
+        var names = page.Profiles.ProfileCombo.Items.Select(o => o!.ToString()).ToList();
+        Assert.Equivalent(new[] { "新档案", "货品库" }, names, strict: true);
+        page.Profiles.ProfileCombo.SelectedIndex = names.IndexOf("货品库");
+        await s.Until(() => s.Vm.DbQuerySql == "SELECT code, name FROM goods");
     });
 
     [Fact]
