@@ -139,6 +139,13 @@ public sealed class DesktopSession : IAsyncDisposable
         Assert.True(condition(), "Timed out waiting for: " + what);
     }
 
+    /// <summary>Settles the UI until <paramref name="probe"/> finds a value (at most about 20 s), and returns it.</summary>
+    public async Task<T> Until<T>(Func<T?> probe, string what = "the condition") where T : class
+    {
+        await Until(() => probe() is not null, what);
+        return probe()!;
+    }
+
     /// <summary>Runs the click of the app bar's "more" menu row that shows <paramref name="icon"/>.</summary>
     public async Task ClickMoreMenuRow(MaterialIconKind icon)
     {

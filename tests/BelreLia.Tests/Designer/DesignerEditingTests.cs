@@ -41,7 +41,7 @@ public class DesignerEditingTests
         var second = (PageTemplate)tabs.Items[1]!;
         await ClickAt(s, tabs.ContainerFromIndex(1)!.GetVisualDescendants().OfType<TextBlock>().First(), 0.5, 0.5, clickCount: 2);
         var box = tabs.ContainerFromIndex(1)!.GetVisualDescendants().OfType<TextBox>().Single();
-        await WaitFor(s, () => box.IsFocused);
+        await s.Until(() => box.IsFocused);
         var taken = ((PageTemplate)tabs.Items[0]!).Name;
         box.Text = taken;
         s.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
@@ -59,12 +59,12 @@ public class DesignerEditingTests
         Assert.False(s.Vm.IsWideLayout);
         await s.Click(s.Designer.GetVisualDescendants().OfType<Button>()
             .First(b => ReferenceEquals(b.Command, s.Vm.TogglePropertiesPageCommand)));
-        await WaitFor(s, () => !s.Vm.IsPropertiesOpen);
+        await s.Until(() => !s.Vm.IsPropertiesOpen);
 
         await s.Click(CommandButton(s, s.Vm.AddBarcodeCommand));
         await s.Click(s.Designer.FindControl<Border>("PaperBorder")!);
         var barcode = Assert.IsType<BarcodeElement>(Assert.Single(s.Vm.Elements));
-        await WaitFor(s, () => s.Vm.IsPropertiesOpen && s.Vm.PropertiesWidth == s.Vm.PropertiesExpandedWidth);
+        await s.Until(() => s.Vm.IsPropertiesOpen && s.Vm.PropertiesWidth == s.Vm.PropertiesExpandedWidth);
 
         var type = s.Designer.FindControl<ExpansionPanel>("PanelBarcode")!.GetLogicalDescendants().OfType<ComboBox>().Single();
         Assert.True(type.IsEffectivelyVisible);
@@ -152,7 +152,7 @@ public class DesignerEditingTests
         var name = list.ContainerFromIndex(0)!.GetVisualDescendants().OfType<Panel>().First(p => p.Background is not null);
         await ClickAt(s, name, 0.5, 0.5, clickCount: 2);
         var box = Assert.Single(name.GetVisualDescendants().OfType<TextBox>(), t => t.IsEffectivelyVisible);
-        await WaitFor(s, () => box.IsFocused);
+        await s.Until(() => box.IsFocused);
         box.Text = "品名";
         await s.Click(s.Designer.FindControl<Border>("PaperBorder")!);
         Assert.Equal("品名", s.Vm.Elements[0].Name);
@@ -162,7 +162,7 @@ public class DesignerEditingTests
         var width = s.Vm.SelectedElement!.Width;
 
         await s.Click(IconButton(s, MaterialIconKind.ContentSaveOutline));
-        await WaitFor(s, () => s.Vm.CloudLabelId is not null);
+        await s.Until(() => s.Vm.CloudLabelId is not null);
         var saved = await LabelLibraryIntegration.Labels!.GetWithContentAsync(s.Vm.CloudLabelId!.Value);
         await NewLabel(s);
         s.Designer.LoadCloudLabel(saved);
@@ -203,11 +203,5 @@ public class DesignerEditingTests
             s.Window.MouseUp(p, MouseButton.Left, modifiers);
         }
         Dispatcher.UIThread.RunJobs();
-    }
-
-    private static async Task WaitFor(DesktopSession s, Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await s.Settle(2);
-        Assert.True(condition());
     }
 }

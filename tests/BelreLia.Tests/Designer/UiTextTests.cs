@@ -98,17 +98,17 @@ public class UiTextTests
             await ClickText(session, "设置");
             await ClickText(session, "语言");
             await ClickText(session, "English");
-            await Until(session, () => texts.CurrentCulture == "en");
+            await session.Until(() => texts.CurrentCulture == "en");
 
             // Views created after the switch are in English: the settings and the sign-out confirm.
             await session.Click(userButton);
             await ClickText(session, "Settings");
-            await Until(session, () => Shown<SettingsDialog>(session) is not null);
+            await session.Until(() => Shown<SettingsDialog>(session) is not null);
             Assert.Contains("Label settings", TextsOf(Shown<SettingsDialog>(session)!));
             session.Window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             await session.Click(userButton);
             await ClickText(session, "Sign out");
-            await Until(session, () => Shown<ConfirmDialogControl>(session) is not null);
+            await session.Until(() => Shown<ConfirmDialogControl>(session) is not null);
             var confirm = TextsOf(Shown<ConfirmDialogControl>(session)!);
             Assert.Contains("Cancel", confirm);
             Assert.DoesNotContain(confirm, t => t.Any(c => c is >= '\u4e00' and <= '\u9fff'));
@@ -130,14 +130,7 @@ public class UiTextTests
     {
         Button? Find() => session.Window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible
             && b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text));
-        await Until(session, () => Find() is not null);
+        await session.Until(() => Find() is not null);
         await session.Click(Find()!);
-    }
-
-    private static async Task Until(DesktopSession session, Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-            await session.Settle(4);
-        Assert.True(condition());
     }
 }

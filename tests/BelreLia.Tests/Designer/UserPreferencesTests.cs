@@ -30,11 +30,11 @@ public class UserPreferencesTests
         await SavePreferencesAsync(s);
 
         await s.SignInAsync();
-        await Until(s, () => s.Vm.Localizer.CurrentCulture == "en");
+        await s.Until(() => s.Vm.Localizer.CurrentCulture == "en", "the culture en");
         var applied = (s.Vm.AutoSaveEnabled, PrinterConfig.CurrentProfile?.Name, PrinterConfig.DeviceId);
         // The settings dialog's auto-save check box.
         s.Vm.AutoSaveEnabled = false;
-        await Until(s, () => Stored(s)["autoSave"].ValueKind == JsonValueKind.False);
+        await s.Until(() => Stored(s)["autoSave"].ValueKind == JsonValueKind.False, "auto-save off stored");
 
         Assert.Equal((true, "Zebra1", s.PrinterDeviceId), applied);
         var stored = Stored(s);
@@ -69,7 +69,7 @@ public class UserPreferencesTests
 
         var output = await RunAgentOnceAsync(s);
 
-        var printed = await Until(s, () => Directory.GetFiles(s.PrinterJobsDir, "*.zpl").SingleOrDefault());
+        var printed = await s.Until(() => Directory.GetFiles(s.PrinterJobsDir, "*.zpl").SingleOrDefault(), "the printed label");
         Assert.StartsWith("^XA", await File.ReadAllTextAsync(printed));
         Assert.Equal("Completed", StatusOf(s, job));
         Assert.Contains("已打印：盒贴/主标签", output);
@@ -160,17 +160,4 @@ public class UserPreferencesTests
     /// <summary>In-process calls to the stand-in's services act for the seeded user.</summary>
     internal static void ActAsUser(DesktopSession s) =>
         s.Server.Services.GetRequiredService<CurrentCall>().Set(new Caller(s.User, null, null));
-
-    private static async Task Until(DesktopSession s, Func<bool> done) => await Until(s, () => done() ? "" : null);
-
-    private static async Task<T> Until<T>(DesktopSession s, Func<T?> probe) where T : class
-    {
-        for (var i = 0; i < 200; i++)
-        {
-            if (probe() is { } found) return found;
-            await s.Settle(2);
-        }
-
-        throw new TimeoutException("The condition did not come true.");
-    }
 }
