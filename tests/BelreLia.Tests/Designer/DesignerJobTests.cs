@@ -5,14 +5,17 @@ using BelreLia.ViewModels;
 namespace BelreLia.Tests.Designer;
 
 /// <summary>
-/// The designer's jobs as a user drives them through MainViewModel's commands.
+/// The designer's jobs as a user drives them through MainViewModel's commands, in the desktop
+/// program signed in against the stand-in server.
 /// </summary>
 public class DesignerJobTests
 {
     [Fact]
-    public void A_user_designs_binds_and_saves_a_label() => Ui.Run(() =>
+    public void A_user_designs_binds_and_saves_a_label() => Ui.RunAsync(async () =>
     {
-        var vm = new MainViewModel();
+        await using var s = await DesktopSession.StartAsync();
+        await s.SignInAsync();
+        var vm = s.Vm;
         vm.NewDocumentCommand.Execute(null);
         Assert.NotNull(vm.ActiveTemplate);
         Assert.Empty(vm.Elements);
@@ -25,20 +28,23 @@ public class DesignerJobTests
         Assert.Equal(2, vm.Elements.Count);
 
         // Move the text, then undo and redo the move.
-        var start = (text.X, text.Y);
+        // The properties pane writes the place back through its millimetre boxes, so places agree to six digits.
+        var (x0, y0) = (text.X, text.Y);
         vm.SelectElement(text);
         vm.Nudge(10, 5);
-        Assert.Equal((start.X + 10, start.Y + 5), (text.X, text.Y));
+        Assert.Equal(x0 + 10, text.X, 6);
+        Assert.Equal(y0 + 5, text.Y, 6);
         vm.UndoCommand.Execute(null);
-        Assert.Equal(start, (text.X, text.Y));
+        Assert.Equal(x0, text.X, 6);
+        Assert.Equal(y0, text.Y, 6);
         vm.RedoCommand.Execute(null);
-        Assert.Equal(start.X + 10, text.X);
+        Assert.Equal(x0 + 10, text.X, 6);
 
         // Align both to the left edge of the leftmost.
         vm.SelectElement(text);
         vm.SelectElement(barcode, isAdditive: true);
         vm.AlignLeftCommand.Execute(null);
-        Assert.Equal(Math.Min(start.X + 10, 200 - barcode.Width / 2), text.X);
+        Assert.Equal(Math.Min(x0 + 10, 200 - barcode.Width / 2), text.X, 6);
         Assert.Equal(text.X, barcode.X);
 
         // Bind {品名} to a data source with two records and step to the second. Imported data goes
@@ -52,7 +58,7 @@ public class DesignerJobTests
         vm.NextRecordCommand.Execute(null);
         Assert.Equal("香蕉", text.DisplayText);
 
-        // Save to JSON and load it into a new view model.
+        // Save to JSON and load it into a new view model of this session.
         var json = DocumentStore.ToJson(vm.CaptureDocumentFile());
         var reopened = new MainViewModel();
         reopened.ApplyDocumentFile(DocumentStore.LoadFromJson(json));
