@@ -15,6 +15,7 @@ using BelreLia.Services.Hosting;
 using BelreLia.Services.Sharing;
 using Avalonia.Threading;
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
@@ -59,7 +60,7 @@ internal sealed class Program
         // 静默代理模式：进程亲自跑打印代理循环（不建窗口），领取并打印分配给本机打印机的任务。
         if (DesignerAgentArgs.Enabled)
         {
-            try { await RunAgentAsync(); }
+            try { RunOnStaThread(() => RunAgentAsync().GetAwaiter().GetResult()); }
             catch (Exception ex) { Console.WriteLine("[Agent] 运行异常：" + ex.Message); }
             await application.ShutdownAsync();
             return;
@@ -88,8 +89,23 @@ internal sealed class Program
         // 登录态确定后再拉语言包，进入界面时文案即为远程翻译；拉取失败回落内置默认文本。
         try { await ServiceLocator.GetRequiredService<IUiLocalizer>().InitializeAsync(); }
         catch { /* 降级：保持内置默认文本 */ }
-        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        // await 之后已不在入口线程上，界面放到专用 STA 线程运行并等待其结束。
+        RunOnStaThread(() => BuildAvaloniaApp().StartWithClassicDesktopLifetime(args));
         await application.ShutdownAsync();
+    }
+
+    private static void RunOnStaThread(Action action)
+    {
+        Exception? error = null;
+        var thread = new Thread(() =>
+        {
+            try { action(); }
+            catch (Exception ex) { error = ex; }
+        });
+        thread.TrySetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
     /// <summary>静默打印代理：用 DesignerAgentArgs 的参数亲自跑代理循环（不建窗口），Ctrl+C 停止。</summary>
