@@ -107,10 +107,10 @@ namespace BelreLia.Abp.Localization
         /// default for new threads before texts are reloaded, so the preloader requests the new
         /// culture chain.
         /// </summary>
-        public async Task SetLanguageAsync(string cultureName)
+        public Task SetLanguageAsync(string cultureName)
         {
             if (string.IsNullOrWhiteSpace(cultureName))
-                return;
+                return Task.CompletedTask;
             CultureInfo culture;
             try
             {
@@ -119,13 +119,13 @@ namespace BelreLia.Abp.Localization
             catch (CultureNotFoundException)
             {
                 _logger?.LogWarning("未知的 culture：{Culture}，忽略切换。", cultureName);
-                return;
+                return Task.CompletedTask;
             }
             CultureInfo.CurrentCulture = culture;
             CultureInfo.CurrentUICulture = culture;
             CultureInfo.DefaultThreadCurrentCulture = culture;
             CultureInfo.DefaultThreadCurrentUICulture = culture;
-            // A culture set in this async method stays in its flow, while the UI thread keeps the
+            // A culture set here stays in the calling async flow, while the UI thread keeps the
             // culture its last dispatched operation ended with; so it is set in one such operation.
             // Before the app is set up there is no UI thread yet, and touching it would claim this one.
             if (Avalonia.Application.Current is not null)
@@ -134,6 +134,11 @@ namespace BelreLia.Abp.Localization
             // The choice is not saved while the preference store is not loaded.
             if (DesignerPreferenceStore.IsLoaded)
                 DesignerPreferenceStore.Set(CulturePreferenceKey, culture.Name);
+            return ReloadTextsAsync();
+        }
+
+        private async Task ReloadTextsAsync()
+        {
             try
             {
                 var preloader = _services.GetService<LocalizationTextPreloader>();
