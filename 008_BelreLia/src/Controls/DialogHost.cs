@@ -254,6 +254,22 @@ public static class DialogHost
             // Tunnel routing lets Escape reach this handler before the focused control sees it.
             host.AddHandler(InputElement.KeyDownEvent, menu.EscHandler, RoutingStrategies.Tunnel);
             Attach(host, menu.Root);
+            // A button that leaves the visual tree releases its menu, so a later ShowMenu on it
+            // builds a new one. The release is posted, as the tree cannot change while it is being
+            // detached; a button back in the tree by then keeps its menu.
+            void OnButtonDetached(object _, VisualTreeAttachmentEventArgs __) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                if (TopLevel.GetTopLevel(button) != null)
+                    return;
+                button.DetachedFromVisualTree -= OnButtonDetached;
+                host.RemoveHandler(InputElement.KeyDownEvent, menu.EscHandler);
+                Detach(menu.Root);
+                if (menu.Card != menuContent)
+                    menu.Card.Child = null;
+                menu.Root.Children.Clear();
+                Menus.Remove(button);
+            });
+            button.DetachedFromVisualTree += OnButtonDetached;
         }
 
         // Resized on every open because the root has a fixed size, while the host may have resized
@@ -818,6 +834,12 @@ public static class DialogHost
                 _host.RemoveHandler(InputElement.PointerPressedEvent, _blurHandler);
             OpenFrames.Remove(this);
             Detach(this);
+            switch (_dialog.Parent)
+            {
+                case Decorator decorator: decorator.Child = null; break;
+                case Panel panel: panel.Children.Remove(_dialog); break;
+                case ContentControl contentControl: contentControl.Content = null; break;
+            }
             _closed.TrySetResult();
         }
 
