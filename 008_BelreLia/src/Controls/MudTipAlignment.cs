@@ -71,7 +71,7 @@ public static class MudTipAlignment
             var owner = FindTipOwner(e.Source as Visual);
             if (owner == null) return;
 
-            DispatcherTimer.RunOnce(() => Apply(owner), ApplyDelay);
+            DispatcherTimer.RunOnce(() => { try { Apply(owner); } catch { } }, ApplyDelay);
         }
         catch
         {
