@@ -72,9 +72,9 @@ public static class Gs1ElementString
             return (start + len, ambiguous);
         }
 
-        // 变长：优先 FNC1 自界定
+        // 变长：FNC1 自界定（带括号时取 FNC1 与下一个 ( 中较近者）
         var fnc1 = s.IndexOfAny(Fnc1, start);
-        if (fnc1 >= 0)
+        if (fnc1 >= 0 && !(parenthesized && s.IndexOf('(', start, fnc1 - start) >= 0))
         {
             data.Add((ai, s.Substring(start, fnc1 - start)));
             // The separator is consumed, so the next loop starts at the following AI.
