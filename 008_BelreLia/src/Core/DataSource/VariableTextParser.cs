@@ -601,7 +601,9 @@ public static class XlsxTableReader
         foreach (var item in LoadXml(stream).Descendants(S + "si"))
         {
             // Rich text is stored as several t runs, which are joined into one string.
-            strings.Add(string.Concat(item.Descendants(S + "t").Select(t => t.Value)));
+            strings.Add(string.Concat(item.Descendants(S + "t")
+                .Where(t => t.Parent?.Name != S + "rPh")
+                .Select(t => t.Value)));
         }
 
         return strings;
@@ -619,7 +621,7 @@ public static class XlsxTableReader
                     : string.Empty;
 
             case "inlineStr":
-                return string.Concat(cell.Descendants(S + "t").Select(t => t.Value));
+                return string.Concat(cell.Descendants(S + "t").Where(t => t.Parent?.Name != S + "rPh").Select(t => t.Value));
 
             case "b":
                 // Booleans are stored as 1 or 0. Any other value reads as FALSE.
