@@ -35,7 +35,7 @@ public sealed class WindowsPrintService : IPrintService
     private const int PD_USEDEVMODECOPIESANDCOLLATE = 0x00040000;
 
     /// <summary>
-    /// Apply is accepted as well as Print. Any other result, such as Cancel, yields null.
+    /// Only Print is accepted. Any other result, such as Apply followed by Cancel, yields null.
     /// </summary>
     private const int PD_RESULT_PRINT = 1;
     private const int PD_RESULT_APPLY = 2;
@@ -165,7 +165,7 @@ public sealed class WindowsPrintService : IPrintService
             if (hr != 0)
                 return new PrintJobOptions(null, 1);
 
-            if (dialog.dwResultAction != PD_RESULT_PRINT && dialog.dwResultAction != PD_RESULT_APPLY)
+            if (dialog.dwResultAction != PD_RESULT_PRINT)
                 return null;
 
             // Example: a DEVMODE holding 3 copies gives 3. A value of 0 or an unreadable block
