@@ -618,10 +618,11 @@ public static class ExpressionEvaluator
                     Need(3, 4);
                     var date = ParseDate(S(0));
                     var shifted = ShiftDate(date, (int)Math.Round(N(1)), S(2));
-                    // The time of day is dropped even for hour, minute and second units. 23:00
-                    // plus 2 h yields only the next day's date.
+                    // Without a 4th argument only the date is returned: 23:00 plus 2 h yields the
+                    // next day's date. A given format is applied to the full shifted date and time.
                     string text = shifted.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-                    return Value.Text(args.Count == 4 ? BelreLia.Core.DataSource.DataSourceService.ApplyFormat(text, S(3)) : text);
+                    string full = shifted.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    return Value.Text(args.Count == 4 ? BelreLia.Core.DataSource.DataSourceService.ApplyFormat(full, S(3)) : text);
                 }
                 default:
                     throw new ExpressionException($"未知函数 `{name}`");
