@@ -85,7 +85,7 @@ public partial class BarcodeElement : ElementBase
     /// </summary>
     internal void UpdateAutoWidth()
     {
-        if (IsQrCode)
+        if (IsQrCode || Core.Barcodes.BarcodeFormats.ToZXing(Symbology) is ZXing.BarcodeFormat.DATA_MATRIX or ZXing.BarcodeFormat.AZTEC)
         {
             // The 0.05 px tolerance skips rounding-only differences, so Width is not reassigned
             // and re-notified on every call.
@@ -351,6 +351,7 @@ public partial class BarcodeElement : ElementBase
         OnPropertyChanged(nameof(SupportsGs1));
         OnPropertyChanged(nameof(SymbologyHint));
         OnPropertyChanged(nameof(HasSymbologyHint));
+        UpdateAutoWidth();
     }
 
     partial void OnShowTextChanged(bool value)
