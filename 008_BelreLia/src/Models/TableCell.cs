@@ -35,9 +35,15 @@ public partial class TableCell : ObservableObject
         // back to Text.
         TrimSpans();
         DisplayText = null;
+        OnPropertyChanged(nameof(RenderText));
+        OnPropertyChanged(nameof(Segments));
     }
 
-    partial void OnDisplayTextChanged(string? value) => OnPropertyChanged(nameof(RenderText));
+    partial void OnDisplayTextChanged(string? value)
+    {
+        OnPropertyChanged(nameof(RenderText));
+        OnPropertyChanged(nameof(Segments));
+    }
 
     /// <summary>
     /// A span change alters both Label and IsMerged, while a position change alters only Label.
@@ -333,6 +339,7 @@ public partial class TableCell : ObservableObject
         OnPropertyChanged(nameof(ItalicSkewTransform));
         OnPropertyChanged(nameof(TextDecorationsValue));
         OnPropertyChanged(nameof(TextFillBrush));
+        OnPropertyChanged(nameof(Segments));
     }
 
     private static IBrush ParseBrush(string hex, IBrush fallback)
