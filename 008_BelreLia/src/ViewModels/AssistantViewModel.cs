@@ -446,6 +446,7 @@ public partial class AssistantViewModel : ObservableObject
     {
         if (IsOpen) return;
         IsOpen = true;
+        DrawerExtent = ExpandedExtent;
     }
 
     /// <summary>切换抽屉开关；打开时读取平台数据。</summary>
@@ -890,8 +891,8 @@ public partial class AssistantViewModel : ObservableObject
                         // A cancelled or timed-out Parse call does not end the wait, because the
                         // platform may still be parsing. Polling decides instead. Any other fault
                         // is rethrown.
-                        if (ex is not (OperationCanceledException or TimeoutException))
-                            throw ex!;
+                        if (ex != null && ex is not (OperationCanceledException or TimeoutException))
+                            throw ex;
                     }
                 }
 
