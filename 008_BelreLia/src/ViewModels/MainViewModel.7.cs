@@ -284,8 +284,8 @@ public partial class MainViewModel : ObservableObject
     {
         if (!Enum.TryParse<ShapeKind>(kindStr, out var kind)) return;
         var name = new ShapeElement { Shape = kind }.TypeName;
-        BeginPlacement(new PlacementTool("shape", name, NarrowTemplateBarHeight, 60,
-            () => new ShapeElement { Shape = kind, Width = NarrowTemplateBarHeight, Height = 60 }));
+        BeginPlacement(new PlacementTool("shape", name, 80, 60,
+            () => new ShapeElement { Shape = kind, Width = 80, Height = 60 }));
     }
 
     [RelayCommand]
