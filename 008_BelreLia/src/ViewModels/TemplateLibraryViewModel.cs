@@ -125,6 +125,12 @@ public partial class TemplateLibraryViewModel : ObservableObject
     /// <summary>下一页从第几条拉 = 已经拿到几条。筛选条件一换就清零从头来。</summary>
     private int _nextSkip;
 
+    /// <summary>每次刷新加一，晚到的旧页据此丢弃。</summary>
+    private int _pageGeneration;
+
+    /// <summary>刷新进行中又来了新的刷新请求，等当前这次结束后再刷一次。</summary>
+    private bool _refreshPending;
+
     [ObservableProperty] private bool _isLoadingMore;
 
     /// <summary>
@@ -272,7 +278,8 @@ public partial class TemplateLibraryViewModel : ObservableObject
             return;
         }
 
-        if (IsBusy) return;
+        if (IsBusy) { _refreshPending = true; return; }
+        _refreshPending = false;
         IsBusy = true;
         LoadError = "";
 
@@ -280,6 +287,7 @@ public partial class TemplateLibraryViewModel : ObservableObject
         Templates.Clear();
         _totalCount = 0;
         _nextSkip = 0;
+        _pageGeneration++;
         NotifyPaging();
 
         IsLoading = true;
@@ -304,6 +312,13 @@ public partial class TemplateLibraryViewModel : ObservableObject
             NotifyPaging();
             OnPropertyChanged(nameof(IsEmpty));
             OnPropertyChanged(nameof(EmptyTitle));
+        }
+
+        if (_refreshPending)
+        {
+            _refreshPending = false;
+            await RefreshAsync();
+            return;
         }
 
         // Runs after the finally block, once IsBusy is cleared. With no cards it returns at once.
@@ -345,6 +360,7 @@ public partial class TemplateLibraryViewModel : ObservableObject
     private async Task<bool> LoadNextPageAsync(Labeling.Templates.ILabelTemplateAppService service)
     {
         int before = Templates.Count;
+        int generation = _pageGeneration;
         var result = await service.GetListAsync(new Labeling.Templates.GetLabelTemplateListInput
         {
             CategoryId = SelectedIndustry is { IsAll: false } ? SelectedIndustry.Id : null,
@@ -352,6 +368,8 @@ public partial class TemplateLibraryViewModel : ObservableObject
             MaxResultCount = ListPageSize,
             SkipCount = _nextSkip,
         });
+
+        if (generation != _pageGeneration) return false;
 
         // The total is stored even when the page comes back empty, so CanLoadMore reflects the
         // server's latest count.
@@ -369,6 +387,7 @@ public partial class TemplateLibraryViewModel : ObservableObject
         // 分批入列，每批之后让出一帧，整页同帧 Add 会让界面卡住。
         foreach (var batch in Chunk(result.Items, CardBatchSize))
         {
+            if (generation != _pageGeneration) return false;
             foreach (var item in batch)
                 Templates.Add(new TemplateCardItem { Dto = item });
 
