@@ -233,7 +233,7 @@ public partial class DataPanelView : UserControl, IEscapeHost
         // DisplaySummary, while each child label carries its own hint.
         var sourceRow = new Border
         {
-            IsVisible = false,
+            IsVisible = true,
             Classes = { "mud-treeview-item", "mud-source-row" },
             [!InputElement.FocusableProperty] = new ReflectionBinding("IsViewing"),
             [!ToolTip.TipProperty] = new ReflectionBinding("DisplaySummary"),
