@@ -88,6 +88,9 @@ public partial class MainView : UserControl
         var uiCulture = System.Globalization.CultureInfo.CurrentUICulture.Name;
         // zh-Hant must be tested before the plain "zh" prefix, or "zh-Hant-TW" would map to zh-CN.
         if (uiCulture.StartsWith("zh-Hant", StringComparison.OrdinalIgnoreCase)) return "zh-TW";
+        if (uiCulture.StartsWith("zh-TW", StringComparison.OrdinalIgnoreCase)
+            || uiCulture.StartsWith("zh-HK", StringComparison.OrdinalIgnoreCase)
+            || uiCulture.StartsWith("zh-MO", StringComparison.OrdinalIgnoreCase)) return "zh-TW";
         if (uiCulture.StartsWith("zh", StringComparison.OrdinalIgnoreCase)) return "zh-CN";
         if (uiCulture.StartsWith("ja", StringComparison.OrdinalIgnoreCase)) return "ja-JP";
         if (uiCulture.StartsWith("ko", StringComparison.OrdinalIgnoreCase)) return "ko-KR";
