@@ -20,6 +20,10 @@ namespace BelreLia.Views;
 
 public partial class MyLabelsView : UserControl
 {
+    private MyLabelCardViewModel? _pressedCard;
+    private Control? _dragRoot;
+    private EventHandler<PointerEventArgs>? _dragMove;
+
     public MyLabelsView()
     {
         InitializeComponent();
@@ -104,7 +108,12 @@ public partial class MyLabelsView : UserControl
         // Walks up from the element actually hit to the nearest Border bound to a card, so a press
         // on the icon or text inside a row still finds its card.
         var card = e.Source is Control src ? FindVisualParent<Border>(src, b => b.DataContext is MyLabelCardViewModel) : null;
-        if (card?.DataContext is MyLabelCardViewModel vmCard)
+        var released = card?.DataContext as MyLabelCardViewModel ?? _pressedCard;
+        _pressedCard = null;
+        if (_dragRoot != null && _dragMove != null) _dragRoot.PointerMoved -= _dragMove;
+        _dragRoot = null;
+        _dragMove = null;
+        if (released is { } vmCard)
         {
             vmCard.IsPressed = false;
             (DataContext as MyLabelsViewModel)?.EndDrag(vmCard);
@@ -133,6 +142,7 @@ public partial class MyLabelsView : UserControl
             // Capturing the pointer makes the release reach this view even if the pointer has left
             // the card, so IsPressed and the drag always end.
             e.Pointer.Capture(this);
+            _pressedCard = cardVmRef;
 
             // 拖拽检测:超过阈值实时交换位置,由 vm.OnPointerMoved 处理
             var cardVm = cardVmRef!;
@@ -157,6 +167,8 @@ public partial class MyLabelsView : UserControl
                     vm.OnPointerMoved(ev, r);
                 };
                 root.PointerMoved += onMove;
+                _dragRoot = root;
+                _dragMove = onMove;
             }
             else if (findButton != null)
             {
