@@ -284,6 +284,7 @@ namespace BelreLia.Views
                     if (_touchPending && _touchItem is not null)
                     {
                         _touchPending = false;
+                        _dragItem = _touchItem;
                         BeginDrag(_touchItem, _touchOrigin, byTouch: true);
                     }
                 };
