@@ -223,8 +223,10 @@ public partial class PreviewDialog : UserControl
             });
             // The result is null when the user cancels the picker.
             if (file is null) return;
-            var path = file.Path.LocalPath;
-            await File.WriteAllTextAsync(path, content, Encoding.UTF8);
+            var path = file.Path.IsFile ? file.Path.LocalPath : file.Name;
+            await using (var stream = await file.OpenWriteAsync())
+            await using (var writer = new StreamWriter(stream, Encoding.UTF8))
+                await writer.WriteAsync(content);
             SetHint(string.Format(Loc.T("Preview:ComplianceReportSaved"), path), false);
         }
         catch (Exception ex)
