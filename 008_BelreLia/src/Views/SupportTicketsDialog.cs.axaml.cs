@@ -34,6 +34,7 @@ public partial class SupportTicketsDialog : UserControl, IOverlayPageEnter
     private bool _loadingMore;
     private bool _busy;
     private bool _enterLoadStarted;
+    private int _listVersion;
 
     private bool HasMore => _loadedCount < _totalCount;
 
@@ -186,6 +187,8 @@ public partial class SupportTicketsDialog : UserControl, IOverlayPageEnter
         // until the server replies.
         _loadedCount = 0;
         _totalCount = 0;
+        _listVersion++;
+        _loadingMore = false;
 
         await FetchNextPageAsync();
         await FillViewportAsync();
@@ -210,6 +213,7 @@ public partial class SupportTicketsDialog : UserControl, IOverlayPageEnter
         var status = ((this.FindControl<ComboBox>("StatusCombo"))?.SelectedItem as SupportValueOption)?.Value ?? -1;
         var filter = this.FindControl<TextBox>("SearchBox")?.Text?.Trim();
 
+        var version = _listVersion;
         _loadingMore = true;
         // The footer only appears when appending to rows already shown, not on the first page.
         SetFooter(_loadedCount > 0 ? "正在加载…" : null);
@@ -223,6 +227,11 @@ public partial class SupportTicketsDialog : UserControl, IOverlayPageEnter
                 Status = status >= 0 ? status : default(int?),
                 Filter = string.IsNullOrWhiteSpace(filter) ? null : filter,
             });
+
+            if (version != _listVersion)
+            {
+                return;
+            }
 
             // The server's TotalCount replaces the local value on every page, so HasMore follows
             // the latest count.
@@ -248,8 +257,11 @@ public partial class SupportTicketsDialog : UserControl, IOverlayPageEnter
         finally
         {
             // Cleared even after a failed request, so a later scroll or refresh can try again.
-            _loadingMore = false;
-            SetFooter(null);
+            if (version == _listVersion)
+            {
+                _loadingMore = false;
+                SetFooter(null);
+            }
         }
     }
 
