@@ -97,8 +97,9 @@ public partial class DataPanelView : UserControl, IEscapeHost
                     // unchanged.
                     if (file != null)
                     {
-                        await File.WriteAllBytesAsync(file.Path.LocalPath, data);
-                        Vm.VariableStatus = "已导出：" + file.Path.LocalPath;
+                        await using (var stream = await file.OpenWriteAsync())
+                            await stream.WriteAsync(data);
+                        Vm.VariableStatus = "已导出：" + (file.Path.IsFile ? file.Path.LocalPath : file.Name);
                     }
                 }
                 catch (Exception ex)

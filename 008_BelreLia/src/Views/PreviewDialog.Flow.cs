@@ -334,12 +334,13 @@ public partial class PreviewDialog
         });
         // The picker returns null when the user cancels, and nothing is written.
         if (file is null) return;
-        var path = file.Path.LocalPath;
+        var path = file.Path.IsFile ? file.Path.LocalPath : file.Name;
 
         try
         {
             var payload = BuildExportPayload();
-            await File.WriteAllBytesAsync(path, payload.Bytes);
+            await using (var stream = await file.OpenWriteAsync())
+                await stream.WriteAsync(payload.Bytes);
 
             // 导出位图已在给定 Dpi 渲染 → 下次进页时「当前 DPI」下标同步于此
             _vm.LastExportDpiIndex = DpiOptionIndex;
