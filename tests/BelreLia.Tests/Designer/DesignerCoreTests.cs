@@ -151,6 +151,8 @@ public class DesignerCoreTests
         Assert.Equal("B01-014", result);
         Assert.True(ExpressionEvaluator.TryEvaluate("today(\"yyyyMMdd\")", _ => "", out var day, new DateTime(2026, 12, 15)));
         Assert.Equal("20261215", day);
+        Assert.True(ExpressionEvaluator.TryEvaluate("dateadd(\"2026-12-15 23:00:00\", 2, \"h\", \"yyyy-MM-dd HH:mm\")", _ => "", out var shifted));
+        Assert.Equal("2026-12-16 01:00", shifted);
         Assert.False(ExpressionEvaluator.TryEvaluate("1 2", _ => "", out var bad));
         Assert.Equal("1 2", bad);
     }
@@ -165,11 +167,13 @@ public class DesignerCoreTests
         var bare = Gs1ElementString.Parse("0109506000134352" + "10AB12|21X9");
         Assert.Equal([("01", "09506000134352"), ("10", "AB12"), ("21", "X9")], bare.Data);
         Assert.True(Gs1ElementString.Parse("99abc").Ambiguous);
+        Assert.Equal([("10", "AB12"), ("21", "X9")], Gs1ElementString.Parse("(10)AB12(21)X9|").Data);
 
         Assert.Equal(["H225", "H319"], GhsCodeExtractor.ExtractH("h225 高度易燃; H319, H225"));
         Assert.Equal(["P210", "P305+P351+P338"], GhsCodeExtractor.ExtractP("P210 / P305 + P351 + P338"));
         Assert.Equal(GhsStatementKind.Health, GhsStatements.KindOf("H319"));
         Assert.Equal(GhsStatementKind.Respond, GhsStatements.KindOf("P305+P351+P338"));
+        Assert.Equal("Danger", GhsCodeExtractor.InferSignalWord(["H318"]));
     }
 
     [Fact]

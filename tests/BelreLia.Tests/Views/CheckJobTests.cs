@@ -63,6 +63,7 @@ public class CheckJobTests
         var barcode = Assert.IsType<BarcodeElement>(s.Vm.SelectedElement);
         barcode.Symbology = "DataMatrix";
         barcode.Value = "0109506000134352";
+        Assert.Equal(barcode.Height, barcode.Width, 2);
         var preview = await OutputJobTests.OpenPreviewAsync(s);
         var check = preview.FindControl<Button>("ComplianceCheckButton")!;
         check.BringIntoView();
