@@ -71,7 +71,7 @@ public partial class MyLabelsView : UserControl
 
         var title = new TextBlock
         {
-            FontWeight = (FontWeight)DoubleTapIntervalMs,
+            FontWeight = FontWeight.Medium,
             Foreground = new ImmutableSolidColorBrush(0xFF424242),
             TextTrimming = TextTrimming.CharacterEllipsis
         };

@@ -52,10 +52,10 @@ public partial class MyLabelsView : UserControl
     }
 
     /// <summary>
-    /// Builds one folder card in code. Plain ReflectionBindings resolve against the card's own
-    /// DataContext (the folder item), and ViewModelBinding ones against the hosting view.
+    /// Builds one label card in code. Plain ReflectionBindings resolve against the card's own
+    /// DataContext (the label item), and ViewModelBinding ones against the hosting view.
     /// </summary>
-    private Control BuildFolderCard(IServiceProvider serviceProvider)
+    private Control BuildLabelCard(IServiceProvider serviceProvider)
     {
         var card = new Border();
         card.Classes.Add("cloud-card");
