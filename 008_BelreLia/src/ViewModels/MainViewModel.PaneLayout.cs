@@ -493,7 +493,7 @@ public partial class MainViewModel
 
     public double MyLabelsCardMaxHeight => IsPhoneFullWidthPane
         ? double.PositiveInfinity
-        : Math.Min(560, Math.Max(WidePaneContentWidth, HostHeight - PhoneToolTileWidth));
+        : Math.Min(560, Math.Max(280, HostHeight - 64));
 
     public VerticalAlignment MyLabelsCardVerticalAlignment => IsPhoneFullWidthPane
         ? VerticalAlignment.Stretch

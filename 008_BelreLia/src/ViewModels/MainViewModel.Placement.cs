@@ -159,11 +159,10 @@ public partial class MainViewModel : ObservableObject
             var dx = end.X - start.X;
             var dy = end.Y - start.Y;
             // A drag shorter than 2 px (squared length under 4) counts as a click. It gives a
-            // horizontal line whose length is the larger of the tool's default width and
-            // CollapsedWidth.
+            // horizontal line whose length is the larger of the tool's default width and 20.
             if (dx * dx + dy * dy < 4)
             {
-                var dLen = Math.Max(tool.DefaultWidth, CollapsedWidth);
+                var dLen = Math.Max(tool.DefaultWidth, 20);
                 end = new Point(start.X + dLen, start.Y);
             }
             line.SetEndpoints(start, end);

@@ -308,7 +308,7 @@ namespace BelreLia.Views
                         var tp = new Avalonia.RelativePoint(0, 0, Avalonia.RelativeUnit.Relative);
                         if (c.RenderTransformOrigin != tp) c.RenderTransformOrigin = tp;
                         double logicalX = L + cw + m2 + lineThickness + hoverGap;
-                        double logicalY = T - (m1 + lineThickness + hoverGap + SnapTravelMin);
+                        double logicalY = T - (m1 + lineThickness + hoverGap + 24);
                         double currentX = Avalonia.Controls.Canvas.GetLeft(c);
                         if (double.IsNaN(currentX) || Math.Abs(currentX - logicalX * inv) > 0.01)
                             Avalonia.Controls.Canvas.SetLeft(c, logicalX * inv);

@@ -87,7 +87,7 @@ public partial class MainView : UserControl
         undoneBadge.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsUndone"));
         var undoneText = new TextBlock
         {
-            FontSize = SelKnobSize,
+            FontSize = 11,
             Foreground = DetailTextBrush,
         };
         SetLocalized(undoneText, TextBlock.TextProperty, "AiUndone");
@@ -130,8 +130,8 @@ public partial class MainView : UserControl
     {
         var text = new TextBlock
         {
-            FontSize = SelKnobSize,
-            FontWeight = (FontWeight)SpuriousFocusLossWindowMs,
+            FontSize = 11,
+            FontWeight = FontWeight.SemiBold,
             Foreground = RoleTextBrush,
         };
         text.Bind(TextBlock.TextProperty, new ReflectionBinding("RoleText"));

@@ -105,7 +105,7 @@ public partial class MainView
         var caption = new TextBlock
         {
             Text = "RFID 区域",
-            FontSize = SelKnobSize
+            FontSize = 11
         };
         grid.Children.Add(caption);
         caption.Bind(TextBlock.ForegroundProperty, new ReflectionBinding("RegionBrush"));

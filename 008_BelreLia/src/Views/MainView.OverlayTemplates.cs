@@ -44,8 +44,8 @@ public partial class MainView : UserControl
 
         var deleteHandle = new Border
         {
-            Width = SnapTravelMin,
-            Height = SnapTravelMin,
+            Width = 24,
+            Height = 24,
             CornerRadius = new CornerRadius(12),
             Background = new ImmutableSolidColorBrush(0xFFE5484D),
             BorderBrush = new ImmutableSolidColorBrush(0xFFFFFFFF),
@@ -81,7 +81,7 @@ public partial class MainView : UserControl
         var title = new TextBlock
         {
             FontSize = 12,
-            FontWeight = (FontWeight)SpuriousFocusLossWindowMs,
+            FontWeight = FontWeight.SemiBold,
         };
         Grid.SetColumn(title, 0);
         title.Bind(TextBlock.TextProperty, new Binding("Title"));

@@ -123,7 +123,7 @@ public partial class MainView : UserControl
         var badgeText = new TextBlock
         {
             FontSize = 10,
-            FontWeight = (FontWeight)SpuriousFocusLossWindowMs,
+            FontWeight = FontWeight.SemiBold,
             Foreground = new ImmutableSolidColorBrush(Colors.White)
         };
         badgeText.Bind(TextBlock.TextProperty, new ReflectionBinding("SizeAngleText"));

@@ -374,7 +374,7 @@ public partial class MainView : UserControl
             if (cardHeight <= 0)
                 cardHeight = 560;
             var bottom = statusTop ?? layer.Bounds.Height;
-            cardHeight = Math.Min(cardHeight, Math.Max(ToolbarSwapDurationMs, bottom - 4));
+            cardHeight = Math.Min(cardHeight, Math.Max(160, bottom - 4));
             // The card's bottom edge sits on the status bar top, or on the layer bottom.
             top = bottom - cardHeight;
         }
@@ -407,12 +407,12 @@ public partial class MainView : UserControl
             // With a layer of 800, top 100 and a keyboard of 300, 400px remain, so the cap is 392
             // (then clamped).
             var availableBottom = layer.Bounds.Height - Math.Max(0, top) - keyboard;
-            bottomCap = Math.Clamp(availableBottom - 8, ToolbarSwapDurationMs, 560);
+            bottomCap = Math.Clamp(availableBottom - 8, 160, 560);
         }
         else if (anchoredBelowStatusBar && statusTop is { } sb)
         {
             // The sheet ends just above the status bar.
-            bottomCap = Math.Clamp(sb - 4, ToolbarSwapDurationMs, 560);
+            bottomCap = Math.Clamp(sb - 4, 160, 560);
         }
         card.MaxHeight = bottomCap;
 

@@ -229,14 +229,14 @@ public partial class PreviewDialog
         {
             rowsBox.IsEnabled = !_vm.PrintAutoArrange;
             // In auto mode this shows the computed layout read-only. Either way the value is kept
-            // within 1..MockRecordCount.
-            rowsBox.Value = Math.Clamp(_vm.PrintAutoArrange ? layout.Rows : _vm.PrintRows, 1, MockRecordCount);
+            // within 1..SheetLayout.MaxRows.
+            rowsBox.Value = Math.Clamp(_vm.PrintAutoArrange ? layout.Rows : _vm.PrintRows, 1, SheetLayout.MaxRows);
         }
         var colsBox = this.FindControl<NumericUpDown>("ColumnsBox");
         if (colsBox is not null)
         {
             colsBox.IsEnabled = !_vm.PrintAutoArrange;
-            colsBox.Value = Math.Clamp(_vm.PrintAutoArrange ? layout.Columns : _vm.PrintColumns, 1, MockRecordCount);
+            colsBox.Value = Math.Clamp(_vm.PrintAutoArrange ? layout.Columns : _vm.PrintColumns, 1, SheetLayout.MaxColumns);
         }
         var marginBox = this.FindControl<NumericUpDown>("MarginBox");
         if (marginBox is not null) marginBox.Value = (decimal)_vm.PrintMarginMm;

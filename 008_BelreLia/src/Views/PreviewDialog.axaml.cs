@@ -57,7 +57,7 @@ public partial class PreviewDialog : UserControl
     private const double MaxPreviewPixels = 24_000_000;
     private const int MaxStackPages = 20;
     /// <summary>
-    /// This is also the upper bound for restored rows and columns.
+    /// The number of records in the sample data.
     /// </summary>
     private const int MockRecordCount = 50;
 
@@ -101,9 +101,9 @@ public partial class PreviewDialog : UserControl
         }
         _syncing = true;
         if (AutoArrangeBox is { } aa) aa.IsChecked = _vm.PrintAutoArrange;
-        // Rows and columns are kept between 1 and MockRecordCount, which is 50.
-        if (RowsBox is { } rn) rn.Value = Math.Clamp(_vm.PrintRows, 1, MockRecordCount);
-        if (ColumnsBox is { } cln) cln.Value = Math.Clamp(_vm.PrintColumns, 1, MockRecordCount);
+        // Rows and columns are kept between 1 and SheetLayout.MaxRows / MaxColumns, which are 50.
+        if (RowsBox is { } rn) rn.Value = Math.Clamp(_vm.PrintRows, 1, Core.Export.SheetLayout.MaxRows);
+        if (ColumnsBox is { } cln) cln.Value = Math.Clamp(_vm.PrintColumns, 1, Core.Export.SheetLayout.MaxColumns);
         if (MarginBox is { } mg) mg.Value = (decimal)_vm.PrintMarginMm;
         if (SpacingBox is { } sp) sp.Value = (decimal)_vm.PrintSpacingXMm;
         // Copies are kept between 1 and 999.

@@ -110,7 +110,7 @@ public partial class PreviewDialog : UserControl
         // pagePixels is in mm², so the square root gives pixels per mm and × 25.4 turns it into
         // dpi. For example, if the budget divided by pages × 62370 (an A4 sheet of 210 × 297 mm)
         // is 16, that is 4 px/mm, about 101 dpi. The result is clamped to 96 at the low end.
-        return (int)System.Math.Clamp(System.Math.Sqrt(MaxPreviewPixels / System.Math.Max(1, pages * pagePixels)) * 25.4, 96, CompactWidth);
+        return (int)System.Math.Clamp(System.Math.Sqrt(MaxPreviewPixels / System.Math.Max(1, pages * pagePixels)) * 25.4, StackPreviewDpiMin, StackPreviewDpiMax);
     }
 
     private void AddPreviewPage(PageTemplate card, int sheetIndex, RenderTargetBitmap bitmap, double widthMm, double heightMm, int index, int total)
