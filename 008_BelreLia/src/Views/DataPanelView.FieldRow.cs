@@ -15,9 +15,9 @@ namespace BelreLia.Views;
 
 public partial class DataPanelView : UserControl, Controls.IEscapeHost
 {
-    private partial class XamlClosure_5
+    private partial class FieldRowTemplate
     {
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object BuildFieldRow(IServiceProvider serviceProvider)
         {
             // The root object is the DataPanelView being built; the cast throws if this template
             // is loaded under any other root. Row events are routed to that view's handlers.

@@ -236,8 +236,8 @@ public partial class DataPanelView : UserControl, IEscapeHost
     private IDataTemplate BuildSourceBranchRowTemplate() =>
         new FuncDataTemplate<object>((_, _) => CreateSourceTemplate(), true);
 
-    /// <summary>Build_3 takes the view that receives the row events from its root object provider.</summary>
-    private Control CreateKVRow() => (Control)XamlClosure_5.Build_3(new RootObjectProvider(this));
+    /// <summary>BuildFieldRow takes the view that receives the row events from its root object provider.</summary>
+    private Control CreateKVRow() => (Control)FieldRowTemplate.BuildFieldRow(new RootObjectProvider(this));
 
     private sealed class RootObjectProvider : IServiceProvider, IRootObjectProvider
     {

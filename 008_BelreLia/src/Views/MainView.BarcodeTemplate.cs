@@ -33,9 +33,9 @@ namespace BelreLia.Views;
 
 public partial class MainView : UserControl
 {
-    private partial class XamlClosure_7
+    private partial class CanvasItemTemplates
     {
-        public static object Build_20(IServiceProvider p)
+        public static object BuildBarcodeItem(IServiceProvider p)
         {
             var root = (MainView)((IRootObjectProvider)p.GetService(typeof(IRootObjectProvider))!).RootObject;
 

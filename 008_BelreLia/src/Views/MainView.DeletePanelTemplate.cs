@@ -7,9 +7,9 @@ using Avalonia.Data;
 
 public partial class MainView : UserControl
 {
-    private partial class XamlClosure_7
+    private partial class CanvasItemTemplates
     {
-        public static object Build_30(IServiceProvider? serviceProvider)
+        public static object BuildDeleteOverlayPanel(IServiceProvider? serviceProvider)
         {
             var canvas = new Canvas();
             // Children may draw past the edges; template priority lets local values override this.

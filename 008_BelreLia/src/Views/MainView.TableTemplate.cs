@@ -16,9 +16,9 @@ namespace BelreLia.Views;
 
 public partial class MainView : UserControl
 {
-    private partial class XamlClosure_7
+    private partial class CanvasItemTemplates
     {
-        public static object Build_27(IServiceProvider serviceProvider)
+        public static object BuildTableItem(IServiceProvider serviceProvider)
         {
             // Pivot is the element's centre, e.g. a 40×20 element turns about (20,10).
             // RenderTransformOrigin below is absolute (0,0) so CenterX/CenterY alone set the
@@ -53,7 +53,7 @@ public partial class MainView : UserControl
             var itemsControl = new ItemsControl();
             grid.Children.Add(itemsControl);
             itemsControl.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Cells"));
-            itemsControl.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_28(serviceProvider));
+            itemsControl.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildTableGridPanel(serviceProvider));
 
             // Grid placement must sit on the panel's direct children, which are the
             // ContentPresenter containers wrapping each cell, not the templated content.
@@ -71,12 +71,12 @@ public partial class MainView : UserControl
             containerStyle.Setters.Add(new Setter(Visual.IsVisibleProperty, isCoveredBinding));
             itemsControl.Styles.Add(containerStyle);
 
-            itemsControl.ItemTemplate = new FuncDataTemplate<object>((item, scope) => (Control)Build_29(serviceProvider));
+            itemsControl.ItemTemplate = new FuncDataTemplate<object>((item, scope) => (Control)BuildTableCell(serviceProvider));
 
             return innerBorder;
         }
 
-        public static object Build_28(IServiceProvider serviceProvider)
+        public static object BuildTableGridPanel(IServiceProvider serviceProvider)
         {
             var tableGrid = new TableGrid();
             tableGrid.Bind(TableGrid.RowsProperty, new ReflectionBinding("Rows"));

@@ -28,8 +28,8 @@ public partial class MainView : UserControl
         {
             _elementItems.ItemsPanel = ItemsCanvasPanelTemplate;
             _elementItems.DataTemplates.Add(new FuncDataTemplate<TextElement>((_, _) => BuildElementItem()));
-            _elementItems.DataTemplates.Add(new FuncDataTemplate<BarcodeElement>((_, _) => (Control)XamlClosure_7.Build_20(services)));
-            _elementItems.DataTemplates.Add(new FuncDataTemplate<TableElement>((_, _) => (Control)XamlClosure_7.Build_27(services)));
+            _elementItems.DataTemplates.Add(new FuncDataTemplate<BarcodeElement>((_, _) => (Control)CanvasItemTemplates.BuildBarcodeItem(services)));
+            _elementItems.DataTemplates.Add(new FuncDataTemplate<TableElement>((_, _) => (Control)CanvasItemTemplates.BuildTableItem(services)));
             _elementItems.DataTemplates.Add(new FuncDataTemplate<ShapeElement>((_, _) => BuildShapeItem()));
             _elementItems.DataTemplates.Add(new FuncDataTemplate<IconSymbolElement>((_, _) => BuildRotatedIcon()));
             _elementItems.DataTemplates.Add(new FuncDataTemplate<LineElement>((_, _) => BuildLineItem()));
@@ -44,7 +44,7 @@ public partial class MainView : UserControl
         }
         if (this.FindControl<ItemsControl>("SelectionDeleteOverlay") is { } deleteOverlay)
         {
-            deleteOverlay.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_7.Build_30(services));
+            deleteOverlay.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CanvasItemTemplates.BuildDeleteOverlayPanel(services));
             deleteOverlay.ItemTemplate = new FuncDataTemplate<ElementBase>((_, _) => BuildDeleteHandleLayer(services));
         }
         if (CategoryTabsItems is not null)
@@ -95,10 +95,10 @@ public partial class MainView : UserControl
         public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }
 
-    private partial class XamlClosure_7
+    private partial class CanvasItemTemplates
     {
         /// <summary>表格单元格模板：MainView.axaml 里的 TableCellTemplate。</summary>
-        public static object Build_29(IServiceProvider serviceProvider)
+        public static object BuildTableCell(IServiceProvider serviceProvider)
         {
             var root = (MainView)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!).RootObject;
             return ((IDataTemplate)root.Resources["TableCellTemplate"]!).Build(null)!;
