@@ -15,23 +15,23 @@ public class QueryDatabaseInput
 
     /// <summary>连接串。</summary>
     [Required]
-    [StringLength(2048)]
+    [StringLength(ExternalIntegrationConsts.MaxConnectionStringLength)]
     public string ConnectionString { get; set; } = default!;
 
     /// <summary>只读 SELECT 语句。参数以 {name} 占位（不区分大小写），由服务端绑定防注入。</summary>
     [Required]
-    [StringLength(20000)]
+    [StringLength(ExternalIntegrationConsts.MaxSqlLength)]
     public string Sql { get; set; } = default!;
 
     /// <summary>行唯一标识列名。供「拉取新数据」按 id &gt; lastCursor 增量过滤。</summary>
-    [StringLength(128)]
+    [StringLength(ExternalIntegrationConsts.MaxKeyFieldLength)]
     public string? KeyField { get; set; }
 
     /// <summary>上次拉取到的最后一条记录的唯一标识值（可选，空 = 从头）。</summary>
     public string? Cursor { get; set; }
 
     /// <summary>最多返回的行数，默认 200。</summary>
-    public int Limit { get; set; } = 200;
+    public int Limit { get; set; } = ExternalIntegrationConsts.DefaultMaxRows;
 
     /// <summary>超时秒数，默认 30。</summary>
     public int TimeoutSeconds { get; set; } = 30;

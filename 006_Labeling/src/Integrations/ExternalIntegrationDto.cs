@@ -103,19 +103,19 @@ public class ExternalIntegrationDto : AuditedEntityDto<Guid>
 public class CreateExternalIntegrationDto
 {
     [Required]
-    [StringLength(128)]
+    [StringLength(ExternalIntegrationConsts.MaxNameLength)]
     public string Name { get; set; } = default!;
 
     /// <summary>
     /// `api` = 走 HTTP（默认）；`database` = 直连数据库（SELECT）。
     /// </summary>
-    [StringLength(16)]
+    [StringLength(ExternalIntegrationConsts.MaxKindLength)]
     public string Kind { get; set; } = ExternalIntegrationKinds.Api;
 
     /// <summary>
     /// kind=database 时使用。sqlserver / mysql / postgresql / sqlite / oracle。
     /// </summary>
-    [StringLength(16)]
+    [StringLength(ExternalIntegrationConsts.MaxDbTypeLength)]
     public string? DbType { get; set; }
 
     /// <summary>
@@ -126,51 +126,51 @@ public class CreateExternalIntegrationDto
     ///   PostgreSQL：Host=db;Database=erp;Username=postgres;Password=***
     /// 非 database 类型时忽略。
     /// </summary>
-    [StringLength(2048)]
+    [StringLength(ExternalIntegrationConsts.MaxConnectionStringLength)]
     public string? ConnectionString { get; set; }
 
     /// <summary>
     /// 只读 SELECT 语句（仅 database）。参数以 {name} 占位（不区分大小写），由服务端绑定防注入。
     /// </summary>
-    [StringLength(20000)]
+    [StringLength(ExternalIntegrationConsts.MaxSqlLength)]
     public string? Sql { get; set; }
 
     /// <summary>
     /// 行唯一标识列名。供"拉取新数据"按 <c>唯一标识 &gt; lastCursor</c> 过滤。
     /// </summary>
-    [StringLength(128)]
+    [StringLength(ExternalIntegrationConsts.MaxKeyFieldLength)]
     public string? KeyField { get; set; }
 
     /// <summary>
     /// API 翻页用的书签参数名。如 offset / cursor / after_id。
     /// </summary>
-    [StringLength(64)]
+    [StringLength(ExternalIntegrationConsts.MaxCursorParamLength)]
     public string? CursorParam { get; set; }
 
     /// <summary>
     /// 响应里的下一页书签路径。
     /// 例：$.paging.offset 或 $.next.cursor.after
     /// </summary>
-    [StringLength(256)]
+    [StringLength(ExternalIntegrationConsts.MaxNextCursorPathLength)]
     public string? NextCursorPath { get; set; }
 
     /// <summary>
     /// Optional here, but the read model exposes these as non-null strings.
     /// </summary>
-    [StringLength(64)]
+    [StringLength(ExternalIntegrationConsts.MaxSystemTypeLength)]
     public string? SystemType { get; set; }
 
     [StringLength(128)]
     public string? LabelCategory { get; set; }
 
-    [StringLength(128)]
+    [StringLength(ExternalIntegrationConsts.MaxLabelNameLength)]
     public string? LabelName { get; set; }
 
     /// <summary>
     /// StringLength accepts an empty string, so the "" default passes validation, for example for
     /// database-kind records.
     /// </summary>
-    [StringLength(1024)]
+    [StringLength(ExternalIntegrationConsts.MaxUrlLength)]
     public string BaseUrl { get; set; } = "";
 
     [StringLength(1024)]
@@ -179,7 +179,7 @@ public class CreateExternalIntegrationDto
     /// <summary>
     /// Any string up to 16 characters passes here. It defaults to GET.
     /// </summary>
-    [StringLength(16)]
+    [StringLength(ExternalIntegrationConsts.MaxHttpMethodLength)]
     public string HttpMethod { get; set; } = "GET";
 
     /// <summary>
@@ -187,25 +187,25 @@ public class CreateExternalIntegrationDto
     /// | <c>form</c>（application/x-www-form-urlencoded，值按原样取）
     /// | 任意 MIME（渲染直通）。
     /// </summary>
-    [StringLength(128)]
+    [StringLength(ExternalIntegrationConsts.MaxContentTypeLength)]
     public string? ContentType { get; set; }
 
     /// <summary>
     /// Holds one "Key: Value" pair per line, up to 2048 characters in total.
     /// </summary>
-    [StringLength(2048)]
+    [StringLength(ExternalIntegrationConsts.MaxHeadersLength)]
     public string? HeadersText { get; set; }
 
-    [StringLength(8192)]
+    [StringLength(ExternalIntegrationConsts.MaxBodyTemplateLength)]
     public string? RequestBodyTemplate { get; set; }
 
-    [StringLength(2048)]
+    [StringLength(ExternalIntegrationConsts.MaxParametersJsonLength)]
     public string? ParametersJson { get; set; }
 
-    [StringLength(256)]
+    [StringLength(ExternalIntegrationConsts.MaxDataPathLength)]
     public string? DataPath { get; set; }
 
-    [StringLength(4096)]
+    [StringLength(ExternalIntegrationConsts.MaxFieldMappingsLength)]
     public string? FieldMappings { get; set; }
 
     /// <summary>
@@ -220,7 +220,7 @@ public class CreateExternalIntegrationDto
     [Range(1, 600)]
     public int TimeoutSeconds { get; set; } = 30;
 
-    [StringLength(512)]
+    [StringLength(ExternalIntegrationConsts.MaxRemarkLength)]
     public string? Remark { get; set; }
 
     /// <summary>

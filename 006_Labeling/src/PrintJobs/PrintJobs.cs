@@ -7,17 +7,17 @@ namespace Labeling.PrintJobs;
 
 public class CreatePrintJobDto
 {
-    [Required][StringLength(128)] public string LabelCategory { get; set; } = default!;
-    [Required][StringLength(128)] public string LabelName { get; set; } = default!;
+    [Required][StringLength(PrintJobConsts.MaxLabelCategoryLength)] public string LabelCategory { get; set; } = default!;
+    [Required][StringLength(PrintJobConsts.MaxLabelNameLength)] public string LabelName { get; set; } = default!;
     public Dictionary<string, string> Data { get; set; } = new();
-    [StringLength(256)] public string? PrinterName { get; set; }
+    [StringLength(PrintJobConsts.MaxPrinterNameLength)] public string? PrinterName { get; set; }
     /// <summary>
     /// Priority 0-1000 and Copies 1-10000 match PushPrintJobItemDto, so operator-created and
     /// client-pushed jobs accept the same ranges.
     /// </summary>
     [Range(0, 1000)] public int Priority { get; set; }
     [Range(1, 10000)] public int Copies { get; set; } = 1;
-    [StringLength(512)] public string? Remark { get; set; }
+    [StringLength(PrintJobConsts.MaxRemarkLength)] public string? Remark { get; set; }
 }
 
 /// <summary>
@@ -30,14 +30,14 @@ public class ClaimPrintJobDto
 
 public class CompletePrintJobDto
 {
-    [StringLength(256)] public string? PrinterName { get; set; }
-    [StringLength(512)] public string? Remark { get; set; }
+    [StringLength(PrintJobConsts.MaxPrinterNameLength)] public string? PrinterName { get; set; }
+    [StringLength(PrintJobConsts.MaxRemarkLength)] public string? Remark { get; set; }
 }
 
 public class FailPrintJobDto
 {
-    [StringLength(1024)] public string? ErrorMessage { get; set; }
-    [StringLength(512)] public string? Remark { get; set; }
+    [StringLength(PrintJobConsts.MaxErrorMessageLength)] public string? ErrorMessage { get; set; }
+    [StringLength(PrintJobConsts.MaxRemarkLength)] public string? Remark { get; set; }
 }
 
 // ---- Agent 拉取协议（来自远端客户端，走 API-key，不走 ABP 认证） ----
@@ -54,14 +54,14 @@ public class PushPrintJobInput
 
 public class PushPrintJobItemDto
 {
-    [Required][StringLength(128)] public string LabelCategory { get; set; } = default!;
-    [Required][StringLength(128)] public string LabelName { get; set; } = default!;
-    [StringLength(128)] public string? ExternalId { get; set; }
+    [Required][StringLength(PrintJobConsts.MaxLabelCategoryLength)] public string LabelCategory { get; set; } = default!;
+    [Required][StringLength(PrintJobConsts.MaxLabelNameLength)] public string LabelName { get; set; } = default!;
+    [StringLength(PrintJobConsts.MaxExternalIdLength)] public string? ExternalId { get; set; }
     public Dictionary<string, string> Data { get; set; } = new();
-    [StringLength(256)] public string? PrinterName { get; set; }
+    [StringLength(PrintJobConsts.MaxPrinterNameLength)] public string? PrinterName { get; set; }
     [Range(0, 1000)] public int Priority { get; set; }
     [Range(1, 10000)] public int Copies { get; set; } = 1;
-    [StringLength(512)] public string? Remark { get; set; }
+    [StringLength(PrintJobConsts.MaxRemarkLength)] public string? Remark { get; set; }
 
     /// <summary>
     /// StringLength ignores null, so a job without RFID data passes these checks.

@@ -56,7 +56,7 @@ public class ServerRenderJobResultDto
     public string? NetworkTarget { get; set; }
 
     /// <summary>失败原因；成功时为 null。</summary>
-    [StringLength(1024)]
+    [StringLength(PrintJobConsts.MaxErrorMessageLength)]
     public string? ErrorMessage { get; set; }
 
     /// <summary>回显本次使用的协议。</summary>
