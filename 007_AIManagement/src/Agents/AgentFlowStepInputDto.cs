@@ -16,16 +16,16 @@ public class AgentFlowStepInputDto
 
     public AgentFlowStepMode Mode { get; set; }
 
-    [StringLength(4000)]
+    [StringLength(AgentConsts.MaxInputTemplateLength)]
     public string? InputTemplate { get; set; }
 
     /// <summary>
     /// Required and capped at 64. FinalOutputKey uses the same limit.
     /// </summary>
     [Required]
-    [StringLength(64)]
+    [StringLength(AgentConsts.MaxOutputKeyLength)]
     public string OutputKey { get; set; } = null!;
 
-    [StringLength(512)]
+    [StringLength(AgentConsts.MaxConditionLength)]
     public string? Condition { get; set; }
 }

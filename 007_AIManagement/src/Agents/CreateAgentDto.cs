@@ -7,16 +7,16 @@ namespace AIManagement.Agents;
 public class CreateAgentDto
 {
     [Required]
-    [StringLength(128)]
+    [StringLength(AgentConsts.MaxNameLength)]
     public string Name { get; set; } = null!;
 
-    [StringLength(512)]
+    [StringLength(AgentConsts.MaxDescriptionLength)]
     public string? Description { get; set; }
 
     [Required]
     public Guid WorkspaceId { get; set; }
 
-    [StringLength(8000)]
+    [StringLength(AgentConsts.MaxSystemPromptLength)]
     public string? SystemPrompt { get; set; }
 
     [Range(-1, 2)]

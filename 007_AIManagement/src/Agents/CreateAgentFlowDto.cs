@@ -6,16 +6,16 @@ namespace AIManagement.Agents;
 public class CreateAgentFlowDto
 {
     [Required]
-    [StringLength(128)]
+    [StringLength(AgentConsts.MaxNameLength)]
     public string Name { get; set; } = null!;
 
-    [StringLength(512)]
+    [StringLength(AgentConsts.MaxDescriptionLength)]
     public string? Description { get; set; }
 
     /// <summary>
     /// Capped at 64, matching AgentFlowStepInputDto.OutputKey.
     /// </summary>
-    [StringLength(64)]
+    [StringLength(AgentConsts.MaxOutputKeyLength)]
     public string? FinalOutputKey { get; set; }
 
     public bool IsEnabled { get; set; } = true;

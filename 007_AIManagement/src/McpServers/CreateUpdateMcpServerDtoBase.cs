@@ -9,7 +9,7 @@ namespace AIManagement.McpServers;
 public abstract class CreateUpdateMcpServerDtoBase
 {
     [Required]
-    [StringLength(128)]
+    [StringLength(McpServerConsts.MaxNameLength)]
     public string Name { get; set; } = null!;
 
     [Required]
@@ -17,7 +17,7 @@ public abstract class CreateUpdateMcpServerDtoBase
 
     public bool IsActive { get; set; } = true;
 
-    [StringLength(512)]
+    [StringLength(McpServerConsts.MaxCommandLength)]
     public string? Command { get; set; }
 
     /// <summary>
@@ -27,7 +27,7 @@ public abstract class CreateUpdateMcpServerDtoBase
 
     public Dictionary<string, string> EnvironmentVariables { get; set; } = new();
 
-    [StringLength(512)]
+    [StringLength(McpServerConsts.MaxUrlLength)]
     [Url]
     public string? Url { get; set; }
 
@@ -37,10 +37,10 @@ public abstract class CreateUpdateMcpServerDtoBase
     [Required]
     public McpServerAuthenticationType AuthenticationType { get; set; }
 
-    [StringLength(128)]
+    [StringLength(McpServerConsts.MaxAuthHeaderNameLength)]
     public string? AuthHeaderName { get; set; }
 
-    [StringLength(2048)]
+    [StringLength(McpServerConsts.MaxAuthHeaderValueLength)]
     public string? AuthHeaderValue { get; set; }
 
     /// <summary>

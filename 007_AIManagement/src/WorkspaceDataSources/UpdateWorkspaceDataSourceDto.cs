@@ -8,6 +8,6 @@ public class UpdateWorkspaceDataSourceDto
     /// Only the name can be changed through this DTO, capped at 256 characters.
     /// </summary>
     [Required]
-    [StringLength(256)]
+    [StringLength(WorkspaceDataSourceConsts.MaxNameLength)]
     public string Name { get; set; } = null!;
 }

@@ -14,26 +14,26 @@ public abstract class CreateUpdateWorkspaceDtoBase
     /// MinimumLength 1 together with Required forbids empty names.
     /// </summary>
     [Required]
-    [StringLength(128, MinimumLength = 1)]
+    [StringLength(WorkspaceConsts.MaxNameLength, MinimumLength = 1)]
     [RegularExpression(@"^\S+$", ErrorMessage = "Workspace name cannot contain spaces.")]
     public string Name { get; set; } = null!;
 
     [Required]
-    [StringLength(64)]
+    [StringLength(WorkspaceConsts.MaxProviderLength)]
     public string Provider { get; set; } = null!;
 
     [Required]
-    [StringLength(128)]
+    [StringLength(WorkspaceConsts.MaxModelNameLength)]
     public string ModelName { get; set; } = null!;
 
-    [StringLength(1024)]
+    [StringLength(WorkspaceConsts.MaxApiKeyLength)]
     public string? ApiKey { get; set; }
 
-    [StringLength(512)]
+    [StringLength(WorkspaceConsts.MaxApiBaseUrlLength)]
     [Url]
     public string? ApiBaseUrl { get; set; }
 
-    [StringLength(8000)]
+    [StringLength(WorkspaceConsts.MaxSystemPromptLength)]
     public string? SystemPrompt { get; set; }
 
     /// <summary>
@@ -42,7 +42,7 @@ public abstract class CreateUpdateWorkspaceDtoBase
     [Range(0f, 2f)]
     public float? Temperature { get; set; }
 
-    [StringLength(512)]
+    [StringLength(WorkspaceConsts.MaxDescriptionLength)]
     public string? Description { get; set; }
 
     /// <summary>
@@ -50,7 +50,7 @@ public abstract class CreateUpdateWorkspaceDtoBase
     /// </summary>
     public bool IsActive { get; set; } = true;
 
-    [StringLength(256)]
+    [StringLength(WorkspaceConsts.MaxRequiredPermissionNameLength)]
     public string? RequiredPermissionName { get; set; }
 
     public bool OverrideSystemConfiguration { get; set; }
@@ -73,7 +73,7 @@ public abstract class CreateUpdateWorkspaceDtoBase
     /// <summary>
     /// Free-form text capped at 2048 characters.
     /// </summary>
-    [StringLength(2048)]
+    [StringLength(WorkspaceConsts.MaxVectorStoreSettingsLength)]
     public string? VectorStoreSettings { get; set; }
 
     public List<Guid> McpServerIds { get; set; } = [];

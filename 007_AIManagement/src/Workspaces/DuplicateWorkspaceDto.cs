@@ -9,7 +9,7 @@ public class DuplicateWorkspaceDto
     /// checks as a new workspace.
     /// </summary>
     [Required]
-    [StringLength(128, MinimumLength = 1)]
+    [StringLength(WorkspaceConsts.MaxNameLength, MinimumLength = 1)]
     [RegularExpression(@"^\S+$", ErrorMessage = "Workspace name cannot contain spaces.")]
     public string Name { get; set; } = null!;
 }
