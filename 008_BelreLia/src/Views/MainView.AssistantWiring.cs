@@ -345,8 +345,7 @@ public partial class MainView : UserControl
             };
         }
         // 删数据表走圆角对话框——原生 MessageBox 在 Android 上是方角蒙板难看；改用全局统一的 ConfirmDialogControl。
-        if (Vm is { } vmm2)
-            vmm2.ConfirmRemoveVariableSet = ConfirmRemoveVariableSetAsync;
+        vm.ConfirmRemoveVariableSet = ConfirmRemoveVariableSetAsync;
     }
 
     private void DismissAssistantInputKeyboard()
@@ -466,7 +465,7 @@ public partial class MainView : UserControl
             LineElement => panels[1],
             IconSymbolElement => panels[2],
             SerialElement => panels[3],
-            _ => (ExpansionPanel?)null,
+            _ => null,
         };
         // Only the panel for the selected element type stays expanded. Any other type collapses
         // all of them, and panels not found are skipped.

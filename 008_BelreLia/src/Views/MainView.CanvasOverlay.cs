@@ -65,7 +65,7 @@ namespace BelreLia.Views
             if (_elementList == null) return;
             for (int i = 0; i < _elementList.ItemCount; i++)
             {
-                var c = _elementList.ContainerFromIndex(i) as Control;
+                var c = _elementList.ContainerFromIndex(i);
                 // Rows are matched by DataContext each time, because Move changes which container
                 // shows which element.
                 if (c != null) c.Opacity = c.DataContext == _listDragElement ? 0.5 : 1;
@@ -109,7 +109,7 @@ namespace BelreLia.Views
             var count = _elementList.ItemCount;
             for (int i = 0; i < count; i++)
             {
-                var c = _elementList.ContainerFromIndex(i) as Control;
+                var c = _elementList.ContainerFromIndex(i);
                 if (c == null) continue;
                 var rowTop = c.TranslatePoint(new Avalonia.Point(0, 0), _elementListHost);
                 if (rowTop == null) continue;
@@ -142,7 +142,7 @@ namespace BelreLia.Views
             var count = _elementList.ItemCount;
             for (int i = 0; i < count; i++)
             {
-                var c = _elementList.ContainerFromIndex(i) as Control;
+                var c = _elementList.ContainerFromIndex(i);
                 if (c == null) continue;
                 var top = c.TranslatePoint(new Avalonia.Point(0, 0), _elementList);
                 if (top != null && y >= top.Value.Y && y < top.Value.Y + c.Bounds.Height) return i;

@@ -450,7 +450,7 @@ public partial class MainView : UserControl
         // below the element rather than below the text box.
         ElementBase? element = _editingElement ?? _editingCell?.Owner ?? Vm?.SelectedElement;
         Control? container = element == null ? null : FindElementContainer(element);
-        var anchor = container ?? (Control)tb;
+        var anchor = container ?? tb;
 
         Point? bl = anchor.TranslatePoint(new Point(0, anchor.Bounds.Height), layer);
         Point? tl = anchor.TranslatePoint(new Point(0, 0), layer);

@@ -128,8 +128,8 @@ public partial class MainView : UserControl
         // label so the new name survives a later reopen.
         vm.RenameDocument(doc, tab.Name);
         // Fire-and-forget, and only when the document is linked to a cloud label.
-        if (vm.CloudLabelId is { } labelId2)
-            _ = SyncDocumentNameToCloudAsync(labelId2, doc);
+        if (vm.CloudLabelId is { } labelId)
+            _ = SyncDocumentNameToCloudAsync(labelId, doc);
     }
 
     // ?? Sub-tab underline animation ????????????????????????????????????????????

@@ -349,7 +349,7 @@ public sealed class DesktopLoginPresenter : ILoginPresenter
                 if (IsWindowVisible(hwnd))
                 {
                     GetWindowThreadProcessId(hwnd, out var pid);
-                    if (pids.Contains((int)pid)) result.Add(hwnd);
+                    if (pids.Contains(pid)) result.Add(hwnd);
                 }
                 return true;
             }, IntPtr.Zero);

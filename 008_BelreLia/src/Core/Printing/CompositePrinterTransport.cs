@@ -75,7 +75,7 @@ public sealed class CompositePrinterTransport : IPrinterTransport
                 }
                 catch (OperationCanceledException)
                 {
-                    return (IReadOnlyList<PrinterDevice>)transport.GetKnown();
+                    return transport.GetKnown();
                 }
                 catch (Exception)
                 {

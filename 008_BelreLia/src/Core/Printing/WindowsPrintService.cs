@@ -194,7 +194,7 @@ public sealed class WindowsPrintService : IPrintService
 
             // The block must be large enough that the two-byte read at the copies offset stays
             // inside it.
-            if (ptr != IntPtr.Zero && GlobalSize(hDevMode).ToUInt64() >= (ulong)(DevModeCopiesOffset + sizeof(short)))
+            if (ptr != IntPtr.Zero && GlobalSize(hDevMode).ToUInt64() >= DevModeCopiesOffset + sizeof(short))
             {
                 short copies = Marshal.ReadInt16(ptr, DevModeCopiesOffset);
                 // Values below 1 are ignored rather than clamped up, so the dialog's own count is
