@@ -259,7 +259,7 @@ public partial class MainViewModel : ObservableObject
 
     public bool SupportsItalicUnderline
     {
-        get { var f = FormatTarget; return f is FormatTargetKind.Text or FormatTargetKind.Table; }
+        get { return FormatTarget is FormatTargetKind.Text or FormatTargetKind.Table; }
     }
 
     public bool SupportsTextWrapping => FormatTarget == FormatTargetKind.Text;
@@ -268,8 +268,7 @@ public partial class MainViewModel : ObservableObject
     {
         get
         {
-            var f = FormatTarget;
-            return f is FormatTargetKind.Text or FormatTargetKind.Serial or FormatTargetKind.Table;
+            return FormatTarget is FormatTargetKind.Text or FormatTargetKind.Serial or FormatTargetKind.Table;
         }
     }
 
@@ -285,8 +284,7 @@ public partial class MainViewModel : ObservableObject
     {
         get
         {
-            var f = FormatTarget;
-            return f is FormatTargetKind.Text or FormatTargetKind.Serial or FormatTargetKind.Barcode or FormatTargetKind.Table;
+            return FormatTarget is FormatTargetKind.Text or FormatTargetKind.Serial or FormatTargetKind.Barcode or FormatTargetKind.Table;
         }
     }
 

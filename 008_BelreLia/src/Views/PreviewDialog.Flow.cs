@@ -504,10 +504,9 @@ public partial class PreviewDialog
     /// <summary>含序号元素时的导出提示后缀。</summary>
     private string SerialNote()
     {
-        var page = _vm!.Elements;
         // This reads the active template, which the payload builder has already restored to the
         // card being edited.
-        return page.OfType<SerialElement>().Any() ? "（序号未推进，出纸后才占用）" : string.Empty;
+        return _vm!.Elements.OfType<SerialElement>().Any() ? "（序号未推进，出纸后才占用）" : string.Empty;
     }
 
     private string ExportToCsv()

@@ -692,16 +692,14 @@ public static class PdfVectorExporter
         {
             if (stroke.HasValue)
             {
-                var sc = stroke.Value;
-                SetStroke(sc);
+                SetStroke(stroke.Value);
                 // Resets width, butt caps, miter joins and a solid dash on every stroke, so a dash
                 // set by an earlier StrokeLine never applies to a shape outline.
                 _sb.Append(PdfVectorExporter.N(Math.Max(0, strokeWidthPx) * PxToPt)).Append(" w\n0 J 0 j\n[] 0 d\n");
             }
             if (fill.HasValue)
             {
-                var fc = fill.Value;
-                SetFill(fc);
+                SetFill(fill.Value);
             }
             // B fills and strokes, f fills, S strokes. n ends a path that has no paint so it is
             // not carried into the next operator.
