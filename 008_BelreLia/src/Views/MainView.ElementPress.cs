@@ -22,7 +22,7 @@ namespace BelreLia.Views;
 public partial class MainView : UserControl
 {
     /// <summary>
-    /// B-33 / E-30 触控双指模拟缩放收尾。
+    /// 触控双指模拟缩放收尾。
     /// 捏合结束时：清零 _pinching / _pinchBaseDistance，Clear _touchPoints，并提交缩放。
     /// </summary>
     private void EndPinch()
@@ -42,7 +42,7 @@ public partial class MainView : UserControl
             Vm.StatusText = "缩放：" + Vm.ZoomDisplay;
     }
 
-    /// <summary>视区坐标 p（相对 canvasScroll）换算为内容坐标（E-80）。</summary>
+    /// <summary>视区坐标 p（相对 canvasScroll）换算为内容坐标。</summary>
     private Point ViewportToContent(Point p, double zoom)
     {
         var off = _canvasScroll?.Offset ?? default;
@@ -53,7 +53,7 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// 捏合中预览（E-76）：在画布 LayoutTransformControl（CanvasLTC）的 RenderTransform 上应用缩放。
+    /// 捏合中预览：在画布 LayoutTransformControl（CanvasLTC）的 RenderTransform 上应用缩放。
     /// </summary>
     private void ApplyPinchPreview(double k)
     {
@@ -71,7 +71,7 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// E-78：捏合停顿时提交当前预览比例并以此为新基准继续捏合。
+    /// 捏合停顿时提交当前预览比例并以此为新基准继续捏合。
     /// </summary>
     private void MaybeBeginPinchRebase()
     {
@@ -127,7 +127,7 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// E-78：捏合松手提交缩放。先清空 CanvasLTC.RenderTransform，再按预览比例应用实际缩放。
+    /// 捏合松手提交缩放。先清空 CanvasLTC.RenderTransform，再按预览比例应用实际缩放。
     /// </summary>
     private void CommitPinchZoom()
     {
@@ -156,7 +156,7 @@ public partial class MainView : UserControl
         // A final commit ends here. A mid-pinch rebase goes on to reset the pinch baseline.
         if (finalCommit) return;
 
-        // E-82 中途提交后继续捏合：以当前缩放与手指距离为新基准。
+        // 中途提交后继续捏合：以当前缩放与手指距离为新基准。
         var off = _canvasScroll.Offset;
         // The base comes from the zoom the view model actually ended up with, not the requested z,
         // and is kept at 0.1 or more.
@@ -178,7 +178,7 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// B-64：找到挂着 ScrollGestureRecognizer 的控件。Avalonia 的 ScrollViewer 滚动识别器挂在 ScrollViewer
+    /// 找到挂着 ScrollGestureRecognizer 的控件。Avalonia 的 ScrollViewer 滚动识别器挂在 ScrollViewer
     /// 内部的 PART_ContentPresenter（非 ScrollViewer 自身），故搜 canvasScroll 的
     /// 可视化子树找第一个挂着该识别器的控件。
     /// </summary>
@@ -194,7 +194,7 @@ public partial class MainView : UserControl
         return null;
     }
 
-    /// <summary>B-64：挂起 canvasScroll 的滚动识别器（记录它所属的控件）。</summary>
+    /// <summary>挂起 canvasScroll 的滚动识别器（记录它所属的控件）。</summary>
     private void SuspendCanvasScrollGesture()
     {
         // Only one recognizer is held at a time. A nested suspend is a no-op, so a single Resume
@@ -215,7 +215,7 @@ public partial class MainView : UserControl
         owner.GestureRecognizers.Remove(_suspendedCanvasScrollGesture);
     }
 
-    /// <summary>B-64：恢复挂起的滚动识别器。</summary>
+    /// <summary>恢复挂起的滚动识别器。</summary>
     private void ResumeCanvasScrollGesture()
     {
         if (_suspendedCanvasScrollGesture is null) return;
@@ -229,7 +229,7 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// 元素容器准备就绪：打上容器样式类、设置光标并挂接指针 / 双击 / 右键菜单处理（E-9）。
+    /// 元素容器准备就绪：打上容器样式类、设置光标并挂接指针 / 双击 / 右键菜单处理。
     /// </summary>
     private void OnContainerPrepared(object? sender, ContainerPreparedEventArgs e)
     {
@@ -255,13 +255,13 @@ public partial class MainView : UserControl
             if (container.DataContext is TextElement or BarcodeElement
                 or TableElement or ImageElement)
                 container.DoubleTapped += OnElementDoubleTapped;
-            // 表格右键菜单（F-19）
+            // 表格右键菜单
             if (container.DataContext is TableElement)
                 container.ContextMenu = BuildTableContextMenu();
         }
     }
 
-    /// <summary>F-19：纸张坐标 ⇒ 表格元素局部坐标。</summary>
+    /// <summary>纸张坐标 ⇒ 表格元素局部坐标。</summary>
     private static (double X, double Y) ToTableLocal(TableElement table, Point pPaper)
         => ElementGeometry.ToLocal(new ElementBounds(table.X, table.Y, table.Width, table.Height),
             table.Rotation, pPaper.X, pPaper.Y);
@@ -307,7 +307,7 @@ public partial class MainView : UserControl
     private async void OnElementDoubleTapped(object? sender, TappedEventArgs e)
     {
         if (Vm is null || _paper is null) return;
-        if (Vm.IsPreviewMode) return;  // 预览模式下屏蔽双击编辑（E-23）
+        if (Vm.IsPreviewMode) return;  // 预览模式下屏蔽双击编辑
         if (sender is not Control ctl) return;
         if (ctl.DataContext is not ElementBase eb) return;
         if (eb.IsLocked) return;
@@ -394,7 +394,7 @@ public partial class MainView : UserControl
         return false;
     }
 
-    /// <summary>F-19 表格右键菜单。</summary>
+    /// <summary>表格右键菜单。</summary>
     private ContextMenu BuildTableContextMenu()
     {
         var merge = new MenuItem { Header = Loc.T("Msg:MiscMergeCells") };
@@ -443,7 +443,7 @@ public partial class MainView : UserControl
         Vm.StatusText = Loc.T("Msg:MiscSelectedCellTextCleared");
     }
 
-    // -------- inline edit（E-28）--------
+    // -------- inline edit --------
 
     /// <summary>
     /// 悬浮高亮层：优先找带 hover-layer 样式类的子控件，否则取第一个 Border 子控件。
@@ -453,7 +453,7 @@ public partial class MainView : UserControl
             .FirstOrDefault(c => c.Classes.Contains("hover-layer"))
            ?? container.FindDescendantOfType<Border>();
 
-    /// <summary>F-4 鼠标悬浮 ⇒ 显示轮廓高亮。</summary>
+    /// <summary>鼠标悬浮 ⇒ 显示轮廓高亮。</summary>
     private void OnElementPointerEntered(object? sender, PointerEventArgs e)
     {
         if (sender is not Control ctl || ctl.DataContext is not ElementBase eb) return;
@@ -463,7 +463,7 @@ public partial class MainView : UserControl
         SetHoverGlow(ctl, true);
     }
 
-    /// <summary>F-4 鼠标离开 ⇒ 取消轮廓高亮。</summary>
+    /// <summary>鼠标离开 ⇒ 取消轮廓高亮。</summary>
     private void OnElementPointerExited(object? sender, PointerEventArgs e)
     {
         if (sender is not Control ctl) return;
@@ -471,7 +471,7 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// 元素按下（F-13/F-16/F-17）：右键表格 ⇒ 准备单元格菜单；左键 ⇒ 选中、句柄拖拽、
+    /// 元素按下：右键表格 ⇒ 准备单元格菜单；左键 ⇒ 选中、句柄拖拽、
     /// 表格选格或开始拖动选中元素。
     /// </summary>
     private void OnElementPointerPressed(object? sender, PointerPressedEventArgs e)
@@ -482,14 +482,14 @@ public partial class MainView : UserControl
         if (_paper is null) return;
         if (Vm.IsPlacing) return;
 
-        // B-33/E-30：双指缩放进行中不处理按下。
+        // 双指缩放进行中不处理按下。
         if (_pinching) return;
 
         if (Vm.IsPreviewMode) return;
 
         var props = e.GetCurrentPoint(ctl).Properties;
 
-        // 右键：表格上 ⇒ 准备单元格右键菜单（F-19）
+        // 右键：表格上 ⇒ 准备单元格右键菜单
         if (props.IsRightButtonPressed)
         {
             if (ctl.DataContext is TableElement rtable && !rtable.IsLocked)
@@ -540,7 +540,7 @@ public partial class MainView : UserControl
                 BeginHandleDrag(ctl, eb, dir, pPaper, e);
                 return;
             }
-            // F-16：按在已选中元素的范围上 = 拖整体。
+            // 按在已选中元素的范围上 = 拖整体。
             _pendingCollapseTo = eb;
         }
         else
@@ -561,7 +561,7 @@ public partial class MainView : UserControl
             _cellPendingContainer = ctl;
             _isCellPendingClick = true;
             _dragStart = e.GetPosition(this);
-            SuspendCanvasScrollGesture();  // B-64：挂起 ScrollViewer 的滚动手势
+            SuspendCanvasScrollGesture();  // 挂起 ScrollViewer 的滚动手势
             e.Pointer.Capture(ctl);
             e.Handled = true;
             return;
@@ -580,7 +580,7 @@ public partial class MainView : UserControl
         foreach (var el in Vm!.SelectedElements)
             if (!el.IsLocked)
                 _origins[el] = (el.X, el.Y);
-        SuspendCanvasScrollGesture();  // B-64：拖动元素时挂起 ScrollViewer 的滚动手势
+        SuspendCanvasScrollGesture();  // 拖动元素时挂起 ScrollViewer 的滚动手势
         e.Pointer.Capture(ctl);
         e.Handled = true;
     }
@@ -614,12 +614,12 @@ public partial class MainView : UserControl
                 // Dragging the start point anchors the end point, and the other way round.
                 _lineAnchor = _endpointIsStart ? le.PaperEndPoint : le.StartPoint;
             }
-            // E-63：线段上 / 下句柄 = 调线宽
+            // 线段上 / 下句柄 = 调线宽
             if (el is LineElement && (dir == "T" || dir == "B"))
                 _isThicknessDrag = true;
         }
         Vm?.SetRulerPeek(true);
-        SuspendCanvasScrollGesture();  // B-64：句柄拖拽时挂起 ScrollViewer 的滚动手势
+        SuspendCanvasScrollGesture();  // 句柄拖拽时挂起 ScrollViewer 的滚动手势
         e.Pointer.Capture(c);
         e.Handled = true;
     }

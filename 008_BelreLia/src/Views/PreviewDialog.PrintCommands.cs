@@ -121,7 +121,7 @@ public partial class PreviewDialog : UserControl
         var blocked = SampleOnlyBlockReason(cards);
         if (blocked is not null) { SetHint(blocked, false); return; }
 
-        // 注意：不要在这里卡「验证是否通过」（UI-113）。验证失败（例如用了 sample 数据）只是一个整体 lint 结论，
+        // 注意：不要在这里卡「验证是否通过」。验证失败（例如用了 sample 数据）只是一个整体 lint 结论，
         // 不等于「当前要打印的这张卡片坏了」—— 同一条 invalid 会把整个多卡片批次全拦住。
 
         // 系统打印机 / 网络 / 蓝牙 / 串口 —— 走「已配置打印机」的目标选择

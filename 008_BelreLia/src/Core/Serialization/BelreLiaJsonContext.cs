@@ -7,7 +7,7 @@ using BelreLia.Core.Persistence;
 namespace BelreLia.Core.Serialization;
 
 /// <summary>
-/// System.Text.Json 源生成上下文(T_128 Step 7).用于业务序列化场景下的类型枚举.
+/// System.Text.Json 源生成上下文.用于业务序列化场景下的类型枚举.
 /// 
 /// 设计意图:业务代码通过 BelreLiaJsonContext.Default 获取
 /// 编译期生成的 JsonTypeInfo,避免运行时反射序列化.
