@@ -9,7 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using Lang = BelreLia.Abp.Localization.Loc;
+using BelreLia.Abp.Localization;
 using BelreLia.Controls;
 using BelreLia.Converters;
 
@@ -24,7 +24,7 @@ public partial class MainView : UserControl
         AppBarMoreButton?.Flyout?.Hide();
         await ShowDialogAsync(
             new PrinterSettingsDialog(),
-            Lang.T("Msg:MiscPrinterSettings"),
+            Loc.T("Msg:MiscPrinterSettings"),
             true, false, true, 820, 560, true, true, false, 8, new Thickness(32));
     }
 
@@ -145,7 +145,7 @@ public partial class MainView : UserControl
             closeButton.Classes.Add("appcat-close-btn");
             closeButton.Click += OnCategoryTabCloseClick;
             closeButton.Bind(IsVisibleProperty, new ReflectionBinding("ShowClose"));
-            ToolTip.SetTip(closeButton, Lang.T("Ui:CloseCategoryTab"));
+            ToolTip.SetTip(closeButton, Loc.T("Ui:CloseCategoryTab"));
 
             chip.Child = new StackPanel
             {

@@ -1,9 +1,6 @@
 using ZXing;
 using ZXing.Common;
-using SkiaBitmap = SkiaSharp.SKBitmap;
-using SkiaColorType = SkiaSharp.SKColorType;
-using SkiaFilterQuality = SkiaSharp.SKFilterQuality;
-using SkiaImageInfo = SkiaSharp.SKImageInfo;
+using SkiaSharp;
 
 namespace BelreLia.Core.Barcodes;
 
@@ -43,7 +40,7 @@ public static class BarcodeImageReader
 
         try
         {
-            using var decoded = SkiaBitmap.Decode(imageBytes);
+            using var decoded = SKBitmap.Decode(imageBytes);
             // Decode returns null for bytes SkiaSharp cannot read.
             if (decoded == null)
             {
@@ -51,7 +48,7 @@ public static class BarcodeImageReader
             }
 
             // 先统一到 BGRA8888，再按需等比缩到 MaxSide 之内。
-            using var bgra = decoded.Copy(SkiaColorType.Bgra8888);
+            using var bgra = decoded.Copy(SKColorType.Bgra8888);
             if (bgra == null)
             {
                 return [];
@@ -105,7 +102,7 @@ public static class BarcodeImageReader
         }
     }
 
-    private static SkiaBitmap? ResizeIfNeeded(SkiaBitmap source)
+    private static SKBitmap? ResizeIfNeeded(SKBitmap source)
     {
         var longSide = Math.Max(source.Width, source.Height);
         if (longSide <= MaxSide)
@@ -119,6 +116,6 @@ public static class BarcodeImageReader
         // Math.Max keeps thin images at least 1 pixel wide: 10000×2 scales to 2000×0.4, which
         // rounds to 0 and becomes 1.
         var h = Math.Max(1, (int)Math.Round(source.Height * scale));
-        return source.Resize(new SkiaImageInfo(w, h, SkiaColorType.Bgra8888), SkiaFilterQuality.Medium);
+        return source.Resize(new SKImageInfo(w, h, SKColorType.Bgra8888), SKFilterQuality.Medium);
     }
 }
