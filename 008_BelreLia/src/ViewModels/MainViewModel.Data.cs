@@ -446,7 +446,7 @@ namespace BelreLia.ViewModels
         /// The wide app-bar extras, including the points badge, appear only at a host width of 700
         /// or more.
         /// </summary>
-        public bool ShowWideAppBarExtras => HostWidth >= 700;
+        public bool ShowWideAppBarExtras => HostWidth >= WideAppBarExtrasMinWidth;
 
         public string CurrentUserName
         {

@@ -36,20 +36,20 @@ public partial class MainViewModel
                 // Math.Clamp throws when min exceeds max, so NarrowPaneMinContentWidth must stay
                 // at or below 240 and WidePaneContentWidth. Example: width 900 in compact
                 // landscape gives 900 / 3 = 300, which is clamped to 240.
-                return Math.Clamp(HostWidth / 3, NarrowPaneMinContentWidth, 240);
+                return Math.Clamp(HostWidth / 3, NarrowPaneMinContentWidth, CompactLandscapePaneWidth);
             }
             return Math.Clamp(HostWidth / 3, NarrowPaneMinContentWidth, WidePaneContentWidth);
         }
     }
 
     /// <summary>窄屏且非横屏：属性与工具箱占满宽度（如竖屏手机）。</summary>
-    public bool IsPhoneFullWidthPane => !IsWideLayout && HostWidth < 600;
+    public bool IsPhoneFullWidthPane => !IsWideLayout && HostWidth < PaneFullWidthMaxHostWidth;
 
     /// <summary>窄屏 + 手机横屏：低高度但横向足够宽。</summary>
     public bool IsCompactLandscape =>
         !IsWideLayout
         && HostHeight > 0
-        && HostHeight < 600
+        && HostHeight < CompactLandscapeMaxHostHeight
         && HostWidth > HostHeight;
 
     /// <summary>
@@ -74,7 +74,7 @@ public partial class MainViewModel
             // MaxToolTileWidth.
             return Math.Max(
                 MinToolTileWidth,
-                Math.Min(MaxToolTileWidth, Math.Floor(availableWidth / 6)));
+                Math.Min(MaxToolTileWidth, Math.Floor(availableWidth / ToolTileCount)));
         }
     }
 
@@ -166,10 +166,10 @@ public partial class MainViewModel
     public double PropertiesExpandedWidth => ExpandedPaneWidth;
 
     /// <summary>顶栏单行：紧凑放在格式按钮左侧，固定不换行。</summary>
-    public bool IsAppBarSingleRow => HostWidth >= 0;
+    public bool IsAppBarSingleRow => HostWidth >= AppBarSingleRowMinWidth;
 
     /// <summary>顶栏空间紧张：隐藏次要按钮。</summary>
-    public bool IsCompactAppBar => HostWidth < 700;
+    public bool IsCompactAppBar => HostWidth < CompactAppBarMaxWidth;
 
     /// <summary>浏览器全屏 API 是否可用（仅 WebAssembly）。</summary>
     public bool IsBrowserFullscreenAvailable => BrowserFullscreen.IsAvailable;
@@ -227,7 +227,7 @@ public partial class MainViewModel
             ? new(8, 4)
             : new(8, 2);
 
-    public double TemplateBarMinHeight => IsWideLayout ? 90 : IsTemplateBarOpen ? 80 : 30;
+    public double TemplateBarMinHeight => IsWideLayout ? WideTemplateBarHeight : IsTemplateBarOpen ? NarrowTemplateBarHeight : 30;
 
     [RelayCommand]
     private Task ToggleTemplateBarAsync() => SetTemplateBarOpenAsync(!IsTemplateBarOpen);
