@@ -95,7 +95,7 @@ public partial class MainViewModel : ObservableObject
             if (!Toasts[i].IsClosing && Toasts[i].Key == toast.Key) return; // 同 key 去重
         }
         Toasts.Add(toast);
-        while (Toasts.Count > 5) Toasts.RemoveAt(0);
+        while (Toasts.Count > MaxToasts) Toasts.RemoveAt(0);
         OnPropertyChanged(nameof(HasToasts));
     }
 
