@@ -49,7 +49,7 @@ public partial class MainView : UserControl
             double ldx = lp.X - _longPressScreen.X, ldy = lp.Y - _longPressScreen.Y;
             // 144 is 12 squared, so a move of more than 12 units in any direction cancels the long
             // press.
-            if (ldx * ldx + ldy * ldy > 144) CancelLongPress();
+            if (ldx * ldx + ldy * ldy > LongPressSlop * LongPressSlop) CancelLongPress();
         }
 
         // 单元格按住左键点击（可能拖动范围选择）：落下后移动距离够大 → 进入框选。

@@ -133,7 +133,7 @@ public partial class MainView : UserControl
     private static bool ShouldSnapOpen(DragFling fling, double pointer, double origin, double current, double full)
     {
         var velocity = fling.VelocityAt(pointer);
-        if (Math.Abs(velocity) >= 0.25)
+        if (Math.Abs(velocity) >= FlingVelocity)
         {
             return velocity > 0;
         }
@@ -149,7 +149,7 @@ public partial class MainView : UserControl
     /// </summary>
     private static bool WillSnapOpenByTravel(double origin, double current, double full)
     {
-        var fold = Math.Max(SnapTravelMin, full * 0.25);
+        var fold = Math.Max(SnapTravelMin, full * SnapTravelRatio);
         return origin >= full * 0.5 ? current > full - fold : current >= fold;
     }
 
@@ -293,7 +293,7 @@ public partial class MainView : UserControl
             double target;
             // A fling snaps to the default height or to closed. A slow release keeps the dragged
             // height if it is above 48.
-            if (Math.Abs(velocity) >= 0.25)
+            if (Math.Abs(velocity) >= FlingVelocity)
             {
                 willOpen = velocity > 0;
                 target = willOpen ? Vm.PhonePaneDefaultHeight : 0;
@@ -323,7 +323,7 @@ public partial class MainView : UserControl
         var width = _paneResizeToolbox ? Vm.ToolboxWidth : Vm.PropertiesWidth;
         var snapOpen = ShouldSnapOpen(_paneFling, e.GetPosition(this).X, _paneResizeOriginWidth, width, _paneResizeMaxWidth);
         // The wide layout folds the pane to 20 rather than to 0.
-        var folded = Vm.IsWideLayout ? 20d : 0d;
+        var folded = Vm.IsWideLayout ? RailWidth : 0d;
         var target2 = snapOpen ? _paneResizeMaxWidth : folded;
 
         if (_paneResizeToolbox)
@@ -792,7 +792,7 @@ public partial class MainView : UserControl
         }
 
         // The timer is created once and reused for later holds.
-        _voicePollTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(250), DispatcherPriority.Background, (_, _) => OnVoicePollTick());
+        _voicePollTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(VoicePollIntervalMs), DispatcherPriority.Background, (_, _) => OnVoicePollTick());
         _voicePollTimer.Start();
         _voiceStatusBefore = vm.Assistant.StatusText;
         vm.Assistant.StatusText = Loc.T("AiVoiceListening");

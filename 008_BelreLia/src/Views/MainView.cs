@@ -264,7 +264,7 @@ public partial class MainView : UserControl
         if (top == null) { tr.Y = 0; row.Opacity = 1; return; }
         // The row starts 12px off rest: -12 (above) when the palette opens and +12 (below) when it
         // closes.
-        var start = direction * 12.0;
+        var start = direction * ToolbarSwapSlideDistance;
         tr.Y = start; row.Opacity = 0;
         TimeSpan? t0 = null;
         top.RequestAnimationFrame(function);
