@@ -187,10 +187,10 @@ namespace BelreLia.Views
             double inv = 1.0 / z;                         // 屏幕值 → 画布值
             // Rounding with a minimum of 1 keeps lines a whole number of screen pixels, never
             // thinner than one.
-            double lineThickness = Math.Max(1.0, Math.Round(1.0 * drawScale));
-            double handleSize = Math.Max(1.0, Math.Round(7.0 * drawScale));
-            double hoverGap = 0 * drawScale;
-            double ringThickness = 1.0 * drawScale;
+            double lineThickness = Math.Max(1.0, Math.Round(SelFrameWidth * drawScale));
+            double handleSize = Math.Max(1.0, Math.Round(SelHandleSize * drawScale));
+            double hoverGap = SelFrameGap * drawScale;
+            double ringThickness = SelRingWidth * drawScale;
             double knobDip = SelKnobSize * drawScale;
             CompensateHoverGlow(z, drawScale);
             foreach (var root in EnumerateOverlayRoots(overlay1, overlay2))
@@ -249,7 +249,7 @@ namespace BelreLia.Views
                     if (isStem && c is Border sb)
                     {
                         // 桥接棒：从虚框上沿向上伸出
-                        double stemLen = 20 * drawScale;
+                        double stemLen = SelStemLength * drawScale;
                         SetSize(sb, lineThickness, stemLen);
                         SetMargin(sb, new Avalonia.Thickness(
                             L + (cw - lineThickness) / 2 * inv,
@@ -281,7 +281,7 @@ namespace BelreLia.Views
                         if (Avalonia.Controls.Canvas.GetTop(bgb) != 0)
                             Avalonia.Controls.Canvas.SetTop(bgb, 0);
                         // Line elements get 9 more units of gap below the frame.
-                        double badgeGap = 2 * drawScale + (el is LineElement ? 9 * drawScale : 0);
+                        double badgeGap = SelBadgeGap * drawScale + (el is LineElement ? 9 * drawScale : 0);
                         double offsetY = T + box.Height + (m3 + lineThickness) * inv + badgeGap * inv;
                         // The group is rebuilt only when the scale or offset changes. Assigning a
                         // new transform every pass would invalidate the badge each time.
@@ -405,7 +405,7 @@ namespace BelreLia.Views
 
         /// <summary>悬停发光的屏幕厚度：线条 4.5、其他元素 4。</summary>
         private static double HoverSpread(bool line, double z, double drawScale)
-            => (line ? LineGlowWidth : 4.0) * drawScale / z;
+            => (line ? LineGlowWidth : HoverGlowWidth) * drawScale / z;
 
         private static void ApplyHoverGlow(Border b, double spread)
         {

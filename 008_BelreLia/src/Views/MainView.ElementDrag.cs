@@ -303,9 +303,9 @@ public partial class MainView : UserControl
         double zoom = Math.Max(Vm?.ZoomLevel ?? 1.0, 0.01);
         double gripScale = GripScale;
         double gripPx = 1.0;
-        double gripStroke = Math.Max(1, Math.Round(1.0 * gripPx));
+        double gripStroke = Math.Max(1, Math.Round(SelFrameWidth * gripPx));
         // With gripPx = 1 the stroke is 1 and the expansion is (7 - 1) / 2 = 3.
-        double gripExpand = Math.Max(0, (Math.Max(1, Math.Round(7 * gripPx)) - gripStroke) / 2);
+        double gripExpand = Math.Max(0, (Math.Max(1, Math.Round(SelHandleSize * gripPx)) - gripStroke) / 2);
 
         // 手柄中心从选框边沿外移；命中测试围绕外移后的绘制位置进行。
         double gripOff = HandleCenterOffset(el, zoom, gripPx);
@@ -316,7 +316,7 @@ public partial class MainView : UserControl
         // every zoom level.
         var raw = ElementGeometry.HitTestHandle(new ElementBounds(box.X, box.Y, box.Width, box.Height),
             el.Rotation, pPaper.X, pPaper.Y,
-            6 * gripScale / zoom, gripExpand / zoom + RotateHandleOffset * gripPx / zoom,
+            HandleGrab * gripScale / zoom, gripExpand / zoom + RotateHandleOffset * gripPx / zoom,
             el.HorizontalResizeOnly, gripOutset);
         // 线条的上/下手柄仅在指针位于对应一侧时命中
         if ((raw == "T" || raw == "B") && el is LineElement lineResize)

@@ -66,11 +66,11 @@ public partial class MainView : UserControl
         {
             Classes = { "sel-stem", "h-c", "v-t" },
             Width = 2,
-            Height = 20,
+            Height = SelStemLength,
             Background = (IBrush?)this.FindResource("SelectionFrameBrush"),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Top,
-            Margin = new Thickness(0, -20, 0, 0)
+            Margin = new Thickness(0, -SelStemLength, 0, 0)
         };
         BindHiddenWhenHorizontalOnly(stem);
         grid.Children.Add(stem);
