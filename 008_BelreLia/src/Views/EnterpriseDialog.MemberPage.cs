@@ -75,7 +75,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         {
             // Math.Max keeps at least one page, so 0 members reads "1 / 1" and 45 members gives 3
             // pages.
-            var pages = Math.Max(1, (int)Math.Ceiling(_memberTotal / 20.0));
+            var pages = Math.Max(1, (int)Math.Ceiling(_memberTotal / (double)PageSize));
             memberPageText.Text = $"第 {_memberPage + 1} / {pages} 页｜共 {_memberTotal} 名成员";
         }
 
