@@ -1,3 +1,4 @@
+using Membership;
 using Membership.Membership;
 
 namespace BelreLia.Models;
@@ -39,6 +40,6 @@ public sealed class MembershipPlanCard
     /// <summary>
     /// Level 3 and above needs contact instead of purchase. CanBuy is always the inverse.
     /// </summary>
-    public bool RequiresContact => Plan.Level >= 3;
+    public bool RequiresContact => Plan.Level >= MemberLevels.Enterprise;
     public bool CanBuy => !RequiresContact;
 }

@@ -22,6 +22,7 @@ using BelreLia.Models;
 using BelreLia.Services.Auth;
 using BelreLia.Services.Enterprise;
 using BelreLia.Services.Fonts;
+using Membership;
 using Payment.Recharge;
 
 namespace BelreLia.ViewModels
@@ -484,7 +485,7 @@ namespace BelreLia.ViewModels
                     : "会员：" + wallet.MemberLevelDisplayName;
                 HasWalletInfo = true;
                 // Any member level of 3 or above counts as enterprise membership.
-                IsEnterpriseMember = wallet.MemberLevel >= 3;
+                IsEnterpriseMember = wallet.MemberLevel >= MemberLevels.Enterprise;
             }
             catch (Exception)
             {

@@ -9,6 +9,7 @@ using BelreLia.Controls;
 using BelreLia.Services.Enterprise;
 using Enterprise.Enterprises;
 using Enterprise.Members;
+using Membership;
 using Payment.Recharge;
 using BelreLia.Hosting;
 
@@ -125,7 +126,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         {
             var w = await recharge.GetMyWalletAsync();
             // MemberLevel is compared as an int, so only levels 3 and above show the create card.
-            ApplyCreatePermission((int)w.MemberLevel >= 3);
+            ApplyCreatePermission(w.MemberLevel >= MemberLevels.Enterprise);
         }
         catch
         {
