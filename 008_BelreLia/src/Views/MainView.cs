@@ -267,8 +267,8 @@ public partial class MainView : UserControl
         var start = direction * ToolbarSwapSlideDistance;
         tr.Y = start; row.Opacity = 0;
         TimeSpan? t0 = null;
-        top.RequestAnimationFrame(function);
-        void function(TimeSpan time)
+        top.RequestAnimationFrame(OnFrame);
+        void OnFrame(TimeSpan time)
         {
             // The first frame's timestamp becomes the origin, so progress starts at 0 whatever the
             // frame clock reads.
@@ -279,7 +279,7 @@ public partial class MainView : UserControl
             tr.Y = start * (1 - p);    // slide back to rest
             row.Opacity = p;           // fade in
             // Frame requests stop once p reaches 1, so the loop ends at rest.
-            if (p < 1.0) top.RequestAnimationFrame(function);
+            if (p < 1.0) top.RequestAnimationFrame(OnFrame);
         }
     }
 
