@@ -247,7 +247,7 @@ public partial class MainViewModel
         {
             IsTemplateBarOpen = open;
             var height = open ? (IsWideLayout ? WideTemplateBarHeight : NarrowTemplateBarHeight) : 0;
-            await AnimateWidthAsync(TemplateBarHeight, height, v => TemplateBarHeight = v, durationMs: 240);
+            await AnimatePaneSizeAsync(TemplateBarHeight, height, v => TemplateBarHeight = v, durationMs: 240);
         }
         finally
         {
@@ -618,7 +618,7 @@ public partial class MainViewModel
                 await SetPropertiesOpenAsync(false);
             }
 
-            await AnimateWidthAsync(ToolboxWidth,
+            await AnimatePaneSizeAsync(ToolboxWidth,
                 open ? ToolboxExpandedWidth : CollapsedPaneWidth,
                 v => ToolboxWidth = v);
         }
@@ -711,13 +711,13 @@ public partial class MainViewModel
 
             if (IsPhoneFullWidthPane)
             {
-                await AnimateWidthAsync(PropertiesPaneHeight,
+                await AnimatePaneSizeAsync(PropertiesPaneHeight,
                     open ? PhonePaneDefaultHeight : 0,
                     v => PropertiesPaneHeight = v);
             }
             else
             {
-                await AnimateWidthAsync(PropertiesWidth,
+                await AnimatePaneSizeAsync(PropertiesWidth,
                     open ? PropertiesExpandedWidth : CollapsedPaneWidth,
                     v => PropertiesWidth = v);
             }
@@ -768,10 +768,10 @@ public partial class MainViewModel
     public void EndPaneAutoOpening() => IsPaneAutoOpening = false;
 
     /// <summary>
-    /// Also drives heights. Gaps under 0.5 are set at once with no delay. Otherwise the value
+    /// Drives widths and heights. Gaps under 0.5 are set at once with no delay. Otherwise the value
     /// follows an ease-out cubic curve, updated about every 15 ms, and ends on an exact set(to).
     /// </summary>
-    private static async Task AnimateWidthAsync(double from, double to, Action<double> set, int durationMs = 240)
+    private static async Task AnimatePaneSizeAsync(double from, double to, Action<double> set, int durationMs = 240)
     {
         if (Math.Abs(from - to) < 0.5)
         {
@@ -810,7 +810,7 @@ public partial class MainViewModel
         // looping but their setter becomes a no-op. Properties width and height share one counter,
         // so a height snap also silences a running width snap.
         var gen = ++_toolboxSnapGeneration;
-        await AnimateWidthAsync(ToolboxWidth, target, v =>
+        await AnimatePaneSizeAsync(ToolboxWidth, target, v =>
         {
             if (gen != _toolboxSnapGeneration) return;
             ToolboxWidth = v;
@@ -820,7 +820,7 @@ public partial class MainViewModel
     internal async Task SnapPropertiesWidthAsync(double target)
     {
         var gen = ++_propertiesSnapGeneration;
-        await AnimateWidthAsync(PropertiesWidth, target, v =>
+        await AnimatePaneSizeAsync(PropertiesWidth, target, v =>
         {
             if (gen != _propertiesSnapGeneration) return;
             PropertiesWidth = v;
@@ -830,7 +830,7 @@ public partial class MainViewModel
     internal async Task SnapPropertiesPaneHeightAsync(double target)
     {
         var gen = ++_propertiesSnapGeneration;
-        await AnimateWidthAsync(PropertiesPaneHeight, target, v =>
+        await AnimatePaneSizeAsync(PropertiesPaneHeight, target, v =>
         {
             if (gen != _propertiesSnapGeneration) return;
             PropertiesPaneHeight = v;
@@ -840,7 +840,7 @@ public partial class MainViewModel
     internal async Task SnapTemplateBarHeightAsync(double target)
     {
         var gen = ++_templateBarSnapGeneration;
-        await AnimateWidthAsync(TemplateBarHeight, target, v =>
+        await AnimatePaneSizeAsync(TemplateBarHeight, target, v =>
         {
             if (gen != _templateBarSnapGeneration) return;
             TemplateBarHeight = v;
