@@ -1,4 +1,3 @@
-using Membership;
 using Membership.Membership;
 
 namespace BelreLia.Models;
@@ -40,6 +39,6 @@ public sealed class MembershipPlanCard
     /// <summary>
     /// Level 3 and above needs contact instead of purchase. CanBuy is always the inverse.
     /// </summary>
-    public bool RequiresContact => Plan.Level >= MemberLevels.Enterprise;
+    public bool RequiresContact => Plan.Level >= 3;
     public bool CanBuy => !RequiresContact;
 }

@@ -22,7 +22,6 @@ using BelreLia.Models;
 using BelreLia.Services.Auth;
 using BelreLia.Services.Enterprise;
 using BelreLia.Services.Fonts;
-using Membership;
 using Payment.Recharge;
 
 namespace BelreLia.ViewModels
@@ -485,7 +484,7 @@ namespace BelreLia.ViewModels
                     : "会员：" + wallet.MemberLevelDisplayName;
                 HasWalletInfo = true;
                 // Any member level of 3 or above counts as enterprise membership.
-                IsEnterpriseMember = wallet.MemberLevel >= MemberLevels.Enterprise;
+                IsEnterpriseMember = wallet.MemberLevel >= 3;
             }
             catch (Exception)
             {

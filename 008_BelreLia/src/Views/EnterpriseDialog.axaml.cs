@@ -9,7 +9,6 @@ using BelreLia.Controls;
 using BelreLia.Services.Enterprise;
 using Enterprise.Enterprises;
 using Enterprise.Members;
-using Membership;
 using Payment.Recharge;
 using BelreLia.Hosting;
 
@@ -126,7 +125,7 @@ public partial class EnterpriseDialog : UserControl, IOverlayPageEnter
         {
             var w = await recharge.GetMyWalletAsync();
             // MemberLevel is compared as an int, so only levels 3 and above show the create card.
-            ApplyCreatePermission(w.MemberLevel >= MemberLevels.Enterprise);
+            ApplyCreatePermission((int)w.MemberLevel >= 3);
         }
         catch
         {
