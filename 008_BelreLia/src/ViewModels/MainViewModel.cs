@@ -110,11 +110,6 @@ public partial class MainViewModel : ObservableObject
 
     private const double MaxToolTileWidth = 104;
 
-    /// <summary>
-    /// Six tiles at this width take 384 px.
-    /// </summary>
-    private const double PhoneToolTileWidth = 64;
-
 
 
     /// <summary>Collapsed width of the toolbox/assistant side panels.</summary>

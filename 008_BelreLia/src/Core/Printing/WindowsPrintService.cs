@@ -38,7 +38,6 @@ public sealed class WindowsPrintService : IPrintService
     /// Only Print is accepted. Any other result, such as Apply followed by Cancel, yields null.
     /// </summary>
     private const int PD_RESULT_PRINT = 1;
-    private const int PD_RESULT_APPLY = 2;
 
     /// <summary>
     /// Opens the dialog on its General page.
