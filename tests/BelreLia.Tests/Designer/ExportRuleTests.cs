@@ -50,6 +50,9 @@ public class ExportRuleTests
         var pdf = System.Text.Encoding.ASCII.GetString(PdfVectorExporter.Render([turned, dashed], 50, 30)!);
         Assert.Contains("0 -1 1 0 ", pdf);
         Assert.Contains("[5.6693 3.4016] 0 d", pdf);
+        // A table with no border draws no grid at all: PDF would stroke a zero width as a hairline.
+        var bare = new TableElement { X = 10, Y = 10, Width = 100, Height = 40, Rows = 2, Columns = 2, BorderThickness = 0 };
+        Assert.DoesNotContain(" w\n", System.Text.Encoding.ASCII.GetString(PdfVectorExporter.Render([bare], 50, 30)!));
 
         // ^ and ~ start ZPL commands: field data carries them, and the _ indicator, in ^FH's hex form.
         var zpl = ZplExporter.Export([new TextElement { X = 0, Y = 0, Width = 100, Height = 20, Text = "A^B~C_D" }], 50, 30);

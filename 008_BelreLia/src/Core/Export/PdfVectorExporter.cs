@@ -383,14 +383,14 @@ public static class PdfVectorExporter
             canvas.Rect(table.X, table.Y, table.Width, table.Height, null, border, gridW);
         for (int col = 1; col < columns; col++)
             for (int row = 0; row < rows; row++)
-                if (!ReferenceEquals(table.AnchorAt(row, col - 1), table.AnchorAt(row, col)))
+                if (gridEnabled && !ReferenceEquals(table.AnchorAt(row, col - 1), table.AnchorAt(row, col)))
                 {
                     double x = table.X + col * cellW;
                     canvas.StrokeLine(x, table.Y + rowOffsets[row], x, table.Y + rowOffsets[row + 1], border, gridW, null);
                 }
         for (int row = 1; row < rows; row++)
             for (int col = 0; col < columns; col++)
-                if (!ReferenceEquals(table.AnchorAt(row - 1, col), table.AnchorAt(row, col)))
+                if (gridEnabled && !ReferenceEquals(table.AnchorAt(row - 1, col), table.AnchorAt(row, col)))
                 {
                     double y = table.Y + rowOffsets[row];
                     canvas.StrokeLine(table.X + col * cellW, y, table.X + (col + 1) * cellW, y, border, gridW, null);
